@@ -1,0 +1,179 @@
+/*
+ * Draws a thin rounded track and thumb, and turns mouse input into a scroll offset clamped between
+ * 0 and MaxOffset. The owner supplies sizes through SetExtents and mirrors its own animated
+ * position through SetOffsetSilently. Only changes made through the Offset setter raise Scrolled,
+ * so the owner's own updates are not echoed back. Dragging records its start point and captures
+ * the mouse until release.
+ */
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+
+namespace App
+{
+    /// <summary>内容滚动条。按下滑块可拖动，点轨道空白处向该方向翻页；改写 Offset 会触发 Scrolled。</summary>
+    internal sealed class ScrollThumb : Control
+    {
+        public event Action Scrolled;
+
+        // 内容总高/可视高等
+        private int contentHeight, viewportHeight, offset;
+        private bool hovered, dragging;
+        private int dragStartY, dragStartOffset;
+
+        public ScrollThumb()
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
+                     ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            Width = 12;
+            Visible = false;
+        }
+
+        /// <summary>最大可滚动量。</summary>
+        public int MaxOffset
+        {
+            get { return Math.Max(0, contentHeight - viewportHeight); }
+        }
+
+        /// <summary>当前滚动量。</summary>
+        public int Offset
+        {
+            get
+            {
+                return offset;
+            }
+            set
+            {
+                // Clamps first and returns without an event when the clamped value equals the
+                // current one, so repeated drags at an end raise nothing.
+                int num = Math.Max(0, Math.Min(this.MaxOffset, value));
+                if (num == this.offset)
+                {
+                    return;
+                }
+                this.offset = num;
+                Invalidate();
+                Scrolled?.Invoke();
+            }
+        }
+
+        /// <summary>仅更新显示位置，不触发 Scrolled（供平滑动画逐帧刷新使用）。</summary>
+        public void SetOffsetSilently(int value)
+        {
+            int num = Math.Max(0, Math.Min(this.MaxOffset, value));
+            if (num != this.offset)
+            {
+                this.offset = num;
+                Invalidate();
+            }
+        }
+
+        /// <summary>更新内容总高与可视高度，自动显隐。</summary>
+        public void SetExtents(int contentHeight, int viewportHeight)
+        {
+            this.contentHeight = contentHeight;
+            this.viewportHeight = viewportHeight;
+            // Re-clamps the offset directly, without raising Scrolled, when the content shrinks.
+            this.offset = Math.Max(0, Math.Min(this.MaxOffset, this.offset));
+            // The one-pixel margin keeps the bar hidden when content is only a pixel taller than
+            // the view.
+            this.Visible = (contentHeight > viewportHeight + 1);
+            Invalidate();
+        }
+
+        private RectangleF GetThumbRect()
+        {
+            // Thumb length follows the visible fraction but never drops below 32px, and its top
+            // moves over the remaining track. Example: height 400, view 400, content 1600 gives
+            // 100px; offset 600 of MaxOffset 1200 puts its top at 150.
+            float num = Math.Max(32f, (float)Height * (float)viewportHeight / Math.Max(1, contentHeight));
+            float num2 = MaxOffset == 0 ? 0 : (Height - num) * offset / MaxOffset;
+            return new RectangleF(0, num2, Width, num);
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            hovered = true;
+            Invalidate();
+            base.OnMouseEnter(e);
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            hovered = false;
+            Invalidate();
+            base.OnMouseLeave(e);
+        }
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            RectangleF rectangleF = GetThumbRect();
+            // A press on the thumb starts a drag. A press on the track above or below pages by
+            // nine tenths of the view, using integer division, so a 300px view moves 270px.
+            if (e.Y >= rectangleF.Y && e.Y <= rectangleF.Bottom)
+            {
+                dragging = true;
+                this.dragStartY = e.Y;
+                this.dragStartOffset = offset;
+                // Capture keeps move and up events arriving while the pointer is outside the
+                // control.
+                Capture = true;
+            }
+            else
+            {
+                Offset = offset + ((e.Y < rectangleF.Y) ? -viewportHeight : viewportHeight) * 9 / 10;
+            }
+            base.OnMouseDown(e);
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            if (dragging)
+            {
+                float num = Height - GetThumbRect().Height;
+                if (num > 0)
+                {
+                    // Maps pointer travel on the free track to content offset, measured from the
+                    // drag start. Example: free track 300, MaxOffset 1200, 30px down adds 120.
+                    this.Offset = this.dragStartOffset + (int)((e.Y - this.dragStartY) * this.MaxOffset / num);
+                }
+            }
+            base.OnMouseMove(e);
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            dragging = false;
+            Capture = false;
+            Invalidate();
+            base.OnMouseUp(e);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            UiTheme.ApplyHighQualityRendering(g);
+            UiTheme.PaintParentBackground(this, g);
+            // The track widens from 5 to 8px on hover or drag and stays 2px from the right edge;
+            // thumb opacity rises from idle to hover to drag.
+            float num = hovered || dragging ? 8 : 5;
+            float x = Width - num - 2;
+            using (SolidBrush solidBrush = new SolidBrush(Color.FromArgb(hovered ? 22 : 10, 162, 189, 168)))
+            {
+                using (GraphicsPath graphicsPath = UiTheme.CreateRoundedRectPath(new RectangleF(x, 0, num, Height), num / 2))
+                {
+                    g.FillPath(solidBrush, graphicsPath);
+                }
+            }
+            RectangleF rectangleF = GetThumbRect();
+            using (SolidBrush solidBrush2 = new SolidBrush(Color.FromArgb(dragging ? 200 : hovered ? 150 : 95, 162, 189, 168)))
+            {
+                using (GraphicsPath graphicsPath2 = UiTheme.CreateRoundedRectPath(new RectangleF(x, rectangleF.Y, num, rectangleF.Height), num / 2))
+                {
+                    g.FillPath(solidBrush2, graphicsPath2);
+                }
+            }
+        }
+    }
+}
