@@ -4,7 +4,7 @@
  * keyed by unit id.
  */
 using System.Reflection;
-using static Localization;
+using Localization;
 namespace PathRangerInstaller
 {
     public sealed partial class Watch
