@@ -13,17 +13,17 @@ public interface IRenderSurface
 
 	void Clear(uint color);
 
-	void DrawGlyphs(string name, int[] glyphs, float x, float y, float size);
+	void DrawTile(string name, int[] glyphs, float x, float y, float size);
 
-	void DrawImage(string name, byte[] data, float x, float y, float scale);
+	void DrawTile(string name, byte[] data, float x, float y, float scale);
 
-	void DrawPolyline(IList<App.FloatPoint> points, uint color, float width, float[] dashPattern);
+	void DrawLine(IList<App.FloatPoint> points, uint color, float width, float[] dashPattern);
 
-	void FillPolygon(IList<App.FloatPoint> points, uint fillColor, uint strokeColor, float strokeWidth);
+	void DrawPolygon(IList<App.FloatPoint> points, uint fillColor, uint strokeColor, float strokeWidth);
 
 	void DrawCircle(float x, float y, float radius, uint fillColor, uint strokeColor, float strokeWidth);
 
-	void DrawRectangle(float x, float y, float width, float height, uint fillColor, uint strokeColor, float strokeWidth, float cornerRadius);
+	void DrawRect(float x, float y, float width, float height, uint fillColor, uint strokeColor, float strokeWidth, float cornerRadius);
 
 	void DrawText(string text, float x, float y, float size, uint color, bool bold, bool centered);
 

@@ -466,7 +466,7 @@ namespace App.Images
         {
             // Records the surface size that every other method relies on, including FitBounds,
             // ZoomAt, hit tests and chrome layout.
-            _w = g.Width(); _h = g.Height();
+            _w = g.Width; _h = g.Height;
             ElevationService.LayerInfo info = BaseLayerInfo;
             g.Clear(info.Background);
             // Tile level = floor(zoom + 0.3), capped at 19 for raster layers and 17 otherwise. At
