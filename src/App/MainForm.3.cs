@@ -474,10 +474,10 @@ namespace App
         private void OnStepSelected(Step value)
         {
             // When the chosen step is not in the current section, the section switches: Planner
-            // and Pois go to Tactical and everything else to Opt. The history is then reset to
+            // and Pois go to Tactical and everything else to Trail. The history is then reset to
             // hold only Welcome.
             if (IsWatchSupported() && !GetStepsForSection(currentSection).Contains(value))
-                SetSection(value == Step.Planner || value == Step.Pois ? Section.Tactical : Section.Opt);
+                SetSection(value == Step.Planner || value == Step.Pois ? Section.Tactical : Section.Trail);
             flow = Flow.Manage;
             stepHistory.Clear();
             stepHistory.Push(Step.Welcome);

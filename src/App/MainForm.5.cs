@@ -21,7 +21,7 @@ namespace App {
 
 		/// <summary>
 		/// If the watch is unsupported, the wizard goes to Choose with only Welcome in its history.
-		/// Otherwise section 1 maps to Action and any other value maps to Idle. The current step is
+		/// Otherwise section 1 maps to Tactical and any other value maps to Trail. The current step is
 		/// kept only when it is a manage step that belongs to the new section; otherwise the
 		/// section's first step is shown.
 		/// </summary>
@@ -33,7 +33,7 @@ namespace App {
 				ShowStep(Step.Choose);
 				return;
 			}
-			SetSection(section == 1 ? Section.Action : Section.Idle);
+			SetSection(section == 1 ? Section.Tactical : Section.Trail);
 			OnStepSelected(IsManageStep(currentStep) && GetStepsForSection(currentSection).Contains(currentStep) ? currentStep : GetStepsForSection(currentSection)[0]);
 		}
 
