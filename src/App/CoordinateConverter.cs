@@ -210,7 +210,7 @@ namespace App
         }
 
         /// <summary>经纬度 → 斜轴墨卡托格式化文本，超出适用范围时返回 null</summary>
-        public static string ToObliqueText(LatLon2 point)
+        public static string ToRsoString(LatLon2 point)
         {
             bool east;
             double[] projected = ProjectOblique(point, out east);
@@ -221,10 +221,10 @@ namespace App
         }
 
         /// <summary>经纬度 → 斜轴墨卡托（公开入口）</summary>
-        public static double[] ToOblique(LatLon2 point, out bool east) => ProjectOblique(point, out east);
+        public static double[] ToRso(LatLon2 point, out bool east) => ProjectOblique(point, out east);
 
         /// <summary>斜轴墨卡托 → 经纬度</summary>
-        public static LatLon2? FromOblique(double easting, double northing, bool east, LatLon2 seed) => InverseObliqueMercator(easting, northing, east ? EastParams : WestParams, seed);
+        public static LatLon2? FromRso(double easting, double northing, bool east, LatLon2 seed) => InverseObliqueMercator(easting, northing, east ? EastParams : WestParams, seed);
 
         // ---------- 斜轴墨卡托 ----------
 
@@ -301,7 +301,7 @@ namespace App
             double vOut = a * Math.Log((1.0 - U) / (1.0 + U)) / (2.0 * b);
             double uOut = a * Math.Atan2(S * cosGamma0 + sinV * sinGamma0, Math.Cos(V)) / b;
             // Rotates (v, u) by the skew angle and adds the false origin. Index 0 is easting and
-            // index 1 is northing, the order that ToObliqueText and the inverse read.
+            // index 1 is northing, the order that ToRsoString and the inverse read.
             double radians = skew * degToRad;
             return new double[2]
             {

@@ -26,6 +26,7 @@ namespace App
             public string Name;
             public string Description;
             public uint Background;
+            public uint Flags;
             public uint Highlight;
             public uint MinorContour;
             public uint MajorContour;
@@ -34,6 +35,10 @@ namespace App
             /// backgrounds or by 2.2 for dark ones, and caps the result at 0.95.
             /// </summary>
             public double ShadeStrength;
+            /// <summary>
+            /// MapControl draws with Accent1 to Accent9: major and minor vector lines, roads, paths,
+            /// tracks, trails, boundaries, grid lines and grid labels.
+            /// </summary>
             public uint Accent1;
             public uint Accent2;
             public uint Accent3;
@@ -48,7 +53,7 @@ namespace App
             /// When true, RenderTileAsync turns off shading, leaves the background at alpha zero
             /// and paints contours with WithAlpha instead of blending.
             /// </summary>
-            public bool Transparent;
+            public bool IsRaster;
             public TerrainStyle()
             {
             }
@@ -58,11 +63,11 @@ namespace App
         /// Points are in pixel units of the requested tile, from 0 to 256 on each axis, so
         /// neighbouring tiles meet on their shared border.
         /// </summary>
-        public sealed class ContourLine
+        public sealed class VectorLine
         {
             public FloatPoint[] Points;
             public bool IsMajor;
-            public ContourLine()
+            public VectorLine()
             {
             }
         }
@@ -94,7 +99,7 @@ namespace App
         public static readonly TerrainStyle NightStyle;
         public static readonly TerrainStyle WarmStyle;
         public static readonly TerrainStyle OverlayStyle;
-        public static readonly TerrainStyle[] Styles;
+        public static readonly TerrainStyle[] BaseLayers;
         private static string TileKey(int zoom, int x, int y)
         {
             // Cache keys are strings built from zoom, x and y. Callers must pass an x that is
@@ -349,7 +354,7 @@ namespace App
             {
                 style = DefaultStyle;
             }
-            if (style.Transparent)
+            if (style.IsRaster)
             {
                 shade = false;
             }
@@ -416,7 +421,7 @@ namespace App
                     // Offset by one row and one column to skip the border of the height grid.
                     int index = (j + 1) * 258 + i + 1;
                     float elevation = heights[index];
-                    uint color = style.Transparent ? 0x00000000 : style.Background;
+                    uint color = style.IsRaster ? 0x00000000 : style.Background;
                     if (shade && !float.IsNaN(elevation))
                     {
                         // Central differences in metres per metre. A missing neighbour is replaced
@@ -468,7 +473,7 @@ namespace App
                             double alpha = coverage * (isMajor ? 0.95 : 0.85);
                             if (coverage > 0.01)
                             {
-                                color = style.Transparent ? WithAlpha(isMajor ? style.MajorContour : style.MinorContour, alpha) :
+                                color = style.IsRaster ? WithAlpha(isMajor ? style.MajorContour : style.MinorContour, alpha) :
                                     Blend(color, isMajor ? style.MajorContour : style.MinorContour, alpha);
                             }
                         }
@@ -484,7 +489,7 @@ namespace App
         /// Returns an empty list when there is no data, never null. Each chain's points come from
         /// edge crossings interpolated along the grid.
         /// </summary>
-        public static async Task<List<ContourLine>> GetContoursAsync(int zoom, int tileX, int tileY)
+        public static async Task<List<VectorLine>> GetContoursAsync(int zoom, int tileX, int tileY)
         {
             var grid = new ContourGrid();
             // The same cap as MaxZoom.
@@ -512,7 +517,7 @@ namespace App
                     }
                 }
             }
-            var lines = new List<ContourLine>();
+            var lines = new List<VectorLine>();
             int interval = ContourInterval(zoom);
             if (!hasData || interval <= 0)
             {
@@ -714,7 +719,7 @@ namespace App
                     {
                         points[count++] = EdgePoint(edge, ref grid, ref level);
                     }
-                    lines.Add(new ContourLine { Points = points, IsMajor = isMajor });
+                    lines.Add(new VectorLine { Points = points, IsMajor = isMajor });
                 }
             }
             return lines;
@@ -871,7 +876,7 @@ namespace App
                 Id = Localization.Strings.KQ(),
                 Name = Localization.Strings.Kq(),
                 Description = Localization.Strings.KR(),
-                Transparent = true,
+                IsRaster = true,
                 Background = 0xFF0A120C,
                 Highlight = 0x00000000,
                 MinorContour = 0xFF8A5A2A,
@@ -889,7 +894,7 @@ namespace App
                 Accent10 = 0xFF000000
             };
             // The order of this array is the order of the styles exposed to callers.
-            Styles = new[] { DefaultStyle, BrightStyle, NightStyle, WarmStyle, OverlayStyle };
+            BaseLayers = new[] { DefaultStyle, BrightStyle, NightStyle, WarmStyle, OverlayStyle };
         }
     }
 }

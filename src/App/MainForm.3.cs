@@ -262,7 +262,7 @@ namespace App
             if (latestRaw != null && !Double.IsNaN(GetDouble(latestRaw, Strings.eY())))
             {
                 var point = new LatLon2(GetDouble(latestRaw, Strings.eY()), GetDouble(latestRaw, Strings.ey()));
-                tileDistance.SetContent(CoordinateConverter.Format(point, 10), point.ToString(), Palette.Amber);
+                tileDistance.SetContent(CoordinateConverter.ToMgrs(point, 10), point.ToString(), Palette.Amber);
                 var distance = Double.NaN;
                 // The variable named distance holds a bearing. It is computed only from the last
                 // two track points, and only when they are more than 3 apart, so two

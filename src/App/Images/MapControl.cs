@@ -238,7 +238,7 @@ namespace App.Images
         /// Throws if BaseLayer is outside the ElevationService.BaseLayers table, and almost every
         /// drawing path reads it.
         /// </summary>
-        public ElevationService.LayerInfo BaseLayerInfo => ElevationService.BaseLayers[(int)BaseLayer];
+        public ElevationService.TerrainStyle BaseLayerInfo => ElevationService.BaseLayers[(int)BaseLayer];
 
         public uint BaseLayerFlags => BaseLayerInfo.Flags;
 
@@ -350,7 +350,7 @@ namespace App.Images
         /// </summary>
         private int[] GetElev(int z, int x, int y)
         {
-            ElevationService.LayerInfo info = BaseLayerInfo;
+            ElevationService.TerrainStyle info = BaseLayerInfo;
             string key = ElevKey(z, x, y);
             lock (_elevCache) { if (_elevCache.TryGetValue(key, out int[] v)) { return v; } }
             // HashSet.Add returns false when a fetch for the key is already running, so at most
@@ -362,7 +362,7 @@ namespace App.Images
             Task.Run(async delegate
             {
                 // Any failure is swallowed and leaves buf null, which is then cached as _noElev.
-                int[] buf = null; try { buf = await ElevationService.GetElevationTileAsync(z, x, y, terrain, false, info).ConfigureAwait(false); } catch { }
+                int[] buf = null; try { buf = await ElevationService.RenderTileAsync(z, x, y, terrain, false, info).ConfigureAwait(false); } catch { }
                 // When the cache grows past 140 keys, the oldest inserted keys are removed until
                 // it is back at 140.
                 lock (_elevCache) { _elevCache[key] = buf ?? _noElev; _elevOrder.Enqueue(key); while (_elevOrder.Count > 140) { _elevCache.Remove(_elevOrder.Dequeue()); } }
@@ -394,7 +394,7 @@ namespace App.Images
             lock (_mvtPending) { if (!_mvtPending.Add(key)) { return null; } }
             Task.Run(async delegate
             {
-                List<ElevationService.VectorLine> ls = null; try { ls = await ElevationService.GetVectorTileAsync(z, x, y).ConfigureAwait(false); } catch { }
+                List<ElevationService.VectorLine> ls = null; try { ls = await ElevationService.GetContoursAsync(z, x, y).ConfigureAwait(false); } catch { }
                 lock (_mvtCache) { _mvtCache[key] = ls ?? _noMvt; _mvtOrder.Enqueue(key); while (_mvtOrder.Count > 160) { _mvtCache.Remove(_mvtOrder.Dequeue()); } }
                 lock (_mvtPending) { _mvtPending.Remove(key); }
                 RedrawOnTile();
@@ -467,7 +467,7 @@ namespace App.Images
             // Records the surface size that every other method relies on, including FitBounds,
             // ZoomAt, hit tests and chrome layout.
             _w = g.Width; _h = g.Height;
-            ElevationService.LayerInfo info = BaseLayerInfo;
+            ElevationService.TerrainStyle info = BaseLayerInfo;
             g.Clear(info.Background);
             // Tile level = floor(zoom + 0.3), capped at 19 for raster layers and 17 otherwise. At
             // zoom 12.8 this gives 13, so scale = 2^−0.2 ≈ 0.87 and each tile is drawn about 223
@@ -578,7 +578,7 @@ namespace App.Images
         /// Draws in two passes, minor lines first and then major lines, so major lines always end
         /// up on top. Widths are 0.7 and 1.4 pixels.
         /// </summary>
-        private void DrawVectorTiles(IRenderSurface g, List<(List<ElevationService.VectorLine> Lines, float X, float Y, float Scale)> tiles, ElevationService.LayerInfo info)
+        private void DrawVectorTiles(IRenderSurface g, List<(List<ElevationService.VectorLine> Lines, float X, float Y, float Scale)> tiles, ElevationService.TerrainStyle info)
         {
             float w = _w, h = _h;
             for (int pass = 0; pass < 2; pass++)
@@ -605,7 +605,7 @@ namespace App.Images
                         // screen on any side.
                         if (!(maxX < -2) && !(maxY < -2) && !(minX > w + 2) && !(minY > h + 2))
                         {
-                            g.DrawLine(pts, major ? info.MajorRoadColor : info.MinorRoadColor, major ? 1.4f : 0.7f, null);
+                            g.DrawLine(pts, major ? info.Accent1 : info.Accent2, major ? 1.4f : 0.7f, null);
                         }
                     }
                 }
@@ -631,12 +631,12 @@ namespace App.Images
             // TileSegments receives RedrawOnTile as its callback, so its drawing can be refreshed
             // the same way tile fetches are.
             List<ImageInfo> segments = TileSegments.GetSegments(sw.Latitude, sw.Longitude, ne.Latitude, ne.Longitude, RedrawOnTile);
-            ElevationService.LayerInfo info = BaseLayerInfo;
+            ElevationService.TerrainStyle info = BaseLayerInfo;
             float roadWidth = Ramp(_zoom, 10, 0.6, 17, 3);
             float pathWidth = Ramp(_zoom, 10, 0.5, 17, 2.4);
             float trackWidth = Ramp(_zoom, 12, 0.4, 17, 1.6);
-            uint trackColor = ElevationService.WithAlpha(info.TrackColor, Ramp(_zoom, 12, 0.45, 15, 1));
-            uint pathColor = ElevationService.WithAlpha(info.PathColor, Ramp(_zoom, 11, 0.7, 14, 1));
+            uint trackColor = ElevationService.WithAlpha(info.Accent5, Ramp(_zoom, 12, 0.45, 15, 1));
+            uint pathColor = ElevationService.WithAlpha(info.Accent4, Ramp(_zoom, 11, 0.7, 14, 1));
             float[] trailDash = { 5.2f, 3.25f };
             float[] boundaryDash = { 0.96000004f, 3.5200002f };
             var pts = new List<FloatPoint>(256);
@@ -668,11 +668,11 @@ namespace App.Images
                     if (pts.Count < 2) { continue; }
                     switch (kind)
                     {
-                        case 2: g.DrawLine(pts, info.RoadColor, roadWidth, null); break;
+                        case 2: g.DrawLine(pts, info.Accent3, roadWidth, null); break;
                         case 1: g.DrawLine(pts, pathColor, pathWidth, null); break;
                         case 0: g.DrawLine(pts, trackColor, trackWidth, null); break;
-                        case 3: g.DrawLine(pts, info.TrailColor, 1.3f, trailDash); break;
-                        default: g.DrawLine(pts, info.BoundaryColor, 1.6f, boundaryDash); break;
+                        case 3: g.DrawLine(pts, info.Accent6, 1.3f, trailDash); break;
+                        default: g.DrawLine(pts, info.Accent7, 1.6f, boundaryDash); break;
                     }
                 }
             }
@@ -717,7 +717,7 @@ namespace App.Images
                         string text = Localization.Strings.MgrsZonePrefix() + square;
                         FloatPoint size = g.MeasureText(text, SmallFont, true, false);
                         g.DrawRect((_w - size.Horizontal) / 2 - 8, 22, size.Horizontal + 16, size.Vertical + 8, 3355773446u, 0, 0, 6);
-                        g.DrawText(text, (_w - size.Horizontal) / 2, 26, SmallFont, BaseLayerInfo.GridLabelColor, true, false);
+                        g.DrawText(text, (_w - size.Horizontal) / 2, 26, SmallFont, BaseLayerInfo.Accent9, true, false);
                     }
                     break;
                 case GridKind.Rso:
@@ -755,7 +755,7 @@ namespace App.Images
             switch (GridKind)
             {
                 case GridKind.Utm:
-                    return CoordinateConverter.ToUtmString(p);
+                    return CoordinateConverter.ToUtmText(p);
                 case GridKind.Rso:
                     return CoordinateConverter.ToRsoString(p) ?? CoordinateConverter.ToMgrs(p, 10);
                 case GridKind.LatLon:
@@ -810,8 +810,8 @@ namespace App.Images
             // Draws nothing if no edge point projected, or if either axis would need more than 60
             // lines.
             if (minA > maxA || (maxA - minA) / step > 60 || (maxB - minB) / step > 60) { return; }
-            uint lineColor = ElevationService.WithAlpha(BaseLayerInfo.GridColor, BaseLayerInfo.IsRaster ? 0.55 : 0.75);
-            uint textColor = BaseLayerInfo.GridLabelColor;
+            uint lineColor = ElevationService.WithAlpha(BaseLayerInfo.Accent8, BaseLayerInfo.IsRaster ? 0.55 : 0.75);
+            uint textColor = BaseLayerInfo.Accent9;
             bool showLabels = _zoom >= 13 || GridKind == GridKind.LatLon;
             var pts = new List<FloatPoint>(segments + 1);
             for (int axis = 0; axis < 2; axis++)
@@ -1175,7 +1175,7 @@ namespace App.Images
             float layerW = (cw - 24) / 5;
             for (int n = 0; n < ElevationService.BaseLayers.Length; n++)
             {
-                ElevationService.LayerInfo layer = ElevationService.BaseLayers[n];
+                ElevationService.TerrainStyle layer = ElevationService.BaseLayers[n];
                 bool selected = (int)BaseLayer == n;
                 float x = cx + n * (layerW + 6);
                 g.DrawRect(x, cy, layerW, 32, selected ? AccentColor : IsHover(x, cy, layerW, 32) ? 654311423u : 285212671u, selected ? AccentColor : BorderColor, 1, 8);

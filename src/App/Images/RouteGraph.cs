@@ -206,7 +206,7 @@ public sealed class RouteGraph {
         double margin = Math.Max(40, Hypot(startX - endX, startY - endY) * 0.35);
         double minX = Math.Floor(Math.Min(startX, endX) - margin), minY = Math.Floor(Math.Min(startY, endY) - margin),
             maxX = Math.Ceiling(Math.Max(startX, endX) + margin), maxY = Math.Ceiling(Math.Max(startY, endY) + margin);
-        await ElevationService.LoadTilesAsync(13, minX, minY, maxX, maxY).ConfigureAwait(false);
+        await ElevationService.EnsureTilesAsync(13, minX, minY, maxX, maxY).ConfigureAwait(false);
         return await Task.Run(Search).ConfigureAwait(false);
 
         bool Search() {
@@ -222,7 +222,7 @@ public sealed class RouteGraph {
             float[] heights = new float[cols * rows];
             for (int row = 0; row < rows; row++)
                 for (int col = 0; col < cols; col++)
-                    heights[row * cols + col] = ElevationService.GetElevation(13, (int)(minX + col * step + step / 2), (int)(minY + row * step + step / 2));
+                    heights[row * cols + col] = ElevationService.GetSample(13, (int)(minX + col * step + step / 2), (int)(minY + row * step + step / 2));
             double cellMeters = step * metersPerPixel;
             // Start and end are mapped to their nearest cell centre and clamped into the grid.
             int startCol = Clamp((int)Math.Round((startX - minX - step / 2.0) / step), cols), startRow = Clamp((int)Math.Round((startY - minY - step / 2.0) / step), rows),
