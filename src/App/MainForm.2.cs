@@ -37,7 +37,7 @@ namespace App
                 SetStatus(Localization.Strings.Dk(), false);
                 return;
             }
-            string text2 = (mapView.SelectedItem() as RouteListBox.RouteItem).Title;
+            string text2 = (mapView.SelectedItem as RouteListBox.RouteItem).Title;
             string text3 = InputDialog.ShowPrompt(this, Localization.Strings.DL(), Localization.Strings.Dl(), text2, 24);
             // Cancelling, blank input or an unchanged title ends here without touching the file.
             if (string.IsNullOrWhiteSpace(text3) || text3 == text2)
@@ -185,7 +185,7 @@ namespace App
             mainMap = AddEditorPanel(row, Localization.Strings.Ci(), Localization.Strings.Ci(), 380);
             mapView.EmptyText = Localization.Strings.Dw();
             mapView.DoubleClick += new EventHandler(OnResetClicked);
-            mapView.AddSelectionChanged(new EventHandler(Fonts));
+            mapView.SelectionChanged += new EventHandler(Fonts);
             // This is the starting view only, since DrawSelectedTrack refits the map to whichever
             // track gets selected.
             mainMap.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 11.0);
@@ -197,9 +197,9 @@ namespace App
             LoadTrackFiles(null);
             // The first track is selected only when nothing is selected yet, so the map is not
             // empty on open.
-            if (mapView.Items.Count > 0 && mapView.SelectedIndex() < 0)
+            if (mapView.Items.Count > 0 && mapView.SelectedIndex < 0)
             {
-                mapView.SelectedIndex(0);
+                mapView.SelectedIndex = 0;
             }
             // A sync starts only when a watch is attached and downloadPath differs from its unit
             // id, or from its device name when the watch reports no id.
@@ -222,7 +222,7 @@ namespace App
             {
                 return;
             }
-            MapControl gpsmap = mainMap.Engine;
+            global::App.Images.MapControl gpsmap = mainMap.Engine;
             gpsmap.Routes.Clear();
             gpsmap.Markers.Clear();
             GpxTrack track = GetSelectedItem<ActionContext>()?.location;
@@ -433,13 +433,13 @@ namespace App
                     // their archived badge lasts only until the list reloads.
                     ProtectedSettings.SetValue(Localization.Strings.Dx() + Path.GetFileName(context.Text), Path.GetFileName(text));
                 }
-                int index = mapView.SelectedIndex();
+                int index = mapView.SelectedIndex;
                 if (index >= 0)
                 {
                     // The item is replaced in place instead of reloading the list, and the same
                     // index is then selected again.
                     mapView.Items[index] = CreateListItem(context, true);
-                    mapView.SelectedIndex(index);
+                    mapView.SelectedIndex = index;
                 }
                 SetStatus(string.Format(Localization.Strings.df(), saved.Name, saved.TotalDistance / 1000.0, saved.Points.Count), false);
             }
@@ -479,7 +479,7 @@ namespace App
             item.BadgeColor = UiTheme.TextMuted;
             newList.Add(item);
             mapView.SetItems(newList);
-            mapView.SelectedIndex(0);
+            mapView.SelectedIndex = 0;
             SetStatus(Localization.Strings.dJ() + MaskLocalPath(LogFolder), false);
         }
 
@@ -556,8 +556,8 @@ namespace App
             mapView.EmptyText = Localization.Strings.dM();
             mapView.DoubleClick += new EventHandler(OnLoadedAsync);
             mapView.KeyDown += new KeyEventHandler(OnKeyDownAsync);
-            mapView.AddSelectionChanged(new EventHandler(OnLocateClicked));
-            mapHost.Engine.AddGroupTapped(new Action<MapMarker>(RemoveWatchRecord));
+            mapView.SelectionChanged += new EventHandler(OnLocateClicked);
+            mapHost.Engine.MarkerTapped += new Action<MapMarker>(RemoveWatchRecord);
             // Points have to be loaded before RefreshPointList, which reads pointsOfInterest.
             LoadPoints();
             RefreshPointList();
@@ -692,7 +692,7 @@ namespace App
             };
             RefreshPointList();
             // Index 1 refers to the order from GetOrderedPoints, not to an Id.
-            mapView.SelectedIndex(1);
+            mapView.SelectedIndex = 1;
             // The fit covers every seeded point, including any that IsKept would hide from the
             // list.
             mapHost.Engine.FitBounds(pointsOfInterest.Select(PoiPointC), 0.25, 15.0);

@@ -78,7 +78,7 @@ namespace App
             chartView = CreateInputBox(Strings.CJ());
             chartView.SetBounds(0, pollAt, contentPanel2.Width - 300 - 16, mapH);
             chartView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            chartView.Engine.AddViewMoved(handlers.ApplyPendingUpdate);
+            chartView.Engine.ViewMoved += handlers.ApplyPendingUpdate;
             // This fixed centre at zoom 13 stays in place until ApplyResponse moves the camera,
             // which it does only on the first run or while live.
             chartView.Engine.SetCenterZoom(new LatLon2(3.235, 101.887), 13);
@@ -106,7 +106,7 @@ namespace App
             };
             mapView.SetBounds(8, 38, feedCard.Width - 16, feedCard.Height - 46);
             feedCard.Controls.AddRange(new Control[] { heading, mapView });
-            mapView.AddSelectionChanged(handlers.RefreshBeaconAsync);
+            mapView.SelectionChanged += handlers.RefreshBeaconAsync;
 
             statusLabel = AddFooterLabel();
             // Demo mode fills the screen once and returns before any timer is created here.
@@ -301,7 +301,7 @@ namespace App
                         g.Routes.Add(new Images.Polyline { Points = track, StrokeColor = 4278248959u, StrokeWidth = 4f });
                         g.Markers.Add(new Images.MapMarker { Location = track[0], Kind = MarkerKind.Start, Label = Strings.EC() });
                     }
-                    g.Markers.Add(new Images.MapMarker { Location = point, Kind = live ? MarkerKind.Live : MarkerKind.Current, Label = deviceId });
+                    g.Markers.Add(new Images.MapMarker { Location = point, Kind = live ? MarkerKind.BeaconSos : MarkerKind.Beacon, Label = deviceId });
                     // The camera moves only on the first run or while live. It sets centre and
                     // zoom when recenter is true or when live below zoom 15: live uses 16,
                     // otherwise max(zoom, 15), so zoom 13 becomes 15. In every other case it only
@@ -518,7 +518,7 @@ namespace App
                 progressPanel.Labels = steps.Select(StepTitle).ToArray();
                 // Array.IndexOf returns -1 when the current step is not in the section's list.
                 progressPanel.SelectedIndex = Array.IndexOf(steps, currentStep);
-                progressPanel.ShowsProgress = false;
+                progressPanel.StepMode = false;
                 progressPanel.UnderlineColor = IsWatchSupported() && currentSection == Section.Tactical ? Palette.Amber : UiTheme.AccentCyan;
                 progressPanel.Visible = true;
             }
@@ -530,7 +530,7 @@ namespace App
                 steps = new Step[0];
                 progressPanel.Labels = GetFlowItems();
                 progressPanel.SelectedIndex = GetStepIndex();
-                progressPanel.ShowsProgress = true;
+                progressPanel.StepMode = true;
                 progressPanel.Visible = true;
             }
             else

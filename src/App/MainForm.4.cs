@@ -144,7 +144,7 @@ namespace App
             folderPicker = new CodeEntryBox(6, 0);
             folderPicker.SetBounds(20, 82, folderPicker.FitWidth(260), 46);
             folderPicker.Text = ProtectedSettings.GetValue(Strings.CL()) ?? Strings.J();
-            folderPicker.AddSubmitted(RunRemoveAsync);
+            folderPicker.Submitted += RunRemoveAsync;
             statusLabel2 = CreateLabel(Strings.J(), UiTheme.AccentRed, 10f);
             statusLabel2.BackColor = UiTheme.SurfaceAlt;
             statusLabel2.SetBounds(20, 146, box.Width - 40, 44);
@@ -227,7 +227,7 @@ namespace App
                 ImportAsync();
                 // Same as the branch above, and also passes true to the map engine when a map host
                 // exists.
-                MapHost?.Engine.B(true);
+                MapHost?.Engine.SetSettingsOpen(true);
             }
             else if (name == Strings.HR())
             {
@@ -616,11 +616,11 @@ namespace App
         {
             for (int i = 0; i < mapView.Items.Count; i++)
             {
-                PackageManifest item = (mapView.Items[i] as RouteListBox.RouteItem)?.Tag as PackageManifest;
+                PackageManifest item = (mapView.Items[i] as global::TrackControls.RouteListBox.RouteItem)?.Tag as PackageManifest;
                 if (item != null && item.Title == title)
                 {
-                    mapView.SelectedIndex(i);
-                    mapView.TopIndex(Math.Max(0, i - 2));
+                    mapView.SelectedIndex = i;
+                    mapView.TopIndex = Math.Max(0, i - 2);
                     return;
                 }
             }

@@ -149,12 +149,12 @@ namespace App {
 		}
 
 		/// <summary>
-		/// Converts the point to screen coordinates, then passes the same pixel to `B` and to
+		/// Converts the point to screen coordinates, then passes the same pixel to `DragStart` and to
 		/// `HandleTap`.
 		/// </summary>
 		private static void CenterOnPoint(LatLon2 point, ref NamedEntry entry) {
 			FloatPoint screen = entry.Value.ToScreen(point);
-			entry.Value.B(screen.Horizontal, screen.Vertical);
+			entry.Value.DragStart(screen.Horizontal, screen.Vertical);
 			entry.Value.HandleTap(screen.Horizontal, screen.Vertical);
 		}
 

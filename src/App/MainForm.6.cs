@@ -32,7 +32,7 @@ namespace App
 		/// the partial log is still returned. The screenshot is saved only when every stage
 		/// succeeds.
 		/// </summary>
-		private async Task<string> RunSelfTestAsync(string shotPath)
+		internal async Task<string> RequestCodeAsync(string shotPath)
 		{
 			// AppendLine receives this holder by ref, so every line accumulates in one
 			// StringBuilder.
@@ -82,12 +82,12 @@ namespace App
 				stepHistory.Clear();
 				stepHistory.Push(Step.Welcome);
 				ShowStep(Step.Planner);
-				AppendLine(string.Format(Strings.nD(), GetHeaderText(), string.Join(Strings.dT(), progressPanel.StepNames), progressPanel.ActiveStep, footerPanel.Visible), ref log);
+				AppendLine(string.Format(Strings.nD(), GetHeaderText(), string.Join(Strings.dT(), progressPanel.Labels), progressPanel.SelectedIndex, footerPanel.Visible), ref log);
 
 				// entry carries the map into each CenterOnPoint call by ref. The code pauses 300
 				// ms after the first centering.
-				entry.Value = MapHost.Map;
-				entry.Value.CenterOn(new LatLon2(3.243, 101.889), 14d);
+				entry.Value = MapHost.Engine;
+				entry.Value.SetCenterZoom(new LatLon2(3.243, 101.889), 14d);
 				await Task.Delay(300);
 
 				// Status is changed before each CenterOnPoint, and the next log line reads the
@@ -95,7 +95,7 @@ namespace App
 				// list, then the via box and whether Add and Solve can run.
 				State.status = Strings.Eo();
 				CenterOnPoint(new LatLon2(3.2318, 101.8738), ref entry);
-				AppendLine(string.Format(Strings.nd(), OriginBox.Text, State.homePoint, State.status), ref log);
+				AppendLine(string.Format(Strings.nd(), StartBox.Text, State.homePoint, State.status), ref log);
 
 				State.status = Strings.EQ();
 				CenterOnPoint(new LatLon2(3.244, 101.889), ref entry);
@@ -104,7 +104,7 @@ namespace App
 
 				State.status = Strings.EP();
 				CenterOnPoint(new LatLon2(3.25487, 101.90538), ref entry);
-				AppendLine(string.Format(Strings.ne(), ViaBox.Text, AddCommand.CanExecute(), SolveCommand.CanExecute()), ref log);
+				AppendLine(string.Format(Strings.ne(), ViaBox.Text, AddCommand.Enabled, SolveCommand.Enabled), ref log);
 
 				await RefreshMapAsync();
 				AppendLine(Strings.nF() + string.Join(Strings.KS(), State.choices.Select(DelegateCache.Holder.StopNameC)) + Strings.nf(), ref log);
@@ -115,7 +115,7 @@ namespace App
 					State.watchItems?.Count,
 					State.watchItems?.Sum(new Func<RouteSummary, double>(DelegateCache.Holder.SegmentLengthE)) / 1000,
 					State.targetDistance,
-					UndoCommand.CanExecute(),
+					UndoCommand.Enabled,
 					StatusLine.Text), ref log);
 
 				BeginSegmentEdit(1);
@@ -162,7 +162,7 @@ namespace App
 				AppendLine(string.Format(Strings.nK(), currentStep, GetHeaderText()), ref log);
 				SetSection(Section.Trail);
 				OnStepSelected(Step.Beacon);
-				AppendLine(string.Format(Strings.nk(), currentStep, GetHeaderText(), string.Join(Strings.dT(), progressPanel.StepNames)), ref log);
+				AppendLine(string.Format(Strings.nk(), currentStep, GetHeaderText(), string.Join(Strings.dT(), progressPanel.Labels)), ref log);
 				OnStepSelected(Step.Planner);
 				AppendLine(string.Format(Strings.nL(), State.choices.Count, State.watchItems?.Count, currentSection), ref log);
 
@@ -250,7 +250,7 @@ namespace App
 						Watch.LastProblem = Strings.no();
 						if (currentStep == Step.Welcome && hostCard != null && !hostCard.IsDisposed)
 						{
-							hostCard.DeviceText = DescribeDevice();
+							hostCard.Eyebrow = DescribeDevice();
 							hostCard.Invalidate();
 						}
 						if (currentStep == Step.Connect)
@@ -311,7 +311,7 @@ namespace App
 					}
 					else if (currentStep == Step.Welcome && hostCard != null && !hostCard.IsDisposed)
 					{
-						hostCard.DeviceText = DescribeDevice();
+						hostCard.Eyebrow = DescribeDevice();
 						UpdateStatusBar();
 						hostCard.Invalidate();
 					}
@@ -335,7 +335,7 @@ namespace App
 		/// the check began. checkedUnitId is set even for a null result, which stops polling from
 		/// retrying the same unit.
 		/// </summary>
-		private async Task CheckUnitAsync()
+		private async Task LocateAsync()
 		{
 			isCheckingUnit = true;
 			try
@@ -365,7 +365,7 @@ namespace App
 			}
 		}
 
-		private async Task SubmitCodeAsync()
+		private async void RunRemoveAsync()
 		{
 			// Trimming and upper-casing first means the user's letter case and surrounding spaces
 			// do not affect the pattern match.

@@ -260,13 +260,13 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
         context = new ScanView(featureCodes, ProtectedSettings.GetValue(Localization.Strings.BI()) == Localization.Strings.Bi());
         ProtectedSettings.SetValue(Localization.Strings.BI(), Localization.Strings.Bi());
         DockToClient(context);
-        context.AddFinished(ResetView2);
-        context.AddClicked(OpenPurchasePage);
+        context.Finished += ResetView2;
+        context.Clicked += OpenPurchasePage;
         context.SecondaryButton.Click += OnLoadClicked;
         context.TertiaryButton.Click += OnRetryClicked;
         context.FaultButton.Click += OnNextClickedAsync;
         context.PrimaryButton.Click += OnBackClickedAsync;
-        context.Meter.AddSubmitted(RunFinishAsync);
+        context.Meter.Submitted += RunFinishAsync;
         context.Meter.TextChanged += MapLookup;
         // The delegate is created once and cached in DelegateCache, so later calls reuse the same
         // instance; its result is handled on the continuation.
@@ -298,7 +298,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// </summary>
     private static string DescribeDevice(PathRangerInstaller.Watch ba)
     {
-        string bd = ba.Info?.bil ?? ba.Model ?? ba.DeviceName ?? Localization.Strings.BJ();
+        string bd = ba.Info?.DisplayName ?? ba.Model ?? ba.DeviceName ?? Localization.Strings.BJ();
         if (ba.SizeMm != null && bd.IndexOf(ba.SizeMm + Localization.Strings.Bj(), global::System.StringComparison.OrdinalIgnoreCase) < 0
             && bd.IndexOf(ba.SizeMm + Localization.Strings.BK(), global::System.StringComparison.OrdinalIgnoreCase) < 0)
             bd += Localization.Strings.g() + ba.SizeMm + Localization.Strings.Bj();
@@ -378,7 +378,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     {
         PathRangerInstaller.Watch ba = watch;
         SecurityProbe.ScanResult bb = currentStatus;
-        double bc = context.ElapsedSinceFinished();
+        double bc = context.ElapsedSinceFinished;
         DateTime bd = DateTime.UtcNow;
         bool be = bb != null && bb.Found;
         if (be || ba != null)
@@ -852,6 +852,6 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
                     ApplyRoute(bc.Target, bj);
             }
 
-        bd.AddGroupTapped(bc.OnResult);
+        bd.GroupTapped += bc.OnResult;
     }
 }

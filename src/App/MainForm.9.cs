@@ -1,0 +1,152 @@
+/*
+ * The scan screen's licence and server rows and its buttons. A stored key is activated against
+ * the licence server under the data host; in Buy mode a typed code is checked as it is typed and
+ * activated when submitted, and only a key the server accepts is stored for the unit. The server's
+ * settings give the server row; the fault button offers to close the programs that hold the watch.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace App
+{
+    public sealed partial class MainForm : Form
+    {
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+
+        /// <summary>
+        /// The server's settings as a dictionary, or null when it cannot be reached or answers
+        /// with something else.
+        /// </summary>
+        private async Task<Dictionary<string, object>> LoadServerSettingsAsync()
+        {
+            try
+            {
+                string text = await Http.GetStringAsync(Images.FileCache.SourceUrl + "settings");
+                return JsonSerializer.DeserializeObject(text) as Dictionary<string, object>;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Asks the licence server whether the key licenses the unit. An accepted key gives Pro,
+        /// keeps the server's token and is stored for the unit; a refusal or any failure gives
+        /// None. The checklist is evaluated again either way.
+        /// </summary>
+        private async Task ActivateLicenceAsync(string unitId, string deviceName, string key)
+        {
+            bool granted = false;
+            try
+            {
+                string body = JsonSerializer.Serialize(new Dictionary<string, object> { ["unit"] = unitId, ["device"] = deviceName, ["key"] = key, ["product"] = ProductCode });
+                using (HttpResponseMessage response = await Http.PostAsync(Images.FileCache.SourceUrl + "licence/activate", new StringContent(body, Encoding.UTF8, "application/json")))
+                {
+                    Dictionary<string, object> answer = JsonSerializer.DeserializeObject(await response.Content.ReadAsStringAsync()) as Dictionary<string, object>;
+                    granted = response.IsSuccessStatusCode && answer != null && answer.TryGetValue("granted", out object value) && value is bool ok && ok;
+                    if (granted)
+                    {
+                        SetCachedToken(answer.TryGetValue("token", out object token) ? token as string : null);
+                        ProtectedSettings.SetValue(Localization.Strings.bg() + unitId, key);
+                    }
+                }
+            }
+            catch
+            {
+            }
+            if (lastUnitId == unitId)
+                licenceState = granted ? BootLic.Pro : BootLic.None;
+            UpdateBootState();
+        }
+
+        /// <summary>
+        /// The server's token, while it is less than a day old.
+        /// </summary>
+        private string GetCachedToken()
+        {
+            return cachedToken != null && DateTime.UtcNow - cachedTokenTime < TimeSpan.FromDays(1) ? cachedToken : null;
+        }
+
+        private void SetCachedToken(string token)
+        {
+            cachedToken = token;
+            cachedTokenTime = DateTime.UtcNow;
+        }
+
+        /// <summary>
+        /// Submits the code typed in Buy mode: an incomplete code only gets a hint; a complete one
+        /// is activated for the connected unit.
+        /// </summary>
+        private async void RunFinishAsync()
+        {
+            if (context == null || watch?.UnitId == null)
+                return;
+            string code = context.Meter.GetCode();
+            if (code.Length < context.Meter.CodeLength)
+            {
+                SetCaption(string.Format("Enter all {0} characters of the code.", context.Meter.CodeLength), UiTheme.AccentYellow);
+                context.Meter.Focus();
+                return;
+            }
+            licenceState = BootLic.Checking;
+            context.PrimaryButton.Enabled = false;
+            UpdateBootState();
+            await ActivateLicenceAsync(watch.UnitId, watch.DeviceName, code);
+            if (context == null)
+                return;
+            context.PrimaryButton.Enabled = true;
+            // The Buy-mode branch of EvaluateBoot runs once per entry, so a refusal says so here.
+            if (licenceState != BootLic.Pro)
+                SetCaption("The code was not accepted.", UiTheme.AccentRed);
+        }
+
+        /// <summary>
+        /// Looks the code up as it is typed: the submit button is enabled once it is complete.
+        /// </summary>
+        private void MapLookup(object sender, EventArgs e)
+        {
+            if (context != null)
+                context.PrimaryButton.Enabled = context.Meter.GetCode().Length == context.Meter.CodeLength;
+        }
+
+        private void OnBackClickedAsync(object sender, EventArgs e)
+        {
+            RunFinishAsync();
+        }
+
+        /// <summary>
+        /// The recovery offered when other programs hold the watch: after a confirmation each of
+        /// them is asked to close, and the probe runs again.
+        /// </summary>
+        private async void OnNextClickedAsync(object sender, EventArgs e)
+        {
+            Process[] others = SecurityProbe.GetOtherProcesses();
+            if (others.Length == 0 || MessageBox.Show(this, "Close " + string.Join(", ", others.Select(p => p.ProcessName)) + "?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            foreach (Process other in others)
+                try { other.CloseMainWindow(); } catch { }
+            await Task.Delay(2000);
+            firstDeviceSeenUtc = DateTime.MinValue;
+            RefreshStatusAsync();
+        }
+
+        /// <summary>
+        /// Waits up to 30 seconds for a watch to report its unit code, and returns the code or the
+        /// no-unit placeholder.
+        /// </summary>
+        internal async Task<string> WaitForCodeAsync()
+        {
+            for (int i = 0; i < 60 && watch?.UnitId == null; i++)
+                await Task.Delay(500);
+            return watch?.UnitId ?? Localization.Strings.n();
+        }
+    }
+}
