@@ -298,7 +298,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// </summary>
     private static string DescribeDevice(PathRangerInstaller.Watch ba)
     {
-        string bd = ba.Info?.bil ?? ba.Model ?? ba.DeviceName ?? Localization.Strings.BJ();
+        string bd = ba.Info?.DisplayName ?? ba.Model ?? ba.DeviceName ?? Localization.Strings.BJ();
         if (ba.SizeMm != null && bd.IndexOf(ba.SizeMm + Localization.Strings.Bj(), global::System.StringComparison.OrdinalIgnoreCase) < 0
             && bd.IndexOf(ba.SizeMm + Localization.Strings.BK(), global::System.StringComparison.OrdinalIgnoreCase) < 0)
             bd += Localization.Strings.g() + ba.SizeMm + Localization.Strings.Bj();

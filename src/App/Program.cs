@@ -278,12 +278,12 @@ namespace App
           stringBuilder.AppendLine(string.Format(Strings.JG(), track.Name, track.Points.Count, track.TotalDistance, track.Markers.Count, track.HasElevation));
           stringBuilder.AppendLine(Strings.Jg() + track.EncodePoints().Length.ToString());
         }
-        PathRangerInstaller.Watch watch = TaskHelpers.A<PathRangerInstaller.Watch>(() => PathRangerInstaller.Watch.Find()).GetAwaiter().GetResult();
+        PathRangerInstaller.Watch watch = TaskHelpers.Run<PathRangerInstaller.Watch>(() => PathRangerInstaller.Watch.Find()).GetAwaiter().GetResult();
         stringBuilder.AppendLine(Strings.JH() + (watch == null ? Strings.JI() : watch.DeviceName + Strings.g() + watch.Model + Strings.g() + watch.SizeMm + Strings.Jh() + watch.PartNumber));
         if (watch != null)
         {
-          stringBuilder.AppendLine(string.Format(Strings.Ji(), watch.UnitId, watch.Supported, watch.Beta, watch.FileKey, watch.Info?.bil));
-          TaskHelpers.A<bool>(() =>
+          stringBuilder.AppendLine(string.Format(Strings.Ji(), watch.UnitId, watch.Supported, watch.Beta, watch.FileKey, watch.Info?.DisplayName));
+          TaskHelpers.Run<bool>(() =>
           {
             watch.CheckApp();
             watch.ReadStorage();
@@ -292,7 +292,7 @@ namespace App
           stringBuilder.AppendLine(string.Format(Strings.JJ(), watch.StorageFree, watch.StorageTotal, watch.AppSpace, watch.OtherAppsBytes, watch.AppBytes, watch.RoomForMap, watch.HasApp));
           string tempDir = Path.Combine(Path.GetTempPath(), Strings.A(), Strings.Jj());
           Directory.CreateDirectory(tempDir);
-          string str1 = TaskHelpers.A<string>(() => watch.CopyLog(tempDir)).GetAwaiter().GetResult();
+          string str1 = TaskHelpers.Run<string>(() => watch.CopyLog(tempDir)).GetAwaiter().GetResult();
           if (str1 == null)
           {
             stringBuilder.AppendLine(Strings.JK());
@@ -316,7 +316,7 @@ namespace App
             // The time is taken just before the install call, so the reported seconds cover
             // InstallPrg and EnsureLogFile together.
             DateTime now = DateTime.Now;
-            TaskHelpers.A<bool>(() =>
+            TaskHelpers.Run<bool>(() =>
             {
               watch.InstallPrg(programPath, null);
               watch.EnsureLogFile();

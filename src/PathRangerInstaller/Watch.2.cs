@@ -54,7 +54,7 @@ namespace PathRangerInstaller
                             // skipped.
                             try { sys = (bool)app.isSystem; } catch { }
                             if (!sys) {
-                                string pkg = PackageName(app);
+                                string pkg = jG(app);
                                 long size = -1;
                                 try { size = ToLong(app.get(Strings.jg())); } catch { }
                                 // Falls back to codeSize when the first size is missing, zero or
@@ -134,7 +134,7 @@ namespace PathRangerInstaller
             // AppSpace comes from an environment variable parsed as a long, else 16 MiB. The
             // sample storage is 2800 MiB free of 3900 MiB.
             return new Watch(null, Strings.CD(), null) {
-                Model = "AYN P0L", SizeMm = 14, PartNumber = "84df4896496346efb8391f36e0ba86b4",
+                Model = "AYN P0L", SizeMm = "14", PartNumber = "84df4896496346efb8391f36e0ba86b4",
                 UnitId = "AYNHSN20HJ3F2U00129", AppSpace = long.TryParse(Environment.GetEnvironmentVariable(Strings.jk()), out sp) ? sp : 16 * 1024 * 1024,
                 StorageFree = 2800L * 1024 * 1024, StorageTotal = 3900L * 1024 * 1024,
                 OtherAppsBytes = 6 * 1024 * 1024, AppBytes = 3 * 1024 * 1024

@@ -20,7 +20,7 @@ namespace PathRangerInstaller
         /// </summary>
         public static Watch Find()
         {
-            dynamic fso = Activator.CreateInstance(
+            dynamic fso = Activator.CreateInstance(Environment.OSVersion.Platform != PlatformID.Win32NT ? typeof(Shell32.Shell) :
                 Type.GetTypeFromProgID(Strings.jL()));
 
             foreach (DriveInfo d in
@@ -96,7 +96,7 @@ namespace PathRangerInstaller
                     if (inner == null) continue;
                     // The marker folder is checked on the device folder itself, then one level
                     // down in each child folder.
-                    if (FindChild(inner, Strings.Bl()) != null)
+                    if (jb(inner, Strings.Bl()) != null)
                     {
                         var w = new Watch(fso, name, inner);
                         w.ReadDeviceXml();
@@ -110,7 +110,7 @@ namespace PathRangerInstaller
                         {
                             dynamic sub = it.GetFolder;
                             if (sub != null
-                             && FindChild(sub, Strings.Bl()) != null)
+                             && jb(sub, Strings.Bl()) != null)
                             {
                                 var w = new Watch(fso, name, sub);
                                 w.ReadDeviceXml();

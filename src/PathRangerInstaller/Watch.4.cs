@@ -41,7 +41,7 @@ namespace PathRangerInstaller
 
         // An MTP entry may show with or without the extension (a .prg appears
         // extensionless when "hide extensions" is on) -> match both ways.
-        private static string ItemName(object it)
+        private static string jG(object it)
         {
             // Each source is tried in turn: a null or empty result, or any exception, falls
             // through to the next one.
@@ -58,7 +58,7 @@ namespace PathRangerInstaller
         // shows a .prg as just "33516"). Returns the first child whose display
         // name or file name matches; failing that, the first file (not a
         // folder) whose name matches without the extension.
-        private static object Child(object folder, string name)
+        private static object jb(object folder, string name)
         {
             // stem stays null when name has no extension, which turns off the fallback match;
             // "33516.prg" gives stem "33516".
@@ -87,7 +87,7 @@ namespace PathRangerInstaller
             return img;
         }
 
-        private object SubFolder(object folder, string name, bool create)
+        private object jr(object folder, string name, bool create)
         {
             object f = CallOwn(this, global::Localization.Strings.jb(), folder, name);
             if (f == null && create)

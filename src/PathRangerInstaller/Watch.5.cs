@@ -25,7 +25,7 @@ namespace PathRangerInstaller
         /// Returns the "Apps" item under Garmin through Shell, passing create through with a
         /// default of true.
         /// </summary>
-        object Apps(bool create = true) { return Shell(Garmin, "Apps", create); }
+        dynamic Apps(bool create = true) { return jr(Garmin, "Apps", create); }
 
         void ReadDeviceXml()
         {
@@ -70,7 +70,7 @@ namespace PathRangerInstaller
 
         bool CopyFrom(object src, string name, string localDir, int seconds = 60)
         {
-            var item = Item(src, name);
+            var item = jb(src, name);
             if (item == null) return false;
             string want = Path.Combine(localDir, name);
             string stripped = Path.Combine(localDir, Path.GetFileNameWithoutExtension(name));

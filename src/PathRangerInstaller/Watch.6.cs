@@ -25,7 +25,7 @@ namespace PathRangerInstaller
 
             // An earlier copy on the watch is moved off it first, then we wait
             // until the watch no longer lists it.
-            dynamic existing = FindItem(app, "firmware.bin");
+            dynamic existing = jb(app, "firmware.bin");
             if ((bool)(existing != null))
             {
                 if (progress != null) progress.Report(
@@ -34,7 +34,7 @@ namespace PathRangerInstaller
                 if (Directory.Exists(previousDir)) Directory.Delete(previousDir, true);
                 Directory.CreateDirectory(previousDir);
                 ((dynamic)_shell).NameSpace(previousDir).MoveHere(existing, 1044);
-                for (int i = 0; i < 120 && FindItem(app, "firmware.bin") != null; i++)
+                for (int i = 0; i < 120 && jb(app, "firmware.bin") != null; i++)
                     Pump(1000);
             }
 
@@ -48,7 +48,7 @@ namespace PathRangerInstaller
             while ((DateTime.UtcNow - started).TotalSeconds < 600)
             {
                 Pump(800);
-                dynamic copied = FindItem(app, "firmware.bin");
+                dynamic copied = jb(app, "firmware.bin");
                 if ((bool)(copied != null))
                 {
                     object size = copied.ExtendedProperty("Size");
@@ -62,10 +62,10 @@ namespace PathRangerInstaller
         public string CopyLog(string localDir)
         {
             Rebind();
-            dynamic logs = FindFolder(Apps(false), "Logs", false);
+            dynamic logs = jr(Apps(false), "Logs", false);
             if ((bool)(logs == null))
                 return null;
-            if (!CopyOut(logs, "main.log", localDir))
+            if (!CopyFrom(logs, "main.log", localDir))
                 return null;
             return Path.Combine(localDir, "main.log");
         }

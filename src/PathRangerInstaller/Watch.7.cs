@@ -18,11 +18,11 @@ public sealed partial class Watch {
     public bool CopyActivity(string folder, string file, string localDir)
     {
         Rebind();
-        dynamic item = FindItem(Garmin, folder, false);
+        dynamic item = jr(Garmin, folder, false);
         if (item == null) return false;
         dynamic dest = null;
         foreach (dynamic s in item.Sub())
-            if (string.Equals(ItemName(s, true), file, StringComparison.OrdinalIgnoreCase)) { dest = s; break; }
+            if (string.Equals(jG(s), file, StringComparison.OrdinalIgnoreCase)) { dest = s; break; }
         if (dest == null) return false;
 
         long expected = -1;
@@ -66,9 +66,9 @@ public sealed partial class Watch {
 
     // Ensure the log file exists in its folder on the watch; it is Shell-copied there when missing.
     public void EnsureLogFile() {
-Rebind(); dynamic p=FindItem(Apps(true),Localization.Strings.KB(),true);
+Rebind(); dynamic p=jr(Apps(true),Localization.Strings.KB(),true);
     // Nothing is copied when the app folder is missing or already holds the file.
-    if (p==null||FindChild(p,Localization.Strings.Kb())!=null) return;
+    if (p==null||jb(p,Localization.Strings.Kb())!=null) return;
     // 1040 is 16 (no confirmation) plus 1024 (no error UI).
     string tmp=Path.Combine(Path.GetTempPath(),Localization.Strings.A(),Localization.Strings.Kh());Directory.CreateDirectory(tmp);string file=Path.Combine(tmp,Localization.Strings.Kb());File.WriteAllText(file,Localization.Strings.J());p.CopyHere(file,1040);Pump(1500);
 }

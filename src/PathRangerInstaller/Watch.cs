@@ -11,7 +11,7 @@ namespace PathRangerInstaller
     {
         object _root;
         string _fsRoot;
-        object _shell;
+        dynamic _shell;
 
         public string DeviceName { get; private set; }
         public string PartNumber { get; private set; }

@@ -1,0 +1,1 @@
+another app on the watch
