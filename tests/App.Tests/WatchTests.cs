@@ -76,10 +76,11 @@ namespace App.Tests
         }
 
         [Fact]
-        public void CopyLog_copies_the_apps_log()
+        public void CopyLog_copies_the_apps_log_from_another_thread()
         {
             var w = Connected();
-            Assert.Equal(File.ReadAllText(Path.Combine(apps, "Logs", "main.log")), File.ReadAllText(w.CopyLog(local)));
+            string log = TaskHelpers.Run(() => w.CopyLog(local)).GetAwaiter().GetResult();   // as the diagnostics mode does
+            Assert.Equal(File.ReadAllText(Path.Combine(apps, "Logs", "main.log")), File.ReadAllText(log));
             Assert.Equal("1.4.2.0", w.ReadAppVersion());
         }
 
