@@ -151,10 +151,10 @@ namespace App
 
 				// Docks once expanded and once collapsed. This records whether the map host is
 				// parented to the form when expanded and moved elsewhere when collapsed.
-				entry.Value.IsExpanded = true;
+				entry.Value.MarkerPanelCollapsed = true;
 				DockToClient(MapHost);
 				bool docked = MapHost.Parent == this;
-				entry.Value.IsExpanded = false;
+				entry.Value.MarkerPanelCollapsed = false;
 				DockToClient(MapHost);
 				AppendLine(string.Format(Strings.nj(), docked, MapHost.Parent != this), ref log);
 

@@ -93,6 +93,7 @@ namespace App
             mapView = null;
             statusLabel = null;
             hostCard = null;
+            actionTiles.Clear();
             SetTitles(GetStepLabel(step), Localization.Strings.J());
             LoadingOverlay.Text = "Next";
             LoadingOverlay.Visible = true;

@@ -128,10 +128,10 @@ namespace App
         /// </summary>
         private async void OnNextClickedAsync(object sender, EventArgs e)
         {
-            Process[] others = SecurityProbe.GetOtherProcesses();
-            if (others.Length == 0 || MessageBox.Show(this, "Close " + string.Join(", ", others.Select(p => p.ProcessName)) + "?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            string[] others = SecurityProbe.GetOtherProcesses();
+            if (others.Length == 0 || MessageBox.Show(this, "Close " + string.Join(", ", others) + "?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
-            foreach (Process other in others)
+            foreach (Process other in others.SelectMany(Process.GetProcessesByName))
                 try { other.CloseMainWindow(); } catch { }
             await Task.Delay(2000);
             firstDeviceSeenUtc = DateTime.MinValue;

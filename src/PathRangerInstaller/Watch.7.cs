@@ -13,6 +13,15 @@ public sealed partial class Watch {
     static readonly Dictionary<string,ActivityState> _storage=new Dictionary<string,ActivityState>();
     sealed class ActivityState{public DateTime Timestamp;public long FirstSize;public long CurrentSize, StableSize,PreviousSize;}
     public sealed class FreeResult{public string Source;public string Label;public string Target;public List<string[]> Rows=new List<string[]>();}
+    // Names of the items in a folder on the watch, such as the activity files CopyActivity takes.
+    public List<string> ListFiles(string folder)
+    {
+        Rebind();
+        var names = new List<string>();
+        dynamic item = jr(Garmin, folder, false);
+        if (item != null) foreach (dynamic s in item.Sub()) names.Add(jG(s));
+        return names;
+    }
     // Shell copy of a single activity file into localDir.
     // Blocks until the destination file is fully written or 120 seconds have passed.
     public bool CopyActivity(string folder, string file, string localDir)

@@ -222,6 +222,14 @@ namespace App.Images
         private static string Flag(bool v) => v ? Localization.Strings.FlagOn() : Localization.Strings.FlagOff();
 
         public double ZoomValue => _zoom;
+        /// <summary>
+        /// The map point under the pointer, or null while the pointer is off the map.
+        /// </summary>
+        public LatLon2? HoverPoint => _cursorX < 0 ? (LatLon2?)null : ToLatLon(_cursorX, _cursorY);
+        /// <summary>
+        /// The name of the route under the pointer, or null.
+        /// </summary>
+        public string HoverSegment => _hoverLabel;
 
         public bool HasGridLayer => GridKind != 0;
 

@@ -1,0 +1,156 @@
+/*
+ * The points-of-interest page's helpers and actions: which points show and in what order, their
+ * list rows and map points, adding, renaming and deleting points, and the sync that reads the
+ * watch's listing of its points from its log.
+ */
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using PathRangerInstaller;
+using TrackControls;
+
+namespace App
+{
+    public sealed partial class MainForm : Form
+    {
+        /// <summary>
+        /// Points marked for deletion stay stored until the watch confirms, but are not shown.
+        /// </summary>
+        private bool IsKept(Point2 point) => !point.DeleteOnWatch;
+
+        private long PoiTime(Point2 point) => point.Time;
+
+        private long PoiTimeD(Point2 point) => point.Time;
+
+        private LatLon2 PoiPoint(Point2 point) => new LatLon2(point.Lat, point.Lon);
+
+        private LatLon2 PoiPointC(Point2 point) => new LatLon2(point.Lat, point.Lon);
+
+        private bool IsPendingNotQueued(Point2 point) => point.Pending && !point.Queued;
+
+        /// <summary>
+        /// The listing's last line.
+        /// </summary>
+        private bool StartsWithPrefixA(string line) => line.StartsWith(Localization.Strings.hi());
+
+        /// <summary>
+        /// The listing's header line.
+        /// </summary>
+        private bool StartsWithPrefixB(string line) => line.StartsWith(Localization.Strings.hI());
+
+        private RouteListBox.RouteItem PoiRecord(Point2 point)
+        {
+            return new RouteListBox.RouteItem
+            {
+                Title = point.Name,
+                Subtitle = string.Format(CultureInfo.InvariantCulture, "{0:0.00000}, {1:0.00000} · {2} m · {3}", point.Lat, point.Lon, point.Alt,
+                    DateTimeOffset.FromUnixTimeSeconds(point.Time).LocalDateTime.ToString(Localization.Strings.dA(), CultureInfo.InvariantCulture)),
+                Badge = point.Pending ? "Pending" : point.OnWatch ? "On watch" : Localization.Strings.J(),
+                BadgeColor = point.Pending ? UiTheme.AccentYellow : UiTheme.AccentGreen,
+                Tag = point
+            };
+        }
+
+        /// <summary>
+        /// Adds a point at the map's centre under a name asked for; it is queued for the watch.
+        /// </summary>
+        private void RunStartupAsync()
+        {
+            if (RequestUnitId() == null || mapHost == null)
+                return;
+            string name = InputDialog.ShowPrompt(this, "New point", "Name", Localization.Strings.J(), 24)?.Trim();
+            if (string.IsNullOrEmpty(name))
+                return;
+            LatLon2 centre = mapHost.Engine.Center;
+            pointsOfInterest.Add(new Point2
+            {
+                Id = pointsOfInterest.Count == 0 ? 1 : pointsOfInterest.Max(p => p.Id) + 1,
+                LatE6 = (long)Math.Round(centre.Latitude * 1e6),
+                LonE6 = (long)Math.Round(centre.Longitude * 1e6),
+                Time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                Name = name,
+                Queued = true
+            });
+            SavePoints();
+            RefreshPointList();
+        }
+
+        private void RunAutoConnectAsync()
+        {
+            ConnectAsync(true);
+        }
+
+        /// <summary>
+        /// Deletes the selected point: one on the watch is marked for deletion there, any other
+        /// is removed at once.
+        /// </summary>
+        private void ConnectWatchAsync()
+        {
+            Point2 point = GetSelectedItem<Point2>();
+            if (point == null)
+                return;
+            if (point.OnWatch)
+                point.DeleteOnWatch = true;
+            else
+                pointsOfInterest.Remove(point);
+            SavePoints();
+            RefreshPointList();
+        }
+
+        /// <summary>
+        /// Renames the selected point; a point on the watch becomes pending until the watch has
+        /// the new name.
+        /// </summary>
+        private void OnLoadedAsync(object sender, EventArgs e)
+        {
+            Point2 point = GetSelectedItem<Point2>();
+            string name = point == null ? null : InputDialog.ShowPrompt(this, "Rename point", "Name", point.Name, 24)?.Trim();
+            if (string.IsNullOrEmpty(name) || name == point.Name)
+                return;
+            point.Name = name;
+            point.Queued = true;
+            SavePoints();
+            RefreshPointList();
+        }
+
+        private void OnKeyDownAsync(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Delete)
+                ConnectWatchAsync();
+            else if (e.KeyCode == Keys.F2)
+                OnLoadedAsync(sender, e);
+        }
+
+        /// <summary>
+        /// Reads the watch's listing of its points from its log and merges it; without a watch a
+        /// manual sync says so.
+        /// </summary>
+        private async void ConnectAsync(bool manual)
+        {
+            Watch current = watch;
+            if (current == null)
+            {
+                if (manual)
+                    SetStatus("Connect the watch to sync its points.", false);
+                return;
+            }
+            string folder = Path.Combine(Path.GetTempPath(), Localization.Strings.A(), "points");
+            Directory.CreateDirectory(folder);
+            string log = await TaskHelpers.Run(() => current.CopyLog(folder));
+            if (mapView == null || mapView.IsDisposed || currentStep != Step.Pois)
+                return;
+            (int, int, string)? result = log == null ? null : ParseWatchResponse(File.ReadAllLines(log));
+            if (result == null)
+            {
+                if (manual)
+                    SetStatus("The watch has not listed its points yet.", false);
+                return;
+            }
+            SavePoints();
+            RefreshPointList();
+        }
+    }
+}
