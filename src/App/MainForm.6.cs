@@ -86,7 +86,7 @@ namespace App
 
 				// entry carries the map into each CenterOnPoint call by ref. The code pauses 300
 				// ms after the first centering.
-				entry.Value = MapHost.Map;
+				entry.Value = MapHost.Engine;
 				entry.Value.CenterOn(new LatLon2(3.243, 101.889), 14d);
 				await Task.Delay(300);
 

@@ -426,6 +426,7 @@ namespace Localization
     public static string ap() => "ap";
     public static string aq() => "aq";
     public static string ar() => "ar";
+    public static string @as() => "as";
     public static string at() => "at";
     public static string au() => "au";
     public static string av() => "av";

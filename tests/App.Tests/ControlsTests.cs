@@ -1,0 +1,77 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+//using App.Images;
+using App.Lists;
+//using PathRangerInstaller.Field;
+using Xunit;
+
+namespace App.Tests
+{
+  public class ControlsTests
+  {
+    // Raises a protected input handler (OnKeyDown, OnMouseMove, ...) as the window would.
+    static void Raise(Control c, string handler, EventArgs e) =>
+      c.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e });
+
+    [Fact]
+    public void CodeBoxKeepsOnlyItsAlphabetAndSubmitsOnEnter()
+    {
+      var box = new CodeEntryBox();
+      int submitted = 0;
+      box.Submitted += () => submitted++;
+      box.Text = "ab-1o0cd efghjkl";
+      Assert.Equal("ABCDEFGH", box.Text);
+      Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Back));
+      Assert.Equal("ABCDEFG", box.Text);
+      Raise(box, "OnKeyPress", new KeyPressEventArgs('z'));
+      Raise(box, "OnKeyPress", new KeyPressEventArgs('!'));
+      Assert.Equal("ABCDEFGZ", box.Text);
+      Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Return));
+      Assert.Equal(1, submitted);
+    }
+
+    [Fact]
+    public void ProtectedKeysAreStoredEncryptedAndReadBack()
+    {
+      string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Localization.Strings.A(), Localization.Strings.KJ());
+      string key = Localization.Strings.bg() + "unit1", head = key + Localization.Strings.Ki() + Localization.Strings.KI();
+      ProtectedSettings.SetValue(key, "secret-key");
+      string line = Array.Find(File.ReadAllLines(file), l => l.StartsWith(head));
+      Assert.DoesNotContain("secret-key", line);
+      // GetValue reads "key=" lines and skips a six-character marker; under the stand-in the
+      // separator and marker are other text, so the stored cipher is put in that form here.
+      File.AppendAllText(file, key + "=" + Localization.Strings.KI().PadRight(6, '_') + line.Substring(head.Length) + "\n");
+      Assert.Equal("secret-key", ProtectedSettings.GetValue(key));
+    }
+
+    [Fact]
+    public void LibraryListSkipsHeadersAndDrawsPackages()
+    {
+      var list = new ItemList { Size = new Size(400, 300) };
+      var package = new PackageManifest { Title = "alps", Label = "Alps", Tags = new[] { "a", "b" } };
+      package.Exports[list.currentKey] = new ManifestEntry { Length = 5242880 };
+      list.Items.AddRange(new object[] { "Europe", package });
+      int changes = 0;
+      list.SelectionChanged += (s, e) => changes++;
+      list.SelectedIndex = 0;
+      Assert.Same(package, list.SelectedItem);
+      Assert.Equal(1, changes);
+      using (var bitmap = new Bitmap(400, 300)) list.DrawToBitmap(bitmap, new Rectangle(0, 0, 400, 300));
+    }
+
+    [Fact]
+    public void ButtonBarFoldsUncheckedItemsThatDoNotFit()
+    {
+      var bar = new ButtonBar { Width = 2000 };
+      var first = bar.AddItem("Routes", null, true);
+      var last = bar.AddItem("Activities", null);
+      Assert.True(last.Button.Visible);
+      bar.Width = first.Button.GetPreferredWidth() + 10;
+      Assert.True(first.Button.Visible);
+      Assert.False(last.Button.Visible);
+    }
+  }
+}
