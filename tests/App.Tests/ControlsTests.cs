@@ -73,5 +73,25 @@ namespace App.Tests
       Assert.True(first.Button.Visible);
       Assert.False(last.Button.Visible);
     }
+
+    [Fact]
+    public void WheelGoesToTheListUnderThePointer()
+    {
+      using (var form = new Form { ClientSize = new Size(400, 300) })
+      {
+        var list = new ItemList { Bounds = new Rectangle(0, 0, 200, 300) };
+        for (int n = 0; n < 20; n++) list.Items.Add("row");
+        form.Controls.Add(list);
+        form.Show();
+        Func<int, bool> wheelAt = x =>
+        {
+          Point p = form.PointToScreen(new Point(x, 150));
+          var m = Message.Create(form.Handle, 0x020A, (IntPtr)(-120 << 16), (IntPtr)((p.Y << 16) | (p.X & 0xFFFF)));
+          return new WheelMessageFilter().PreFilterMessage(ref m);
+        };
+        Assert.True(wheelAt(100));
+        Assert.False(wheelAt(300));
+      }
+    }
   }
 }
