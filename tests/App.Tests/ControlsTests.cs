@@ -1,11 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-//using App.Images;
+using App.Images;
 using App.Lists;
-//using PathRangerInstaller.Field;
+using PathRangerInstaller.Field;
 using Xunit;
 
 namespace App.Tests
@@ -91,6 +92,46 @@ namespace App.Tests
         };
         Assert.True(wheelAt(100));
         Assert.False(wheelAt(300));
+      }
+    }
+
+    [Fact]
+    public void MapHostPaintsMarkersAndRoutesWhereTheEngineSaysAndPansOnDrag()
+    {
+      using (var form = new Form { ClientSize = new Size(600, 400) })
+      {
+        var map = new MapUi.MapControl { Bounds = new Rectangle(0, 0, 600, 400) };
+        form.Controls.Add(map);
+        form.Show();
+        var engine = map.Engine;
+        engine.ShowTerrain = engine.ShowRoutes = engine.ShowBeacons = engine.ShowLabels = false;
+        engine.GridKind = 0;
+        LatLon2 a = new LatLon2(3.20, 101.85), b = new LatLon2(3.24, 101.90), me = new LatLon2(3.26, 101.84);
+        engine.Routes.Add(new Polyline { Points = new List<LatLon2> { a, b }, StrokeColor = 0xFFFF0000u, IsClosed = false });
+        engine.Markers.Add(new MapMarker { Location = me, Kind = MarkerKind.Me });
+        engine.SetCenterZoom(new LatLon2(3.23, 101.87), 12);
+        Func<FloatPoint, int> pixel = p =>
+        {
+          using (var bitmap = new Bitmap(600, 400))
+          {
+            map.DrawToBitmap(bitmap, new Rectangle(0, 0, 600, 400));
+            return bitmap.GetPixel((int)p.Horizontal, (int)p.Vertical).ToArgb();
+          }
+        };
+        FloatPoint start = engine.ToScreen(me);
+        Assert.Equal(Color.FromArgb(34, 211, 238).ToArgb(), pixel(start));
+        FloatPoint pa = engine.ToScreen(a), pb = engine.ToScreen(b);
+        Assert.Equal(Color.Red.ToArgb(), pixel(new FloatPoint((pa.Horizontal + pb.Horizontal) / 2, (pa.Vertical + pb.Vertical) / 2)));
+        bool tapped = false;
+        engine.MapTapped += p => tapped = true;
+        Raise(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 200, 0));
+        Raise(map, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 350, 230, 0));
+        Raise(map, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 350, 230, 0));
+        FloatPoint moved = engine.ToScreen(me);
+        Assert.Equal(start.Horizontal + 50, moved.Horizontal, 2);
+        Assert.Equal(start.Vertical + 30, moved.Vertical, 2);
+        Assert.Equal(Color.FromArgb(34, 211, 238).ToArgb(), pixel(moved));
+        Assert.False(tapped);
       }
     }
   }
