@@ -44,7 +44,10 @@ namespace MapUi
         /// </summary>
         private readonly Timer longPressTimer = new Timer { Interval = 600 };
         private Point pressPoint;
+        private static readonly ImageAttributes EdgeMode = new ImageAttributes();
         private bool longPressed;
+
+        static MapControl() => EdgeMode.SetWrapMode(WrapMode.TileFlipXY);
 
         public MapControl()
         {
@@ -188,7 +191,8 @@ namespace MapUi
                 while (tileOrder.Count > 200) { string old = tileOrder.Dequeue(); tiles[old].Image.Dispose(); tiles.Remove(old); }
             }
             graphics.InterpolationMode = InterpolationMode.Bilinear;
-            graphics.DrawImage(tile.Image, x, y, size, size);
+            // Mirrored edge sampling keeps scaled tiles from fading into their neighbours' seams.
+            graphics.DrawImage(tile.Image, new[] { new PointF(x, y), new PointF(x + size, y), new PointF(x, y + size) }, new RectangleF(0, 0, tile.Image.Width, tile.Image.Height), GraphicsUnit.Pixel, EdgeMode);
         }
 
         /// <summary>

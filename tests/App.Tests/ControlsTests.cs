@@ -106,6 +106,7 @@ namespace App.Tests
         var engine = map.Engine;
         engine.ShowTerrain = engine.ShowRoutes = engine.ShowBeacons = engine.ShowLabels = false;
         engine.GridKind = 0;
+        engine.ShowCursorInfo = false; // its MGRS readout needs the hidden letter table
         LatLon2 a = new LatLon2(3.20, 101.85), b = new LatLon2(3.24, 101.90), me = new LatLon2(3.26, 101.84);
         engine.Routes.Add(new Polyline { Points = new List<LatLon2> { a, b }, StrokeColor = 0xFFFF0000u, IsClosed = false });
         engine.Markers.Add(new MapMarker { Location = me, Kind = MarkerKind.Me });
