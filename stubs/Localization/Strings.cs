@@ -426,6 +426,7 @@ namespace Localization
     public static string ap() => "ap";
     public static string aq() => "aq";
     public static string ar() => "ar";
+    public static string @as() => "as";
     public static string at() => "at";
     public static string au() => "au";
     public static string av() => "av";
@@ -504,6 +505,7 @@ namespace Localization
     public static string dM() => "dM";
     public static string dN() => "dN";
     public static string dO() => "dO";
+    public static string @do() => "do";
     public static string dP() => "dP";
     public static string dQ() => "dQ";
     public static string dR() => "dR";
