@@ -155,7 +155,7 @@ namespace App.Tests
     [Fact]
     public void MapDrawsTerrainRoutesAndChrome()
     {
-      var map = new MapControl();
+      var map = new Images.MapControl();
       var route = new Polyline { Points = new List<LatLon2> { TilePoint(20, 20), TilePoint(200, 200) }, StrokeColor = 0xFF123456 };
       map.Routes.Add(route);
       map.SetCenterZoom(TilePoint(128, 128), 13);
