@@ -505,6 +505,7 @@ namespace Localization
     public static string dM() => "dM";
     public static string dN() => "dN";
     public static string dO() => "dO";
+    public static string @do() => "do";
     public static string dP() => "dP";
     public static string dQ() => "dQ";
     public static string dR() => "dR";
