@@ -33,6 +33,7 @@ namespace App
             DoubleBuffered = true;
             AllowDrop = true;
             stepHistory = new Stack<Step>();
+            footerHeading = footerText = Localization.Strings.J();
             footerTiles = new List<InfoCard>();
             actionControls = new List<Control>();
             actionTiles = new List<ActionCard>();
