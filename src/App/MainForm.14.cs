@@ -1,7 +1,7 @@
 /*
- * The live beacon screen's handlers: the toggle, the link menu and the timers that poll the feed.
- * RefreshAsync2 reads the unit's feed from the data host and hands it to ApplyResponse; an answer
- * that is not a JSON object reaches it as null.
+ * The live beacon screen's handlers: the toggle that turns the polling of the feed on and off, the
+ * link menu and the timers that poll. RefreshAsync2 reads the unit's feed from the data host and
+ * hands it to ApplyResponse; an answer that is not a JSON object, or none, reaches it as null.
  */
 using System;
 using System.Collections.Generic;
@@ -20,16 +20,24 @@ namespace App
             public InfoCard[] Options;
 
             /// <summary>
-            /// The toggle shows whether the map follows the latest fix.
+            /// isBusy is the beacon's state: on while the feed is polled.
             /// </summary>
-            public string BuildToggleText() => Editor.isBusy ? "Following" : "Follow";
+            public string BuildToggleText() => Editor.isBusy ? "Pause" : "Resume";
 
+            /// <summary>
+            /// Turning the beacon on polls at once and recentres on the answer; off stops the timer.
+            /// </summary>
             public void Toggle()
             {
                 Editor.isBusy = !Editor.isBusy;
-                Editor.isFirstRun = Editor.isBusy;
                 Host.SetItemText(State, BuildToggleText());
-                Host.SetItemChecked(State, Editor.isBusy);
+                if (!Editor.isBusy)
+                {
+                    Editor.refreshTimer?.Stop();
+                    return;
+                }
+                Editor.isFirstRun = true;
+                Editor.refreshTimer?.Start();
                 Editor.RefreshAsync2();
             }
 
@@ -61,17 +69,9 @@ namespace App
             }
 
             /// <summary>
-            /// A map moved by hand stops following the fixes.
+            /// A map moved by hand keeps its view: the recentre waiting for the next answer is dropped.
             /// </summary>
-            public void ApplyPendingUpdate()
-            {
-                if (!Editor.isBusy)
-                    return;
-                Editor.isBusy = false;
-                Editor.isFirstRun = false;
-                Host.SetItemText(State, BuildToggleText());
-                Host.SetItemChecked(State, false);
-            }
+            public void ApplyPendingUpdate() => Editor.isFirstRun = false;
 
             public void RefreshBeaconAsync(object sender, EventArgs e) => Editor.RefreshAsync2();
 
@@ -79,11 +79,12 @@ namespace App
         }
 
         /// <summary>
-        /// Reads the unit's feed and applies it; the camera recentres on the first answer.
+        /// Reads the unit's feed and applies it while the beacon is on; the first answer recentres
+        /// the map. An answer that cannot be drawn is reported on the status line.
         /// </summary>
         private async void RefreshAsync2()
         {
-            if (deviceId == null || beaconArmed)
+            if (deviceId == null || beaconArmed || !isBusy)
                 return;
             Dictionary<string, object> data = null;
             try
@@ -93,10 +94,17 @@ namespace App
             catch
             {
             }
-            if (chartView == null || chartView.IsDisposed || currentStep != Step.Beacon)
+            if (chartView == null || chartView.IsDisposed || currentStep != Step.Beacon || !isBusy)
                 return;
-            ApplyResponse(data, isFirstRun);
-            isFirstRun = false;
+            try
+            {
+                ApplyResponse(data, isFirstRun);
+                isFirstRun = false;
+            }
+            catch (Exception ex)
+            {
+                SetStatus("The feed could not be shown: " + ex.Message, true);
+            }
         }
     }
 }

@@ -4,7 +4,6 @@
  * copies the watch's log to a folder on the desktop.
  */
 using System;
-using System.IO;
 using System.Windows.Forms;
 using PathRangerInstaller;
 
@@ -89,7 +88,7 @@ namespace App
         private void BuildMyWatchPage()
         {
             Watch current = watch;
-            AddHostCard(GetUnitLabel() ?? DescribeDevice(), current?.UnitId ?? Localization.Strings.J(),
+            AddHostCard(GetUnitLabel() ?? current?.DeviceName ?? DescribeDevice(), current?.UnitId ?? Localization.Strings.J(),
                 string.Format("App {0} · latest {1}", GetLatestVersion() ?? "—", latestVersion ?? "—") + (current != null && current.StorageTotal >= 0 ? " · " + FormatBytes(current.StorageFree) + " free of " + FormatBytes(current.StorageTotal) : Localization.Strings.J()));
             AddActionTile(UiTheme.Ico.Upgrade, "Watch app", "Installed and latest versions", false, () => PushStep(Step.Firmware));
             AddActionTile(UiTheme.Ico.Download, "Install", "The watch app and a map", current != null && current.Supported && !current.HasApp, () => StartFlow(Flow.Install, Step.Connect));
@@ -98,19 +97,15 @@ namespace App
         }
 
         /// <summary>
-        /// Copies the watch's log into the export folder and returns the copy's path, or null
-        /// without a watch or a log.
+        /// Copies the watch's log into the export folder (LogFile) and returns the copy's path, or
+        /// null without a watch or a log.
         /// </summary>
         private sealed class LogCopier
         {
             public MainForm Owner;
             public string LogFile;
 
-            public string ReadLog()
-            {
-                File.WriteAllText(Path.Combine(LogFile, "report.txt"), Owner.BuildDiagnosticsText());
-                return Owner.watch?.CopyLog(LogFile);
-            }
+            public string ReadLog() => Owner.watch?.CopyLog(LogFile);
         }
     }
 }

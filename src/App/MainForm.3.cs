@@ -43,7 +43,7 @@ namespace App
             // ApplyResponse only rebuilds the track and markers while freeSpaceBytes is negative,
             // so this reset lets responses draw on the map.
             freeSpaceBytes = -1;
-            isBusy = true;
+            isBusy = isFirstRun = true;
             handlers.Host = new ButtonBar();
             handlers.State = handlers.Host.AddItem(handlers.BuildToggleText(), handlers.Toggle, false, false, false);
             handlers.Host.AddDynamicItem(Strings.eg(), handlers.BuildItems, true);

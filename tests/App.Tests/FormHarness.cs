@@ -1,7 +1,7 @@
 /*
  * What the MainForm tests share: a fresh copy of the stand-in watch connected through WATCH_DIR,
  * the data host stand-in on a free 127.0.0.1 port with FileCache pointed at it, a temporary
- * local-app-data folder, and a shown form whose private members the tests reach by name.
+ * settings file, and a shown form whose private members the tests reach by name.
  */
 using System;
 using System.IO;
@@ -26,6 +26,12 @@ namespace App.Tests
         public readonly string UnitId = new Random().Next(100000000, 999999999).ToString();
         public readonly string WatchDir;
         public DataServer Server;
+        /// <summary>
+        /// ProtectedSettings' file for this test; it reads lines written as key=value.
+        /// </summary>
+        public readonly string SettingsFile;
+        static readonly FieldInfo Settings = typeof(ProtectedSettings).GetField("SettingsPath", BindingFlags.Static | BindingFlags.NonPublic);
+        static readonly object UserSettings = Settings.GetValue(null);
         public MainForm Form;
 
         public FormHarness(bool connectWatch = true, bool startServer = true)
@@ -38,6 +44,7 @@ namespace App.Tests
                 File.WriteAllText(xml, File.ReadAllText(xml).Replace("3925181441", UnitId));
             }
             Environment.SetEnvironmentVariable("WATCH_DIR", connectWatch ? WatchDir : null);
+            Settings.SetValue(null, SettingsFile = Path.Combine(Dir, "settings"));
             FileCache.CacheDirectory = Directory.CreateDirectory(Path.Combine(Dir, "cache")).FullName;
             if (startServer)
             {
@@ -119,6 +126,7 @@ namespace App.Tests
             Form?.Dispose();
             Server?.Dispose();
             Environment.SetEnvironmentVariable("WATCH_DIR", null);
+            Settings.SetValue(null, UserSettings);
             try { Directory.Delete(Dir, true); } catch { }
         }
     }
