@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -40,11 +41,13 @@ namespace App
         /// <summary>
         /// Asks the licence server whether the key licenses the unit. An accepted key gives Pro,
         /// keeps the server's token and is stored for the unit; a refusal or any failure gives
-        /// None. The checklist is evaluated again either way.
+        /// None. The checklist is evaluated again either way. Returns the server's message, or why
+        /// it could not be asked.
         /// </summary>
-        private async Task ActivateLicenceAsync(string unitId, string deviceName, string key)
+        private async Task<string> ActivateLicenceAsync(string unitId, string deviceName, string key)
         {
             bool granted = false;
+            string message;
             try
             {
                 string body = JsonSerializer.Serialize(new Dictionary<string, object> { ["unit"] = unitId, ["device"] = deviceName, ["key"] = key, ["product"] = ProductCode });
@@ -52,6 +55,7 @@ namespace App
                 {
                     Dictionary<string, object> answer = JsonSerializer.DeserializeObject(await response.Content.ReadAsStringAsync()) as Dictionary<string, object>;
                     granted = response.IsSuccessStatusCode && answer != null && answer.TryGetValue("granted", out object value) && value is bool ok && ok;
+                    message = answer != null && answer.TryGetValue("message", out object text) ? text as string : null;
                     if (granted)
                     {
                         SetCachedToken(answer.TryGetValue("token", out object token) ? token as string : null);
@@ -59,12 +63,14 @@ namespace App
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                message = "The licence server could not be reached: " + ex.Message;
             }
             if (lastUnitId == unitId)
                 licenceState = granted ? BootLic.Pro : BootLic.None;
             UpdateBootState();
+            return message;
         }
 
         /// <summary>
@@ -83,38 +89,44 @@ namespace App
 
         /// <summary>
         /// Submits the code typed in Buy mode: an incomplete code only gets a hint; a complete one
-        /// is activated for the connected unit.
+        /// is activated for the connected unit, and a refusal shows the server's answer under the
+        /// code.
         /// </summary>
         private async void RunFinishAsync()
         {
-            if (context == null || watch?.UnitId == null)
+            if (context?.CurrentMode != ScanView.Mode.Buy || watch?.UnitId == null)
                 return;
             string code = context.Meter.GetCode();
             if (code.Length < context.Meter.CodeLength)
             {
-                SetCaption(string.Format("Enter all {0} characters of the code.", context.Meter.CodeLength), UiTheme.AccentYellow);
-                context.Meter.Focus();
+                ShowHint(string.Format("Enter all {0} characters of the code.", context.Meter.CodeLength), UiTheme.AccentYellow);
                 return;
             }
             licenceState = BootLic.Checking;
-            context.PrimaryButton.Enabled = false;
             UpdateBootState();
-            await ActivateLicenceAsync(watch.UnitId, watch.DeviceName, code);
-            if (context == null)
-                return;
-            context.PrimaryButton.Enabled = true;
-            // The Buy-mode branch of EvaluateBoot runs once per entry, so a refusal says so here.
+            string answer = await ActivateLicenceAsync(watch.UnitId, watch.DeviceName, code);
             if (licenceState != BootLic.Pro)
-                SetCaption("The code was not accepted.", UiTheme.AccentRed);
+                ShowHint(answer ?? "The code was not accepted.", UiTheme.AccentRed);
         }
 
         /// <summary>
-        /// Looks the code up as it is typed: the submit button is enabled once it is complete.
+        /// The hint under the code box; an empty text gives the view's own hint back.
+        /// </summary>
+        private void ShowHint(string text, Color color)
+        {
+            if (context == null)
+                return;
+            context.HintLabel.Text = text;
+            context.HintLabel.ForeColor = color;
+            context.UpdateState();
+        }
+
+        /// <summary>
+        /// As the code is typed, an earlier answer gives way to the view's own hint.
         /// </summary>
         private void MapLookup(object sender, EventArgs e)
         {
-            if (context != null)
-                context.PrimaryButton.Enabled = context.Meter.GetCode().Length == context.Meter.CodeLength;
+            ShowHint(string.Empty, UiTheme.TextMuted);
         }
 
         private void OnBackClickedAsync(object sender, EventArgs e)
@@ -123,15 +135,12 @@ namespace App
         }
 
         /// <summary>
-        /// The recovery offered when other programs hold the watch: after a confirmation each of
-        /// them is asked to close, and the probe runs again.
+        /// The recovery offered when other programs hold the watch: each of them is asked to close
+        /// its window, and the probe runs again with a new grace period.
         /// </summary>
         private async void OnNextClickedAsync(object sender, EventArgs e)
         {
-            string[] others = SecurityProbe.GetOtherProcesses();
-            if (others.Length == 0 || MessageBox.Show(this, "Close " + string.Join(", ", others) + "?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                return;
-            foreach (Process other in others.SelectMany(Process.GetProcessesByName))
+            foreach (Process other in SecurityProbe.GetOtherProcesses().SelectMany(Process.GetProcessesByName))
                 try { other.CloseMainWindow(); } catch { }
             await Task.Delay(2000);
             firstDeviceSeenUtc = DateTime.MinValue;

@@ -1,0 +1,62 @@
+/*
+ * The licence and server rows of the scan checklist: an unlicensed watch enters Buy mode, a typed
+ * code goes to the licence server (the stand-in refuses every key) and the mode chip hands over to
+ * the wizard; without the server both rows warn.
+ */
+using System;
+using Xunit;
+
+namespace App.Tests
+{
+    public class LicenceTests
+    {
+        static ScanView BuyMode(FormHarness h, MainForm form)
+        {
+            var view = h.Get<ScanView>("context");
+            view.Finish();
+            Assert.True(FormHarness.Pump(() => view.CurrentMode == ScanView.Mode.Buy, 30), form.GetStateSummary());
+            return view;
+        }
+
+        [Fact]
+        public void A_typed_code_is_sent_and_refused_and_the_mode_chip_goes_on_to_welcome()
+        {
+            using (var h = new FormHarness())
+            {
+                MainForm form = h.Show(ready: true);
+                ScanView view = BuyMode(h, form);
+                view.Meter.Text = "ABC";
+                h.Call("RunFinishAsync");
+                Assert.Equal("Enter all 8 characters of the code.", view.HintLabel.Text);
+                view.Meter.Text = "ABCD2345";
+                Assert.Equal("aj", view.HintLabel.Text);
+                h.Call("OnBackClickedAsync", null, EventArgs.Empty);
+                Assert.Contains("HZ=bHbzBusy", form.GetStateSummary());
+                Assert.Equal(ScanView.Mode.Scan, view.CurrentMode);
+                Assert.True(FormHarness.Pump(() => view.HintLabel.Text == "This key is not valid for this watch."), view.HintLabel.Text);
+                Assert.Contains("HZ=bNbzWarn", form.GetStateSummary());
+                Assert.Equal(ScanView.Mode.Buy, view.CurrentMode);
+                Assert.Equal(BootLic.None, h.Get<BootLic>("licenceState"));
+                h.Call("OpenPurchasePage");
+                Assert.Null(h.Get<ScanView>("context"));
+                Assert.Equal(Step.Welcome, h.Get<Step>("currentStep"));
+            }
+        }
+
+        [Fact]
+        public void Without_the_server_its_row_warns_and_a_code_cannot_be_checked()
+        {
+            using (var h = new FormHarness(startServer: false))
+            {
+                MainForm form = h.Show(ready: true);
+                Assert.Contains("Hz=BLbzBusy", form.GetStateSummary());
+                ScanView view = BuyMode(h, form);
+                Assert.True(FormHarness.Pump(() => form.GetStateSummary().Contains("Hz=aqbzWarn")), form.GetStateSummary());
+                view.Meter.Text = "ABCD2345";
+                h.Call("RunFinishAsync");
+                Assert.True(FormHarness.Pump(() => view.HintLabel.Text.StartsWith("The licence server could not be reached")), view.HintLabel.Text);
+                Assert.Contains("HZ=bNbzWarn", form.GetStateSummary());
+            }
+        }
+    }
+}
