@@ -158,14 +158,17 @@ namespace App
             map.MapChanged();
         }
 
-        private static bool IsTrackElement(XElement element) => element.Name.LocalName == "trk" || element.Name.LocalName == "rte";
+        // The route file's own elements, as GpxTrack2 reads them: the line whose name is the
+        // route's name, and a named point.
+        private static bool IsTrackElement(XElement element) => element.Name.LocalName == "LineString" || element.Name.LocalName == "MultiPolygon";
 
-        private static bool IsWaypointElement(XElement element) => element.Name.LocalName == "wpt";
+        private static bool IsWaypointElement(XElement element) => element.Name.LocalName == "Point";
 
         private static bool IsNameElement(XElement element) => element.Name.LocalName == "name";
 
         /// <summary>
-        /// The drop area of the send-by-code page: a click picks a route file and loads it.
+        /// The drop area of the send-by-code page: a click picks a route file and loads it (a file
+        /// dropped on the window goes to the routes page).
         /// </summary>
         private sealed class EmptyStatePanel
         {
@@ -179,7 +182,7 @@ namespace App
                 using (var path = UiTheme.CreateRoundedRectPath(new RectangleF(1, 1, Panel.Width - 3, Panel.Height - 3), 14f))
                     e.Graphics.DrawPath(pen, path);
                 UiTheme.DrawIcon(e.Graphics, UiTheme.Ico.Route, new RectangleF(Panel.Width / 2f - 18, 38, 36, 36), UiTheme.AccentCyan);
-                TextRenderer.DrawText(e.Graphics, "Drop a route file here or click to choose one", global::App.Fonts.Body, new Rectangle(0, 92, Panel.Width, 30), UiTheme.TextSecondary, TextFormatFlags.HorizontalCenter);
+                TextRenderer.DrawText(e.Graphics, "Click to choose a route file", global::App.Fonts.Body, new Rectangle(0, 92, Panel.Width, 30), UiTheme.TextSecondary, TextFormatFlags.HorizontalCenter);
             }
 
             public void OnClick(object sender, EventArgs e)

@@ -56,11 +56,12 @@ namespace App
         }
 
         /// <summary>
-        /// Uploads the route as GPX text and returns the id the host gave it.
+        /// Uploads the route, its name, packed points and the file's own text, and returns the id
+        /// the host gave it.
         /// </summary>
         public static async Task<string> UploadResultAsync(GpxTrack2 track, string rawText)
         {
-            var body = new Dictionary<string, object> { ["name"] = track.Name, ["points"] = track.EncodePoints(), ["note"] = rawText };
+            var body = new Dictionary<string, object> { ["name"] = track.Name, ["points"] = track.EncodePoints(), ["file"] = rawText };
             return await PostAsync("routes", body).ConfigureAwait(false);
         }
 
