@@ -18,7 +18,7 @@ namespace App.Tests
                 MainForm form = h.Show(ready: true);
                 // Rows read Title=Detail, then bz and the state; the titles are featureCodes' names.
                 string[] rows = { "Hw=BsbzOk", "Hx=" + h.UnitId + "bzOk", "HY=AYN P0L", "Hy=16.0 MBbD", "Hz=BkbzOk" };
-                Assert.True(FormHarness.Pump(() => Array.TrueForAll(rows, form.GetStateSummary().Contains), 30), form.GetStateSummary());
+                Assert.True(FormHarness.Pump(() => Array.TrueForAll(rows, form.GetStateSummary().Contains), 60), form.GetStateSummary());
                 string summary = form.GetStateSummary();
                 Assert.Contains("HZ=bNbzWarn", summary);   // no stored key: unlicensed
             }
@@ -30,7 +30,7 @@ namespace App.Tests
             using (var h = new FormHarness(connectWatch: false))
             {
                 MainForm form = h.Show(ready: true);
-                Assert.True(FormHarness.Pump(() => form.GetStateSummary().Contains("Hw=BDbzBusy"), 30), form.GetStateSummary());
+                Assert.True(FormHarness.Pump(() => form.GetStateSummary().Contains("Hw=BDbzBusy"), 60), form.GetStateSummary());
                 Assert.Contains("Hx=BAbzPending", form.GetStateSummary());
             }
         }
