@@ -1,12 +1,14 @@
 /*
- * The route planner: a start, stops and an end, typed or tapped on the map, solved into one
- * RouteSummary per leg with RouteGraph (over the trail network where it loads, else straight or
- * over the terrain), edited leg by leg, undone, reset and exported as GPX. ApplyRoute fills a map's
- * layer group with the saved routes of its theme.
+ * The route planner: a start, stops and an end, tapped on the map or typed, solved leg by leg with
+ * RouteGraph (over the trail network where its data loads, else straight, and over the terrain
+ * where the elevation loads), a leg redrawn by hand point by point, undone, reset and exported as
+ * GPX. The maps' overlay groups are filled here too: ApplyRoute reads a theme's lines off the UI
+ * thread and ProfileChartApplier puts them into the groups of that name.
  */
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,40 +20,62 @@ namespace App
 {
     public sealed partial class MainForm : Form
     {
-        private int editedSegment = -1;
+        /// <summary>
+        /// What a map tap sets, in the order of the mode bar: the start, a stop, the end.
+        /// </summary>
+        private static readonly string[] TapModes = { Localization.Strings.Eo(), Localization.Strings.EQ(), Localization.Strings.EP() };
 
+        /// <summary>
+        /// Builds the page from State, so leaving the planner and coming back keeps the plan.
+        /// </summary>
         private void BuildPlannerPage()
         {
             LoadingOverlay.Visible = false;
             State ??= new WizardState();
             Builder = new ButtonBar();
-            AddCommand = Builder.AddItem("Add stop", () => State.status = Localization.Strings.EQ(), false, false, false);
-            SolveCommand = Builder.AddItem("Solve", async () => await ReloadAsync(), true, false, false);
-            UndoCommand = Builder.AddItem("Undo", UndoLastPoint, false, false, false);
-            ResetCommand = Builder.AddItem("Reset", () => { State = new WizardState(); RedrawMap(); UpdateEditLabel(); }, false, true, false);
-            Builder.AddItem("Export", ExportPlannedRoute, false, true, false);
-            int top = AddLabelRow(Localization.Strings.Ea(), "Tap the map or type coordinates.", Builder);
-            StartField = new CueTextBox("Start");
-            ViaField = new CueTextBox("Stop");
-            EndField = new CueTextBox("End");
+            AddCommand = Builder.AddItem("Add stop", () => SetTapMode(1));
+            SolveCommand = Builder.AddItem("Solve", async () => await ReloadAsync(), true);
+            UndoCommand = Builder.AddItem("Undo", UndoLastPoint);
+            ButtonBar.ButtonItem lockItem = null;
+            lockItem = Builder.AddItem("Lock", () => Builder.SetItemChecked(lockItem, State.isLocked = !State.isLocked), State.isLocked, false, true);
+            ResetCommand = Builder.AddItem("Reset", ResetPlanner, false, false, true);
+            Builder.AddItem("Export GPX", ExportPlannedRoute, false, true);
+            int top = AddLabelRow(Localization.Strings.Ea(), "Tap the map or type coordinates, then solve.", Builder);
+            StartField = new CueTextBox("Start (lat, lon)");
+            ViaField = new CueTextBox("End (lat, lon)");
             StartBox = StartField.inputBox;
             ViaBox = ViaField.inputBox;
-            EndBox = EndField.inputBox;
-            int y = top;
-            foreach (CueTextBox field in new[] { StartField, ViaField, EndField })
-            {
-                field.SetBounds(0, y, 300, 40);
-                y += 48;
-            }
-            StartBox.KeyDown += (sender, e) => OnPlannerKey(e, Localization.Strings.Eo(), StartBox);
-            ViaBox.KeyDown += (sender, e) => OnPlannerKey(e, Localization.Strings.EQ(), ViaBox);
-            EndBox.KeyDown += (sender, e) => OnPlannerKey(e, Localization.Strings.EP(), EndBox);
+            StartBox.Text = State.homePoint?.ToString();
+            ViaBox.Text = State.endPoint?.ToString();
+            StartModeGroup = new SegmentBar { Items = new[] { "Tap: start", "Stop", "End" } };
+            KindGroup = new SegmentBar { Items = new[] { "Trails", "Shortest", "Roads" } };
             StatusLine = CreateLabel(Localization.Strings.J(), UiTheme.TextSecondary, 10f);
-            StatusLine.SetBounds(0, y, 300, 60);
+            StatusLine.Height = 40;
+            StopList = new CardListControl();
+            SegmentList = new CardListControl();
+            int y = top;
+            foreach (Control control in new Control[] { StartField, ViaField, StartModeGroup, KindGroup, StatusLine })
+            {
+                control.SetBounds(0, y, 320, control.Height);
+                y += control.Height + 8;
+            }
+            StopList.SetBounds(0, y, 320, (contentPanel2.Height - 32 - y) / 2 - 4);
+            SegmentList.SetBounds(0, StopList.Bottom + 8, 320, StopList.Height);
+            StartBox.KeyDown += (sender, e) => OnPlannerKey(e, 0, StartBox);
+            ViaBox.KeyDown += (sender, e) => OnPlannerKey(e, 2, ViaBox);
+            StartModeGroup.AddSelectedListener(SetTapMode);
+            KindGroup.AddSelectedListener(index =>
+            {
+                State.preferredField = (Prefer)index;
+                State.isDirty = State.watchItems != null;
+                UpdateEditLabel();
+            });
+            StopList.AddClickListener(OnStopClicked);
+            SegmentList.AddClickListener(OnSegmentClicked);
             MapHost = CreateInputBox(Localization.Strings.CH());
-            MapHost.SetBounds(316, top, contentPanel2.Width - 316, contentPanel2.Height - top - 32);
+            MapHost.SetBounds(336, top, contentPanel2.Width - 336, contentPanel2.Height - top - 32);
             MapHost.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            contentPanel2.Controls.AddRange(new Control[] { StartField, ViaField, EndField, StatusLine, MapHost });
+            contentPanel2.Controls.AddRange(new Control[] { StartField, ViaField, StartModeGroup, KindGroup, StatusLine, StopList, SegmentList, MapHost });
             statusLabel = AddFooterLabel();
             MapHost.Engine.MapTapped += OnPlannerTap;
             MapHost.Engine.SetCenterZoom(State.homePoint ?? new LatLon2(3.243, 101.889), 13);
@@ -60,54 +84,62 @@ namespace App
             UpdateEditLabel();
         }
 
-        private void OnPlannerKey(KeyEventArgs e, string status, TextBox box)
+        private void SetTapMode(int index)
+        {
+            State.status = TapModes[index];
+            UpdateEditLabel();
+        }
+
+        /// <summary>
+        /// Enter in a coordinate box sets the start or the end as a tap there would; text the parser
+        /// rejects leaves the plan as it was and shows the parser's message.
+        /// </summary>
+        private void OnPlannerKey(KeyEventArgs e, int mode, TextBox box)
         {
             if (e.KeyCode != Keys.Enter)
                 return;
+            e.SuppressKeyPress = true;
             ParseResult parsed = CoordinateConverter.ParseCoordinate(box.Text);
+            if (parsed == null)
+                return;
             if (parsed.ErrorMessage != null)
             {
                 SetStatus(parsed.ErrorMessage, true);
                 return;
             }
-            State.status = status;
+            SetStatus(parsed.Description, false);
+            State.status = TapModes[mode];
             OnPlannerTap(parsed.Coordinate);
         }
 
         /// <summary>
-        /// A tapped point becomes the start, a stop or the end, as the planner's status says;
-        /// while a leg is edited it moves that leg's middle.
+        /// A tap sets what State.status names; once the start is set, taps go on to the end, or to
+        /// stops when there is one. While a leg is edited, taps draw that leg point by point.
         /// </summary>
         private void OnPlannerTap(LatLon2 point)
         {
-            if (editedSegment >= 0)
-            {
-                State.choices.Insert(editedSegment, new ChoiceItem { Point = point, Label = "Via " + (editedSegment + 1) });
-                RedrawMap();
-                return;
-            }
-            if (State.status == Localization.Strings.Eo())
+            State.isDirty |= State.selectedIndex < 0 && State.watchItems != null;
+            if (State.selectedIndex >= 0)
+                State.route.Add(point);
+            else if (State.status == TapModes[0])
             {
                 State.homePoint = point;
                 StartBox.Text = point.ToString();
-                State.status = Localization.Strings.EQ();
+                State.status = TapModes[State.endPoint.HasValue ? 1 : 2];
             }
-            else if (State.status == Localization.Strings.EQ())
-            {
+            else if (State.status == TapModes[1])
                 State.choices.Add(new ChoiceItem { Point = point, Label = "Stop " + (State.choices.Count + 1) });
-            }
             else
             {
                 State.endPoint = point;
                 ViaBox.Text = point.ToString();
             }
-            State.route = BuildRoutePoints().ToList();
             UpdateEditLabel();
             RedrawMap();
         }
 
         /// <summary>
-        /// Start, stops and end, in order.
+        /// Start, stops and end, in order; without an end the last stop ends the route.
         /// </summary>
         private IList<LatLon2> BuildRoutePoints()
         {
@@ -120,60 +152,109 @@ namespace App
             return points;
         }
 
-        private async Task RefreshMapAsync()
+        /// <summary>
+        /// Redraws the plan and, while the view follows it, fits the map to the route.
+        /// </summary>
+        private Task RefreshMapAsync()
         {
             RedrawMap();
-            await Task.Yield();
+            List<LatLon2> points = RouteGraph.FlattenRoutePoints(State.watchItems ?? new List<RouteSummary>()).Concat(BuildRoutePoints()).ToList();
+            if (State.autoFollow && points.Count > 0 && MapHost != null && !MapHost.IsDisposed)
+                MapHost.Engine.FitBounds(points);
+            return Task.CompletedTask;
         }
 
         /// <summary>
-        /// Solves every leg between consecutive route points: over the trail network when its data
-        /// loads, else straight.
+        /// Solves one RouteSummary per leg. With the trail network loaded, stops are put in their
+        /// shortest order (unless the plan is locked) and legs follow it; otherwise, or where it
+        /// has no way, a leg is straight, and a long straight leg goes over the terrain when the
+        /// elevation loads. A locked plan keeps the legs drawn by hand.
         /// </summary>
         private async Task ReloadAsync()
         {
             IList<LatLon2> points = BuildRoutePoints();
             if (points.Count < 2)
             {
-                SetStatus("Pick a start and an end first.", true);
+                SetStatus("Set a start and an end, or a stop, first.", true);
                 return;
             }
+            SolveCommand.Enabled = false;
+            State.messages.Clear();
             RouteGraph graph = null;
             try { graph = await RouteGraph.BuildGraphAsync(points, State.preferredField); }
-            catch (Exception ex) { StatusLine.Text = ex.Message; }
+            catch (InvalidOperationException ex) { State.messages.Add(ex.Message); }
+            int stops = points.Count - 2;
+            // The order search tries every permutation, so it is kept to a few stops.
+            if (graph != null && !State.isLocked && State.homePoint.HasValue && stops > 1 && stops <= 8)
+            {
+                int[] order = await Task.Run(() => graph.FindBestVisitOrder(points[0], points.Skip(1).Take(stops).ToList(), points[stops + 1]));
+                State.choices = order.Select(GetChoice).Concat(State.choices.Skip(stops)).ToList();
+                points = BuildRoutePoints();
+            }
             var legs = new List<RouteSummary>();
             for (int i = 1; i < points.Count; i++)
             {
-                RouteSummary summary = graph?.FindRoute(points[i - 1], points[i]);
-                if (summary == null)
+                LatLon2 from = points[i - 1], to = points[i];
+                RouteSummary leg = State.isLocked ? State.watchItems?.FirstOrDefault(s => s.IsRoundTrip && s.Legs[0].Vertices[0].Equals(from) && s.Legs.Last().Vertices.Last().Equals(to)) : null;
+                if (leg == null)
                 {
-                    summary = new RouteSummary();
-                    summary.Legs.Add(RouteGraph.MakeStraightSegment(points[i - 1], points[i]));
+                    leg = graph != null ? await Task.Run(() => graph.FindRoute(from, to)) : new RouteSummary { Legs = { RouteGraph.MakeStraightSegment(from, to) } };
+                    foreach (RouteLeg part in leg.Legs)
+                        await RouteGraph.RefineWithTerrainAsync(part);
                 }
-                legs.Add(summary);
+                legs.Add(leg);
             }
             State.watchItems = legs;
-            State.targetDistance = legs.Sum(leg => leg.TotalLength());
-            UndoCommand.Enabled = true;
+            State.distances = legs.Select(leg => leg.TotalLength()).ToList();
+            State.targetDistance = State.distances.Sum();
+            State.isDirty = false;
+            UpdateEditLabel();
+            await RefreshMapAsync();
+        }
+
+        /// <summary>
+        /// Starts drawing leg index by hand: taps add its points, Undo takes the last one back.
+        /// </summary>
+        private void BeginSegmentEdit(int index)
+        {
+            State.selectedIndex = index;
+            State.route.Clear();
             UpdateEditLabel();
             RedrawMap();
         }
 
-        private void BeginSegmentEdit(int index)
+        /// <summary>
+        /// Keeping puts the drawn leg, from its start through the tapped points to its end, in
+        /// place of the solved one and flags it (IsRoundTrip) as drawn by hand; otherwise the
+        /// solved leg stays.
+        /// </summary>
+        private void FinishSegmentEdit(bool keep)
         {
-            editedSegment = index;
+            int index = State.selectedIndex;
+            State.selectedIndex = -1;
+            IList<LatLon2> points = BuildRoutePoints();
+            if (keep && State.route.Count > 0 && index >= 0 && index + 1 < points.Count)
+            {
+                List<LatLon2> path = new[] { points[index] }.Concat(State.route).Concat(new[] { points[index + 1] }).ToList();
+                RouteLeg drawn = new RouteLeg { Vertices = path, Kind = SegKind.Manual, Length = path.Zip(path.Skip(1), CoordinateConverter.Distance).Sum() };
+                State.watchItems[index] = new RouteSummary { Legs = { drawn }, IsRoundTrip = true };
+                State.distances = State.watchItems.Select(leg => leg.TotalLength()).ToList();
+                State.targetDistance = State.distances.Sum();
+            }
+            State.route.Clear();
             UpdateEditLabel();
+            RedrawMap();
         }
 
-        private async void FinishSegmentEdit(bool keep)
+        private void ResetPlanner()
         {
-            int index = editedSegment;
-            editedSegment = -1;
-            if (!keep && index >= 0 && index < State.choices.Count)
-                State.choices.RemoveAt(index);
-            await ReloadAsync();
+            State = new WizardState();
+            ShowStep(Step.Planner);
         }
 
+        /// <summary>
+        /// The solved legs as one track, with the stops as named waypoints.
+        /// </summary>
         private string BuildExport(string name)
         {
             return RouteGraph.ExportGpx(name, State.watchItems ?? new List<RouteSummary>(), State.choices.Select(choice => (choice.Point, choice.Label)).ToList());
@@ -186,15 +267,63 @@ namespace App
                     File.WriteAllText(dialog.FileName, BuildExport(Path.GetFileNameWithoutExtension(dialog.FileName)));
         }
 
+        private void OnStopClicked(CardListControl.Card card, int button)
+        {
+            int index = (int)card.Tag;
+            ChoiceItem stop = GetChoice(index);
+            State.choices.RemoveAt(index);
+            // The buttons are up, down and remove.
+            if (button < 2)
+                State.choices.Insert(Math.Max(0, Math.Min(State.choices.Count, index + (button == 0 ? -1 : 1))), stop);
+            State.isDirty = State.watchItems != null;
+            UpdateEditLabel();
+            RedrawMap();
+        }
+
+        private void OnSegmentClicked(CardListControl.Card card, int button)
+        {
+            if ((int)card.Tag != State.selectedIndex)
+                BeginSegmentEdit((int)card.Tag);
+            else if (button == 0)
+                GoForward();
+            else
+                GoBack();
+        }
+
+        /// <summary>
+        /// The status line (the leg being drawn, or the points and the solved legs with what the
+        /// solver said), the commands that can run now, the mode bars and the stop and leg lists.
+        /// Legs can be edited only while they match the points.
+        /// </summary>
         private void UpdateEditLabel()
         {
             if (StatusLine == null || StatusLine.IsDisposed)
                 return;
-            StatusLine.Text = string.Format(Culture, "{0} points · {1:0.0} km", BuildRoutePoints().Count, double.IsNaN(State.targetDistance) ? 0 : State.targetDistance / 1000);
-            AddCommand.Enabled = State.homePoint.HasValue;
-            SolveCommand.Enabled = BuildRoutePoints().Count > 1;
+            bool editing = State.selectedIndex >= 0;
+            int count = BuildRoutePoints().Count;
+            StatusLine.Text = editing ? string.Format("Drawing leg {0}: tap its points ({1} so far).", State.selectedIndex + 1, State.route.Count)
+                : State.watchItems == null ? string.Format("{0} points set.", count)
+                : string.Format(CultureInfo.InvariantCulture, "{0} legs · {1:0.00} km{2}{3}", State.watchItems.Count, State.targetDistance / 1000,
+                    State.isDirty ? " · changed, solve again" : "", string.Concat(State.messages.Select(message => " · " + message)));
+            AddCommand.Enabled = !editing && State.homePoint.HasValue && State.endPoint.HasValue;
+            SolveCommand.Enabled = !editing && count > 1;
+            UndoCommand.Enabled = editing && State.route.Count > 0;
+            StartModeGroup.SelectedIndex = Array.IndexOf(TapModes, State.status);
+            KindGroup.SelectedIndex = (int)State.preferredField;
+            StopList.Cards = State.choices.Select((choice, i) => new CardListControl.Card { Badge = (i + 1).ToString(), Caption = choice.Label, Tag = i,
+                Labels = editing ? new string[0] : new[] { Localization.Strings.MoveUp(), Localization.Strings.MoveDown(), Localization.Strings.Remove() } }).ToList();
+            SegmentList.Cards = (State.watchItems ?? new List<RouteSummary>()).Select((leg, i) => new CardListControl.Card { Tag = i,
+                Caption = string.Format(CultureInfo.InvariantCulture, "Leg {0} · {1:0.00} km", i + 1, leg.TotalLength() / 1000),
+                Description = string.Join(", ", leg.Legs.Select(part => part.Kind).Distinct()),
+                Labels = i == State.selectedIndex ? new[] { "Keep", "Cancel" } : editing || State.isDirty ? new string[0] : new[] { Localization.Strings.Edit() } }).ToList();
+            foreach (Control control in new Control[] { StartModeGroup, KindGroup, StopList, SegmentList })
+                control.Invalidate();
         }
 
+        /// <summary>
+        /// Legs are named after their number, so hovering one names it; straight ones are dashed
+        /// and those drawn by hand (or being drawn) pink.
+        /// </summary>
         private void RedrawMap()
         {
             if (MapHost == null || MapHost.IsDisposed)
@@ -202,12 +331,21 @@ namespace App
             global::App.Images.MapControl map = MapHost.Engine;
             map.Routes.Clear();
             map.Markers.Clear();
-            foreach (RouteSummary summary in State.watchItems ?? new List<RouteSummary>())
-                foreach (RouteLeg leg in summary.Legs)
-                    map.Routes.Add(new Polyline { Points = leg.Vertices, StrokeColor = 4294946816u, StrokeWidth = 4f, IsClosed = false });
             IList<LatLon2> points = BuildRoutePoints();
-            for (int i = 0; i < points.Count; i++)
-                map.Markers.Add(new MapMarker { Location = points[i], Kind = i == 0 ? MarkerKind.Start : i == points.Count - 1 && State.endPoint.HasValue ? MarkerKind.End : MarkerKind.Pin });
+            List<RouteSummary> legs = State.watchItems ?? new List<RouteSummary>();
+            for (int i = 0; i < legs.Count; i++)
+            {
+                bool drawing = i == State.selectedIndex && i + 1 < points.Count;
+                IEnumerable<RouteLeg> parts = drawing ? new[] { new RouteLeg { Vertices = new[] { points[i] }.Concat(State.route).Concat(new[] { points[i + 1] }).ToList(), Kind = SegKind.Manual } } : legs[i].Legs;
+                foreach (RouteLeg part in parts)
+                    map.Routes.Add(new Polyline { Name = "Leg " + (i + 1), Points = part.Vertices, IsClosed = false, StrokeColor = part.Kind == SegKind.Manual ? PinkArgb : part.Kind == SegKind.Trail ? AmberArgb : CyanArgb, Widths = part.Kind == SegKind.Straight ? new[] { 8f, 6f } : null });
+            }
+            if (State.homePoint.HasValue)
+                map.Markers.Add(new MapMarker { Location = State.homePoint.Value, Kind = MarkerKind.Start });
+            map.Markers.AddRange(State.choices.Select(choice => new MapMarker { Location = choice.Point, Kind = MarkerKind.Pin, Label = choice.Label }));
+            if (State.endPoint.HasValue)
+                map.Markers.Add(new MapMarker { Location = State.endPoint.Value, Kind = MarkerKind.End });
+            map.Markers.AddRange(State.route.Select(point => new MapMarker { Location = point, Kind = MarkerKind.DrawPt }));
             map.MapChanged();
         }
 
@@ -220,18 +358,43 @@ namespace App
         }
 
         /// <summary>
-        /// Draws the routes kept in the cache folder into a layer group.
+        /// Fills a theme's group: the planner's legs and the points of interest are held in memory,
+        /// route files and activities are read off the UI thread; ShowPreviewResult brings the
+        /// lines back to every shown map's group of that name.
         /// </summary>
         private void ApplyRoute(global::MapUi.MapControl target, MapLayer layer)
         {
-            layer.Polylines.Clear();
-            if (layer.Name != Localization.Strings.CI() || !Directory.Exists(CacheFolder))
-                return;
-            foreach (string path in Directory.GetFiles(CacheFolder, "*" + Localization.Strings.DN()))
-                try { layer.Polylines.Add(new Polyline { Points = GpxTrack2.LoadFile(path, out string _).Points.Select(p => new LatLon2(p.Latitude, p.Longitude)).ToList(), StrokeColor = layer.Opacity, IsClosed = false }); }
-                catch { }
+            string name = layer.Name;
+            List<PointF[]> held = name == Localization.Strings.CH() ? (State?.watchItems ?? new List<RouteSummary>()).Select(leg => ToLine(RouteGraph.FlattenRoutePoints(new[] { leg }).Select(p => (p.Latitude, p.Longitude)))).ToList()
+                : name == Localization.Strings.Cg() ? (pointsOfInterest ?? new List<Point2>()).Select(poi => new[] { new PointF((float)poi.Lon, (float)poi.Lat) }).ToList() : null;
+            Task.Run(() => new Dictionary<string, List<PointF[]>> { [name] = held ?? ReadGroupFiles(name) }).ContinueWith(ShowPreviewResult);
         }
 
+        /// <summary>
+        /// Lines as x = longitude, y = latitude.
+        /// </summary>
+        private static PointF[] ToLine(IEnumerable<(double Latitude, double Longitude)> points) => points.Select(p => new PointF((float)p.Longitude, (float)p.Latitude)).ToArray();
+
+        /// <summary>
+        /// The saved routes for the routes theme, the activities for theirs; files that do not
+        /// read are left out.
+        /// </summary>
+        private static List<PointF[]> ReadGroupFiles(string name)
+        {
+            if (name == Localization.Strings.Ci())
+                return TrackFiles.LoadTracksInFolder(LogFolder).Where(file => file.track != null).Select(file => ToLine(file.track.Points.Select(p => (p.Latitude, p.Longitude)))).ToList();
+            var lines = new List<PointF[]>();
+            if (name == Localization.Strings.CI() && Directory.Exists(CacheFolder))
+                foreach (string path in Directory.GetFiles(CacheFolder, "*" + Localization.Strings.DN()))
+                    try { lines.Add(ToLine(GpxTrack2.LoadFile(path, out string _).Points.Select(p => (p.Latitude, p.Longitude)))); }
+                    catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is System.Xml.XmlException) { }
+            return lines;
+        }
+
+        /// <summary>
+        /// Puts loaded lines into the still enabled groups of their name on the maps on screen;
+        /// single points become dots.
+        /// </summary>
         private sealed class ProfileChartApplier
         {
             public MainForm Owner;
@@ -239,6 +402,16 @@ namespace App
 
             public void Apply()
             {
+                if (Task.Status != TaskStatus.RanToCompletion)
+                    return;
+                foreach (global::MapUi.MapControl map in Owner.contentPanel2.Controls.OfType<global::MapUi.MapControl>().Concat(Owner.Controls.OfType<global::MapUi.MapControl>()))
+                    foreach (MapLayer group in map.Engine.Groups.Where(group => group.IsEnabled && Task.Result.ContainsKey(group.Name)))
+                    {
+                        List<PointF[]> lines = Task.Result[group.Name];
+                        group.Polylines = lines.Where(line => line.Length > 1).Select(line => new Polyline { Points = line.Select(p => new LatLon2(p.Y, p.X)).ToList(), StrokeColor = group.Opacity, IsClosed = false }).ToList();
+                        group.Markers = lines.Where(line => line.Length == 1).Select(line => new MapMarker { Location = new LatLon2(line[0].Y, line[0].X), Kind = MarkerKind.Dot, Color = group.Opacity }).ToList();
+                        map.Engine.MapChanged();
+                    }
             }
         }
     }

@@ -88,9 +88,11 @@ namespace App
             currentStep = step;
             refreshTimer?.Dispose();
             refreshTimer = null;
-            foreach (Control control in contentPanel2.Controls.Cast<Control>().ToList())
+            // A map docked over the form belongs to the page that is left as well.
+            foreach (Control control in contentPanel2.Controls.Cast<Control>().Concat(Controls.OfType<global::MapUi.MapControl>()).ToList())
                 control.Dispose();
             contentPanel2.Controls.Clear();
+            activeBody = null;
             mapView = null;
             statusLabel = null;
             hostCard = null;
@@ -307,9 +309,30 @@ namespace App
             return map;
         }
 
+        /// <summary>
+        /// A map whose corner toggle docks it over the whole form and back into its place.
+        /// </summary>
         private global::MapUi.MapControl CreateInputBox(string name)
         {
-            return new global::MapUi.MapControl { Name = name };
+            var map = new global::MapUi.MapControl { Name = name };
+            map.Engine.MarkerPanelToggled += () => ToggleExpanded(map);
+            return map;
+        }
+
+        private void ToggleExpanded(global::MapUi.MapControl map)
+        {
+            if (map.Engine.MarkerPanelCollapsed)
+            {
+                activeBody = map.Parent;
+                savedBounds = map.Bounds;
+                savedAnchor = map.Anchor;
+                DockToClient(map);
+                return;
+            }
+            activeBody?.Controls.Add(map);
+            map.Bounds = savedBounds;
+            map.Anchor = savedAnchor;
+            activeBody = null;
         }
 
         /// <summary>

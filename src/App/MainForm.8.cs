@@ -234,14 +234,19 @@ namespace App
             public MainForm Owner;
             public global::MapUi.MapControl Target;
 
+            /// <summary>
+            /// The engine has flipped the group already: a group turned on is filled, one turned off
+            /// emptied.
+            /// </summary>
             public void OnResult(MapLayer layer)
             {
-                foreach (MapLayer group in Target.Engine.Groups)
-                    group.IsEnabled = group == layer ? !group.IsEnabled : group.IsEnabled;
                 if (layer.IsEnabled)
                     Owner.ApplyRoute(Target, layer);
                 else
+                {
                     layer.Polylines.Clear();
+                    layer.Markers.Clear();
+                }
                 Target.Engine.MapChanged();
             }
         }

@@ -223,13 +223,15 @@ namespace App.Images
 
         public double ZoomValue => _zoom;
         /// <summary>
-        /// The map point under the pointer, or null while the pointer is off the map.
+        /// The map point under the pointer or, while none is over the map, the one last pressed (a
+        /// touch leaves no pointer behind); null before either.
         /// </summary>
-        public LatLon2? HoverPoint => _cursorX < 0 ? (LatLon2?)null : ToLatLon(_cursorX, _cursorY);
+        public LatLon2? HoverPoint => _cursorX < 0 ? _lastPress : ToLatLon(_cursorX, _cursorY);
+        private LatLon2? _lastPress;
         /// <summary>
-        /// The name of the route under the pointer, or null.
+        /// The name of the route at HoverPoint as the map is drawn now, or null.
         /// </summary>
-        public string HoverSegment => _hoverLabel;
+        public string HoverSegment => HoverPoint is LatLon2 point ? FindRouteLabel(ToScreen(point).Horizontal, ToScreen(point).Vertical) : null;
 
         public bool HasGridLayer => GridKind != 0;
 
@@ -1425,7 +1427,7 @@ namespace App.Images
         /// Starts a possible drag or tap. HandleTap acts only after this has been called, and
         /// UpdateCursor pans only while it is in effect.
         /// </summary>
-        public void DragStart(float sx, float sy) { _dragging = true; _dragMoved = false; _dragSx = sx; _dragSy = sy; _dStartPax = _cx; _dStartPay = _cy; }
+        public void DragStart(float sx, float sy) { _dragging = true; _dragMoved = false; _dragSx = sx; _dragSy = sy; _dStartPax = _cx; _dStartPay = _cy; _lastPress = ToLatLon(sx, sy); }
 
         /// <summary>
         /// Called on every pointer move. While a drag is pressed, it pans once the threshold is
