@@ -1,7 +1,8 @@
 /*
  * The report mode: one line per activity file in a folder (the log folder unless a third argument
- * names another), with its sport, start, distance, duration, ascent and point count, written to the
- * file named by the second argument. A file that does not read is listed as unreadable.
+ * names another), as the Activities page reads them: sport, local start, distance, duration, ascent
+ * and point count, written to the file named by the second argument. A file that does not read is
+ * listed as unreadable.
  */
 using System;
 using System.Globalization;
@@ -28,7 +29,7 @@ namespace App
                 }
                 distance += track.Distance;
                 report.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}\t{1}\t{2:yyyy-MM-dd HH:mm}\t{3:0.00} km\t{4}\t{5:0} m\t{6} points",
-                    Path.GetFileName(path), track.SportName(), track.StartTime, track.Distance / 1000, TimeSpan.FromSeconds(track.Duration), track.Ascent ?? 0, track.Points.Count));
+                    Path.GetFileName(path), track.SportName(), track.StartTime?.ToLocalTime(), track.Distance / 1000, TimeSpan.FromSeconds(track.Duration), track.Ascent ?? 0, track.Points.Count));
             }
             report.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0} activities, {1:0.00} km", count, distance / 1000));
             File.WriteAllText(args[1], report.ToString());
