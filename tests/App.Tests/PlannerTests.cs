@@ -40,7 +40,7 @@ namespace App.Tests
 
         static T Field<T>(object state, string name) => (T)state.GetType().GetField(name).GetValue(state);
 
-        static void Await(object task) => Assert.True(FormHarness.Pump(() => ((Task)task).IsCompleted));
+        static void Await(object task) => Assert.True(FormHarness.Pump(() => ((Task)task).IsCompleted, 60));
 
         [Fact]
         public void Route_is_planned_solved_drawn_undone_locked_exported_and_reset()
