@@ -44,7 +44,7 @@ namespace App.Tests
                 ShowBeacon(h);
                 InfoCard status = h.Get<InfoCard>("tileStatus");
                 Timer timer = h.Get<Timer>("refreshTimer");
-                Assert.True(FormHarness.Pump(() => status.Title == "ex", 10));   // live, so polled every 5 s
+                Assert.True(FormHarness.Pump(() => status.Title == "ex"));   // live, so polled every 5 s
                 Assert.Equal(5000, timer.Interval);
                 ButtonBar.ButtonItem toggle = Items(h)[0];
                 toggle.OnClick();
@@ -53,7 +53,8 @@ namespace App.Tests
                 status.SetContent("n", "J", Color.Empty);
                 toggle.OnClick();
                 Assert.True(timer.Enabled);
-                Assert.True(FormHarness.Pump(() => status.Title == "ex", 10));
+                Assert.True(FormHarness.Pump(() => status.Title == "ex"));
+                h.Call("ShowStep", Step.Welcome);   // leaving the screen ends its polling
             }
         }
 
@@ -64,18 +65,19 @@ namespace App.Tests
             {
                 ShowBeacon(h);
                 InfoCard status = h.Get<InfoCard>("tileStatus"), position = h.Get<InfoCard>("tileDistance");
-                Assert.True(FormHarness.Pump(() => status.Title == "ex", 10));
+                Assert.True(FormHarness.Pump(() => status.Title == "ex"));
                 Images.MapControl map = h.Get<MapUi.MapControl>("chartView").Engine;
                 map.Markers.Add(new Images.MapMarker());
                 map.Banner = new Images.ContextMenu();
                 position.SetContent("kept", "J", Color.Empty);
                 Images.FileCache.SourceUrl = h.Server.Url + "maps/cameron/14Bj?";   // the host answers a map file
                 h.Call("RefreshAsync2");
-                Assert.True(FormHarness.Pump(() => status.Title == "es", 10));
+                Assert.True(FormHarness.Pump(() => status.Title == "es"));
                 Assert.Empty(map.Markers);
                 Assert.Null(map.Banner);
                 Assert.Equal("kept", position.Title);
                 Assert.Equal("etCl7eU", h.Get<Label>("statusLabel").Text);
+                h.Call("ShowStep", Step.Welcome);
             }
         }
 

@@ -58,6 +58,16 @@ namespace App.Tests
             else
                 FileCache.SourceUrl = "http://127.0.0.1:9/";
             RemoteDataService.ClearCache();
+            // Mono's WindowsFormsSynchronizationContext posts through one control, made on the first
+            // thread that used it; xunit may run this test on another thread, whose awaits would
+            // then never resume. The control is made again on this thread.
+            FieldInfo poster = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+            if (poster?.GetValue(null) is Control)
+            {
+                var control = new Control();
+                control.CreateControl();
+                poster.SetValue(null, control);
+            }
         }
 
         static string FindRoot()

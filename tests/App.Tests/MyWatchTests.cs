@@ -18,7 +18,7 @@ namespace App.Tests
         static MainForm ShowMyWatch(FormHarness h)
         {
             h.Show();
-            Assert.True(FormHarness.Pump(() => h.Get<Watch>("watch") != null, 30));
+            Assert.True(FormHarness.Pump(() => h.Get<Watch>("watch") != null, 60));
             h.Call("StartFlow", Flow.MyWatch, Step.MyWatch);
             return h.Form;
         }
@@ -86,7 +86,7 @@ namespace App.Tests
                     // The folder is opened with the stand-in's program name, which no program has.
                     typeof(System.Windows.Forms.Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
                         .Invoke(h.Get<List<ActionCard>>("actionTiles")[2], new object[] { EventArgs.Empty });
-                    Assert.True(FormHarness.Pump(() => h.Get<Step>("currentStep") == Step.Done, 20));
+                    Assert.True(FormHarness.Pump(() => h.Get<Step>("currentStep") == Step.Done));
                     string log = Directory.GetFiles(desktop, "*", SearchOption.AllDirectories).Single();
                     Assert.Equal(File.ReadAllText(Path.Combine(h.WatchDir, "Bl", "Apps", "Logs", "main.log")), File.ReadAllText(log));
                 }
