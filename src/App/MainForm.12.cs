@@ -66,9 +66,23 @@ namespace App
             downloadPath = current.UnitId ?? current.DeviceName;
             Directory.CreateDirectory(LogFolder);
             SetStatus("Copying activities from " + DescribeDevice(current) + "…", false);
-            int copied = await TaskHelpers.Run(() => current.ListFiles(ActivityFolder).Count(file => !File.Exists(Path.Combine(LogFolder, file)) && current.CopyActivity(ActivityFolder, file, LogFolder)));
-            if (mapView != null && !mapView.IsDisposed && currentStep == Step.Activities)
-                LoadTrackFiles(copied > 0 ? string.Format("{0} new activities copied.", copied) : null);
+            int copied;
+            try
+            {
+                copied = await TaskHelpers.Run(() => current.ListFiles(ActivityFolder).Count(file => !File.Exists(Path.Combine(LogFolder, file)) && current.CopyActivity(ActivityFolder, file, LogFolder)));
+            }
+            catch (Exception ex)
+            {
+                // The watch was unplugged during the copy.
+                if (currentStep == Step.Activities)
+                    SetStatus(ex.Message, true);
+                return;
+            }
+            if (mapView == null || mapView.IsDisposed || currentStep != Step.Activities)
+                return;
+            LoadTrackFiles(copied > 0 ? string.Format("{0} new activities copied.", copied) : null);
+            if (mapView.Items.Count > 0 && mapView.SelectedIndex < 0)
+                mapView.SelectedIndex = 0;
         }
     }
 }

@@ -37,9 +37,9 @@ namespace App
         private bool StartsWithPrefixA(string line) => line.StartsWith(Localization.Strings.hi());
 
         /// <summary>
-        /// The listing's header line.
+        /// The listing's header line, found as the diagnostics mode finds it.
         /// </summary>
-        private bool StartsWithPrefixB(string line) => line.StartsWith(Localization.Strings.hI());
+        private bool StartsWithPrefixB(string line) => line.StartsWith(Localization.Strings.le());
 
         private RouteListBox.RouteItem PoiRecord(Point2 point)
         {
@@ -71,8 +71,7 @@ namespace App
                 LatE6 = (long)Math.Round(centre.Latitude * 1e6),
                 LonE6 = (long)Math.Round(centre.Longitude * 1e6),
                 Time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                Name = name,
-                Queued = true
+                Name = name
             });
             SavePoints();
             RefreshPointList();
@@ -111,7 +110,6 @@ namespace App
             if (string.IsNullOrEmpty(name) || name == point.Name)
                 return;
             point.Name = name;
-            point.Queued = true;
             SavePoints();
             RefreshPointList();
         }
@@ -139,7 +137,18 @@ namespace App
             }
             string folder = Path.Combine(Path.GetTempPath(), Localization.Strings.A(), "points");
             Directory.CreateDirectory(folder);
-            string log = await TaskHelpers.Run(() => current.CopyLog(folder));
+            string log;
+            try
+            {
+                log = await TaskHelpers.Run(() => current.CopyLog(folder));
+            }
+            catch (Exception ex)
+            {
+                // The watch was unplugged during the copy.
+                if (currentStep == Step.Pois)
+                    SetStatus(ex.Message, true);
+                return;
+            }
             if (mapView == null || mapView.IsDisposed || currentStep != Step.Pois)
                 return;
             (int, int, string)? result = log == null ? null : ParseWatchResponse(File.ReadAllLines(log));
@@ -149,6 +158,8 @@ namespace App
                     SetStatus("The watch has not listed its points yet.", false);
                 return;
             }
+            // The time of the last sync, which the status line shows.
+            ProtectedSettings.SetValue(Localization.Strings.dO(), DateTime.Now.ToString(Localization.Strings.dA(), CultureInfo.InvariantCulture));
             SavePoints();
             RefreshPointList();
         }

@@ -8,6 +8,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using App.Images;
@@ -76,6 +77,15 @@ namespace App.Tests
         /// </summary>
         public MainForm Show(bool ready = false, string message = null)
         {
+            // The pointer off the form: over a map the cursor readout throws under the stand-in,
+            // and an exception in a handler makes Mono end the message loop of a test run.
+            Cursor.Position = System.Drawing.Point.Empty;
+            // Mono resumes the awaits of every form through one control, made on the thread of the
+            // first form; tests run on varying pool threads, so it is made again on this one.
+            RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
+            var marshal = new Control();
+            marshal.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, marshal);
             Form = new MainForm { isFormReady = ready, PendingMessage = message };
             Form.Show();
             Pump(() => false, 0.3);
