@@ -50,7 +50,8 @@ namespace App.Tests
                 File.WriteAllText(program, "program");
                 // Formats without placeholders print their names; the route's 2 points encode to 48 characters.
                 Assert.Equal(new[] { "Je", "JF", "Jf", "JG", "Jg48", "JHwatchgAYN P0Lg14Jh84df4896496346efb8391f36e0ba86b4", "Ji", "JJ",
-                    "Jkle start", "Jlfw 1.4.2.0", "Jlsync 3 points", "JN" }, Run(h, program, "iy", route));
+                    "Jkle start", "Jlfw 1.4.2.0", "Jlsync 3 points", "Jlds|1|3253913|101905834|975|1714550400|Summit cairn",
+                    "Jlds|2|3254872|101905384|1029|1714551000|Spring", "Jlds|3|3241102|101879440|312|1714636800|Camp", "JN" }, Run(h, program, "iy", route));
                 Assert.Equal("program", File.ReadAllText(Path.Combine(h.WatchDir, "Bl", "Apps", "firmware.bin")));
             }
         }
