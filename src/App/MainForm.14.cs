@@ -69,7 +69,8 @@ namespace App
             }
 
             /// <summary>
-            /// A map moved by hand keeps its view: the recentre waiting for the next answer is dropped.
+            /// A map moved by hand keeps its view: the recentre waiting for the next answer is
+            /// dropped.
             /// </summary>
             public void ApplyPendingUpdate() => Editor.isFirstRun = false;
 

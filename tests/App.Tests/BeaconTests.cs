@@ -31,8 +31,6 @@ namespace App.Tests
                 File.WriteAllText(h.SettingsFile, "CL=Cl7\n");
             h.Show();
             h.Call("OnStepSelected", Step.Beacon);
-            // The pointer rests on the map under Xvfb; the readout's grid text throws under the stand-in.
-            h.Get<MapUi.MapControl>("chartView").Engine.ShowCursorInfo = false;
             return h.Form;
         }
 

@@ -1,7 +1,8 @@
 /*
  * What the MainForm tests share: a fresh copy of the stand-in watch connected through WATCH_DIR,
  * the data host stand-in on a free 127.0.0.1 port with FileCache pointed at it, a temporary
- * settings file, and a shown form whose private members the tests reach by name.
+ * local-app-data folder with a settings file of the test's own, and a shown form whose private
+ * members the tests reach by name.
  */
 using System;
 using System.IO;
@@ -32,7 +33,7 @@ namespace App.Tests
         /// </summary>
         public readonly string SettingsFile;
         static readonly FieldInfo Settings = typeof(ProtectedSettings).GetField("SettingsPath", BindingFlags.Static | BindingFlags.NonPublic);
-        static readonly object UserSettings = Settings.GetValue(null);
+        static readonly object RunSettings = Settings.GetValue(null);
         public MainForm Form;
 
         public FormHarness(bool connectWatch = true, bool startServer = true)
@@ -59,16 +60,6 @@ namespace App.Tests
             else
                 FileCache.SourceUrl = "http://127.0.0.1:9/";
             RemoteDataService.ClearCache();
-            // Mono's WindowsFormsSynchronizationContext posts through one control, made on the first
-            // thread that used it; xunit may run this test on another thread, whose awaits would
-            // then never resume. The control is made again on this thread.
-            FieldInfo poster = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-            if (poster?.GetValue(null) is Control)
-            {
-                var control = new Control();
-                control.CreateControl();
-                poster.SetValue(null, control);
-            }
         }
 
         static string FindRoot()
@@ -146,7 +137,7 @@ namespace App.Tests
             Form?.Dispose();
             Server?.Dispose();
             Environment.SetEnvironmentVariable("WATCH_DIR", null);
-            Settings.SetValue(null, UserSettings);
+            Settings.SetValue(null, RunSettings);
             try { Directory.Delete(Dir, true); } catch { }
         }
     }
