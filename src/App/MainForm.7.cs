@@ -67,9 +67,9 @@ namespace App
             LoadingOverlay.Click += OnShownAsync;
             LoadingOverlay.EnabledChanged += OnFooterInvalidated;
 
-            // Docking follows the order of adding: the first top panel sits at the very top, and
-            // the fill panel, added last, takes what is left.
-            Controls.AddRange(new Control[] { headerPanel2, headerPanel, progressPanel, footerPanel, contentPanel });
+            // Docking runs from the last control added to the first: the top panel added last sits at
+            // the very top, and the fill panel, added first, takes what is left.
+            Controls.AddRange(new Control[] { contentPanel, footerPanel, progressPanel, headerPanel, headerPanel2 });
             Shown += OnStartedAsync;
             FormClosing += OnFormClosing;
             DragEnter += (sender, e) => e.Effect = GetDroppedFile(e.Data) != null ? DragDropEffects.Copy : DragDropEffects.None;
@@ -80,8 +80,9 @@ namespace App
         #region Navigation
 
         /// <summary>
-        /// Sets the step, empties the content area and builds the step's page. The footer with
-        /// Back and the primary button shows only on steps that are not navigated by tabs.
+        /// Sets the step, empties the content area and builds the step's page. The titles and the
+        /// footer with Back and the primary button show only on steps that are not navigated by
+        /// tabs.
         /// </summary>
         private void ShowStep(Step step)
         {
@@ -102,7 +103,7 @@ namespace App
             LoadingOverlay.Visible = true;
             LoadingOverlay.Enabled = true;
             backButton.Visible = stepHistory.Count > 0;
-            footerPanel.Visible = !IsNavigable(step);
+            footerPanel.Visible = titleLabel.Visible = subtitleLabel.Visible = !IsNavigable(step);
             LayoutContent(this, EventArgs.Empty);
             switch (step)
             {
