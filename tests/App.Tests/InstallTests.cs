@@ -1,7 +1,8 @@
 /*
- * The install flow and the library: the catalogue loads at start and lists the stand-in maps for
- * the watch beside its storage, the hand-over installs the chosen map onto the stand-in watch and
- * refuses one larger than its room, and the catalogue's lookups.
+ * The install flow and the library: the catalogue loads at start, or when the library opens
+ * without it, and lists the stand-in maps for the watch beside its storage, the hand-over installs
+ * the chosen map onto the stand-in watch and refuses one larger than its room, and the
+ * catalogue's lookups.
  */
 using System;
 using System.Collections.Generic;
@@ -30,14 +31,26 @@ namespace App.Tests
                 h.Call("OnStepSelected", Step.Library);
                 var list = h.Get<RouteListBox>("mapView");
                 var storage = h.Get<MapControl>("downloadHelper");
-                Assert.Equal(new[] { "64 KB", "17.0 MB", "J" }, list.Items.Cast<RouteListBox.RouteItem>().Select(i => i.Badge));
-                Assert.Equal(new[] { "16.0 MB for a map", "Cameron Highlands · 64 KBJ", "Genting · 17.0 MB · too large" }, storage.StorageLines.Skip(2).Select(l => l.Text));
+                Assert.Equal(new[] { "64 KB", "576 KB", "J" }, list.Items.Cast<RouteListBox.RouteItem>().Select(i => i.Badge));
+                Assert.Equal(new[] { "511 KB for a map", "Cameron Highlands · 64 KBJ", "Genting · 576 KB · too large" }, storage.StorageLines.Skip(2).Select(l => l.Text));
                 list.SelectedIndex = 2;
                 Assert.Equal("peninsula", storage.SelectedKey);
                 Assert.Equal(new[] { "cameron", "genting" }, storage.HighlightedKeys);
                 Assert.Equal("Whole peninsulahDCameron HighlandshdGentinghE", h.Get<Label>("statusLabel").Text);
                 list.SelectedIndex = 0;
                 Assert.Equal("hCCameron Highlandsbz64 KBhc", h.Get<Label>("statusLabel").Text);
+            }
+        }
+
+        [Fact]
+        public void Library_opened_by_a_start_up_message_loads_the_catalogue_itself()
+        {
+            using (var h = new FormHarness())
+            {
+                h.Show(message: "HU");
+                Assert.Equal(Step.Library, h.Get<Step>("currentStep"));
+                Assert.True(FormHarness.Pump(() => h.Get<RouteListBox>("mapView").Items.Count == 3, 30));
+                Assert.Equal("3 maps", h.Get<Label>("statusLabel").Text);
             }
         }
 
@@ -79,7 +92,7 @@ namespace App.Tests
             using (new FormHarness(connectWatch: false))
             {
                 List<PackageManifest> places = RemoteDataService.LoadPlacesAsync().GetAwaiter().GetResult();
-                Assert.Null(RemoteDataService.FindLatestPlace("genting", "14Bj", 16 << 20));
+                Assert.Null(RemoteDataService.FindLatestPlace("genting", "14Bj", 512 << 10));
                 Assert.Equal("Genting", RemoteDataService.FindLatestPlace("genting", "14Bj", -1).Label);   // room unknown
                 Assert.Null(RemoteDataService.FindLatestPlace("cameron", null, -1));
                 Assert.Null(RemoteDataService.FindLatestPlace("peninsula", "14Bj", -1));

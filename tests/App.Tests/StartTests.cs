@@ -17,7 +17,7 @@ namespace App.Tests
             {
                 MainForm form = h.Show(ready: true);
                 // Rows read Title=Detail, then bz and the state; the titles are featureCodes' names.
-                string[] rows = { "Hw=BsbzOk", "Hx=" + h.UnitId + "bzOk", "HY=AYN P0L", "Hy=16.0 MBbD", "Hz=BkbzOk" };
+                string[] rows = { "Hw=BsbzOk", "Hx=" + h.UnitId + "bzOk", "HY=AYN P0L", "Hy=511 KBbDbdbzWarn", "Hz=BkbzOk" };
                 Assert.True(FormHarness.Pump(() => Array.TrueForAll(rows, form.GetStateSummary().Contains), 60), form.GetStateSummary());
                 string summary = form.GetStateSummary();
                 Assert.Contains("HZ=bNbzWarn", summary);   // no stored key: unlicensed

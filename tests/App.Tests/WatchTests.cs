@@ -49,7 +49,7 @@ namespace App.Tests
         public void Find_reads_the_device_files()
         {
             var w = Connected();
-            Assert.Equal(("watch", "84df4896496346efb8391f36e0ba86b4", "3925181441", "AYN P0L", "14", 16777216L),
+            Assert.Equal(("watch", "84df4896496346efb8391f36e0ba86b4", "3925181441", "AYN P0L", "14", 524288L),
                 (w.DeviceName, w.PartNumber, w.UnitId, w.Model, w.SizeMm, w.AppSpace));
             Assert.Null(Watch.LastProblem);
         }
