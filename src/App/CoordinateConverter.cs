@@ -496,12 +496,17 @@ namespace App
         private static ParseResult ParseDmsPair(string input)
         {
             // Runs on the raw input and requires exactly two matches: the first is read as
-            // latitude, the second as longitude. Unlike ParseDecimal, no range check follows.
+            // latitude, the second as longitude, range-checked as in ParseDecimal.
             MatchCollection matches = Regex.Matches(input, Strings.kF());
             if (matches.Count != 2) return null;
+            LatLon2 coordinate = new LatLon2(ParseDms(matches[0]), ParseDms(matches[1]));
+            if (Math.Abs(coordinate.Latitude) > 90 || Math.Abs(coordinate.Longitude) > 180) return new ParseResult
+            {
+                ErrorMessage = Strings.kE()
+            };
             return new ParseResult
             {
-                Coordinate = new LatLon2(ParseDms(matches[0]), ParseDms(matches[1])),
+                Coordinate = coordinate,
                 Description = Strings.kf()
             };
         }

@@ -432,9 +432,9 @@ namespace App
                         double slope = Math.Atan(Math.Sqrt(dx * dx + dy * dy) * 1.6);
                         double aspect = Math.Atan2(dy, -dx);
                         // Lambert lighting from a sun 45° above the horizon, at the azimuth set
-                        // above.
+                        // above; π/2 − azimuth turns that compass bearing into the angle of aspect.
                         double light = Math.Cos(zenith) * Math.Cos(slope) +
-                            Math.Sin(zenith) * Math.Sin(slope) * Math.Cos(azimuth - (Math.PI / 2) - aspect);
+                            Math.Sin(zenith) * Math.Sin(slope) * Math.Cos((Math.PI / 2) - azimuth - aspect);
                         light = Math.Max(0, Math.Min(1, light));
                         // Light up to 0.35 maps to 0, and the rest is stretched to the range 0..1.
                         double shadeLevel = Math.Max(0, Math.Min(1, (light - 0.35) / 0.65));

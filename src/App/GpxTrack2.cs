@@ -366,10 +366,11 @@ namespace App
         private static double? ParseElevation(XElement element)
         {
             XElement elevation = element.Elements().FirstOrDefault(c => c.Name.LocalName == "elev");
-            // No elev child means the sample has no elevation, so it is skipped in the ascent and
-            // descent pass.
+            // No elev child, or one without a number, means the sample has no elevation, so it is
+            // skipped in the ascent and descent pass.
             if (elevation == null) return null;
-            return ParseDouble(elevation.Value);
+            double value = ParseDouble(elevation.Value);
+            return double.IsNaN(value) ? (double?)null : value;
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace App
                 // those characters, e.g. "Hill: 3/4" becomes "Hill 34"; a name made only of such
                 // characters leaves an empty string, so the Dm text is used instead.
                 string text4 = string.Concat(text3.Split(Path.GetInvalidFileNameChars())).Trim();
-                string text5 = Path.Combine(CacheFolder, ((text4.Length > 0) ? text4 : Localization.Strings.Dm()) + Localization.Strings.DN());
+                string text5 = Path.Combine(Path.GetDirectoryName(text), ((text4.Length > 0) ? text4 : Localization.Strings.Dm()) + Localization.Strings.DN());
                 // The move is skipped when the target is the current file (compared ignoring case)
                 // or another file already has that name, so the file keeps its old name and
                 // nothing is overwritten.
@@ -504,7 +504,8 @@ namespace App
         /// <summary>
         /// Replaces pointsOfInterest with the stored list for the current unit id. The list is
         /// reset first, so it stays empty when there is no id, no file, a null result or any read
-        /// or parse error, which the empty catch ignores.
+        /// or parse error; an unreadable file is first copied aside, so the next save loses none of
+        /// its points.
         /// </summary>
         private void LoadPoints()
         {
@@ -520,6 +521,7 @@ namespace App
             }
             catch
             {
+                File.Copy(GetDataFilePath(unitId), GetDataFilePath(unitId) + ".bak", true);
             }
         }
 

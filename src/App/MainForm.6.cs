@@ -195,6 +195,7 @@ namespace App
 			Directory.CreateDirectory(copier.LogFile);
 			string result = null;
 			footerHeading = Strings.nM();
+			footerText = null;
 			try
 			{
 				result = await TaskHelpers.Run(new Func<string>(copier.ReadLog));
@@ -216,7 +217,7 @@ namespace App
 				{
 				}
 			}
-			else if (footerText.Length == 0)
+			else if (footerText == null)
 			{
 				footerText = Strings.nO();
 			}

@@ -10,7 +10,7 @@ namespace App
     public sealed class ParseResult
     {
         public string ErrorMessage;
-        public bool HasError() => this.ErrorMessage == null;
+        public bool HasError() => this.ErrorMessage != null;
 
         /// <summary>解析得到的 WGS-84 经纬度</summary>
         public LatLon2 Coordinate;

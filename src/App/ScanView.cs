@@ -339,8 +339,8 @@ namespace App
 		}
 
 		/// <summary>
-		/// Releases the timer and the cached per-instance bitmaps. The static images are shared and
-		/// are left alone.
+		/// Releases the timer, the cached per-instance bitmaps and the fonts made for this view. The
+		/// static images are shared and are left alone.
 		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
@@ -350,6 +350,10 @@ namespace App
 				this.animationTimer.Dispose();
 				this.introBackground?.Dispose();
 				this.scanBackground?.Dispose();
+				foreach (Font font in new[] { brandFont, taglineFont, sectionFont, introFont, headlineFont, blurbFont, monoFont, chipFont, featureTitleFont, smallFont, rowTitleFont, rowDetailFont, noteFont, tickerFont, tickerLabelFont, dialFont, HintLabel.Font, PrimaryButton.Font, SecondaryButton.Font, TertiaryButton.Font, FaultButton.Font })
+				{
+					font.Dispose();
+				}
 			}
 			base.Dispose(disposing);
 		}
@@ -850,9 +854,9 @@ namespace App
 			// For example, with a 600 px cycle, at 20 000 ms the offset is 800 % 600 = 200. The
 			// Max guard avoids a modulo by zero.
 			int offset = (int)(ms / 1000.0 * 40.0) % Math.Max(1, cycle);
-			// Up to three copies are laid end to end, so the wrap point never leaves a gap when
-			// the cycle is shorter than the visible width.
-			for (int i = 0; i < 3; i++)
+			// Copies are laid end to end until the band is full, so the wrap point never leaves a
+			// gap when the cycle is shorter than the visible width.
+			for (int i = 0; ; i++)
 			{
 				int x = scroll.X - offset + i * cycle;
 				if (x > scroll.Right)

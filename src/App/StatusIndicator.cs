@@ -120,9 +120,10 @@ namespace App
                     break;
             }
             // The title uses Fonts.Subheading while Running and a 15-point regular font in every
-            // other state.
+            // other state, made for this paint and released after it.
             var font = (state == TaskState.Running) ? Fonts.Subheading : UiTheme.CreateFontFromFamily(15f, false, FontStyle.Regular);
             TextRenderer.DrawText(graphics, Text, font, new Rectangle(44, 6, Width - 50, 24), (state == TaskState.Pending) ? UiTheme.TextSecondary : UiTheme.TextPrimary, TextFormatFlags.Default);
+            if (font != Fonts.Subheading) font.Dispose();
             // The detail is red only for Failed, and EndEllipsis keeps it on its 20-pixel line.
             TextRenderer.DrawText(graphics, detail, Fonts.Small, new Rectangle(44, 30, Width - 50, 20), (state == TaskState.Failed) ? UiTheme.AccentRed : UiTheme.TextSecondary, TextFormatFlags.EndEllipsis);
         }

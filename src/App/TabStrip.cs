@@ -81,6 +81,17 @@ namespace App
             BackColor = Palette.Surface;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                labelFont.Dispose();
+                stepLabelFont.Dispose();
+                stepNumberFont.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         private int IndexAt(Point point)
         {
             for (int i = 0; i < tabBounds.Count; i++)

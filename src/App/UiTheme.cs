@@ -485,13 +485,13 @@ namespace App
 
         /// <summary>
         /// Finds how many pixel columns of blank space sit before the ink of the first
-        /// non-whitespace character, so callers can align text flush to an edge. Null or empty
-        /// input measures a fixed localized glyph. The lock is held only around cache reads and
+        /// non-whitespace character, so callers can align text flush to an edge. Null, empty or
+        /// blank input measures a fixed localized glyph. The lock is held only around cache reads and
         /// writes, so rendering happens outside it.
         /// </summary>
         public static int MeasureLeftBearing(string value, Font font, bool noPadding = false)
         {
-            string text = (string.IsNullOrEmpty(value) ? Localization.Strings.Jv() : value.TrimStart().Substring(0, 1));
+            string text = (string.IsNullOrWhiteSpace(value) ? Localization.Strings.Jv() : value.TrimStart().Substring(0, 1));
             string key = text + Localization.Strings.dT() + font.Name + Localization.Strings.dT() + font.Size + Localization.Strings.dT() + font.Unit + Localization.Strings.dT() + noPadding;
             Dictionary<string, int> obj = leftBearingCache;
             lock (obj)
@@ -657,14 +657,13 @@ namespace App
         }
 
         /// <summary>
-        /// Returns null when no resource has that name.
+        /// Returns null when no resource has that name. The stream stays open, as the image reads
+        /// from it for as long as it lives.
         /// </summary>
         public static Image LoadImageResource(string resourceName)
         {
-            using (System.IO.Stream stream = typeof(UiTheme).Assembly.GetManifestResourceStream(resourceName))
-            {
-                return (stream != null) ? Image.FromStream(stream) : null;
-            }
+            System.IO.Stream stream = typeof(UiTheme).Assembly.GetManifestResourceStream(resourceName);
+            return (stream != null) ? Image.FromStream(stream) : null;
         }
 
         /// <summary>

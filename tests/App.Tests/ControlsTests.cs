@@ -49,6 +49,12 @@ namespace App.Tests
     }
 
     [Fact]
+    public void BlankTextMeasuresTheFallbackGlyph()
+    {
+      Assert.Equal(UiTheme.MeasureLeftBearing(null, Fonts.Small, true), UiTheme.MeasureLeftBearing("  ", Fonts.Small, true));
+    }
+
+    [Fact]
     public void LibraryListSkipsHeadersAndDrawsPackages()
     {
       var list = new ItemList { Size = new Size(400, 300) };

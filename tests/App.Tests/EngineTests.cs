@@ -115,6 +115,10 @@ namespace App.Tests
       int[] pixels = await ElevationService.RenderTileAsync(13, Tile, Tile, true, true, mil);
       Assert.Equal(unchecked((int)mil.Background), pixels[5 * 256 + 5]);
       Assert.NotEqual(pixels[5 * 256 + 5], pixels[128 * 256 + 140]);
+      // The sun stands in the north-west: the cone's north-west face is lighter than its south-east one.
+      int[] shaded = await ElevationService.RenderTileAsync(13, Tile, Tile, true, false, mil);
+      Func<int, int, int> light = (x, y) => { Color c = Color.FromArgb(shaded[y * 256 + x]); return c.R + c.G + c.B; };
+      Assert.True(light(116, 116) > light(140, 140) + 30, light(116, 116) + " " + light(140, 140));
       // A raster layer's terrain leaves flat ground transparent.
       int[] overlay = await ElevationService.RenderTileAsync(13, Tile, Tile, true, true, ElevationService.BaseLayers[(int)PathRangerInstaller.Field.BaseLayer.Sat]);
       Assert.Equal(0, overlay[5 * 256 + 5]);

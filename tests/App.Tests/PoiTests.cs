@@ -39,12 +39,14 @@ namespace App.Tests
                 string settings = (string)typeof(ProtectedSettings).GetField("SettingsPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
                 string unit = "CL=" + h.UnitId, file = Path.Combine(h.Get<string>("AppDataFolder"), "dj" + h.UnitId + "dK");
                 Directory.CreateDirectory(Path.GetDirectoryName(settings));
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.AppendAllLines(settings, new[] { unit });
                 try
                 {
-                    File.WriteAllText(file, "[{not json");   // read as no points, replaced at the next save
+                    File.WriteAllText(file, "[{not json");   // read as no points and kept aside before the next save
                     RouteListBox list = OpenPage(h);
                     Assert.True(FormHarness.Pump(() => list.Items.Count == 3), h.Get<System.Windows.Forms.Label>("statusLabel").Text);
+                    Assert.Equal("[{not json", File.ReadAllText(file + ".bak"));
                     Assert.Equal(new[] { "Camp", "Spring", "Summit cairn" }, Titles(list));   // newest first
                     Assert.All(list.Items.Cast<RouteListBox.RouteItem>(), i => Assert.Equal("On watch", i.Badge));
                     var map = h.Get<MapUi.MapControl>("mapHost").Engine;
@@ -77,6 +79,7 @@ namespace App.Tests
                 {
                     File.WriteAllLines(settings, File.ReadAllLines(settings).Where(l => l != unit));
                     File.Delete(file);
+                    File.Delete(file + ".bak");
                 }
             }
         }

@@ -120,10 +120,11 @@ namespace App.Images
         // last known geometry
         private float _w = 600, _h = 400;
         /// <summary>
-        /// Milliseconds from Environment.TickCount. It drives the beacon pulse and the banner
-        /// blink, which advance only when Draw is called again.
+        /// Milliseconds from Environment.TickCount, read as unsigned so that it stays positive
+        /// after 24.9 days of uptime. It drives the beacon pulse and the banner blink, which
+        /// advance only when Draw is called again.
         /// </summary>
-        private long Clock => Environment.TickCount;
+        private long Clock => (uint)Environment.TickCount;
 
         /// <summary>
         /// Colors are packed 32-bit values with alpha in the top byte, as the beacon ring shows by
@@ -923,7 +924,7 @@ namespace App.Images
         /// expanded banner. These only animate while the host keeps calling Draw.
         /// </summary>
         public bool HasMarkers()
-            => Markers.Any(m => m.Kind == MarkerKind.Beacon || m.Kind == MarkerKind.BeaconSos) || Banner != null && Banner.IsExpanded;
+            => Markers.Concat(Groups.Where(group => group.IsEnabled).SelectMany(group => group.Markers)).Any(m => m.Kind == MarkerKind.Beacon || m.Kind == MarkerKind.BeaconSos) || Banner != null && Banner.IsExpanded;
 
         /// <summary>
         /// Markers more than 80 pixels beyond the sides or 40 pixels beyond the top or bottom are
