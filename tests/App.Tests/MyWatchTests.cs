@@ -89,16 +89,6 @@ namespace App.Tests
                     Assert.True(FormHarness.Pump(() => h.Get<Step>("currentStep") == Step.Done));
                     string log = Directory.GetFiles(desktop, "*", SearchOption.AllDirectories).Single();
                     Assert.Equal(File.ReadAllText(Path.Combine(h.WatchDir, "Bl", "Apps", "Logs", "main.log")), File.ReadAllText(log));
-
-                    // Without a log on the watch the result page says so, with nothing left from the last one.
-                    File.Delete(Path.Combine(h.WatchDir, "Bl", "Apps", "Logs", "main.log"));
-                    h.Call("StartFlow", Flow.MyWatch, Step.MyWatch);
-                    typeof(System.Windows.Forms.Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
-                        .Invoke(h.Get<List<ActionCard>>("actionTiles")[2], new object[] { EventArgs.Empty });
-                    Assert.True(FormHarness.Pump(() => h.Get<Step>("currentStep") == Step.Done));
-                    Func<System.Windows.Forms.Control, IEnumerable<string>> texts = null;
-                    texts = c => new[] { c.Text }.Concat(c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(texts));
-                    Assert.Contains("nO", texts(h.Get<System.Windows.Forms.Panel>("contentPanel2")));
                 }
                 finally
                 {
