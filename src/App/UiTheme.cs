@@ -486,8 +486,8 @@ namespace App
         /// <summary>
         /// Finds how many pixel columns of blank space sit before the ink of the first
         /// non-whitespace character, so callers can align text flush to an edge. Null, empty or
-        /// blank input measures a fixed localized glyph. The lock is held only around cache reads and
-        /// writes, so rendering happens outside it.
+        /// blank input measures a fixed localized glyph. The lock is held only around cache reads
+        /// and writes, so rendering happens outside it.
         /// </summary>
         public static int MeasureLeftBearing(string value, Font font, bool noPadding = false)
         {
