@@ -225,7 +225,7 @@ namespace App
         /// </summary>
         private async void RunBootSequenceAsync()
         {
-            while (context != null && !context.IsDisposed && !isClosing)
+            while (scanView != null && !scanView.IsDisposed && !isClosing)
             {
                 UpdateBootState();
                 await Task.Delay(500);
@@ -268,7 +268,7 @@ namespace App
             string version = await TaskHelpers.Run(current.ReadAppVersion);
             cachedUnitId = current.UnitId;
             cachedVersion = version;
-            if (context != null)
+            if (scanView != null)
                 UpdateBootState();
         }
 

@@ -94,12 +94,12 @@ namespace App
         /// </summary>
         private async void RunFinishAsync()
         {
-            if (context?.CurrentMode != ScanView.Mode.Buy || watch?.UnitId == null)
+            if (scanView?.CurrentMode != ScanView.Mode.Buy || watch?.UnitId == null)
                 return;
-            string code = context.Meter.GetCode();
-            if (code.Length < context.Meter.CodeLength)
+            string code = scanView.Meter.GetCode();
+            if (code.Length < scanView.Meter.CodeLength)
             {
-                ShowHint(string.Format("Enter all {0} characters of the code.", context.Meter.CodeLength), UiTheme.AccentYellow);
+                ShowHint(string.Format("Enter all {0} characters of the code.", scanView.Meter.CodeLength), UiTheme.AccentYellow);
                 return;
             }
             licenceState = BootLic.Checking;
@@ -114,11 +114,11 @@ namespace App
         /// </summary>
         private void ShowHint(string text, Color color)
         {
-            if (context == null)
+            if (scanView == null)
                 return;
-            context.HintLabel.Text = text;
-            context.HintLabel.ForeColor = color;
-            context.UpdateState();
+            scanView.HintLabel.Text = text;
+            scanView.HintLabel.ForeColor = color;
+            scanView.UpdateState();
         }
 
         /// <summary>

@@ -258,7 +258,7 @@ namespace App
 						{
 							RefreshConnectStatus();
 						}
-						if (context != null)
+						if (scanView != null)
 						{
 							UpdateBootState();
 						}
@@ -316,7 +316,7 @@ namespace App
 						UpdateStatusBar();
 						hostCard.Invalidate();
 					}
-					if (context != null)
+					if (scanView != null)
 					{
 						UpdateBootState();
 					}
@@ -351,7 +351,7 @@ namespace App
 					{
 						ShowStep(Step.Welcome);
 					}
-					if (context != null)
+					if (scanView != null)
 					{
 						UpdateBootState();
 					}

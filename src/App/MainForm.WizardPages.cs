@@ -522,7 +522,7 @@ namespace App
         /// </summary>
         private void OpenPurchasePage()
         {
-            if (context?.CurrentMode == ScanView.Mode.Buy)
+            if (scanView?.CurrentMode == ScanView.Mode.Buy)
             {
                 if (watch?.UnitId != null)
                 {

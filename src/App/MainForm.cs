@@ -32,7 +32,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// The scan view currently on screen. It is null once SwitchMode has handed over to the wizard,
     /// and most methods check for null before touching it.
     /// </summary>
-    private ScanView context;
+    private ScanView scanView;
     /// <summary>
     /// Restarted by every device-change message, so a burst of messages gives a single tick once
     /// the interval has passed after the last one.
@@ -229,12 +229,12 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// <summary>
     /// Forwards every message to the base form first, so normal window handling is never skipped.
     /// </summary>
-    protected override void WndProc(ref Message ba)
+    protected override void WndProc(ref Message m)
     {
-        base.WndProc(ref ba);
+        base.WndProc(ref m);
         // Only the Windows device-change notification (WM_DEVICECHANGE) restarts the heartbeat;
         // Stop followed by Start resets the countdown rather than adding a second tick.
-        if (ba.Msg != 0x0219) return;
+        if (m.Msg != 0x0219) return;
         heartbeatTimer.Stop();
         heartbeatTimer.Start();
     }
@@ -247,7 +247,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     {
         heartbeatTimer.Stop();
         RefreshStatusAsync();
-        if (context != null) StartLicenceCheck();
+        if (scanView != null) StartLicenceCheck();
     }
 
     /// <summary>
@@ -257,17 +257,17 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// </summary>
     private void BuildInstallerView()
     {
-        context = new ScanView(featureCodes, ProtectedSettings.GetValue(Localization.Strings.BI()) == Localization.Strings.Bi());
+        scanView = new ScanView(featureCodes, ProtectedSettings.GetValue(Localization.Strings.BI()) == Localization.Strings.Bi());
         ProtectedSettings.SetValue(Localization.Strings.BI(), Localization.Strings.Bi());
-        DockToClient(context);
-        context.Finished += ResetView2;
-        context.Clicked += OpenPurchasePage;
-        context.SecondaryButton.Click += OnLoadClicked;
-        context.TertiaryButton.Click += OnRetryClicked;
-        context.FaultButton.Click += OnNextClickedAsync;
-        context.PrimaryButton.Click += OnBackClickedAsync;
-        context.Meter.Submitted += RunFinishAsync;
-        context.Meter.TextChanged += MapLookup;
+        DockToClient(scanView);
+        scanView.Finished += ResetView2;
+        scanView.Clicked += OpenPurchasePage;
+        scanView.SecondaryButton.Click += OnLoadClicked;
+        scanView.TertiaryButton.Click += OnRetryClicked;
+        scanView.FaultButton.Click += OnNextClickedAsync;
+        scanView.PrimaryButton.Click += OnBackClickedAsync;
+        scanView.Meter.Submitted += RunFinishAsync;
+        scanView.Meter.TextChanged += MapLookup;
         // The delegate is created once and cached in DelegateCache, so later calls reuse the same
         // instance; its result is handled on the continuation.
         Task.Run(DelegateCache.OjProviderA ??= DelegateCache.Holder.Core).ContinueWith(ShowPreviewResult);
@@ -282,12 +282,12 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// Fills the whole client area and anchors to all four edges, so the control keeps the form's
     /// size on resize; BringToFront places it above any earlier view.
     /// </summary>
-    private void DockToClient(global::System.Windows.Forms.Control ba)
+    private void DockToClient(global::System.Windows.Forms.Control control)
     {
-        ba.SetBounds(0, 0, ClientSize.Width, ClientSize.Height);
-        ba.Anchor = global::System.Windows.Forms.AnchorStyles.Top | global::System.Windows.Forms.AnchorStyles.Bottom | global::System.Windows.Forms.AnchorStyles.Left | global::System.Windows.Forms.AnchorStyles.Right;
-        Controls.Add(ba);
-        ba.BringToFront();
+        control.SetBounds(0, 0, ClientSize.Width, ClientSize.Height);
+        control.Anchor = global::System.Windows.Forms.AnchorStyles.Top | global::System.Windows.Forms.AnchorStyles.Bottom | global::System.Windows.Forms.AnchorStyles.Left | global::System.Windows.Forms.AnchorStyles.Right;
+        Controls.Add(control);
+        control.BringToFront();
     }
 
     /// <summary>
@@ -296,60 +296,60 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// size followed by either of two suffixes, compared case-insensitively. This keeps the size
     /// from showing twice.
     /// </summary>
-    private static string DescribeDevice(PathRangerInstaller.Watch ba)
+    private static string DescribeDevice(PathRangerInstaller.Watch device)
     {
-        string bd = ba.Info?.DisplayName ?? ba.Model ?? ba.DeviceName ?? Localization.Strings.BJ();
-        if (ba.SizeMm != null && bd.IndexOf(ba.SizeMm + Localization.Strings.Bj(), global::System.StringComparison.OrdinalIgnoreCase) < 0
-            && bd.IndexOf(ba.SizeMm + Localization.Strings.BK(), global::System.StringComparison.OrdinalIgnoreCase) < 0)
-            bd += Localization.Strings.g() + ba.SizeMm + Localization.Strings.Bj();
-        return bd;
+        string name = device.Info?.DisplayName ?? device.Model ?? device.DeviceName ?? Localization.Strings.BJ();
+        if (device.SizeMm != null && name.IndexOf(device.SizeMm + Localization.Strings.Bj(), global::System.StringComparison.OrdinalIgnoreCase) < 0
+            && name.IndexOf(device.SizeMm + Localization.Strings.BK(), global::System.StringComparison.OrdinalIgnoreCase) < 0)
+            name += Localization.Strings.g() + device.SizeMm + Localization.Strings.Bj();
+        return name;
     }
 
     private void StartLicenceCheck()
     {
         // The started flag is set before the task is queued, so a second call made while the first
         // task is still running does nothing.
-        if (licenceCheckStarted || context == null) return;
+        if (licenceCheckStarted || scanView == null) return;
         licenceCheckStarted = true;
         Task.Run(DelegateCache.OjProviderB ??= DelegateCache.Holder.GetSecondaryOj).ContinueWith(ShowInstallResult);
     }
 
     /// <summary>
     /// Rows are indexed by the BootLine enum's integer value, so the enum order must match the
-    /// order of context.Rows.
+    /// order of scanView.Rows.
     /// </summary>
-    private void SetBootLine(BootLine ba, ScanView.Mark bb, string bc)
+    private void SetBootLine(BootLine line, ScanView.Mark mark, string detail)
     {
-        ScanView.Row bd = context.Rows[(int)ba];
+        ScanView.Row row = scanView.Rows[(int)line];
         // Returning early when nothing changed keeps StartedAt at the time of the last real change
         // instead of resetting it on every pass.
-        if (bd.State == bb && bd.Detail == bc)
+        if (row.State == mark && row.Detail == detail)
             return;
-        bd.State = bb;
-        bd.Detail = bc;
-        bd.StartedAt = DateTime.UtcNow;
+        row.State = mark;
+        row.Detail = detail;
+        row.StartedAt = DateTime.UtcNow;
     }
 
     /// <summary>
     /// Caption writes are dropped once the view is gone, unlike SetStatus, which expects a live
     /// view.
     /// </summary>
-    private void SetCaption(string ba, Color bb)
+    private void SetCaption(string text, Color color)
     {
-        if (context == null)
+        if (scanView == null)
             return;
-        context.Note = ba;
-        context.NoteColor = bb;
+        scanView.Note = text;
+        scanView.NoteColor = color;
     }
 
-    private void SetStatus(string ba, Color bb, ScanView.Mode bc)
+    private void SetStatus(string headline, Color color, ScanView.Mode mode)
     {
-        context.Headline = ba;
-        context.HeadlineColor = bb;
+        scanView.Headline = headline;
+        scanView.HeadlineColor = color;
         // SetMode is called only when the mode actually changes, so one state kept over many
         // passes does not reapply its mode each time.
-        if (context.CurrentMode != bc)
-            context.SetMode(bc);
+        if (scanView.CurrentMode != mode)
+            scanView.SetMode(mode);
     }
 
     /// <summary>
@@ -358,14 +358,14 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// </summary>
     private void UpdateBootState()
     {
-        if (context == null || context.IsDisposed || isClosing)
+        if (scanView == null || scanView.IsDisposed || isClosing)
             return;
         offerRecovery = false;
         try { EvaluateBoot(); }
         finally
         {
-            if (context != null && !context.IsDisposed)
-                context.SetFault(offerRecovery);
+            if (scanView != null && !scanView.IsDisposed)
+                scanView.SetFault(offerRecovery);
         }
     }
 
@@ -376,35 +376,35 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// </summary>
     private void EvaluateBoot()
     {
-        PathRangerInstaller.Watch ba = watch;
-        SecurityProbe.ScanResult bb = currentStatus;
-        double bc = context.ElapsedSinceFinished;
-        DateTime bd = DateTime.UtcNow;
-        bool be = bb != null && bb.Found;
-        if (be || ba != null)
+        PathRangerInstaller.Watch device = watch;
+        SecurityProbe.ScanResult status = currentStatus;
+        double sinceFinished = scanView.ElapsedSinceFinished;
+        DateTime now = DateTime.UtcNow;
+        bool found = status != null && status.Found;
+        if (found || device != null)
         {
             // Each timestamp is set once when presence starts and cleared when presence ends, so
             // the elapsed values below measure continuous presence.
             if (firstDeviceSeenUtc == DateTime.MinValue)
-                firstDeviceSeenUtc = bd;
+                firstDeviceSeenUtc = now;
         }
         else
             firstDeviceSeenUtc = DateTime.MinValue;
 
-        if (ba != null)
+        if (device != null)
         {
             if (lastCheckTime == DateTime.MinValue)
-                lastCheckTime = bd;
+                lastCheckTime = now;
         }
         else
             lastCheckTime = DateTime.MinValue;
 
         // Seconds since a device first appeared, or 0 when none is present. Example: first seen at
         // 10:00:00 and now 10:00:07 gives 7.
-        double bf = firstDeviceSeenUtc == DateTime.MinValue ? 0 : (bd - firstDeviceSeenUtc).TotalSeconds;
+        double presentSeconds = firstDeviceSeenUtc == DateTime.MinValue ? 0 : (now - firstDeviceSeenUtc).TotalSeconds;
         // Other products the probe reported, minus the excluded names. An empty list means there
         // is no conflict to report.
-        List<string> bg = bb == null || excludedNames == null ? [] : bb.OtherProducts.Where(IsNotExcluded).ToList();
+        List<string> otherProducts = status == null || excludedNames == null ? [] : status.OtherProducts.Where(IsNotExcluded).ToList();
 
         SetBootLine(BootLine.Server, hasLicence.HasValue
             ? (hasLicence.GetValueOrDefault() ? ScanView.Mark.Ok : ScanView.Mark.Warn)
@@ -415,15 +415,15 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
 
         // No watch object yet: the later rows stay pending and only the USB and file rows show
         // progress.
-        if (ba == null)
+        if (device == null)
         {
-            context.IsFlagged = be;
-            context.IsFailed = false;
-            context.GaugeLabel = be ? (bb.DisplayName ?? Localization.Strings.Bl()).ToUpperInvariant() : Localization.Strings.J();
-            foreach (BootLine bq in new[] { BootLine.Unit, BootLine.Model,
+            scanView.IsFlagged = found;
+            scanView.IsFailed = false;
+            scanView.GaugeLabel = found ? (status.DisplayName ?? Localization.Strings.Bl()).ToUpperInvariant() : Localization.Strings.J();
+            foreach (BootLine line in new[] { BootLine.Unit, BootLine.Model,
                 BootLine.Space, BootLine.App, BootLine.Licence })
-                SetBootLine(bq, ScanView.Mark.Pending, Localization.Strings.J());
-            if (bb == null)
+                SetBootLine(line, ScanView.Mark.Pending, Localization.Strings.J());
+            if (status == null)
             {
                 SetBootLine(BootLine.Usb, ScanView.Mark.Busy, Localization.Strings.BM());
                 SetBootLine(BootLine.Files, ScanView.Mark.Pending, Localization.Strings.J());
@@ -434,7 +434,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
             // Grace period before a non-zero probe status counts as a fault: 6 seconds for status
             // 43 and 20 for any other. Example: status 43 seen for 4 seconds stays busy, but at 7
             // seconds it drops to the fault branch below.
-            if (be && bb.StatusCode != 0u && bf < (bb.StatusCode == 43u ? 6d : 20d))
+            if (found && status.StatusCode != 0u && presentSeconds < (status.StatusCode == 43u ? 6d : 20d))
             {
                 SetBootLine(BootLine.Usb, ScanView.Mark.Busy, Localization.Strings.BN());
                 SetBootLine(BootLine.Files, ScanView.Mark.Pending, Localization.Strings.J());
@@ -442,18 +442,18 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
                 SetStatus(Localization.Strings.BO(), UiTheme.AccentGreen, ScanView.Mode.Scan);
                 return;
             }
-            if (be && bb.StatusCode != 0u)
+            if (found && status.StatusCode != 0u)
             {
-                context.IsFailed = true;
-                SetBootLine(BootLine.Usb, ScanView.Mark.Bad, Localization.Strings.Bo() + bb.StatusCode.ToString());
+                scanView.IsFailed = true;
+                SetBootLine(BootLine.Usb, ScanView.Mark.Bad, Localization.Strings.Bo() + status.StatusCode.ToString());
                 SetBootLine(BootLine.Files, ScanView.Mark.Pending, Localization.Strings.J());
-                SetCaption(SecurityProbe.DescribeStatus(bb.StatusCode), UiTheme.AccentRed);
+                SetCaption(SecurityProbe.DescribeStatus(status.StatusCode), UiTheme.AccentRed);
                 SetStatus(Localization.Strings.BP(), UiTheme.AccentRed, ScanView.Mode.Fault);
                 return;
             }
             // Nothing was found, but other products are present, so the fault is reported at once
             // with no grace period.
-            if (!be && bg.Count > 0)
+            if (!found && otherProducts.Count > 0)
             {
                 SetBootLine(BootLine.Usb, ScanView.Mark.Bad, Localization.Strings.Bp());
                 SetBootLine(BootLine.Files, ScanView.Mark.Pending, Localization.Strings.J());
@@ -461,24 +461,24 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
                 SetStatus(Localization.Strings.Bq(), UiTheme.AccentRed, ScanView.Mode.Fault);
                 return;
             }
-            if (!be)
+            if (!found)
             {
                 SetBootLine(BootLine.Usb, ScanView.Mark.Busy, Localization.Strings.BD());
                 SetBootLine(BootLine.Files, ScanView.Mark.Pending, Localization.Strings.J());
                 // The caption grows more urgent with time since the view finished: under 12
                 // seconds a neutral text; from 12 to under 30 a yellow text; from 30 on a
                 // different yellow text. Example: 15 seconds gives the middle text.
-                SetCaption(bc < 12 ? Localization.Strings.BR() : (bc < 30 ? Localization.Strings.Br() : Localization.Strings.BS()),
-                    bc < 12 ? UiTheme.TextSecondary : UiTheme.AccentYellow);
+                SetCaption(sinceFinished < 12 ? Localization.Strings.BR() : (sinceFinished < 30 ? Localization.Strings.Br() : Localization.Strings.BS()),
+                    sinceFinished < 12 ? UiTheme.TextSecondary : UiTheme.AccentYellow);
                 SetStatus(Localization.Strings.af(), UiTheme.AccentGreen, ScanView.Mode.Scan);
-                context.UpdateState();
+                scanView.UpdateState();
                 return;
             }
             SetBootLine(BootLine.Usb, ScanView.Mark.Ok, Localization.Strings.Bs());
             // When other processes are present, the file stage waits 8 seconds before giving up
             // instead of 30.
-            bool bn = SecurityProbe.GetOtherProcesses().Length != 0;
-            if (bf < (bn ? 8d : 30d))
+            bool hasOtherProcesses = SecurityProbe.GetOtherProcesses().Length != 0;
+            if (presentSeconds < (hasOtherProcesses ? 8d : 30d))
             {
                 SetBootLine(BootLine.Files, ScanView.Mark.Busy, Localization.Strings.BT());
                 SetCaption(Localization.Strings.Bt(), UiTheme.TextSecondary);
@@ -488,14 +488,14 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
             // Past the grace period the file row becomes a warning. Only the other-process case
             // offers recovery. A disabled probe result and any other cause each get their own
             // text, the latter showing the watch's last problem when it has one.
-            context.IsFailed = true;
-            if (bn)
+            scanView.IsFailed = true;
+            if (hasOtherProcesses)
             {
                 SetBootLine(BootLine.Files, ScanView.Mark.Warn, Localization.Strings.BU());
                 SetCaption(Localization.Strings.Bu(), UiTheme.AccentYellow);
                 offerRecovery = true;
             }
-            else if (!bb.IsEnabled)
+            else if (!status.IsEnabled)
             {
                 SetBootLine(BootLine.Files, ScanView.Mark.Warn, Localization.Strings.BV());
                 SetCaption(Localization.Strings.Bv(), UiTheme.AccentYellow);
@@ -511,87 +511,87 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
 
         // From here on a watch object exists, so the USB and file rows are always ok, and the
         // gauge shows the device name in upper case.
-        context.IsFlagged = true;
-        context.IsFailed = false;
-        string bh = DescribeDevice(ba);
-        context.GaugeLabel = bh.ToUpperInvariant();
+        scanView.IsFlagged = true;
+        scanView.IsFailed = false;
+        string deviceName = DescribeDevice(device);
+        scanView.GaugeLabel = deviceName.ToUpperInvariant();
         SetBootLine(BootLine.Usb, ScanView.Mark.Ok, Localization.Strings.Bs());
-        SetBootLine(BootLine.Files, ScanView.Mark.Ok, ba.DeviceName?.Contains(Localization.Strings.Bx()) == true ? Localization.Strings.By() : Localization.Strings.BY());
+        SetBootLine(BootLine.Files, ScanView.Mark.Ok, device.DeviceName?.Contains(Localization.Strings.Bx()) == true ? Localization.Strings.By() : Localization.Strings.BY());
         // Seconds since the watch object appeared; it sets the grace periods for the unit, app and
         // licence rows.
-        double bi = (bd - lastCheckTime).TotalSeconds;
+        double watchSeconds = (now - lastCheckTime).TotalSeconds;
 
-        if (ba.UnitId == null || string.IsNullOrEmpty(ba.PartNumber))
+        if (device.UnitId == null || string.IsNullOrEmpty(device.PartNumber))
         {
             // Unit id or part number still missing: busy for the first 10 seconds, then a warning
             // with a fault-mode headline.
-            bool br = bi > 10;
-            SetBootLine(BootLine.Unit, br ? ScanView.Mark.Warn : ScanView.Mark.Busy, br ? Localization.Strings.Bz() : Localization.Strings.BZ());
+            bool overdue = watchSeconds > 10;
+            SetBootLine(BootLine.Unit, overdue ? ScanView.Mark.Warn : ScanView.Mark.Busy, overdue ? Localization.Strings.Bz() : Localization.Strings.BZ());
             SetBootLine(BootLine.Model, ScanView.Mark.Pending, Localization.Strings.J());
-            SetCaption(br ? Localization.Strings.ba() : Localization.Strings.bA(), br ? UiTheme.AccentYellow : UiTheme.TextSecondary);
-            context.IsFailed = br;
-            SetStatus(br ? Localization.Strings.BX() : Localization.Strings.bB(), br ? UiTheme.AccentYellow : UiTheme.AccentGreen, br ? ScanView.Mode.Fault : ScanView.Mode.Scan);
+            SetCaption(overdue ? Localization.Strings.ba() : Localization.Strings.bA(), overdue ? UiTheme.AccentYellow : UiTheme.TextSecondary);
+            scanView.IsFailed = overdue;
+            SetStatus(overdue ? Localization.Strings.BX() : Localization.Strings.bB(), overdue ? UiTheme.AccentYellow : UiTheme.AccentGreen, overdue ? ScanView.Mode.Fault : ScanView.Mode.Scan);
             return;
         }
 
-        SetBootLine(BootLine.Unit, ScanView.Mark.Ok, ba.UnitId);
+        SetBootLine(BootLine.Unit, ScanView.Mark.Ok, device.UnitId);
 
         // An unsupported model ends the pass. The space, app and licence rows stay pending, and
         // the caption joins the catalogue's two message parts.
-        if (!ba.Supported)
+        if (!device.Supported)
         {
-            var (bs, bt) = LandmarkCatalog.BuildStatusMessage(ba.Info, bh, ba.PartNumber);
-            SetBootLine(BootLine.Model, ScanView.Mark.Bad, bh.ToUpperInvariant());
-            foreach (BootLine bu in new[] { BootLine.Space, BootLine.App, BootLine.Licence })
-                SetBootLine(bu, ScanView.Mark.Pending, Localization.Strings.J());
-            context.IsFailed = true;
-            SetCaption(bs + Localization.Strings.bb() + bt, UiTheme.AccentRed);
+            var (unsupported, reason) = LandmarkCatalog.BuildStatusMessage(device.Info, deviceName, device.PartNumber);
+            SetBootLine(BootLine.Model, ScanView.Mark.Bad, deviceName.ToUpperInvariant());
+            foreach (BootLine line in new[] { BootLine.Space, BootLine.App, BootLine.Licence })
+                SetBootLine(line, ScanView.Mark.Pending, Localization.Strings.J());
+            scanView.IsFailed = true;
+            SetCaption(unsupported + Localization.Strings.bb() + reason, UiTheme.AccentRed);
             SetStatus(Localization.Strings.bC(), UiTheme.AccentRed, ScanView.Mode.Unsupported);
             return;
         }
 
-        SetBootLine(BootLine.Model, ba.Beta ? ScanView.Mark.Warn : ScanView.Mark.Ok,
-            (bh + (ba.Beta ? Localization.Strings.bc() : Localization.Strings.J())).ToUpperInvariant());
+        SetBootLine(BootLine.Model, device.Beta ? ScanView.Mark.Warn : ScanView.Mark.Ok,
+            (deviceName + (device.Beta ? Localization.Strings.bc() : Localization.Strings.J())).ToUpperInvariant());
 
-        long bj = ba.RoomForMap;
+        long room = device.RoomForMap;
         // True when this unit is the one a preview was built for; it lets the app and licence rows
         // skip their 6-second wait.
-        var bk = previewUnitId == ba.UnitId;
-        bool bl = PendingLoad != null && PendingLoad.Key == ba.UnitId;
+        var isPreviewUnit = previewUnitId == device.UnitId;
+        bool hasPendingLoad = PendingLoad != null && PendingLoad.Key == device.UnitId;
         // Negative RoomForMap means the free space is unknown and shows an info mark. Below 8 MiB
         // (8,388,608 bytes) shows a warning with an extra note, and anything else is ok. Example:
         // 5,000,000 bytes gives a warning.
-        SetBootLine(BootLine.Space, bj < 0 ? ScanView.Mark.Info : (bj < 8 * 1024 * 1024 ? ScanView.Mark.Warn : ScanView.Mark.Ok),
-            bj < 0 ? Localization.Strings.bE() : (FormatBytes(bj) + Localization.Strings.bD() + (bj < 8 * 1024 * 1024 ? Localization.Strings.bd() : Localization.Strings.J())));
+        SetBootLine(BootLine.Space, room < 0 ? ScanView.Mark.Info : (room < 8 * 1024 * 1024 ? ScanView.Mark.Warn : ScanView.Mark.Ok),
+            room < 0 ? Localization.Strings.bE() : (FormatBytes(room) + Localization.Strings.bD() + (room < 8 * 1024 * 1024 ? Localization.Strings.bd() : Localization.Strings.J())));
 
         // App row order: installed, then a pending selection for this unit, then busy for the
         // first 6 seconds, then an info mark.
-        if (ba.HasApp)
+        if (device.HasApp)
         {
-            string bv = GetLatestVersion();
-            SetBootLine(BootLine.App, ScanView.Mark.Ok, Localization.Strings.be() + (bv != null ? Localization.Strings.bF() + bv : Localization.Strings.J()));
+            string version = GetLatestVersion();
+            SetBootLine(BootLine.App, ScanView.Mark.Ok, Localization.Strings.be() + (version != null ? Localization.Strings.bF() + version : Localization.Strings.J()));
         }
-        else if (bl)
+        else if (hasPendingLoad)
             SetBootLine(BootLine.App, ScanView.Mark.Info, Localization.Strings.bf() + PendingLoad.Source.Source);
-        else if (!bk && bi < 6)
+        else if (!isPreviewUnit && watchSeconds < 6)
             SetBootLine(BootLine.App, ScanView.Mark.Busy, Localization.Strings.BL());
         else
             SetBootLine(BootLine.App, ScanView.Mark.Info, Localization.Strings.bG());
 
         // A different unit forgets the previous unit's licence state, so the stored key is read
         // again for the new unit.
-        if (lastUnitId != ba.UnitId) { lastUnitId = ba.UnitId; licenceState = BootLic.Unknown; }
+        if (lastUnitId != device.UnitId) { lastUnitId = device.UnitId; licenceState = BootLic.Unknown; }
         if (licenceState == BootLic.Unknown)
         {
-            string bw = ProtectedSettings.GetValue(Localization.Strings.bg() + ba.UnitId);
+            string storedKey = ProtectedSettings.GetValue(Localization.Strings.bg() + device.UnitId);
             // With no stored key the unit counts as unlicensed. Otherwise activation is started
             // without awaiting, and the row shows busy while the state is Checking.
-            if (string.IsNullOrEmpty(bw))
+            if (string.IsNullOrEmpty(storedKey))
                 licenceState = BootLic.None;
             else
             {
                 licenceState = BootLic.Checking;
-                ActivateLicenceAsync(ba.UnitId, ba.DeviceName, bw);
+                ActivateLicenceAsync(device.UnitId, device.DeviceName, storedKey);
             }
         }
 
@@ -607,64 +607,64 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
                 SetBootLine(BootLine.Licence, ScanView.Mark.Ok, GetCachedToken() != null ? Localization.Strings.bJ() : Localization.Strings.bi());
                 // While the app row could still be busy (not the preview unit and under 6
                 // seconds), the granted caption and mode wait for a later pass.
-                if (!bk && bi < 6)
+                if (!isPreviewUnit && watchSeconds < 6)
                     break;
-                SetCaption(ba.HasApp ? Localization.Strings.bl() + bh + Localization.Strings.bM() : ProtectedSettings.GetValue(Localization.Strings.bj() + ba.UnitId) != null ? Localization.Strings.bK() + bh + Localization.Strings.bL() : Localization.Strings.bK() + bh + Localization.Strings.bk(),
+                SetCaption(device.HasApp ? Localization.Strings.bl() + deviceName + Localization.Strings.bM() : ProtectedSettings.GetValue(Localization.Strings.bj() + device.UnitId) != null ? Localization.Strings.bK() + deviceName + Localization.Strings.bL() : Localization.Strings.bK() + deviceName + Localization.Strings.bk(),
                     UiTheme.AccentGreen);
                 SetStatus(Localization.Strings.bm(), UiTheme.AccentGreen, ScanView.Mode.Granted);
                 // The grant timer fires every 1.7 seconds, and the flag keeps later passes from
                 // creating more timers.
                 if (!grantTimerStarted)
                 {
-                    var bz = new ProLicenseCheck();
-                    bz.Owner = this;
+                    var grantCheck = new ProLicenseCheck();
+                    grantCheck.Owner = this;
                     grantTimerStarted = true;
-                    bz.Timer = new System.Windows.Forms.Timer { Interval = 1700 };
-                    bz.Timer.Tick += bz.OnTick;
-                    bz.Timer.Start();
+                    grantCheck.Timer = new System.Windows.Forms.Timer { Interval = 1700 };
+                    grantCheck.Timer.Tick += grantCheck.OnTick;
+                    grantCheck.Timer.Start();
                 }
                 break;
 
             default:
                 SetBootLine(BootLine.Licence, ScanView.Mark.Warn, Localization.Strings.bN());
-                bool bx = ProtectedSettings.GetValue(Localization.Strings.bn() + ba.UnitId) == Localization.Strings.Bi();
+                bool movedOn = ProtectedSettings.GetValue(Localization.Strings.bn() + device.UnitId) == Localization.Strings.Bi();
                 // Both branches switch to Buy mode, so later passes skip this block. The
                 // 4.5-second handler timer or the focus change therefore happens once per entry
                 // into Buy mode.
-                if (context.CurrentMode != ScanView.Mode.Buy && bx)
+                if (scanView.CurrentMode != ScanView.Mode.Buy && movedOn)
                 {
-                    var bz = new EmptyUnitHandler();
-                    bz.Owner = this;
+                    var handler = new EmptyUnitHandler();
+                    handler.Owner = this;
                     SetCaption(Localization.Strings.bO(), UiTheme.TextSecondary);
                     SetStatus(Localization.Strings.aZ(), UiTheme.AccentGreen, ScanView.Mode.Buy);
-                    bz.UnitId = ba.UnitId;
-                    bz.Timer = new System.Windows.Forms.Timer { Interval = 4500 };
-                    bz.Timer.Tick += bz.OnTick;
-                    bz.Timer.Start();
+                    handler.UnitId = device.UnitId;
+                    handler.Timer = new System.Windows.Forms.Timer { Interval = 4500 };
+                    handler.Timer.Tick += handler.OnTick;
+                    handler.Timer.Start();
                 }
-                else if (context.CurrentMode != ScanView.Mode.Buy)
+                else if (scanView.CurrentMode != ScanView.Mode.Buy)
                 {
-                    SetCaption(ba.HasApp ? Localization.Strings.bP() : Localization.Strings.bo(), UiTheme.AccentYellow);
+                    SetCaption(device.HasApp ? Localization.Strings.bP() : Localization.Strings.bo(), UiTheme.AccentYellow);
                     SetStatus(Localization.Strings.bp(), UiTheme.AccentYellow, ScanView.Mode.Buy);
-                    context.Meter.Focus();
+                    scanView.Meter.Focus();
                 }
                 break;
         }
     }
 
-    private void SwitchMode(string ba)
+    private void SwitchMode(string mode)
     {
-        if (context == null)
+        if (scanView == null)
             return;
         // The closing flag and boot timer stop first, so no evaluation runs against the view while
         // it is removed and disposed. The field is nulled before disposal so other handlers see no
         // view.
         isClosing = true;
         bootTimer?.Stop();
-        ScanView bb = context;
-        context = null;
-        Controls.Remove(bb);
-        bb.Dispose();
+        ScanView view = scanView;
+        scanView = null;
+        Controls.Remove(view);
+        view.Dispose();
         // The setting is written only when there is no unit label and it is not yet set, so an
         // existing value is never overwritten.
         if (string.IsNullOrEmpty(GetUnitLabel()) && ProtectedSettings.GetValue(Localization.Strings.bQ()) == null)
@@ -673,9 +673,9 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
         // The install path resets the wizard state, with Welcome at the bottom of the history so
         // that Back returns there. It also preselects the first map matching the key stored for
         // the current unit, when both the key and the list exist.
-        if (ba == Localization.Strings.bq())
+        if (mode == Localization.Strings.bq())
         {
-            var bc = new UnitMatcher();
+            var matcher = new UnitMatcher();
             stepHistory.Clear();
             stepHistory.Push(Step.Welcome);
             flow = Flow.Install;
@@ -687,9 +687,9 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
             installPath = null;
             selectedMap = null;
             isInstallDone = false;
-            bc.Key = watch?.UnitId != null ? ProtectedSettings.GetValue(Localization.Strings.bj() + watch.UnitId) : null;
-            if (!string.IsNullOrEmpty(bc.Key) && mapList != null)
-                selectedMap = mapList.FirstOrDefault(bc.Matches);
+            matcher.Key = watch?.UnitId != null ? ProtectedSettings.GetValue(Localization.Strings.bj() + watch.UnitId) : null;
+            if (!string.IsNullOrEmpty(matcher.Key) && mapList != null)
+                selectedMap = mapList.FirstOrDefault(matcher.Matches);
             ShowStep(Step.ChooseMap);
         }
         else
@@ -698,10 +698,10 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
 
     private string GetDeviceLabel()
     {
-        PathRangerInstaller.Watch ba = watch;
+        PathRangerInstaller.Watch device = watch;
         // With no watch the label is a fixed text; otherwise it is the device description,
         // followed by the unit id when one is known.
-        return ba == null ? Localization.Strings.bR() : (DescribeDevice(ba) + (ba.UnitId == null ? Localization.Strings.J() : Localization.Strings.br() + ba.UnitId));
+        return device == null ? Localization.Strings.bR() : (DescribeDevice(device) + (device.UnitId == null ? Localization.Strings.J() : Localization.Strings.br() + device.UnitId));
     }
 
     private string GetReportHeader()
@@ -711,33 +711,33 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
 
     private string BuildDiagnosticsText()
     {
-        StringBuilder ba = new();
-        ba.Append(Localization.Strings.bt());
-        if (context != null)
+        StringBuilder builder = new();
+        builder.Append(Localization.Strings.bt());
+        if (scanView != null)
         {
-            ba.Append(Localization.Strings.bU()).Append(context.Headline).Append('\n');
+            builder.Append(Localization.Strings.bU()).Append(scanView.Headline).Append('\n');
             // Only rows passing the cached predicate are listed, one line per row as title,
             // separator and detail.
-            foreach (ScanView.Row bc in context.Rows.Where(DelegateCache.OmPredicate ??= DelegateCache.Holder.IsAeaSet))
-                ba.Append(bc.Title).Append(Localization.Strings.bu()).Append(bc.Detail).Append('\n');
+            foreach (ScanView.Row row in scanView.Rows.Where(DelegateCache.OmPredicate ??= DelegateCache.Holder.IsAeaSet))
+                builder.Append(row.Title).Append(Localization.Strings.bu()).Append(row.Detail).Append('\n');
         }
-        ba.Append(Localization.Strings.bV()).Append(GetDeviceLabel()).Append('\n');
-        ba.Append(Localization.Strings.bv()).Append(WindowsInfo.GetDisplayName()).Append(Localization.Strings.bW()).Append(typeof(MainForm).Assembly.GetName().Version.ToString(3));
-        return ba.ToString();
+        builder.Append(Localization.Strings.bV()).Append(GetDeviceLabel()).Append('\n');
+        builder.Append(Localization.Strings.bv()).Append(WindowsInfo.GetDisplayName()).Append(Localization.Strings.bW()).Append(typeof(MainForm).Assembly.GetName().Version.ToString(3));
+        return builder.ToString();
     }
 
-    private void OpenUrl(string ba)
+    private void OpenUrl(string argument)
     {
         try
         {
             // The argument is percent-encoded before it is added to the fixed prefix, so
             // characters such as spaces or ampersands cannot break the resulting command; for
             // example "a b" becomes "a%20b".
-            Process.Start(Localization.Strings.bw() + global::System.Uri.EscapeDataString(ba));
+            Process.Start(Localization.Strings.bw() + global::System.Uri.EscapeDataString(argument));
         }
-        catch (Exception bb)
+        catch (Exception ex)
         {
-            MessageBox.Show(this, Localization.Strings.bX() + bb.Message + Localization.Strings.bx(), Localization.Strings.bY());
+            MessageBox.Show(this, Localization.Strings.bX() + ex.Message + Localization.Strings.bx(), Localization.Strings.bY());
         }
     }
 
@@ -745,17 +745,17 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     {
         // Without a scan view the summary gives the wizard's step, flow, unit id and app flag,
         // with a fixed placeholder when no unit id exists.
-        if (context == null)
+        if (scanView == null)
             return string.Format(Localization.Strings.by(), currentStep, flow, watch?.UnitId ?? Localization.Strings.n(), watch?.HasApp);
-        StringBuilder ba = new(string.Format(Localization.Strings.bZ(), context.Headline, context.CurrentMode));
+        StringBuilder builder = new(string.Format(Localization.Strings.bZ(), scanView.Headline, scanView.CurrentMode));
         // Each row is written as title=detail followed by its state. Pending rows print a
         // placeholder instead of their stale detail.
-        foreach (ScanView.Row bc in context.Rows)
-            ba.Append(bc.Title).Append('=').Append(bc.State == ScanView.Mark.Pending ? Localization.Strings.BA() : bc.Detail).Append(Localization.Strings.bz()).Append(bc.State).Append(Localization.Strings.CA());
+        foreach (ScanView.Row row in scanView.Rows)
+            builder.Append(row.Title).Append('=').Append(row.State == ScanView.Mark.Pending ? Localization.Strings.BA() : row.Detail).Append(Localization.Strings.bz()).Append(row.State).Append(Localization.Strings.CA());
         // The note is passed through a regex replacement before it is appended; a null note is
         // treated as a fixed default first.
-        ba.Append(Localization.Strings.Ca()).Append(Regex.Replace(context.Note ?? Localization.Strings.J(), Localization.Strings.CB(), Localization.Strings.g()));
-        return ba.ToString();
+        builder.Append(Localization.Strings.Ca()).Append(Regex.Replace(scanView.Note ?? Localization.Strings.J(), Localization.Strings.CB(), Localization.Strings.g()));
+        return builder.ToString();
     }
 
     /// <summary>
@@ -763,29 +763,29 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// licence is marked as known, and the excluded names are emptied. The branches then fill watch
     /// and currentStatus so EvaluateBoot reaches the chosen state.
     /// </summary>
-    private void ApplyMode(string ba)
+    private void ApplyMode(string mode)
     {
-        context = new ScanView(featureCodes, true);
-        DockToClient(context);
-        context.Finish();
+        scanView = new ScanView(featureCodes, true);
+        DockToClient(scanView);
+        scanView.Finish();
         hasLicence = true;
         excludedNames = [];
         // This mode rebuilds the view with the first-run flag false and returns without
         // evaluating.
-        if (ba == Localization.Strings.Cb())
+        if (mode == Localization.Strings.Cb())
         {
-            Controls.Remove(context);
-            context.Dispose();
-            context = new ScanView(featureCodes, false);
-            DockToClient(context);
+            Controls.Remove(scanView);
+            scanView.Dispose();
+            scanView = new ScanView(featureCodes, false);
+            DockToClient(scanView);
             return;
         }
-        else if (ba == Localization.Strings.CC())
+        else if (mode == Localization.Strings.CC())
         {
             watch = null;
             currentStatus = new SecurityProbe.ScanResult { Scanned = true };
         }
-        else if (ba == Localization.Strings.Cc())
+        else if (mode == Localization.Strings.Cc())
         {
             watch = null;
             currentStatus = new SecurityProbe.ScanResult { Scanned = true, Found = true, StatusCode = 43u, DisplayName = Localization.Strings.CD() };
@@ -802,8 +802,8 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
             lastCheckTime = DateTime.UtcNow.AddSeconds(-30);
             previewUnitId = watch.UnitId;
             lastUnitId = watch.UnitId;
-            licenceState = ba == Localization.Strings.Cd() ? BootLic.Pro : BootLic.None;
-            if (ba == Localization.Strings.Cd())
+            licenceState = mode == Localization.Strings.Cd() ? BootLic.Pro : BootLic.None;
+            if (mode == Localization.Strings.Cd())
             {
                 // The granted preview stores a token and sets grantTimerStarted, so EvaluateBoot
                 // shows the granted state without starting a real grant timer.
@@ -819,39 +819,39 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
         UpdateBootState();
         // One preview also types a value into the meter and focuses it, after the evaluation has
         // set the mode.
-        if (ba == Localization.Strings.Cf())
+        if (mode == Localization.Strings.Cf())
         {
-            context.Meter.Text = Localization.Strings.CG();
-            context.Meter.Focus();
+            scanView.Meter.Text = Localization.Strings.CG();
+            scanView.Meter.Focus();
         }
     }
 
     /// <summary>
     /// Adds one layer group per theme colour entry to the target's engine. It skips the entry named
-    /// bb, and skips two particular names unless the watch is supported. The tap handler is
+    /// skippedName, and skips two particular names unless the watch is supported. The tap handler is
     /// registered only after all groups exist.
     /// </summary>
-    private void ShowProgramSteps(global::MapUi.MapControl ba, string bb)
+    private void ShowProgramSteps(global::MapUi.MapControl target, string skippedName)
     {
-        var bc = new ResultSelector();
-        bc.Owner = this;
-        bc.Target = ba;
-        global::App.Images.MapControl bd = bc.Target.Engine;
-        foreach ((string bg, string bh, uint bi) in ThemeColors)
-            if (bg != bb && (bg != Localization.Strings.Cg() && bg != Localization.Strings.CH() || IsWatchSupported()))
+        var selector = new ResultSelector();
+        selector.Owner = this;
+        selector.Target = target;
+        global::App.Images.MapControl engine = selector.Target.Engine;
+        foreach ((string name, string key, uint color) in ThemeColors)
+            if (name != skippedName && (name != Localization.Strings.Cg() && name != Localization.Strings.CH() || IsWatchSupported()))
             {
-                global::App.Images.MapLayer bj = bd.AddGroup(bg, bh, bi);
+                global::App.Images.MapLayer layer = engine.AddGroup(name, key, color);
                 // With a pending message, a group is enabled only when the message ends with a
                 // fixed suffix and the group is one of three named ones. Otherwise it keeps the
                 // default from AddGroup.
                 if (PendingMessage != null)
-                    bj.IsEnabled = PendingMessage.EndsWith(Localization.Strings.Ch()) && (bg == Localization.Strings.CI() || bg == Localization.Strings.Cg() || bg == Localization.Strings.Ci());
+                    layer.IsEnabled = PendingMessage.EndsWith(Localization.Strings.Ch()) && (name == Localization.Strings.CI() || name == Localization.Strings.Cg() || name == Localization.Strings.Ci());
                 // Routes are applied only to enabled groups, so disabled groups are added with no
                 // route drawn.
-                if (bj.IsEnabled)
-                    ApplyRoute(bc.Target, bj);
+                if (layer.IsEnabled)
+                    ApplyRoute(selector.Target, layer);
             }
 
-        bd.GroupTapped += bc.OnResult;
+        engine.GroupTapped += selector.OnResult;
     }
 }

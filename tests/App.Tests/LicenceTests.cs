@@ -12,7 +12,7 @@ namespace App.Tests
     {
         static ScanView BuyMode(FormHarness h, MainForm form)
         {
-            var view = h.Get<ScanView>("context");
+            var view = h.Get<ScanView>("scanView");
             view.Finish();
             Assert.True(FormHarness.Pump(() => view.CurrentMode == ScanView.Mode.Buy, 30), form.GetStateSummary());
             return view;
@@ -38,7 +38,7 @@ namespace App.Tests
                 Assert.Equal(ScanView.Mode.Buy, view.CurrentMode);
                 Assert.Equal(BootLic.None, h.Get<BootLic>("licenceState"));
                 h.Call("OpenPurchasePage");
-                Assert.Null(h.Get<ScanView>("context"));
+                Assert.Null(h.Get<ScanView>("scanView"));
                 Assert.Equal(Step.Welcome, h.Get<Step>("currentStep"));
             }
         }

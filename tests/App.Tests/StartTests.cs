@@ -43,7 +43,7 @@ namespace App.Tests
                 h.Show(ready: true);
                 h.Call("SwitchMode", new object[] { null });
                 Assert.Equal(Step.Welcome, h.Get<Step>("currentStep"));
-                Assert.Null(h.Get<ScanView>("context"));
+                Assert.Null(h.Get<ScanView>("scanView"));
                 foreach (Step step in Enum.GetValues(typeof(Step)))
                 {
                     h.Call("OnStepSelected", step);
