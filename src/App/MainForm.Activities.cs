@@ -34,7 +34,7 @@ namespace App
             return item.Badge == Localization.Strings.DZ();
         }
 
-        private LatLon2 MakeKPointAlt(ReadingRecord reading)
+        private LatLon2 ReadingPoint(ReadingRecord reading)
         {
             return new LatLon2(reading.Latitude, reading.Longitude);
         }

@@ -33,7 +33,7 @@ namespace App
             // to this form.
             var handlers = new BeaconHandlers();
             handlers.Editor = this;
-            LoadingOverlay.Visible = false;
+            primaryButton.Visible = false;
             // Demo mode takes the id from Strings.dm() and otherwise reads it from stored
             // settings. An id that fails the pattern check becomes null, so linking and polling
             // treat it as absent rather than using a malformed value.
@@ -52,7 +52,7 @@ namespace App
             // The four tiles share the width with three 12-pixel gaps. For example, a 1000-pixel
             // panel gives (1000 - 36) / 4 = 241 pixels per tile, placed at x = 0, 253, 506 and
             // 759.
-            var cardW = (contentPanel2.Width - 36) / 4;
+            var cardW = (pagePanel.Width - 36) / 4;
             tileStatus = new InfoCard { Kicker = Strings.ei() };
             tileDistance = new InfoCard { Kicker = Strings.eJ() };
             tileElevation = new InfoCard { Kicker = Strings.ej() };
@@ -66,28 +66,28 @@ namespace App
                 // Each tile shows placeholder text in the secondary colour until a response
                 // replaces it.
                 handlers.Options[i].SetContent(Strings.n(), Strings.J(), UiTheme.TextSecondary);
-                contentPanel2.Controls.Add(handlers.Options[i]);
+                pagePanel.Controls.Add(handlers.Options[i]);
             }
-            contentPanel2.Resize += handlers.OnBeaconResize;
+            pagePanel.Resize += handlers.OnBeaconResize;
 
             // The map and feed start 16 pixels below the 76-pixel tile row and stop 32 pixels
             // above the bottom. The map takes whatever width is left beside the 300-pixel feed
             // card and a 16-pixel gap.
             var pollAt = top + 76 + 16;
-            var mapH = contentPanel2.Height - pollAt - 32;
+            var mapH = pagePanel.Height - pollAt - 32;
             chartView = CreateInputBox(Strings.CJ());
-            chartView.SetBounds(0, pollAt, contentPanel2.Width - 300 - 16, mapH);
+            chartView.SetBounds(0, pollAt, pagePanel.Width - 300 - 16, mapH);
             chartView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             chartView.Engine.ViewMoved += handlers.ApplyPendingUpdate;
             // This fixed centre at zoom 13 stays in place until ApplyResponse moves the camera,
             // which it does only on the first run or while live.
             chartView.Engine.SetCenterZoom(new LatLon2(3.235, 101.887), 13);
-            contentPanel2.Controls.Add(chartView);
+            pagePanel.Controls.Add(chartView);
             ShowProgramSteps(chartView, Strings.CJ());
 
             // The feed card keeps a fixed 300-pixel width on the right edge and stretches
             // vertically together with the map.
-            var feedCard = CreatePanel(contentPanel2.Width - 300, pollAt, 300, mapH);
+            var feedCard = CreatePanel(pagePanel.Width - 300, pollAt, 300, mapH);
             feedCard.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
             var heading = new Label
             {
@@ -131,7 +131,7 @@ namespace App
             refreshTimer.Tick += handlers.PollBeaconAsync;
             refreshTimer.Start();
             // Fetches once immediately instead of waiting 15 seconds for the first tick.
-            RefreshAsync2();
+            RefreshFeedAsync();
         }
 
         private string BuildLink()
@@ -416,22 +416,22 @@ namespace App
             if (ProtectedSettings.GetValue(Strings.FL()) == Strings.Fl())
                 currentSection = Section.Tactical;
 
-            headerPanel2.Paint += new PaintEventHandler(this.OnBackdropPaint);
-            headerPanel2.Resize += this.OnTitleChanged;
+            brandPanel.Paint += new PaintEventHandler(this.OnBackdropPaint);
+            brandPanel.Resize += this.OnBrandResized;
             headerPanel.Dock = DockStyle.Top;
             headerPanel.Height = 58;
             headerPanel.BackColor = Palette.Ink;
             headerPanel.Paint += new PaintEventHandler(this.PaintHeader);
-            // The search box and next button are added to the header before its resize handler is
+            // The section bar and home button are added to the header before its resize handler is
             // attached, so LayoutHeader finds them.
-            headerPanel.Controls.AddRange(new Control[] { searchBox, nextButton });
+            headerPanel.Controls.AddRange(new Control[] { sectionBar, homeButton });
             headerPanel.Resize += this.LayoutHeader;
-            nextButton.Click += this.OnRefreshRequested;
-            searchBox.AddSelectedListener(this.ShowSection);
+            homeButton.Click += this.OnHomeClicked;
+            sectionBar.AddSelectedListener(this.ShowSection);
 
-            progressPanel.Dock = DockStyle.Top;
-            progressPanel.Height = 46;
-            progressPanel.AddSelectedListener(this.GoToStepIndex);
+            stepTabs.Dock = DockStyle.Top;
+            stepTabs.Height = 46;
+            stepTabs.AddSelectedListener(this.GoToStepIndex);
         }
 
         private string GetHeaderText()
@@ -507,20 +507,20 @@ namespace App
             // The tab strip appears only when the step is a manage step and the flow is Manage; a
             // manage step reached any other way shows no tabs.
             var managing = IsManageStep(currentStep) && flow == Flow.Manage;
-            searchBox.Visible = currentStep == Step.Welcome || currentStep == Step.Choose || managing;
-            searchBox.Inactive = !IsWatchSupported();
-            searchBox.SelectedIndex = currentSection == Section.Tactical ? 1 : 0;
-            searchBox.Invalidate();
-            nextButton.Visible = currentStep != Step.Welcome;
+            sectionBar.Visible = currentStep == Step.Welcome || currentStep == Step.Choose || managing;
+            sectionBar.Inactive = !IsWatchSupported();
+            sectionBar.SelectedIndex = currentSection == Section.Tactical ? 1 : 0;
+            sectionBar.Invalidate();
+            homeButton.Visible = currentStep != Step.Welcome;
             if (managing)
             {
                 steps = GetStepsForSection(currentSection);
-                progressPanel.Labels = steps.Select(StepTitle).ToArray();
+                stepTabs.Labels = steps.Select(StepTitle).ToArray();
                 // Array.IndexOf returns -1 when the current step is not in the section's list.
-                progressPanel.SelectedIndex = Array.IndexOf(steps, currentStep);
-                progressPanel.StepMode = false;
-                progressPanel.UnderlineColor = IsWatchSupported() && currentSection == Section.Tactical ? Palette.Amber : UiTheme.AccentCyan;
-                progressPanel.Visible = true;
+                stepTabs.SelectedIndex = Array.IndexOf(steps, currentStep);
+                stepTabs.StepMode = false;
+                stepTabs.UnderlineColor = IsWatchSupported() && currentSection == Section.Tactical ? Palette.Amber : UiTheme.AccentCyan;
+                stepTabs.Visible = true;
             }
             else if (flow != Flow.None && flow != Flow.MyWatch && currentStep != Step.Choose && currentStep != Step.Welcome)
             {
@@ -528,18 +528,18 @@ namespace App
                 // come from GetFlowItems and GetStepIndex, with a progress display instead of
                 // tabs.
                 steps = new Step[0];
-                progressPanel.Labels = GetFlowItems();
-                progressPanel.SelectedIndex = GetStepIndex();
-                progressPanel.StepMode = true;
-                progressPanel.Visible = true;
+                stepTabs.Labels = GetFlowItems();
+                stepTabs.SelectedIndex = GetStepIndex();
+                stepTabs.StepMode = true;
+                stepTabs.Visible = true;
             }
             else
             {
-                progressPanel.Visible = false;
+                stepTabs.Visible = false;
             }
-            progressPanel.Invalidate();
+            stepTabs.Invalidate();
             headerPanel.Invalidate();
-            headerPanel2.Invalidate();
+            brandPanel.Invalidate();
             Text = IsWatchSupported() ? Strings.FO() : Strings.Fn();
         }
 
@@ -568,7 +568,7 @@ namespace App
                 UiTheme.DrawSpacedText(state.Graphics, Strings.ak(), subtitleFont, UiTheme.TextSecondary, 95, logo.Bottom - 1 - subtitleOffset, 3f);
             }
             using (var pen = new Pen(Color.FromArgb(30, 162, 189, 168)))
-                state.Graphics.DrawLine(pen, 0, headerPanel2.Height - 1, headerPanel2.Width, headerPanel2.Height - 1);
+                state.Graphics.DrawLine(pen, 0, brandPanel.Height - 1, brandPanel.Width, brandPanel.Height - 1);
 
             var current = watch;
             string label;
@@ -588,7 +588,7 @@ namespace App
             // present and only when the id matches the pattern.
             if (current != null && id != null && Regex.IsMatch(id, Strings.Cl()))
                 label = label + Strings.cV() + id;
-            state.Phase = headerPanel2.Width - 36;
+            state.Phase = brandPanel.Width - 36;
 
             var fonts = default(FontHolder);
             // One font serves all the badges and is disposed in the finally block even if drawing

@@ -1,6 +1,6 @@
 /*
  * The live beacon screen's handlers: the toggle that turns the polling of the feed on and off, the
- * link menu and the timers that poll. RefreshAsync2 reads the unit's feed from the data host and
+ * link menu and the timers that poll. RefreshFeedAsync reads the unit's feed from the data host and
  * hands it to ApplyResponse; an answer that is not a JSON object, or none, reaches it as null.
  */
 using System;
@@ -38,7 +38,7 @@ namespace App
                 }
                 Editor.isFirstRun = true;
                 Editor.refreshTimer?.Start();
-                Editor.RefreshAsync2();
+                Editor.RefreshFeedAsync();
             }
 
             public IEnumerable<ContextMenus.MenuEntry> BuildItems()
@@ -63,7 +63,7 @@ namespace App
             /// </summary>
             public void OnBeaconResize(object sender, EventArgs e)
             {
-                int width = (Editor.contentPanel2.Width - 36) / 4;
+                int width = (Editor.pagePanel.Width - 36) / 4;
                 for (int i = 0; i < Options.Length; i++)
                     Options[i].SetBounds(i * (width + 12), Options[i].Top, width, Options[i].Height);
             }
@@ -74,16 +74,16 @@ namespace App
             /// </summary>
             public void ApplyPendingUpdate() => Editor.isFirstRun = false;
 
-            public void RefreshBeaconAsync(object sender, EventArgs e) => Editor.RefreshAsync2();
+            public void RefreshBeaconAsync(object sender, EventArgs e) => Editor.RefreshFeedAsync();
 
-            public void PollBeaconAsync(object sender, EventArgs e) => Editor.RefreshAsync2();
+            public void PollBeaconAsync(object sender, EventArgs e) => Editor.RefreshFeedAsync();
         }
 
         /// <summary>
         /// Reads the unit's feed and applies it while the beacon is on; the first answer recentres
         /// the map. An answer that cannot be drawn is reported on the status line.
         /// </summary>
-        private async void RefreshAsync2()
+        private async void RefreshFeedAsync()
         {
             if (deviceId == null || beaconArmed || !isBusy)
                 return;

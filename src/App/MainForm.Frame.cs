@@ -1,7 +1,7 @@
 /*
  * The wizard's frame: the constructor builds the header, tab strip, content and footer panels and
  * wires their handlers; ShowStep clears the content area and builds the page of a step, while
- * PushStep and GoBack2 keep the Back history. The layout helpers add the title row, the list and
+ * PushStep and GoBack keep the Back history. The layout helpers add the title row, the list and
  * map pair and the status line that the manage pages share. The boot part polls the probe and the
  * watch on timers, so the scan checklist and the pages follow what is connected.
  */
@@ -38,38 +38,38 @@ namespace App
             actionControls = new List<Control>();
             actionTiles = new List<ActionCard>();
             heartbeatTimer = new Timer { Interval = 1000 };
-            heartbeatTimer.Tick += OnSaveRequested;
+            heartbeatTimer.Tick += OnHeartbeatTick;
 
-            headerPanel2 = new Panel { Dock = DockStyle.Top, Height = 88, BackColor = Palette.Surface };
+            brandPanel = new Panel { Dock = DockStyle.Top, Height = 88, BackColor = Palette.Surface };
             headerPanel = new Panel();
-            searchBox = new SegmentBar { Items = new[] { Localization.Strings.FM(), Localization.Strings.Fm() } };
-            nextButton = new RoundButton { Text = "Home" };
-            progressPanel = new TabStrip();
+            sectionBar = new SegmentBar { Items = new[] { Localization.Strings.FM(), Localization.Strings.Fm() } };
+            homeButton = new RoundButton { Text = "Home" };
+            stepTabs = new TabStrip();
             WireEvents();
 
             contentPanel = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.DarkBack };
             titleLabel = new Label { AutoSize = false, Font = UiTheme.CreateTitleFont(26f), ForeColor = UiTheme.TextPrimary, Location = new Point(36, 22), Height = 44 };
             subtitleLabel = new Label { AutoSize = false, Font = global::App.Fonts.Body, ForeColor = UiTheme.TextSecondary, Location = new Point(36, 68), Height = 28 };
-            contentPanel2 = new Panel { BackColor = UiTheme.DarkBack };
-            contentPanel.Controls.AddRange(new Control[] { titleLabel, subtitleLabel, contentPanel2 });
+            pagePanel = new Panel { BackColor = UiTheme.DarkBack };
+            contentPanel.Controls.AddRange(new Control[] { titleLabel, subtitleLabel, pagePanel });
             contentPanel.Resize += LayoutContent;
-            contentPanel2.ControlAdded += OnControlAdded;
-            contentPanel2.Resize += OnCancelClicked;
+            pagePanel.ControlAdded += OnControlAdded;
+            pagePanel.Resize += OnPageResized;
 
             footerPanel = new Panel { Dock = DockStyle.Bottom, Height = 76, BackColor = UiTheme.DarkBack };
             backButton = new RoundButton { Text = "Back" };
-            LoadingOverlay = new RoundButton { Text = "Next", IsPrimary = true };
+            primaryButton = new RoundButton { Text = "Next", IsPrimary = true };
             copyrightLabel = new Label { Text = Localization.Strings.al(), Font = global::App.Fonts.Footnote, ForeColor = UiTheme.TextMuted, TextAlign = ContentAlignment.MiddleLeft };
-            footerPanel.Controls.AddRange(new Control[] { copyrightLabel, backButton, LoadingOverlay });
+            footerPanel.Controls.AddRange(new Control[] { copyrightLabel, backButton, primaryButton });
             footerPanel.Resize += LayoutFooter;
             footerPanel.Paint += PaintSeparator;
-            backButton.Click += OnBackEnabledChanged;
-            LoadingOverlay.Click += OnShownAsync;
-            LoadingOverlay.EnabledChanged += OnFooterInvalidated;
+            backButton.Click += OnBackClicked;
+            primaryButton.Click += OnPrimaryClickedAsync;
+            primaryButton.EnabledChanged += OnPrimaryEnabledChanged;
 
             // Docking runs from the last control added to the first: the top panel added last sits at
             // the very top, and the fill panel, added first, takes what is left.
-            Controls.AddRange(new Control[] { contentPanel, footerPanel, progressPanel, headerPanel, headerPanel2 });
+            Controls.AddRange(new Control[] { contentPanel, footerPanel, stepTabs, headerPanel, brandPanel });
             Shown += OnStartedAsync;
             FormClosing += OnFormClosing;
             DragEnter += (sender, e) => e.Effect = GetDroppedFile(e.Data) != null ? DragDropEffects.Copy : DragDropEffects.None;
@@ -90,18 +90,18 @@ namespace App
             refreshTimer?.Dispose();
             refreshTimer = null;
             // A map docked over the form belongs to the page that is left as well.
-            foreach (Control control in contentPanel2.Controls.Cast<Control>().Concat(Controls.OfType<global::MapUi.MapControl>()).ToList())
+            foreach (Control control in pagePanel.Controls.Cast<Control>().Concat(Controls.OfType<global::MapUi.MapControl>()).ToList())
                 control.Dispose();
-            contentPanel2.Controls.Clear();
+            pagePanel.Controls.Clear();
             activeBody = null;
             mapView = null;
             statusLabel = null;
             hostCard = null;
             actionTiles.Clear();
             SetTitles(GetStepLabel(step), Localization.Strings.J());
-            LoadingOverlay.Text = "Next";
-            LoadingOverlay.Visible = true;
-            LoadingOverlay.Enabled = true;
+            primaryButton.Text = "Next";
+            primaryButton.Visible = true;
+            primaryButton.Enabled = true;
             backButton.Visible = stepHistory.Count > 0;
             footerPanel.Visible = titleLabel.Visible = subtitleLabel.Visible = !IsNavigable(step);
             LayoutContent(this, EventArgs.Empty);
@@ -137,7 +137,7 @@ namespace App
             ShowStep(step);
         }
 
-        private void GoBack2()
+        private void GoBack()
         {
             if (stepHistory.Count > 0)
                 ShowStep(stepHistory.Pop());
@@ -283,12 +283,12 @@ namespace App
         private int AddLabelRow(string title, string subtitle, ButtonBar bar)
         {
             Label heading = CreateLabel(title, UiTheme.TextPrimary, 18f, FontStyle.Bold);
-            heading.SetBounds(0, 0, contentPanel2.Width / 2, 32);
+            heading.SetBounds(0, 0, pagePanel.Width / 2, 32);
             Label caption = CreateLabel(subtitle, UiTheme.TextSecondary, 10.5f);
-            caption.SetBounds(0, 34, contentPanel2.Width / 2, 22);
+            caption.SetBounds(0, 34, pagePanel.Width / 2, 22);
             bar.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            bar.SetBounds(contentPanel2.Width / 2, 8, contentPanel2.Width / 2, 40);
-            contentPanel2.Controls.AddRange(new Control[] { heading, caption, bar });
+            bar.SetBounds(pagePanel.Width / 2, 8, pagePanel.Width / 2, 40);
+            pagePanel.Controls.AddRange(new Control[] { heading, caption, bar });
             return 68;
         }
 
@@ -298,13 +298,13 @@ namespace App
         /// </summary>
         private global::MapUi.MapControl AddEditorPanel(int top, string name, string key, int listWidth)
         {
-            int height = contentPanel2.Height - top - 32;
+            int height = pagePanel.Height - top - 32;
             mapView = new RouteListBox { ItemHeight = 62, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left };
             mapView.SetBounds(0, top, listWidth, height);
             global::MapUi.MapControl map = CreateInputBox(name);
-            map.SetBounds(listWidth + 16, top, contentPanel2.Width - listWidth - 16, height);
+            map.SetBounds(listWidth + 16, top, pagePanel.Width - listWidth - 16, height);
             map.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            contentPanel2.Controls.AddRange(new Control[] { mapView, map });
+            pagePanel.Controls.AddRange(new Control[] { mapView, map });
             ShowProgramSteps(map, key);
             statusLabel = AddFooterLabel();
             return map;
@@ -342,9 +342,9 @@ namespace App
         private Label AddFooterLabel()
         {
             Label label = CreateLabel(Localization.Strings.J(), UiTheme.TextSecondary, 10f);
-            label.SetBounds(0, contentPanel2.Height - 26, contentPanel2.Width, 24);
+            label.SetBounds(0, pagePanel.Height - 26, pagePanel.Width, 24);
             label.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            contentPanel2.Controls.Add(label);
+            pagePanel.Controls.Add(label);
             return label;
         }
 
@@ -358,7 +358,7 @@ namespace App
                 return;
             int top = hostCard != null && !hostCard.IsDisposed ? hostCard.Bottom + 16 : 0;
             int columns = Math.Min(3, actionTiles.Count);
-            int width = (contentPanel2.Width - (columns - 1) * 16) / columns;
+            int width = (pagePanel.Width - (columns - 1) * 16) / columns;
             for (int i = 0; i < actionTiles.Count; i++)
                 actionTiles[i].SetBounds(i % columns * (width + 16), top + i / columns * 112, width, 96);
         }

@@ -27,34 +27,34 @@ namespace App
         private sealed class DelegateCache
         {
             public static readonly DelegateCache Holder = new DelegateCache();
-            public static Func<SecurityProbe.ScanResult> OjProviderA;
-            public static Func<SecurityProbe.ScanResult> OjProviderB;
-            public static Func<ScanView.Row, bool> OmPredicate;
+            public static Func<SecurityProbe.ScanResult> FirstScanProvider;
+            public static Func<SecurityProbe.ScanResult> LicenceScanProvider;
+            public static Func<ScanView.Row, bool> SettledRowPredicate;
 
             /// <summary>
             /// The probe's first answer, read while the intro plays.
             /// </summary>
-            public SecurityProbe.ScanResult Core() => SecurityProbe.ScanSecurityProducts();
+            public SecurityProbe.ScanResult ScanFirst() => SecurityProbe.ScanSecurityProducts();
 
             /// <summary>
             /// The probe asked again when the licence check starts.
             /// </summary>
-            public SecurityProbe.ScanResult GetSecondaryOj() => SecurityProbe.ScanSecurityProducts();
+            public SecurityProbe.ScanResult ScanForLicence() => SecurityProbe.ScanSecurityProducts();
 
             /// <summary>
             /// Rows that have left the pending state.
             /// </summary>
-            public bool IsAeaSet(ScanView.Row row) => row.State != ScanView.Mark.Pending;
+            public bool IsSettled(ScanView.Row row) => row.State != ScanView.Mark.Pending;
 
-            public string StopNameB(ChoiceItem item) => item.Label;
+            public string StopLabel(ChoiceItem item) => item.Label;
 
-            public LatLon2 StopNameC(ChoiceItem item) => item.Point;
+            public LatLon2 StopPoint(ChoiceItem item) => item.Point;
 
-            public double SegmentLengthE(RouteSummary summary) => summary.TotalLength();
+            public double SummaryLength(RouteSummary summary) => summary.TotalLength();
 
-            public bool SegmentFlagN(RouteSummary summary) => summary.IsRoundTrip;
+            public bool IsRoundTrip(RouteSummary summary) => summary.IsRoundTrip;
 
-            public string ItemNameA(Waypoint waypoint) => waypoint.Label;
+            public string WaypointLabel(Waypoint waypoint) => waypoint.Label;
 
             /// <summary>
             /// The connected watch with its app state and storage read, or null.
@@ -99,7 +99,7 @@ namespace App
             /// <summary>
             /// One row of the watch's point listing for the point with this id.
             /// </summary>
-            public string DayLabel(int id) => Localization.Strings.ds() + "|" + id.ToString(CultureInfo.InvariantCulture) + "|0|0|0|0|Point " + id.ToString(CultureInfo.InvariantCulture);
+            public string ListingRow(int id) => Localization.Strings.ds() + "|" + id.ToString(CultureInfo.InvariantCulture) + "|0|0|0|0|Point " + id.ToString(CultureInfo.InvariantCulture);
         }
 
         private sealed class SelectedPoiClosure
@@ -309,7 +309,7 @@ namespace App
 
         private struct NamedEntry
         {
-            public string Name2;
+            public string Name;
             public global::App.Images.MapControl Value;
         }
 

@@ -21,11 +21,11 @@ namespace App
             AddActionTile(UiTheme.Ico.Shield, "Activate", "Licence a watch", false, () => OnActivate(this, EventArgs.Empty));
             AddActionTile(UiTheme.Ico.Route, "Send a route", "To a watch by its code", false, () => StartFlow(Flow.None, Step.Choose));
             LinkLabel support = new LinkLabel { Text = "Support", AutoSize = true, LinkColor = UiTheme.AccentCyan, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
-            support.Location = new System.Drawing.Point(contentPanel2.Width - 80, contentPanel2.Height - 26);
-            support.LinkClicked += OnRetryClicked;
+            support.Location = new System.Drawing.Point(pagePanel.Width - 80, pagePanel.Height - 26);
+            support.LinkClicked += OnDiagnosticsClicked;
             statusLabel = AddFooterLabel();
             statusLabel.Width -= 100;
-            contentPanel2.Controls.Add(support);
+            pagePanel.Controls.Add(support);
             LayoutTiles();
             UpdateStatusBar();
         }
@@ -41,8 +41,8 @@ namespace App
         private void AddHostCard(string headline, string subheadline, string description)
         {
             hostCard = new HeroBanner { Eyebrow = DescribeDevice(), Headline = headline, Subheadline = subheadline, Description = description, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-            hostCard.SetBounds(0, 0, contentPanel2.Width, 200);
-            contentPanel2.Controls.Add(hostCard);
+            hostCard.SetBounds(0, 0, pagePanel.Width, 200);
+            pagePanel.Controls.Add(hostCard);
         }
 
         private void AddActionTile(UiTheme.Ico icon, string title, string subtitle, bool active, Action action)
@@ -50,7 +50,7 @@ namespace App
             ActionCard tile = new ActionCard { Icon = icon, Title = title, Subtitle = subtitle, IsActive = active };
             tile.Click += (sender, e) => action();
             actionTiles.Add(tile);
-            contentPanel2.Controls.Add(tile);
+            pagePanel.Controls.Add(tile);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace App
             nameBox.TextChanged += OnInputChanged;
             LinkLabel later = new LinkLabel { Text = "Later", AutoSize = true, LinkColor = UiTheme.AccentCyan, Location = new System.Drawing.Point(0, 48) };
             later.LinkClicked += OnResetLinkClicked;
-            contentPanel2.Controls.AddRange(new Control[] { nameBox, later });
+            pagePanel.Controls.AddRange(new Control[] { nameBox, later });
             OnInputChanged(nameBox, EventArgs.Empty);
         }
 

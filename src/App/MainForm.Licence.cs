@@ -92,7 +92,7 @@ namespace App
         /// is activated for the connected unit, and a refusal shows the server's answer under the
         /// code.
         /// </summary>
-        private async void RunFinishAsync()
+        private async void SubmitCodeAsync()
         {
             if (scanView?.CurrentMode != ScanView.Mode.Buy || watch?.UnitId == null)
                 return;
@@ -124,21 +124,21 @@ namespace App
         /// <summary>
         /// As the code is typed, an earlier answer gives way to the view's own hint.
         /// </summary>
-        private void MapLookup(object sender, EventArgs e)
+        private void OnCodeTextChanged(object sender, EventArgs e)
         {
             ShowHint(string.Empty, UiTheme.TextMuted);
         }
 
-        private void OnBackClickedAsync(object sender, EventArgs e)
+        private void OnSubmitClicked(object sender, EventArgs e)
         {
-            RunFinishAsync();
+            SubmitCodeAsync();
         }
 
         /// <summary>
         /// The recovery offered when other programs hold the watch: each of them is asked to close
         /// its window, and the probe runs again with a new grace period.
         /// </summary>
-        private async void OnNextClickedAsync(object sender, EventArgs e)
+        private async void OnRecoverClickedAsync(object sender, EventArgs e)
         {
             foreach (Process other in SecurityProbe.GetOtherProcesses().SelectMany(Process.GetProcessesByName))
                 try { other.CloseMainWindow(); } catch { }

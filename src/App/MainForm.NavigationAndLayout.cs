@@ -195,9 +195,9 @@ namespace App {
 		}
 
 		private void ArrangeControls(List<Control> controls, Int32 top, ref LayoutState row) {
-			// Centres the row in `contentPanel2`; each control is centred vertically within a 20px
+			// Centres the row in `pagePanel`; each control is centred vertically within a 20px
 			// band that starts at `top`.
-			Int32 x = (contentPanel2.Width - MeasureControls(controls)) / 2;
+			Int32 x = (pagePanel.Width - MeasureControls(controls)) / 2;
 			foreach (Control control in controls) {
 				control.Location = new Point(x, top + (20 - control.PreferredSize.Height) / 2);
 				x += control.PreferredSize.Width + 22;
@@ -227,9 +227,9 @@ namespace App {
 
 		private void RefreshView() { ExportPoints(); }
 
-		private void GoForward() { FinishSegmentEdit(true); }
+		private void KeepSegmentEdit() { FinishSegmentEdit(true); }
 
-		private void GoBack() { FinishSegmentEdit(false); }
+		private void DiscardSegmentEdit() { FinishSegmentEdit(false); }
 
 		#endregion
 
@@ -287,57 +287,57 @@ namespace App {
 		}
 
 		/// <summary>
-		/// The first line is `hI` formatted with `entry.Name2` and the id count, then one
-		/// `DayLabel` line per id, then the `hi` line. An empty array still gives two lines.
+		/// The first line is `hI` formatted with `entry.Name` and the id count, then one
+		/// `ListingRow` line per id, then the `hi` line. An empty array still gives two lines.
 		/// </summary>
 		private static String[] BuildSummary(Int32[] ids, ref NamedEntry entry) {
-			return new String[] { String.Format(Localization.Strings.hI(), entry.Name2, ids.Length) }
-				.Concat(ids.Select(DelegateCache.Holder.DayLabel))
+			return new String[] { String.Format(Localization.Strings.hI(), entry.Name, ids.Length) }
+				.Concat(ids.Select(DelegateCache.Holder.ListingRow))
 				.Concat(new String[] { Localization.Strings.hi() })
 				.ToArray();
 		}
 
-		private void OnTitleChanged(Object sender, EventArgs e) { headerPanel2.Invalidate(); }
+		private void OnBrandResized(Object sender, EventArgs e) { brandPanel.Invalidate(); }
 
 		private void LayoutHeader(Object sender, EventArgs e) {
-			// The next button is right-aligned with a 36px margin, and the search box sits 16px to
+			// The home button is right-aligned with a 36px margin, and the section bar sits 16px to
 			// its left.
-			nextButton.SetBounds(headerPanel.Width - 36 - 112, 10, 112, 38);
-			searchBox.SetBounds(nextButton.Left - 16 - 236, 10, 236, 38);
+			homeButton.SetBounds(headerPanel.Width - 36 - 112, 10, 112, 38);
+			sectionBar.SetBounds(homeButton.Left - 16 - 236, 10, 236, 38);
 			headerPanel.Invalidate();
 		}
 
-		private void OnRefreshRequested(Object sender, EventArgs e) { Reset(); }
+		private void OnHomeClicked(Object sender, EventArgs e) { Reset(); }
 
-		private void OnFooterInvalidated(Object sender, EventArgs e) { footerPanel.Invalidate(); }
+		private void OnPrimaryEnabledChanged(Object sender, EventArgs e) { footerPanel.Invalidate(); }
 		/// <summary>
 		/// Only a control with the `DarkBack` background triggers a pass that makes the labels in
-		/// all of `contentPanel2` transparent.
+		/// all of `pagePanel` transparent.
 		/// </summary>
-		private void OnControlAdded(Object sender, ControlEventArgs e) { if (e.Control.BackColor == UiTheme.DarkBack) UiTheme.MakeLabelsTransparent(contentPanel2); }
+		private void OnControlAdded(Object sender, ControlEventArgs e) { if (e.Control.BackColor == UiTheme.DarkBack) UiTheme.MakeLabelsTransparent(pagePanel); }
 		private void LayoutFooter(Object sender, EventArgs e) {
-			LoadingOverlay.SetBounds(footerPanel.Width - 36 - 150, 18, 150, 40);
+			primaryButton.SetBounds(footerPanel.Width - 36 - 150, 18, 150, 40);
 			backButton.SetBounds(footerPanel.Width - 36 - 150 - 8 - 120, 18, 120, 40);
 			copyrightLabel.SetBounds(36 - UiTheme.MeasureLeftBearing(Localization.Strings.al(), global::App.Fonts.Footnote, false), 18, CopyrightWidth + 8, 40);
 		}
 
-		private void OnCancelClicked(Object sender, EventArgs e) { LayoutTiles(); }
+		private void OnPageResized(Object sender, EventArgs e) { LayoutTiles(); }
 
 		private void LayoutContent(Object sender, EventArgs e) {
 			titleLabel.Width = subtitleLabel.Width = contentPanel.Width - 72;
 			// Non-navigable steps start content at 104, leaving room for the title and subtitle;
 			// the footer height is subtracted only while it is visible.
 			Int32 top = IsNavigable(currentStep) ? 18 : 104;
-			contentPanel2.SetBounds(36, top, contentPanel.Width - 72, contentPanel.Height - top - (footerPanel.Visible ? footerPanel.Height : 0) - 8);
+			pagePanel.SetBounds(36, top, contentPanel.Width - 72, contentPanel.Height - top - (footerPanel.Visible ? footerPanel.Height : 0) - 8);
 		}
 
-		private async void OnShownAsync(Object sender, EventArgs e) {
-			// The install runs only while the overlay is enabled.
-			if (!LoadingOverlay.Enabled) return;
-			await RunInstallAsync3();
+		private async void OnPrimaryClickedAsync(Object sender, EventArgs e) {
+			// The action runs only while the primary button is enabled.
+			if (!primaryButton.Enabled) return;
+			await RunPrimaryActionAsync();
 		}
 
-		private void OnBackEnabledChanged(Object sender, EventArgs e) { if (backButton.Enabled) GoBack2(); }
+		private void OnBackClicked(Object sender, EventArgs e) { if (backButton.Enabled) GoBack(); }
 
 		private void OnDragDrop(Object sender, DragEventArgs e) { HandleDroppedFile(GetDroppedFile(e.Data)); }
 
@@ -365,14 +365,14 @@ namespace App {
 			await RunExportAsync();
 		}
 
-		private void OnSaveRequested(Object sender, EventArgs e) { ResetView(); }
+		private void OnHeartbeatTick(Object sender, EventArgs e) { ResetView(); }
 
 		/// <summary>
 		/// Enabled only when the name is not blank after trimming.
 		/// </summary>
-		private void OnInputChanged(Object sender, EventArgs e) { LoadingOverlay.Enabled = nameBox.Text.Trim().Length > 0; }
+		private void OnInputChanged(Object sender, EventArgs e) { primaryButton.Enabled = nameBox.Text.Trim().Length > 0; }
 
-		private void OnRetryClicked(Object sender, LinkLabelLinkClickedEventArgs e) { OpenUrl(GetReportHeader()); }
+		private void OnDiagnosticsClicked(Object sender, LinkLabelLinkClickedEventArgs e) { OpenUrl(GetReportHeader()); }
 
 		#endregion
 

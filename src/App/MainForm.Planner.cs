@@ -30,7 +30,7 @@ namespace App
         /// </summary>
         private void BuildPlannerPage()
         {
-            LoadingOverlay.Visible = false;
+            primaryButton.Visible = false;
             State ??= new WizardState();
             Builder = new ButtonBar();
             AddCommand = Builder.AddItem("Add stop", () => SetTapMode(1));
@@ -59,7 +59,7 @@ namespace App
                 control.SetBounds(0, y, 320, control.Height);
                 y += control.Height + 8;
             }
-            StopList.SetBounds(0, y, 320, (contentPanel2.Height - 32 - y) / 2 - 4);
+            StopList.SetBounds(0, y, 320, (pagePanel.Height - 32 - y) / 2 - 4);
             SegmentList.SetBounds(0, StopList.Bottom + 8, 320, StopList.Height);
             StartBox.KeyDown += (sender, e) => OnPlannerKey(e, 0, StartBox);
             ViaBox.KeyDown += (sender, e) => OnPlannerKey(e, 2, ViaBox);
@@ -73,9 +73,9 @@ namespace App
             StopList.AddClickListener(OnStopClicked);
             SegmentList.AddClickListener(OnSegmentClicked);
             MapHost = CreateInputBox(Localization.Strings.CH());
-            MapHost.SetBounds(336, top, contentPanel2.Width - 336, contentPanel2.Height - top - 32);
+            MapHost.SetBounds(336, top, pagePanel.Width - 336, pagePanel.Height - top - 32);
             MapHost.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            contentPanel2.Controls.AddRange(new Control[] { StartField, ViaField, StartModeGroup, KindGroup, StatusLine, StopList, SegmentList, MapHost });
+            pagePanel.Controls.AddRange(new Control[] { StartField, ViaField, StartModeGroup, KindGroup, StatusLine, StopList, SegmentList, MapHost });
             statusLabel = AddFooterLabel();
             MapHost.Engine.MapTapped += OnPlannerTap;
             MapHost.Engine.SetCenterZoom(State.homePoint ?? new LatLon2(3.243, 101.889), 13);
@@ -285,9 +285,9 @@ namespace App
             if ((int)card.Tag != State.selectedIndex)
                 BeginSegmentEdit((int)card.Tag);
             else if (button == 0)
-                GoForward();
+                KeepSegmentEdit();
             else
-                GoBack();
+                DiscardSegmentEdit();
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace App
             {
                 if (Task.Status != TaskStatus.RanToCompletion)
                     return;
-                foreach (global::MapUi.MapControl map in Owner.contentPanel2.Controls.OfType<global::MapUi.MapControl>().Concat(Owner.Controls.OfType<global::MapUi.MapControl>()))
+                foreach (global::MapUi.MapControl map in Owner.pagePanel.Controls.OfType<global::MapUi.MapControl>().Concat(Owner.Controls.OfType<global::MapUi.MapControl>()))
                     foreach (MapLayer group in map.Engine.Groups.Where(group => group.IsEnabled && Task.Result.ContainsKey(group.Name)))
                     {
                         List<PointF[]> lines = Task.Result[group.Name];

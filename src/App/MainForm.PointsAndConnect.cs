@@ -23,23 +23,19 @@ namespace App
 
         private long PoiTime(Point2 point) => point.Time;
 
-        private long PoiTimeD(Point2 point) => point.Time;
-
         private LatLon2 PoiPoint(Point2 point) => new LatLon2(point.Lat, point.Lon);
-
-        private LatLon2 PoiPointC(Point2 point) => new LatLon2(point.Lat, point.Lon);
 
         private bool IsPendingNotQueued(Point2 point) => point.Pending && !point.Queued;
 
         /// <summary>
         /// The listing's last line.
         /// </summary>
-        private bool StartsWithPrefixA(string line) => line.StartsWith(Localization.Strings.hi());
+        private bool IsListingEnd(string line) => line.StartsWith(Localization.Strings.hi());
 
         /// <summary>
         /// The listing's header line, found as the diagnostics mode finds it.
         /// </summary>
-        private bool StartsWithPrefixB(string line) => line.StartsWith(Localization.Strings.le());
+        private bool IsListingHeader(string line) => line.StartsWith(Localization.Strings.le());
 
         private RouteListBox.RouteItem PoiRecord(Point2 point)
         {

@@ -19,7 +19,7 @@ namespace App
     {
         private void BuildRoutesPage()
         {
-            LoadingOverlay.Visible = false;
+            primaryButton.Visible = false;
             ButtonBar bar = new ButtonBar();
             bar.AddItem("Import", OpenSettings, true, false, false);
             bar.AddItem("Find", OpenHelp, false, false, false);

@@ -41,7 +41,7 @@ namespace App
 			var entry = new NamedEntry();
 			try
 			{
-				entry.Name2 = ProtectedSettings.GetValue(Strings.CL()) ?? Strings.nA();
+				entry.Name = ProtectedSettings.GetValue(Strings.CL()) ?? Strings.nA();
 				// Fixtures: Id 1 is on the watch, queued and flagged for deletion. Id 2 is only on
 				// the watch. Id 3 is on the watch and queued, with a watch name that differs from
 				// its name.
@@ -82,7 +82,7 @@ namespace App
 				stepHistory.Clear();
 				stepHistory.Push(Step.Welcome);
 				ShowStep(Step.Planner);
-				AppendLine(string.Format(Strings.nD(), GetHeaderText(), string.Join(Strings.dT(), progressPanel.Labels), progressPanel.SelectedIndex, footerPanel.Visible), ref log);
+				AppendLine(string.Format(Strings.nD(), GetHeaderText(), string.Join(Strings.dT(), stepTabs.Labels), stepTabs.SelectedIndex, footerPanel.Visible), ref log);
 
 				// entry carries the map into each CenterOnPoint call by ref. The code pauses 300
 				// ms after the first centering.
@@ -100,20 +100,20 @@ namespace App
 				State.status = Strings.EQ();
 				CenterOnPoint(new LatLon2(3.244, 101.889), ref entry);
 				CenterOnPoint(new LatLon2(3.253, 101.904), ref entry);
-				AppendLine(string.Format(Strings.nE(), State.choices.Count, string.Join(Strings.KS(), State.choices.Select(DelegateCache.Holder.StopNameB))), ref log);
+				AppendLine(string.Format(Strings.nE(), State.choices.Count, string.Join(Strings.KS(), State.choices.Select(DelegateCache.Holder.StopLabel))), ref log);
 
 				State.status = Strings.EP();
 				CenterOnPoint(new LatLon2(3.25487, 101.90538), ref entry);
 				AppendLine(string.Format(Strings.ne(), ViaBox.Text, AddCommand.Enabled, SolveCommand.Enabled), ref log);
 
 				await RefreshMapAsync();
-				AppendLine(Strings.nF() + string.Join(Strings.KS(), State.choices.Select(DelegateCache.Holder.StopNameC)) + Strings.nf(), ref log);
+				AppendLine(Strings.nF() + string.Join(Strings.KS(), State.choices.Select(DelegateCache.Holder.StopPoint)) + Strings.nf(), ref log);
 
 				await ReloadAsync();
 				// Segment lengths are summed and divided by 1000, so the log shows kilometres.
 				AppendLine(string.Format(Strings.nG(),
 					State.watchItems?.Count,
-					State.watchItems?.Sum(new Func<RouteSummary, double>(DelegateCache.Holder.SegmentLengthE)) / 1000,
+					State.watchItems?.Sum(new Func<RouteSummary, double>(DelegateCache.Holder.SummaryLength)) / 1000,
 					State.targetDistance,
 					UndoCommand.Enabled,
 					StatusLine.Text), ref log);
@@ -131,7 +131,7 @@ namespace App
 				// After locking, a reload shows whether segment 1 keeps its round-trip flag.
 				State.isLocked = true;
 				await ReloadAsync();
-				AppendLine(string.Format(Strings.nh(), State.watchItems[1].IsRoundTrip, State.watchItems.Count(DelegateCache.Holder.SegmentFlagN)), ref log);
+				AppendLine(string.Format(Strings.nh(), State.watchItems[1].IsRoundTrip, State.watchItems.Count(DelegateCache.Holder.IsRoundTrip)), ref log);
 
 				// Writes UTF-8 without a byte-order mark to a temp subfolder, then reads the file
 				// back so the log compares name, point count, kilometres, markers and elevation.
@@ -146,7 +146,7 @@ namespace App
 					track.Name,
 					track.Points.Count,
 					track.TotalDistance / 1000d,
-					string.Join(Strings.KS(), track.Markers.Select(DelegateCache.Holder.ItemNameA)),
+					string.Join(Strings.KS(), track.Markers.Select(DelegateCache.Holder.WaypointLabel)),
 					track.HasElevation), ref log);
 
 				// Docks once expanded and once collapsed. This records whether the map host is
@@ -162,7 +162,7 @@ namespace App
 				AppendLine(string.Format(Strings.nK(), currentStep, GetHeaderText()), ref log);
 				SetSection(Section.Trail);
 				OnStepSelected(Step.Beacon);
-				AppendLine(string.Format(Strings.nk(), currentStep, GetHeaderText(), string.Join(Strings.dT(), progressPanel.Labels)), ref log);
+				AppendLine(string.Format(Strings.nk(), currentStep, GetHeaderText(), string.Join(Strings.dT(), stepTabs.Labels)), ref log);
 				OnStepSelected(Step.Planner);
 				AppendLine(string.Format(Strings.nL(), State.choices.Count, State.watchItems?.Count, currentSection), ref log);
 
@@ -190,7 +190,7 @@ namespace App
 		{
 			var copier = new LogCopier();
 			copier.Owner = this;
-			LoadingOverlay.Enabled = false;
+			primaryButton.Enabled = false;
 			copier.LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Strings.nl() + DateTime.Now.ToString(Strings.Iv()));
 			Directory.CreateDirectory(copier.LogFile);
 			string result = null;
@@ -366,19 +366,19 @@ namespace App
 			}
 		}
 
-		private async void RunRemoveAsync()
+		private async void SubmitRegisterCodeAsync()
 		{
 			// Trimming and upper-casing first means the user's letter case and surrounding spaces
 			// do not affect the pattern match.
-			string code = folderPicker.Text.Trim().ToUpperInvariant();
+			string code = registerCodeBox.Text.Trim().ToUpperInvariant();
 			if (!Regex.IsMatch(code, Strings.Cl()))
 			{
-				statusLabel2.Text = Strings.Ds();
+				registerStatus.Text = Strings.Ds();
 				return;
 			}
-			LoadingOverlay.Enabled = false;
-			statusLabel2.ForeColor = UiTheme.TextSecondary;
-			statusLabel2.Text = Strings.Nv();
+			primaryButton.Enabled = false;
+			registerStatus.ForeColor = UiTheme.TextSecondary;
+			registerStatus.Text = Strings.Nv();
 			try
 			{
 				// The upload's return value is posted together with the code. The code is stored
@@ -393,10 +393,10 @@ namespace App
 			}
 			catch (Exception ex)
 			{
-				statusLabel2.ForeColor = UiTheme.AccentRed;
-				statusLabel2.Text = Strings.NX() + ex.Message;
-				// Only the failure path re-enables the overlay, so the user can try again.
-				LoadingOverlay.Enabled = true;
+				registerStatus.ForeColor = UiTheme.AccentRed;
+				registerStatus.Text = Strings.NX() + ex.Message;
+				// Only the failure path re-enables the primary button, so the user can try again.
+				primaryButton.Enabled = true;
 			}
 		}
 	}

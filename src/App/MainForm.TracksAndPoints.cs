@@ -175,7 +175,7 @@ namespace App
         /// </summary>
         private void InitializeMapView()
         {
-            LoadingOverlay.Visible = false;
+            primaryButton.Visible = false;
             ButtonBar panel = new ButtonBar();
             panel.AddItem(Localization.Strings.Dt(), ResetLayout, true, false, false);
             panel.AddItem(Localization.Strings.DU(), ShowSummary, false, false, false);
@@ -228,7 +228,7 @@ namespace App
             GpxTrack track = GetSelectedItem<ActionContext>()?.location;
             if (track != null && track.HasPoints())
             {
-                List<LatLon2> coordinates = track.Points.Select(MakeKPointAlt).ToList();
+                List<LatLon2> coordinates = track.Points.Select(ReadingPoint).ToList();
                 gpsmap.Routes.Add(new Polyline
                 {
                     Points = coordinates,
@@ -547,7 +547,7 @@ namespace App
         /// </summary>
         private void InitializePointsView()
         {
-            LoadingOverlay.Visible = false;
+            primaryButton.Visible = false;
             ButtonBar panel = new ButtonBar();
             panel.AddItem(Localization.Strings.dk(), RunStartupAsync, true, false, false);
             panel.AddItem(Localization.Strings.cX(), RunAutoConnectAsync, false, false, false);
@@ -697,7 +697,7 @@ namespace App
             mapView.SelectedIndex = 1;
             // The fit covers every seeded point, including any that IsKept would hide from the
             // list.
-            mapHost.Engine.FitBounds(pointsOfInterest.Select(PoiPointC), 0.25, 15.0);
+            mapHost.Engine.FitBounds(pointsOfInterest.Select(PoiPoint), 0.25, 15.0);
         }
 
         /// <summary>
@@ -708,11 +708,11 @@ namespace App
         private (int, int, string)? ParseWatchResponse(string[] lines)
         {
             ExcludedIdFilter filter = new ExcludedIdFilter();
-            // end is the last line matching StartsWithPrefixA, and start is the last line at or
-            // before it that matches StartsWithPrefixB, searching backwards. The rows between them
+            // end is the last line matching IsListingEnd, and start is the last line at or
+            // before it that matches IsListingHeader, searching backwards. The rows between them
             // form the listing, and when start equals end there are none.
-            int end = Array.FindLastIndex(lines, StartsWithPrefixA);
-            int start = (end < 0) ? (-1) : Array.FindLastIndex(lines, end, StartsWithPrefixB);
+            int end = Array.FindLastIndex(lines, IsListingEnd);
+            int start = (end < 0) ? (-1) : Array.FindLastIndex(lines, end, IsListingHeader);
             if (start < 0)
             {
                 return null;
@@ -799,7 +799,7 @@ namespace App
         /// <summary>
         /// Writes the visible points to a GPX file: a root element dV in namespace du with two
         /// attributes, holding one element per point from writer.BuildPoiElement, in ascending
-        /// PoiTimeD order.
+        /// PoiTime order.
         /// </summary>
         private void ExportPoints()
         {
@@ -820,7 +820,7 @@ namespace App
                     return;
                 }
                 writer.Namespace = Localization.Strings.du();
-                XElement content = new XElement(writer.Namespace + Localization.Strings.dV(), new XAttribute(Localization.Strings.dv(), Localization.Strings.dW()), new XAttribute(Localization.Strings.dw(), Localization.Strings.bY()), data.OrderBy(PoiTimeD).Select(writer.BuildPoiElement));
+                XElement content = new XElement(writer.Namespace + Localization.Strings.dV(), new XAttribute(Localization.Strings.dv(), Localization.Strings.dW()), new XAttribute(Localization.Strings.dw(), Localization.Strings.bY()), data.OrderBy(PoiTime).Select(writer.BuildPoiElement));
                 new XDocument(new XDeclaration(Localization.Strings.dX(), Localization.Strings.dx(), null), content).Save(sfd.FileName);
                 SetStatus(string.Format(Localization.Strings.dY(), data.Count, sfd.FileName), false);
             }

@@ -66,7 +66,7 @@ namespace App
 
         /// <summary>
         /// Builds the first page: a clickable drop area 170 px tall across the full content width,
-        /// and a summary label below it at y = 186. The overlay is enabled only when installJob is
+        /// and a summary label below it at y = 186. The primary button is enabled only when installJob is
         /// already set, and the summary shows that file's description or an empty text.
         /// </summary>
         private void BuildHeader()
@@ -75,27 +75,27 @@ namespace App
             drop.Owner = this;
             SetTitles(Strings.Gi(), Strings.HF());
             // Enabled only once a file has loaded, so the user cannot go on with no file.
-            LoadingOverlay.Enabled = installJob != null;
+            primaryButton.Enabled = installJob != null;
             drop.Panel = new Panel
             {
                 BackColor = UiTheme.SurfaceAlt,
                 Cursor = Cursors.Hand,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
             };
-            // Width is taken from contentPanel2 at build time; the Right anchor then keeps it
+            // Width is taken from pagePanel at build time; the Right anchor then keeps it
             // stretched as the form resizes.
-            drop.Panel.SetBounds(0, 0, contentPanel2.Width, 170);
+            drop.Panel.SetBounds(0, 0, pagePanel.Width, 170);
             drop.Panel.Paint += drop.OnPaint;
             summaryLabel = CreateLabel(installJob == null ? Strings.J() : DescribeFile(installJob), UiTheme.TextMuted, 10.5f);
-            summaryLabel.SetBounds(2, 186, contentPanel2.Width, 90);
-            contentPanel2.Controls.AddRange(new Control[] { drop.Panel, summaryLabel });
+            summaryLabel.SetBounds(2, 186, pagePanel.Width, 90);
+            pagePanel.Controls.AddRange(new Control[] { drop.Panel, summaryLabel });
             drop.Panel.Click += drop.OnClick;
         }
 
         /// <summary>
         /// Loads a route file into installJob and shows its summary. GpxTrack2.LoadFile also
         /// reports a non-fatal message through lastLoadError. Any exception clears installJob,
-        /// turns the label red with the error message and disables the overlay, so a failed load
+        /// turns the label red with the error message and disables the primary button, so a failed load
         /// never leaves an earlier file selected.
         /// </summary>
         private void LoadFile(string path)
@@ -105,14 +105,14 @@ namespace App
                 installJob = GpxTrack2.LoadFile(path, out lastLoadError);
                 summaryLabel.ForeColor = UiTheme.TextMuted;
                 summaryLabel.Text = DescribeFile(installJob);
-                LoadingOverlay.Enabled = true;
+                primaryButton.Enabled = true;
             }
             catch (Exception ex)
             {
                 installJob = null;
                 summaryLabel.ForeColor = UiTheme.AccentRed;
                 summaryLabel.Text = Strings.Hf() + ex.Message;
-                LoadingOverlay.Enabled = false;
+                primaryButton.Enabled = false;
             }
         }
 
@@ -129,29 +129,29 @@ namespace App
 
         /// <summary>
         /// Builds the requirements page. The code box is filled from ProtectedSettings, or with an
-        /// empty text when nothing is stored, and submitting it runs RunRemoveAsync. CreatePanel
-        /// has already placed the box on contentPanel2, so only its children are added here.
+        /// empty text when nothing is stored, and submitting it runs SubmitRegisterCodeAsync. CreatePanel
+        /// has already placed the box on pagePanel, so only its children are added here.
         /// </summary>
         private void BuildRequirementsPage()
         {
             SetTitles(Strings.Hh(), Strings.HI());
-            LoadingOverlay.Text = Strings.Hi();
+            primaryButton.Text = Strings.Hi();
 
-            Panel box = CreatePanel(0, 0, contentPanel2.Width, 210);
+            Panel box = CreatePanel(0, 0, pagePanel.Width, 210);
             Label label = CreateLabel(Strings.HJ(), UiTheme.TextMuted, 10.5f);
             label.BackColor = UiTheme.SurfaceAlt;
             label.SetBounds(20, 18, box.Width - 40, 48);
-            folderPicker = new CodeEntryBox(6, 0);
-            folderPicker.SetBounds(20, 82, folderPicker.FitWidth(260), 46);
-            folderPicker.Text = ProtectedSettings.GetValue(Strings.CL()) ?? Strings.J();
-            folderPicker.Submitted += RunRemoveAsync;
-            statusLabel2 = CreateLabel(Strings.J(), UiTheme.AccentRed, 10f);
-            statusLabel2.BackColor = UiTheme.SurfaceAlt;
-            statusLabel2.SetBounds(20, 146, box.Width - 40, 44);
+            registerCodeBox = new CodeEntryBox(6, 0);
+            registerCodeBox.SetBounds(20, 82, registerCodeBox.FitWidth(260), 46);
+            registerCodeBox.Text = ProtectedSettings.GetValue(Strings.CL()) ?? Strings.J();
+            registerCodeBox.Submitted += SubmitRegisterCodeAsync;
+            registerStatus = CreateLabel(Strings.J(), UiTheme.AccentRed, 10f);
+            registerStatus.BackColor = UiTheme.SurfaceAlt;
+            registerStatus.SetBounds(20, 146, box.Width - 40, 44);
 
-            box.Controls.AddRange(new Control[] { label, folderPicker, statusLabel2 });
+            box.Controls.AddRange(new Control[] { label, registerCodeBox, registerStatus });
             // Focus goes to the entry box so the user can type at once.
-            folderPicker.Select();
+            registerCodeBox.Select();
         }
 
         /// <summary>
@@ -168,9 +168,9 @@ namespace App
             }
             // An empty heading falls back to a default title.
             SetTitles(footerHeading.Length > 0 ? footerHeading : Strings.ec(), Strings.J());
-            LoadingOverlay.Text = Strings.HL();
+            primaryButton.Text = Strings.HL();
 
-            Panel box = CreatePanel(0, 0, contentPanel2.Width, 250);
+            Panel box = CreatePanel(0, 0, pagePanel.Width, 250);
             Panel picture = new Panel { BackColor = UiTheme.SurfaceAlt };
             picture.SetBounds(20, 22, 56, 56);
             picture.Paint += DelegateCache.Holder.OnPaintMarker;
@@ -493,7 +493,7 @@ namespace App
         }
 
         /// <summary>
-        /// Creates a rounded panel, adds it to contentPanel2 itself and returns it, so callers must
+        /// Creates a rounded panel, adds it to pagePanel itself and returns it, so callers must
         /// not add it again. Repainting on Resize keeps the rounded edge right at new sizes.
         /// </summary>
         private Panel CreatePanel(int x, int y, int width, int height)
@@ -507,11 +507,11 @@ namespace App
             rounded.Panel.SetBounds(x, y, width, height);
             rounded.Panel.Resize += rounded.OnPanelInvalidated;
             rounded.Panel.Paint += rounded.OnPaint;
-            contentPanel2.Controls.Add(rounded.Panel);
+            pagePanel.Controls.Add(rounded.Panel);
             return rounded.Panel;
         }
 
-        private void ResetView2()
+        private void OnScanFinished()
         {
             UpdateBootState();
         }
@@ -532,12 +532,12 @@ namespace App
             SwitchMode(null);
         }
 
-        private void OnLoadClicked(object sender, EventArgs e)
+        private void OnReportClicked(object sender, EventArgs e)
         {
             OpenUrl(GetReportHeader());
         }
 
-        private void OnRetryClicked(object sender, EventArgs e)
+        private void OnDiagnosticsClicked(object sender, EventArgs e)
         {
             OpenUrl(BuildDiagnosticsText());
         }
@@ -554,7 +554,7 @@ namespace App
             InvokeOnUi(handler.ApplyData);
         }
 
-        private void OnCloseClicked(object sender, EventArgs e)
+        private void OnBootTick(object sender, EventArgs e)
         {
             StartLicenceCheck();
         }

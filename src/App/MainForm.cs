@@ -162,9 +162,9 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     private Dictionary<string, object> settingsCache;
     private Section currentSection;
     private readonly Panel headerPanel;
-    private readonly TabStrip progressPanel;
-    private readonly SegmentBar searchBox;
-    private readonly RoundButton nextButton;
+    private readonly TabStrip stepTabs;
+    private readonly SegmentBar sectionBar;
+    private readonly RoundButton homeButton;
     private Step[] steps;
     private readonly List<InfoCard> footerTiles;
     private readonly List<Control> actionControls;
@@ -177,14 +177,14 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     private Flow flow;
     private Step currentStep;
     private readonly Stack<Step> stepHistory;
-    private readonly Panel headerPanel2;
+    private readonly Panel brandPanel;
     private readonly Panel contentPanel;
-    private readonly Panel contentPanel2;
+    private readonly Panel pagePanel;
     private readonly Panel footerPanel;
     private readonly Label titleLabel;
     private readonly Label subtitleLabel;
     private readonly RoundButton backButton;
-    private readonly RoundButton LoadingOverlay;
+    private readonly RoundButton primaryButton;
     private readonly Label copyrightLabel;
     private PathRangerInstaller.Watch watch;
     private List<PackageManifest> mapList;
@@ -223,8 +223,8 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     private CodeEntryBox codeBox;
     private Label codeHint;
     private Label summaryLabel;
-    private CodeEntryBox folderPicker;
-    private Label statusLabel2;
+    private CodeEntryBox registerCodeBox;
+    private Label registerStatus;
 
     /// <summary>
     /// Forwards every message to the base form first, so normal window handling is never skipped.
@@ -260,20 +260,20 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
         scanView = new ScanView(featureCodes, ProtectedSettings.GetValue(Localization.Strings.BI()) == Localization.Strings.Bi());
         ProtectedSettings.SetValue(Localization.Strings.BI(), Localization.Strings.Bi());
         DockToClient(scanView);
-        scanView.Finished += ResetView2;
+        scanView.Finished += OnScanFinished;
         scanView.Clicked += OpenPurchasePage;
-        scanView.SecondaryButton.Click += OnLoadClicked;
-        scanView.TertiaryButton.Click += OnRetryClicked;
-        scanView.FaultButton.Click += OnNextClickedAsync;
-        scanView.PrimaryButton.Click += OnBackClickedAsync;
-        scanView.Meter.Submitted += RunFinishAsync;
-        scanView.Meter.TextChanged += MapLookup;
+        scanView.SecondaryButton.Click += OnReportClicked;
+        scanView.TertiaryButton.Click += OnDiagnosticsClicked;
+        scanView.FaultButton.Click += OnRecoverClickedAsync;
+        scanView.PrimaryButton.Click += OnSubmitClicked;
+        scanView.Meter.Submitted += SubmitCodeAsync;
+        scanView.Meter.TextChanged += OnCodeTextChanged;
         // The delegate is created once and cached in DelegateCache, so later calls reuse the same
         // instance; its result is handled on the continuation.
-        Task.Run(DelegateCache.OjProviderA ??= DelegateCache.Holder.Core).ContinueWith(ShowPreviewResult);
-        // A 1.5-second boot timer fires OnCloseClicked repeatedly until SwitchMode stops it.
+        Task.Run(DelegateCache.FirstScanProvider ??= DelegateCache.Holder.ScanFirst).ContinueWith(ShowPreviewResult);
+        // A 1.5-second boot timer fires OnBootTick repeatedly until SwitchMode stops it.
         bootTimer = new() { Interval = 1500 };
-        bootTimer.Tick += OnCloseClicked;
+        bootTimer.Tick += OnBootTick;
         bootTimer.Start();
         RunBootSequenceAsync();
     }
@@ -311,7 +311,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
         // task is still running does nothing.
         if (licenceCheckStarted || scanView == null) return;
         licenceCheckStarted = true;
-        Task.Run(DelegateCache.OjProviderB ??= DelegateCache.Holder.GetSecondaryOj).ContinueWith(ShowInstallResult);
+        Task.Run(DelegateCache.LicenceScanProvider ??= DelegateCache.Holder.ScanForLicence).ContinueWith(ShowInstallResult);
     }
 
     /// <summary>
@@ -718,7 +718,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
             builder.Append(Localization.Strings.bU()).Append(scanView.Headline).Append('\n');
             // Only rows passing the cached predicate are listed, one line per row as title,
             // separator and detail.
-            foreach (ScanView.Row row in scanView.Rows.Where(DelegateCache.OmPredicate ??= DelegateCache.Holder.IsAeaSet))
+            foreach (ScanView.Row row in scanView.Rows.Where(DelegateCache.SettledRowPredicate ??= DelegateCache.Holder.IsSettled))
                 builder.Append(row.Title).Append(Localization.Strings.bu()).Append(row.Detail).Append('\n');
         }
         builder.Append(Localization.Strings.bV()).Append(GetDeviceLabel()).Append('\n');

@@ -19,7 +19,7 @@ namespace App.Tests
     public class BeaconTests
     {
         static List<ButtonBar.ButtonItem> Items(FormHarness h) => (List<ButtonBar.ButtonItem>)typeof(ButtonBar)
-            .GetField("items", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Get<Panel>("contentPanel2").Controls.OfType<ButtonBar>().Single());
+            .GetField("items", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Get<Panel>("pagePanel").Controls.OfType<ButtonBar>().Single());
 
         /// <summary>
         /// The code as ProtectedSettings reads it (what SetValue writes does not read back under the
@@ -69,7 +69,7 @@ namespace App.Tests
                 map.Banner = new Images.ContextMenu();
                 position.SetContent("kept", "J", Color.Empty);
                 Images.FileCache.SourceUrl = h.Server.Url + "maps/cameron/14Bj?";   // the host answers a map file
-                h.Call("RefreshAsync2");
+                h.Call("RefreshFeedAsync");
                 Assert.True(FormHarness.Pump(() => status.Title == "es"));
                 Assert.Empty(map.Markers);
                 Assert.Null(map.Banner);

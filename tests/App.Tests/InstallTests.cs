@@ -68,19 +68,19 @@ namespace App.Tests
                     var list = h.Get<RouteListBox>("mapView");
                     Assert.Equal(new[] { "Cameron Highlands", "Genting" }, list.Items.Cast<RouteListBox.RouteItem>().Select(i => i.Title));
                     list.SelectedIndex = title == "Genting" ? 1 : 0;
-                    h.Call("OnShownAsync", null, EventArgs.Empty);
+                    h.Call("OnPrimaryClickedAsync", null, EventArgs.Empty);
                     Assert.True(FormHarness.Pump(() => h.Get<Step>("currentStep") == Step.Done, 30));
                     if (title == "Genting")
                     {
                         Assert.Equal("Not installed", h.Get<Label>("titleLabel").Text);
                         Assert.False(File.Exists(installed));
-                        h.Call("GoBack2");
+                        h.Call("GoBack");
                     }
                 }
                 Assert.Equal(File.ReadAllBytes(Path.Combine(FormHarness.Root, "stubs", "Server", "data", "maps", "cameron", "14Bj")), File.ReadAllBytes(installed));
                 Assert.Equal("Hk", h.Get<Label>("titleLabel").Text);   // the hand-over's heading without a watch name
                 // The link on Done goes on to the points of interest that the map imports for this watch.
-                h.Get<Panel>("contentPanel2").Controls.OfType<LinkLabel>().Single();
+                h.Get<Panel>("pagePanel").Controls.OfType<LinkLabel>().Single();
                 h.Call("OnManualLinkClicked", null, null);
                 Assert.Equal(Step.Pois, h.Get<Step>("currentStep"));
             }

@@ -26,11 +26,11 @@ namespace App.Tests
                 MainForm form = h.Show(ready: true);
                 ScanView view = BuyMode(h, form);
                 view.Meter.Text = "ABC";
-                h.Call("RunFinishAsync");
+                h.Call("SubmitCodeAsync");
                 Assert.Equal("Enter all 8 characters of the code.", view.HintLabel.Text);
                 view.Meter.Text = "ABCD2345";
                 Assert.Equal("aj", view.HintLabel.Text);
-                h.Call("OnBackClickedAsync", null, EventArgs.Empty);
+                h.Call("OnSubmitClicked", null, EventArgs.Empty);
                 Assert.Contains("HZ=bHbzBusy", form.GetStateSummary());
                 Assert.Equal(ScanView.Mode.Scan, view.CurrentMode);
                 Assert.True(FormHarness.Pump(() => view.HintLabel.Text == "This key is not valid for this watch."), view.HintLabel.Text);
@@ -53,7 +53,7 @@ namespace App.Tests
                 ScanView view = BuyMode(h, form);
                 Assert.True(FormHarness.Pump(() => form.GetStateSummary().Contains("Hz=aqbzWarn")), form.GetStateSummary());
                 view.Meter.Text = "ABCD2345";
-                h.Call("RunFinishAsync");
+                h.Call("SubmitCodeAsync");
                 Assert.True(FormHarness.Pump(() => view.HintLabel.Text.StartsWith("The licence server could not be reached")), view.HintLabel.Text);
                 Assert.Contains("HZ=bNbzWarn", form.GetStateSummary());
             }

@@ -49,12 +49,12 @@ namespace App.Tests
                 h.Show(message: "Ho");
                 Assert.Equal(Step.Onboard, h.Get<Step>("currentStep"));
                 System.Windows.Forms.TextBox name = h.Get<System.Windows.Forms.TextBox>("nameBox");
-                RoundButton next = h.Get<RoundButton>("LoadingOverlay");
+                RoundButton next = h.Get<RoundButton>("primaryButton");
                 name.Text = "  ";
                 Assert.False(next.Enabled);
                 name.Text = " Ridge ";
                 Assert.True(next.Enabled);
-                h.Call("OnShownAsync", next, EventArgs.Empty);
+                h.Call("OnPrimaryClickedAsync", next, EventArgs.Empty);
                 Assert.Equal(Step.Connect, h.Get<Step>("currentStep"));
                 // Kept as SetValue writes it; under the stand-in GetValue does not read it back.
                 Assert.Contains("fZKiRidge", File.ReadAllLines(h.SettingsFile));
@@ -68,8 +68,8 @@ namespace App.Tests
             {
                 h.Show(message: "Hs");
                 Assert.Equal(Step.Register, h.Get<Step>("currentStep"));
-                Assert.Equal("Hi", h.Get<RoundButton>("LoadingOverlay").Text);
-                Assert.True(h.Get<CodeEntryBox>("folderPicker").ContainsFocus);
+                Assert.Equal("Hi", h.Get<RoundButton>("primaryButton").Text);
+                Assert.True(h.Get<CodeEntryBox>("registerCodeBox").ContainsFocus);
             }
         }
 

@@ -88,7 +88,7 @@ namespace App.Tests
                 undo.OnClick();
                 Assert.Empty(Field<List<LatLon2>>(state, "route"));
                 Tap(map, probe);
-                h.Call("GoForward");
+                h.Call("KeepSegmentEdit");
                 Assert.True(legs[1].IsRoundTrip && legs[1].TotalLength() > CoordinateConverter.Distance(a, b));
 
                 // A locked reload keeps the drawn leg; an unlocked one solves it again.
@@ -143,7 +143,7 @@ namespace App.Tests
                     Tap(map, 30, 110);
                     Assert.Equal(form, host.Parent);
                     Tap(map, 30, 110);
-                    Assert.Equal((h.Get<Panel>("contentPanel2"), bounds), (host.Parent, host.Bounds));
+                    Assert.Equal((h.Get<Panel>("pagePanel"), bounds), (host.Parent, host.Bounds));
 
                     // The layer panel: base layer 2, routes off, the lat/lon grid, then the first group
                     // (saved routes).

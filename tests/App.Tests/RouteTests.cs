@@ -76,18 +76,18 @@ namespace App.Tests
                 File.WriteAllText(route, Route);
                 File.WriteAllText(broken, Broken);
                 h.Call("StartFlow", Flow.None, Step.Choose);
-                var next = h.Get<RoundButton>("LoadingOverlay");
+                var next = h.Get<RoundButton>("primaryButton");
                 h.Call("LoadFile", broken);
                 Assert.Equal("HfSolid Teal: Not enough Coordinates.", h.Get<Label>("summaryLabel").Text);
                 Assert.False(next.Enabled);
                 h.Call("LoadFile", route);
                 Assert.True(next.Enabled);
 
-                h.Call("OnShownAsync", null, EventArgs.Empty);
+                h.Call("OnPrimaryClickedAsync", null, EventArgs.Empty);
                 Assert.Equal(Step.Register, h.Get<Step>("currentStep"));
-                h.Get<CodeEntryBox>("folderPicker").Text = "cl2345";
-                h.Call("OnShownAsync", null, EventArgs.Empty);
-                Assert.Equal("Ds", h.Get<Label>("statusLabel2").Text);
+                h.Get<CodeEntryBox>("registerCodeBox").Text = "cl2345";
+                h.Call("OnPrimaryClickedAsync", null, EventArgs.Empty);
+                Assert.Equal("Ds", h.Get<Label>("registerStatus").Text);
                 Assert.Empty(h.Server.Sent);
 
                 string id = RemoteDataService.UploadResultAsync(h.Get<GpxTrack2>("installJob"), h.Get<string>("lastLoadError")).Result;

@@ -48,7 +48,7 @@ namespace App.Tests
                 {
                     h.Call("OnStepSelected", step);
                     Assert.Equal(step, h.Get<Step>("currentStep"));
-                    Assert.NotEmpty(h.Get<Panel>("contentPanel2").Controls);
+                    Assert.NotEmpty(h.Get<Panel>("pagePanel").Controls);
                 }
             }
         }
