@@ -78,11 +78,11 @@ namespace App
                     SetStatus(ex.Message, true);
                 return;
             }
-            if (mapView == null || mapView.IsDisposed || currentStep != Step.Activities)
+            if (pageList == null || pageList.IsDisposed || currentStep != Step.Activities)
                 return;
             LoadTrackFiles(copied > 0 ? string.Format("{0} new activities copied.", copied) : null);
-            if (mapView.Items.Count > 0 && mapView.SelectedIndex < 0)
-                mapView.SelectedIndex = 0;
+            if (pageList.Items.Count > 0 && pageList.SelectedIndex < 0)
+                pageList.SelectedIndex = 0;
         }
     }
 }

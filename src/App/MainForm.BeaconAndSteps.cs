@@ -98,15 +98,15 @@ namespace App
                 AutoSize = false
             };
             heading.SetBounds(17, 14, 200, 18);
-            mapView = new RouteListBox
+            pageList = new RouteListBox
             {
                 Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
                 ItemHeight = 62,
                 EmptyText = Strings.eL()
             };
-            mapView.SetBounds(8, 38, feedCard.Width - 16, feedCard.Height - 46);
-            feedCard.Controls.AddRange(new Control[] { heading, mapView });
-            mapView.SelectionChanged += handlers.RefreshBeaconAsync;
+            pageList.SetBounds(8, 38, feedCard.Width - 16, feedCard.Height - 46);
+            feedCard.Controls.AddRange(new Control[] { heading, pageList });
+            pageList.SelectionChanged += handlers.RefreshBeaconAsync;
 
             statusLabel = AddFooterLabel();
             // Demo mode fills the screen once and returns before any timer is created here.
@@ -229,7 +229,7 @@ namespace App
             if (data == null)
             {
                 tileStatus.SetContent(Strings.es(), Strings.eT(), UiTheme.TextSecondary);
-                mapView.SetItems(new List<RouteListBox.RouteItem>());
+                pageList.SetItems(new List<RouteListBox.RouteItem>());
                 g.Markers.Clear();
                 g.Routes.Clear();
                 g.Banner = null;
@@ -347,7 +347,7 @@ namespace App
                     Tag = e
                 });
             }
-            mapView.SetItems(items);
+            pageList.SetItems(items);
             // The status line repeats the current timer interval in seconds.
             SetStatus(String.Format(Strings.FI(), deviceId, DateTime.Now, live ? 5 : 15) + (items.Count > 0 ? Strings.Fi() : Strings.J()), false);
         }

@@ -94,7 +94,7 @@ namespace App
                 control.Dispose();
             pagePanel.Controls.Clear();
             activeBody = null;
-            mapView = null;
+            pageList = null;
             statusLabel = null;
             hostCard = null;
             actionTiles.Clear();
@@ -166,7 +166,7 @@ namespace App
         /// </summary>
         private T GetSelectedItem<T>() where T : class
         {
-            object tag = (mapView?.SelectedItem as RouteListBox.RouteItem)?.Tag;
+            object tag = (pageList?.SelectedItem as RouteListBox.RouteItem)?.Tag;
             return tag as T ?? (tag as ActionContext)?.Text as T;
         }
 
@@ -294,17 +294,17 @@ namespace App
 
         /// <summary>
         /// Adds the page's list on the left, listWidth wide, a map beside it showing the layer
-        /// groups other than key, and the status line below both; the list becomes mapView.
+        /// groups other than key, and the status line below both; the list becomes pageList.
         /// </summary>
         private global::MapUi.MapControl AddEditorPanel(int top, string name, string key, int listWidth)
         {
             int height = pagePanel.Height - top - 32;
-            mapView = new RouteListBox { ItemHeight = 62, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left };
-            mapView.SetBounds(0, top, listWidth, height);
+            pageList = new RouteListBox { ItemHeight = 62, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left };
+            pageList.SetBounds(0, top, listWidth, height);
             global::MapUi.MapControl map = CreateInputBox(name);
             map.SetBounds(listWidth + 16, top, pagePanel.Width - listWidth - 16, height);
             map.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            pagePanel.Controls.AddRange(new Control[] { mapView, map });
+            pagePanel.Controls.AddRange(new Control[] { pageList, map });
             ShowProgramSteps(map, key);
             statusLabel = AddFooterLabel();
             return map;

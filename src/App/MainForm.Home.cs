@@ -22,7 +22,7 @@ namespace App
             AddActionTile(UiTheme.Ico.Route, "Send a route", "To a watch by its code", false, () => StartFlow(Flow.None, Step.Choose));
             LinkLabel support = new LinkLabel { Text = "Support", AutoSize = true, LinkColor = UiTheme.AccentCyan, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             support.Location = new System.Drawing.Point(pagePanel.Width - 80, pagePanel.Height - 26);
-            support.LinkClicked += OnDiagnosticsClicked;
+            support.LinkClicked += OnReportClicked;
             statusLabel = AddFooterLabel();
             statusLabel.Width -= 100;
             pagePanel.Controls.Add(support);

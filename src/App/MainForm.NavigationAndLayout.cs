@@ -129,7 +129,7 @@ namespace App {
 
 		#region Map
 
-		private void OnLocateClicked(Object sender, EventArgs e) {
+		private void OnPointSelected(Object sender, EventArgs e) {
 			// The polyline is refreshed even when no point is selected.
 			RefreshPolyline();
 			if (GetSelectedItem<Point2>() is Point2 poi) {
@@ -144,8 +144,8 @@ namespace App {
 		/// with no match the selection is unchanged.
 		/// </summary>
 		private void RemoveWatchRecord(global::App.Images.MapMarker marker) {
-			for (Int32 i = 0; i < mapView.Items.Count; i++) if (((global::TrackControls.RouteListBox.RouteItem)mapView.Items
-				[i]).Tag == marker.Tag) { mapView.SelectedIndex = i; break; }
+			for (Int32 i = 0; i < pageList.Items.Count; i++) if (((global::TrackControls.RouteListBox.RouteItem)pageList.Items
+				[i]).Tag == marker.Tag) { pageList.SelectedIndex = i; break; }
 		}
 
 		/// <summary>
@@ -372,7 +372,7 @@ namespace App {
 		/// </summary>
 		private void OnInputChanged(Object sender, EventArgs e) { primaryButton.Enabled = nameBox.Text.Trim().Length > 0; }
 
-		private void OnDiagnosticsClicked(Object sender, LinkLabelLinkClickedEventArgs e) { OpenUrl(GetReportHeader()); }
+		private void OnReportClicked(Object sender, LinkLabelLinkClickedEventArgs e) { OpenUrl(GetReportHeader()); }
 
 		#endregion
 

@@ -28,9 +28,9 @@ namespace App
             bar.AddItem("Delete", DeleteSelected, false, true, false);
             int row = AddLabelRow(Localization.Strings.CI(), MaskLocalPath(CacheFolder), bar);
             routeView = AddEditorPanel(row, Localization.Strings.CI(), Localization.Strings.CI(), 380);
-            mapView.EmptyText = "No routes yet: import a route file or drop one here.";
-            mapView.SelectionChanged += OnEditClicked;
-            mapView.KeyDown += OnKeyDown;
+            pageList.EmptyText = "No routes yet: import a route file or drop one here.";
+            pageList.SelectionChanged += OnRouteSelected;
+            pageList.KeyDown += OnKeyDown;
             routeView.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 11.0);
             ReloadRouteFiles();
         }
@@ -40,7 +40,7 @@ namespace App
         /// </summary>
         private void ReloadRouteFiles()
         {
-            if (mapView == null || mapView.IsDisposed)
+            if (pageList == null || pageList.IsDisposed)
                 return;
             string selected = GetSelectedItem<string>();
             Directory.CreateDirectory(CacheFolder);
@@ -62,9 +62,9 @@ namespace App
                 }
                 items.Add(item);
             }
-            mapView.SetItems(items);
+            pageList.SetItems(items);
             int index = items.FindIndex(item => ((ActionContext)item.Tag).Text == selected);
-            mapView.SelectedIndex = index >= 0 ? index : (items.Count > 0 ? 0 : -1);
+            pageList.SelectedIndex = index >= 0 ? index : (items.Count > 0 ? 0 : -1);
             SetStatus(string.Format("{0} routes in {1}", items.Count, MaskLocalPath(CacheFolder)), false);
             DrawRouteFromFile();
         }
@@ -114,16 +114,16 @@ namespace App
         private void ShowSearchDialog()
         {
             string text = InputDialog.ShowPrompt(this, "Find", "Route name", Localization.Strings.J(), 40);
-            if (string.IsNullOrWhiteSpace(text) || mapView == null)
+            if (string.IsNullOrWhiteSpace(text) || pageList == null)
                 return;
-            int index = mapView.Items.FindIndex(item => ((RouteListBox.RouteItem)item).Title.IndexOf(text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
+            int index = pageList.Items.FindIndex(item => ((RouteListBox.RouteItem)item).Title.IndexOf(text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
             if (index < 0)
             {
                 SetStatus("No route matches " + text.Trim() + ".", false);
                 return;
             }
-            mapView.SelectedIndex = index;
-            mapView.TopIndex = Math.Max(0, index - 2);
+            pageList.SelectedIndex = index;
+            pageList.TopIndex = Math.Max(0, index - 2);
         }
 
         /// <summary>

@@ -274,7 +274,7 @@ namespace App
 					{
 						ProtectedSettings.SetValue(Strings.FK(), detected.UnitId);
 					}
-					if (currentStep == Step.Library && downloadHelper != null && !downloadHelper.IsDisposed && mapList != null && !BuildStorageLines().SequenceEqual(downloadHelper.StorageLines))
+					if (currentStep == Step.Library && storageView != null && !storageView.IsDisposed && mapList != null && !BuildStorageLines().SequenceEqual(storageView.StorageLines))
 					{
 						RefreshFileList();
 					}

@@ -31,54 +31,54 @@ namespace App
         /// </summary>
         private void RenameTrack()
         {
-            string text = GetSelectedItem<string>();
-            if (text == null)
+            string path = GetSelectedItem<string>();
+            if (path == null)
             {
                 SetStatus(Localization.Strings.Dk(), false);
                 return;
             }
-            string text2 = (mapView.SelectedItem as RouteListBox.RouteItem).Title;
-            string text3 = InputDialog.ShowPrompt(this, Localization.Strings.DL(), Localization.Strings.Dl(), text2, 24);
+            string oldTitle = (pageList.SelectedItem as RouteListBox.RouteItem).Title;
+            string newTitle = InputDialog.ShowPrompt(this, Localization.Strings.DL(), Localization.Strings.Dl(), oldTitle, 24);
             // Cancelling, blank input or an unchanged title ends here without touching the file.
-            if (string.IsNullOrWhiteSpace(text3) || text3 == text2)
+            if (string.IsNullOrWhiteSpace(newTitle) || newTitle == oldTitle)
             {
                 return;
             }
             try
             {
-                XDocument xDocument = XDocument.Load(text);
-                XElement xElement = xDocument.Descendants().FirstOrDefault(IsTrackElement) ?? xDocument.Descendants().FirstOrDefault(IsWaypointElement);
-                if (xElement != null)
+                XDocument document = XDocument.Load(path);
+                XElement owner = document.Descendants().FirstOrDefault(IsTrackElement) ?? document.Descendants().FirstOrDefault(IsWaypointElement);
+                if (owner != null)
                 {
-                    XElement xElement2 = xElement.Elements().FirstOrDefault(IsNameElement);
-                    if (xElement2 != null)
+                    XElement nameElement = owner.Elements().FirstOrDefault(IsNameElement);
+                    if (nameElement != null)
                     {
-                        xElement2.Value = text3;
+                        nameElement.Value = newTitle;
                     }
                     else
                     {
                         // With no name child yet, one is inserted as the first child, in the
                         // parent element's namespace.
-                        xElement.AddFirst(new XElement(xElement.Name.Namespace + Localization.Strings.DM(), text3));
+                        owner.AddFirst(new XElement(owner.Name.Namespace + Localization.Strings.DM(), newTitle));
                     }
                 }
-                xDocument.Save(text);
+                document.Save(path);
                 // Splitting on invalid file-name characters and concatenating the pieces drops
                 // those characters, e.g. "Hill: 3/4" becomes "Hill 34"; a name made only of such
                 // characters leaves an empty string, so the Dm text is used instead.
-                string text4 = string.Concat(text3.Split(Path.GetInvalidFileNameChars())).Trim();
-                string text5 = Path.Combine(Path.GetDirectoryName(text), ((text4.Length > 0) ? text4 : Localization.Strings.Dm()) + Localization.Strings.DN());
+                string fileName = string.Concat(newTitle.Split(Path.GetInvalidFileNameChars())).Trim();
+                string target = Path.Combine(Path.GetDirectoryName(path), ((fileName.Length > 0) ? fileName : Localization.Strings.Dm()) + Localization.Strings.DN());
                 // The move is skipped when the target is the current file (compared ignoring case)
                 // or another file already has that name, so the file keeps its old name and
                 // nothing is overwritten.
-                if (!string.Equals(text5, text, StringComparison.OrdinalIgnoreCase) && !File.Exists(text5))
+                if (!string.Equals(target, path, StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
                 {
-                    File.Move(text, text5);
+                    File.Move(path, target);
                 }
                 // Reloading rebuilds the list from disk, picking up both the new title and the
                 // possibly new path.
                 ReloadRouteFiles();
-                SetStatus(Localization.Strings.Dn() + text3 + Localization.Strings.DO(), false);
+                SetStatus(Localization.Strings.Dn() + newTitle + Localization.Strings.DO(), false);
             }
             catch (Exception ex)
             {
@@ -94,8 +94,8 @@ namespace App
         /// </summary>
         private void SaveCopy()
         {
-            string text = GetSelectedItem<string>();
-            if (text == null)
+            string path = GetSelectedItem<string>();
+            if (path == null)
             {
                 SetStatus(Localization.Strings.Dk(), false);
                 return;
@@ -103,10 +103,10 @@ namespace App
             using (SaveFileDialog saveFileDialog = new SaveFileDialog())
             {
                 saveFileDialog.Filter = Localization.Strings.DK();
-                saveFileDialog.FileName = Path.GetFileName(text);
+                saveFileDialog.FileName = Path.GetFileName(path);
                 if (saveFileDialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    File.Copy(text, saveFileDialog.FileName, overwrite: true);
+                    File.Copy(path, saveFileDialog.FileName, overwrite: true);
                     SetStatus(Localization.Strings.DP() + saveFileDialog.FileName, false);
                 }
             }
@@ -114,18 +114,18 @@ namespace App
 
         private void DeleteTrack()
         {
-            string text = GetSelectedItem<string>();
-            if (text == null)
+            string path = GetSelectedItem<string>();
+            if (path == null)
             {
                 SetStatus(Localization.Strings.Dk(), false);
                 return;
             }
             // Deletion needs an explicit Yes, and the file is removed from disk rather than moved.
-            if (MessageBox.Show(this, Localization.Strings.Dp() + Path.GetFileName(text) + Localization.Strings.DQ(), Localization.Strings.Dq(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            if (MessageBox.Show(this, Localization.Strings.Dp() + Path.GetFileName(path) + Localization.Strings.DQ(), Localization.Strings.Dq(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 return;
             }
-            File.Delete(text);
+            File.Delete(path);
             // Reloading drops the deleted file from the list.
             ReloadRouteFiles();
             SetStatus(Localization.Strings.DR(), false);
@@ -139,19 +139,19 @@ namespace App
         /// </summary>
         private string RequestUnitId()
         {
-            string text = ProtectedSettings.GetValue(Localization.Strings.CL());
-            if (text != null && Regex.IsMatch(text, Localization.Strings.Cl()))
+            string unitId = ProtectedSettings.GetValue(Localization.Strings.CL());
+            if (unitId != null && Regex.IsMatch(unitId, Localization.Strings.Cl()))
             {
-                return text;
+                return unitId;
             }
-            text = InputDialog.ShowPrompt(this, Localization.Strings.Dr(), Localization.Strings.DS(), Localization.Strings.J(), 6)?.Trim().ToUpperInvariant();
-            if (text == null || !Regex.IsMatch(text, Localization.Strings.Cl()))
+            unitId = InputDialog.ShowPrompt(this, Localization.Strings.Dr(), Localization.Strings.DS(), Localization.Strings.J(), 6)?.Trim().ToUpperInvariant();
+            if (unitId == null || !Regex.IsMatch(unitId, Localization.Strings.Cl()))
             {
                 SetStatus(Localization.Strings.Ds(), true);
                 return null;
             }
-            ProtectedSettings.SetValue(Localization.Strings.CL(), text);
-            return text;
+            ProtectedSettings.SetValue(Localization.Strings.CL(), unitId);
+            return unitId;
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace App
 
         /// <summary>
         /// Builds the tracks view: a button bar above a map panel, with list double-clicks calling
-        /// OnResetClicked and selection changes calling Fonts. In activitiesShown mode it fills the
+        /// OnTrackDoubleClick and selection changes calling Fonts. In activitiesShown mode it fills the
         /// list with samples and returns before any file loading or watch sync.
         /// </summary>
         private void InitializeMapView()
@@ -183,9 +183,9 @@ namespace App
             panel.AddItem(Localization.Strings.DV(), OpenFolder, false, true, false);
             int row = AddLabelRow(Localization.Strings.Dv(), Localization.Strings.DW(), panel);
             mainMap = AddEditorPanel(row, Localization.Strings.Ci(), Localization.Strings.Ci(), 380);
-            mapView.EmptyText = Localization.Strings.Dw();
-            mapView.DoubleClick += new EventHandler(OnResetClicked);
-            mapView.SelectionChanged += new EventHandler(Fonts);
+            pageList.EmptyText = Localization.Strings.Dw();
+            pageList.DoubleClick += new EventHandler(OnTrackDoubleClick);
+            pageList.SelectionChanged += new EventHandler(OnTrackSelected);
             // This is the starting view only, since DrawSelectedTrack refits the map to whichever
             // track gets selected.
             mainMap.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 11.0);
@@ -197,9 +197,9 @@ namespace App
             LoadTrackFiles(null);
             // The first track is selected only when nothing is selected yet, so the map is not
             // empty on open.
-            if (mapView.Items.Count > 0 && mapView.SelectedIndex < 0)
+            if (pageList.Items.Count > 0 && pageList.SelectedIndex < 0)
             {
-                mapView.SelectedIndex = 0;
+                pageList.SelectedIndex = 0;
             }
             // A sync starts only when a watch is attached and downloadPath differs from its unit
             // id, or from its device name when the watch reports no id.
@@ -257,12 +257,12 @@ namespace App
         /// </summary>
         private void LoadTrackFiles(string message = null)
         {
-            List<RouteListBox.RouteItem> list = new List<RouteListBox.RouteItem>();
+            List<RouteListBox.RouteItem> items = new List<RouteListBox.RouteItem>();
             foreach (ValueTuple<string, GpxTrack> tuple in TrackFiles.LoadTracksInFolder(LogFolder))
             {
-                string text = tuple.Item1;
+                string path = tuple.Item1;
                 GpxTrack track = tuple.Item2;
-                string fileName = Path.GetFileName(text);
+                string fileName = Path.GetFileName(path);
                 // A file that did not parse still gets an item, titled by its file name with the
                 // red Df badge. Its tag holds only the path, so location stays null and
                 // GetSelectedTrack rejects it.
@@ -270,31 +270,31 @@ namespace App
                 {
                     RouteListBox.RouteItem item = new RouteListBox.RouteItem
                     {
-                        Title = Path.GetFileNameWithoutExtension(text),
+                        Title = Path.GetFileNameWithoutExtension(path),
                         Subtitle = Localization.Strings.DX()
                     };
                     item.Tag = new ActionContext
                     {
-                        Text = text
+                        Text = path
                     };
                     item.Badge = Localization.Strings.Df();
                     item.BadgeColor = UiTheme.AccentRed;
-                    list.Add(item);
+                    items.Add(item);
                     continue;
                 }
                 ActionContext context = new ActionContext();
-                context.Text = text;
+                context.Text = path;
                 context.location = track;
                 // A track counts as archived when ProtectedSettings holds the key made from Dx
                 // plus its file name, which ArchiveSelectedTrack writes.
-                list.Add(CreateListItem(context, ProtectedSettings.GetValue(Localization.Strings.Dx() + fileName) != null));
+                items.Add(CreateListItem(context, ProtectedSettings.GetValue(Localization.Strings.Dx() + fileName) != null));
             }
-            mapView.SetItems(list);
-            int value = list.Count(HasRouteRequest);
+            pageList.SetItems(items);
+            int requests = items.Count(HasRouteRequest);
             // An explicit message always wins. Otherwise an empty list reports Dw without a watch
             // and Dy with one, and a non-empty list reports the item count, the HasRouteRequest
             // count and the masked folder.
-            SetStatus(message ?? ((list.Count == 0) ? ((watch == null) ? Localization.Strings.Dw() : Localization.Strings.Dy()) : string.Format(Localization.Strings.DY(), list.Count, value, MaskLocalPath(LogFolder))), false);
+            SetStatus(message ?? ((items.Count == 0) ? ((watch == null) ? Localization.Strings.Dw() : Localization.Strings.Dy()) : string.Format(Localization.Strings.DY(), items.Count, requests, MaskLocalPath(LogFolder))), false);
         }
 
         /// <summary>
@@ -413,33 +413,33 @@ namespace App
             try
             {
                 Directory.CreateDirectory(CacheFolder);
-                string text = Path.Combine(CacheFolder, context.location.SafeFileName() + Localization.Strings.DN());
+                string target = Path.Combine(CacheFolder, context.location.SafeFileName() + Localization.Strings.DN());
                 // Name collisions add a counter through the DH format, starting at 2: if the base
                 // name exists it tries 2, then 3, until a free name turns up.
-                int num = 2;
-                while (File.Exists(text))
+                int copy = 2;
+                while (File.Exists(target))
                 {
-                    text = Path.Combine(CacheFolder, context.location.SafeFileName() + string.Format(Localization.Strings.DH(), num));
-                    num++;
+                    target = Path.Combine(CacheFolder, context.location.SafeFileName() + string.Format(Localization.Strings.DH(), copy));
+                    copy++;
                 }
-                context.location.Save(text, null);
+                context.location.Save(target, null);
                 // The written file is read back, so the status reports the name, distance and
                 // point count as stored; the out message is discarded.
-                GpxTrack2 saved = GpxTrack2.LoadFile(text, out string _);
+                GpxTrack2 saved = GpxTrack2.LoadFile(target, out string _);
                 if (context.Text != null)
                 {
                     // This maps the source file name to the archive file name, and LoadTrackFiles
                     // only checks that the key exists. Items without a path skip this step, so
                     // their archived badge lasts only until the list reloads.
-                    ProtectedSettings.SetValue(Localization.Strings.Dx() + Path.GetFileName(context.Text), Path.GetFileName(text));
+                    ProtectedSettings.SetValue(Localization.Strings.Dx() + Path.GetFileName(context.Text), Path.GetFileName(target));
                 }
-                int index = mapView.SelectedIndex;
+                int index = pageList.SelectedIndex;
                 if (index >= 0)
                 {
                     // The item is replaced in place instead of reloading the list, and the same
                     // index is then selected again.
-                    mapView.Items[index] = CreateListItem(context, true);
-                    mapView.SelectedIndex = index;
+                    pageList.Items[index] = CreateListItem(context, true);
+                    pageList.SelectedIndex = index;
                 }
                 SetStatus(string.Format(Localization.Strings.df(), saved.Name, saved.TotalDistance / 1000.0, saved.Points.Count), false);
             }
@@ -478,8 +478,8 @@ namespace App
             item.Badge = Localization.Strings.Dz();
             item.BadgeColor = UiTheme.TextMuted;
             newList.Add(item);
-            mapView.SetItems(newList);
-            mapView.SelectedIndex = 0;
+            pageList.SetItems(newList);
+            pageList.SelectedIndex = 0;
             SetStatus(Localization.Strings.dJ() + MaskLocalPath(LogFolder), false);
         }
 
@@ -543,22 +543,22 @@ namespace App
         /// Builds the points view: button bar, map panel, list events and a marker-group tap
         /// handler that calls RemoveWatchRecord. It then loads the stored points, shows them and
         /// fits the map to the visible ones, or to a default centre when there are none.
-        /// ConnectAsync(false) starts only when PendingMessage is null.
+        /// SyncPointsAsync(false) starts only when PendingMessage is null.
         /// </summary>
         private void InitializePointsView()
         {
             primaryButton.Visible = false;
             ButtonBar panel = new ButtonBar();
-            panel.AddItem(Localization.Strings.dk(), RunStartupAsync, true, false, false);
-            panel.AddItem(Localization.Strings.cX(), RunAutoConnectAsync, false, false, false);
+            panel.AddItem(Localization.Strings.dk(), AddPoint, true, false, false);
+            panel.AddItem(Localization.Strings.cX(), SyncPointsNow, false, false, false);
             panel.AddItem(Localization.Strings.cx(), RefreshView, false, true, false);
-            panel.AddItem(Localization.Strings.cY(), ConnectWatchAsync, false, true, true);
+            panel.AddItem(Localization.Strings.cY(), DeleteSelectedPoint, false, true, true);
             int row = AddLabelRow(Localization.Strings.dL(), Localization.Strings.dl(), panel);
             mapHost = AddEditorPanel(row, Localization.Strings.Cg(), Localization.Strings.Cg(), 380);
-            mapView.EmptyText = Localization.Strings.dM();
-            mapView.DoubleClick += new EventHandler(OnLoadedAsync);
-            mapView.KeyDown += new KeyEventHandler(OnKeyDownAsync);
-            mapView.SelectionChanged += new EventHandler(OnLocateClicked);
+            pageList.EmptyText = Localization.Strings.dM();
+            pageList.DoubleClick += new EventHandler(RenameSelectedPoint);
+            pageList.KeyDown += new KeyEventHandler(OnPointKeyDown);
+            pageList.SelectionChanged += new EventHandler(OnPointSelected);
             mapHost.Engine.MarkerTapped += new Action<MapMarker>(RemoveWatchRecord);
             // Points have to be loaded before RefreshPointList, which reads pointsOfInterest.
             LoadPoints();
@@ -574,7 +574,7 @@ namespace App
             }
             if (PendingMessage == null)
             {
-                ConnectAsync(false);
+                SyncPointsAsync(false);
             }
         }
 
@@ -584,30 +584,30 @@ namespace App
         /// </summary>
         private void RefreshPointList()
         {
-            if (mapView == null || mapView.IsDisposed)
+            if (pageList == null || pageList.IsDisposed)
             {
                 return;
             }
             List<RouteListBox.RouteItem> list = GetOrderedPoints().Select(PoiRecord).ToList();
-            mapView.SetItems(list);
+            pageList.SetItems(list);
             // While PendingMessage is set, the dm text takes the place of the stored unit id.
-            string text = ((PendingMessage != null) ? Localization.Strings.dm() : ProtectedSettings.GetValue(Localization.Strings.CL()));
-            int num = pointsOfInterest.Count(IsPendingNotQueued);
-            string text2;
+            string unitId = ((PendingMessage != null) ? Localization.Strings.dm() : ProtectedSettings.GetValue(Localization.Strings.CL()));
+            int pending = pointsOfInterest.Count(IsPendingNotQueued);
+            string status;
             if (list.Count != 0)
             {
-                string text3 = string.Format(Localization.Strings.dN(), list.Count, (text != null) ? (Localization.Strings.dn() + text) : Localization.Strings.J());
-                string text4 = ProtectedSettings.GetValue(Localization.Strings.dO());
+                string countLine = string.Format(Localization.Strings.dN(), list.Count, (unitId != null) ? (Localization.Strings.dn() + unitId) : Localization.Strings.J());
+                string note = ProtectedSettings.GetValue(Localization.Strings.dO());
                 // The line is the dN count with the unit label, then the dO value after the do
                 // text if one is stored, then the dP count of IsPendingNotQueued points when above
                 // zero; e.g. 3 points with 1 pending show all three parts.
-                text2 = text3 + ((text4 != null) ? (Localization.Strings.@do() + text4) : Localization.Strings.J()) + ((num > 0) ? string.Format(Localization.Strings.dP(), num) : Localization.Strings.J());
+                status = countLine + ((note != null) ? (Localization.Strings.@do() + note) : Localization.Strings.J()) + ((pending > 0) ? string.Format(Localization.Strings.dP(), pending) : Localization.Strings.J());
             }
             else
             {
-                text2 = Localization.Strings.dp();
+                status = Localization.Strings.dp();
             }
-            SetStatus(text2, false);
+            SetStatus(status, false);
             RefreshPolyline();
         }
 
@@ -694,7 +694,7 @@ namespace App
             };
             RefreshPointList();
             // Index 1 refers to the order from GetOrderedPoints, not to an Id.
-            mapView.SelectedIndex = 1;
+            pageList.SelectedIndex = 1;
             // The fit covers every seeded point, including any that IsKept would hide from the
             // list.
             mapHost.Engine.FitBounds(pointsOfInterest.Select(PoiPoint), 0.25, 15.0);

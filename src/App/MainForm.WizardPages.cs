@@ -614,13 +614,13 @@ namespace App
         /// </summary>
         private void RemoveItemByName(string title)
         {
-            for (int i = 0; i < mapView.Items.Count; i++)
+            for (int i = 0; i < pageList.Items.Count; i++)
             {
-                PackageManifest item = (mapView.Items[i] as global::TrackControls.RouteListBox.RouteItem)?.Tag as PackageManifest;
+                PackageManifest item = (pageList.Items[i] as global::TrackControls.RouteListBox.RouteItem)?.Tag as PackageManifest;
                 if (item != null && item.Title == title)
                 {
-                    mapView.SelectedIndex = i;
-                    mapView.TopIndex = Math.Max(0, i - 2);
+                    pageList.SelectedIndex = i;
+                    pageList.TopIndex = Math.Max(0, i - 2);
                     return;
                 }
             }
@@ -636,11 +636,11 @@ namespace App
         private void OnSelectionChanged(object sender, EventArgs e)
         {
             PackageManifest item = GetSelectedItem<PackageManifest>();
-            if (downloadHelper != null)
+            if (storageView != null)
             {
-                downloadHelper.SelectedKey = item != null ? item.Title : null;
-                downloadHelper.HighlightedKeys = item != null ? item.Dependencies : null;
-                downloadHelper.Invalidate();
+                storageView.SelectedKey = item != null ? item.Title : null;
+                storageView.HighlightedKeys = item != null ? item.Dependencies : null;
+                storageView.Invalidate();
             }
             PackageManifest latest = item == null || item.HasDependencies() || watch == null
                 ? null
@@ -698,7 +698,7 @@ namespace App
             DeleteTrack();
         }
 
-        private void OnEditClicked(object sender, EventArgs e)
+        private void OnRouteSelected(object sender, EventArgs e)
         {
             DrawRouteFromFile();
         }
@@ -750,12 +750,12 @@ namespace App
             ArchiveSelectedTrack();
         }
 
-        private void OnResetClicked(object sender, EventArgs e)
+        private void OnTrackDoubleClick(object sender, EventArgs e)
         {
             ExportSelectedTrack();
         }
 
-        private void Fonts(object sender, EventArgs e)
+        private void OnTrackSelected(object sender, EventArgs e)
         {
             DrawSelectedTrack();
         }

@@ -95,9 +95,9 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     private const uint CyanArgb = 4278248959u;
     private const uint OrangeArgb = 4294472704u;
     private const uint GreenArgb = 4281979498u;
-    private global::TrackControls.RouteListBox mapView;
+    private global::TrackControls.RouteListBox pageList;
     private Label statusLabel;
-    private global::App.MapControl downloadHelper;
+    private global::App.MapControl storageView;
     private global::MapUi.MapControl routeView;
     private string downloadPath;
     private bool activitiesShown;

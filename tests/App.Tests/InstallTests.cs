@@ -29,8 +29,8 @@ namespace App.Tests
             {
                 Ready(h);
                 h.Call("OnStepSelected", Step.Library);
-                var list = h.Get<RouteListBox>("mapView");
-                var storage = h.Get<MapControl>("downloadHelper");
+                var list = h.Get<RouteListBox>("pageList");
+                var storage = h.Get<MapControl>("storageView");
                 Assert.Equal(new[] { "64 KB", "576 KB", "J" }, list.Items.Cast<RouteListBox.RouteItem>().Select(i => i.Badge));
                 Assert.Equal(new[] { "511 KB for a map", "Cameron Highlands · 64 KBJ", "Genting · 576 KB · too large" }, storage.StorageLines.Skip(2).Select(l => l.Text));
                 list.SelectedIndex = 2;
@@ -49,7 +49,7 @@ namespace App.Tests
             {
                 h.Show(message: "HU");
                 Assert.Equal(Step.Library, h.Get<Step>("currentStep"));
-                Assert.True(FormHarness.Pump(() => h.Get<RouteListBox>("mapView").Items.Count == 3, 30));
+                Assert.True(FormHarness.Pump(() => h.Get<RouteListBox>("pageList").Items.Count == 3, 30));
                 Assert.Equal("3 maps", h.Get<Label>("statusLabel").Text);
             }
         }
@@ -65,7 +65,7 @@ namespace App.Tests
                 foreach (string title in new[] { "Genting", "Cameron Highlands" })
                 {
                     Assert.Equal(Step.ChooseMap, h.Get<Step>("currentStep"));
-                    var list = h.Get<RouteListBox>("mapView");
+                    var list = h.Get<RouteListBox>("pageList");
                     Assert.Equal(new[] { "Cameron Highlands", "Genting" }, list.Items.Cast<RouteListBox.RouteItem>().Select(i => i.Title));
                     list.SelectedIndex = title == "Genting" ? 1 : 0;
                     h.Call("OnPrimaryClickedAsync", null, EventArgs.Empty);

@@ -26,7 +26,7 @@ namespace App.Tests
             if (Environment.GetEnvironmentVariable("WATCH_DIR") != null)
                 Assert.True(FormHarness.Pump(() => h.Get<object>("watch") != null));
             h.Call("OnStepSelected", Step.Pois);
-            return h.Get<RouteListBox>("mapView");
+            return h.Get<RouteListBox>("pageList");
         }
 
         static string[] Titles(RouteListBox list) => list.Items.Cast<RouteListBox.RouteItem>().Select(i => i.Title).ToArray();
@@ -62,12 +62,12 @@ namespace App.Tests
                     Assert.Equal(3.241102, map.Center.Latitude, 4);
 
                     // Deleting a point on the watch hides it until the watch no longer lists it.
-                    h.Call("ConnectWatchAsync");
+                    h.Call("DeleteSelectedPoint");
                     Assert.Equal(new[] { "Spring", "Summit cairn" }, Titles(list));
                     Assert.Equal("dNJdP", h.Get<System.Windows.Forms.Label>("statusLabel").Text);   // with the pending count
                     string log = Path.Combine(h.WatchDir, "Bl", "Apps", "Logs", "main.log");
                     File.WriteAllLines(log, File.ReadAllLines(log).Where(l => !l.Contains("|Camp")));
-                    h.Call("RunAutoConnectAsync");
+                    h.Call("SyncPointsNow");
                     Assert.True(FormHarness.Pump(() => h.Get<IList>("pointsOfInterest").Count == 2));
 
                     // A restart without the watch reads the unit's file.

@@ -36,7 +36,7 @@ namespace App.Tests
                     h.Call("HandleDroppedFile", route);
                     Assert.Equal(Step.Routes, h.Get<Step>("currentStep"));
                     Assert.Equal("1 routes imported.", h.Get<Label>("statusLabel").Text);
-                    var list = h.Get<RouteListBox>("mapView");
+                    var list = h.Get<RouteListBox>("pageList");
                     int index = list.Items.FindIndex(item => ((RouteListBox.RouteItem)item).Title == "Hill loop");
                     list.SelectedIndex = -1;
                     list.SelectedIndex = index;

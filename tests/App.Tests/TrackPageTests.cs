@@ -50,7 +50,7 @@ namespace App.Tests
                 try
                 {
                     OpenPage(h);
-                    var list = h.Get<RouteListBox>("mapView");
+                    var list = h.Get<RouteListBox>("pageList");
                     Assert.True(FormHarness.Pump(() => list.Items.Count == 3, 30), h.Get<System.Windows.Forms.Label>("statusLabel").Text);
                     Assert.Equal("3 new activities copied.", h.Get<System.Windows.Forms.Label>("statusLabel").Text);
                     var items = list.Items.Cast<RouteListBox.RouteItem>().ToArray();
@@ -80,7 +80,7 @@ namespace App.Tests
                 try
                 {
                     OpenPage(h);
-                    var list = h.Get<RouteListBox>("mapView");
+                    var list = h.Get<RouteListBox>("pageList");
                     list.SelectedIndex = list.Items.Cast<RouteListBox.RouteItem>().ToList().FindIndex(i => i.Title == "Hiking");
                     var map = h.Get<MapUi.MapControl>("mainMap").Engine;
                     Assert.Equal(6, Assert.Single(map.Routes).Points.Count);

@@ -53,7 +53,7 @@ namespace App
         /// <summary>
         /// Adds a point at the map's centre under a name asked for; it is queued for the watch.
         /// </summary>
-        private void RunStartupAsync()
+        private void AddPoint()
         {
             if (RequestUnitId() == null || mapHost == null)
                 return;
@@ -73,16 +73,16 @@ namespace App
             RefreshPointList();
         }
 
-        private void RunAutoConnectAsync()
+        private void SyncPointsNow()
         {
-            ConnectAsync(true);
+            SyncPointsAsync(true);
         }
 
         /// <summary>
         /// Deletes the selected point: one on the watch is marked for deletion there, any other
         /// is removed at once.
         /// </summary>
-        private void ConnectWatchAsync()
+        private void DeleteSelectedPoint()
         {
             Point2 point = GetSelectedItem<Point2>();
             if (point == null)
@@ -99,7 +99,7 @@ namespace App
         /// Renames the selected point; a point on the watch becomes pending until the watch has
         /// the new name.
         /// </summary>
-        private void OnLoadedAsync(object sender, EventArgs e)
+        private void RenameSelectedPoint(object sender, EventArgs e)
         {
             Point2 point = GetSelectedItem<Point2>();
             string name = point == null ? null : InputDialog.ShowPrompt(this, "Rename point", "Name", point.Name, 24)?.Trim();
@@ -110,19 +110,19 @@ namespace App
             RefreshPointList();
         }
 
-        private void OnKeyDownAsync(object sender, KeyEventArgs e)
+        private void OnPointKeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Delete)
-                ConnectWatchAsync();
+                DeleteSelectedPoint();
             else if (e.KeyCode == Keys.F2)
-                OnLoadedAsync(sender, e);
+                RenameSelectedPoint(sender, e);
         }
 
         /// <summary>
         /// Reads the watch's listing of its points from its log and merges it; without a watch a
         /// manual sync says so.
         /// </summary>
-        private async void ConnectAsync(bool manual)
+        private async void SyncPointsAsync(bool manual)
         {
             Watch current = watch;
             if (current == null)
@@ -145,7 +145,7 @@ namespace App
                     SetStatus(ex.Message, true);
                 return;
             }
-            if (mapView == null || mapView.IsDisposed || currentStep != Step.Pois)
+            if (pageList == null || pageList.IsDisposed || currentStep != Step.Pois)
                 return;
             (int, int, string)? result = log == null ? null : ParseWatchResponse(File.ReadAllLines(log));
             if (result == null)
