@@ -34,11 +34,11 @@ namespace App
         protected override void OnMouseMove(MouseEventArgs e)
         {
             // The banner repaints only when the hover state flips, not on every mouse move.
-            var flag = ClickAction != null && buttonBounds.Contains(e.Location);
-            if (flag != isButtonHovered)
+            var hovered = ClickAction != null && buttonBounds.Contains(e.Location);
+            if (hovered != isButtonHovered)
             {
-                isButtonHovered = flag;
-                Cursor = (flag ? Cursors.Hand : Cursors.Default);
+                isButtonHovered = hovered;
+                Cursor = (hovered ? Cursors.Hand : Cursors.Default);
                 Invalidate();
             }
             base.OnMouseMove(e);
@@ -81,11 +81,11 @@ namespace App
                     // The larger scale ratio covers the banner. For example, an 800×200 banner and
                     // a 1600×900 image give ratios 0.5 and 0.22, so the image is drawn at 800×450.
                     // It is right-aligned and shifted up by (450 - 200) × 0.28 = 70.
-                    var num = Math.Max(Width / (float)heroImage.Width, Height / (float)heroImage.Height);
-                    var num2 = heroImage.Width * num;
-                    var num3 = heroImage.Height * num;
+                    var scale = Math.Max(Width / (float)heroImage.Width, Height / (float)heroImage.Height);
+                    var drawWidth = heroImage.Width * scale;
+                    var drawHeight = heroImage.Height * scale;
                     graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    graphics.DrawImage(heroImage, Width - num2, -(num3 - Height) * 0.28f, num2, num3);
+                    graphics.DrawImage(heroImage, Width - drawWidth, -(drawHeight - Height) * 0.28f, drawWidth, drawHeight);
                 }
                 // A horizontal gradient in one dark colour. Its alpha goes from 242 at the left
                 // edge to 0 at the right, with stops at 45% and 80%.
@@ -112,63 +112,63 @@ namespace App
                 {
                     graphics.FillRectangle(linearGradientBrush, 0, 0, Width, Height);
                 }
-                var flag = Height < 170;
+                var compact = Height < 170;
                 // The text top starts at 18 pixels in the compact layout and 26 pixels otherwise.
-                var num4 = flag ? 18 : 26;
+                var top = compact ? 18 : 26;
                 using (var font = UiTheme.CreateFontFromFamily(11.5f, true, FontStyle.Regular))
                 {
-                    using (var font2 = UiTheme.CreateFontFromFamily(13.5f, false, FontStyle.Regular))
+                    using (var descriptionFont = UiTheme.CreateFontFromFamily(13.5f, false, FontStyle.Regular))
                     {
-                        if (!flag)
+                        if (!compact)
                         {
                             using (var pen = new Pen(UiTheme.AccentOrange, 1.5f))
                             {
-                                graphics.DrawEllipse(pen, 32.75f, num4 + 0.75f, 16.5f, 16.5f);
+                                graphics.DrawEllipse(pen, 32.75f, top + 0.75f, 16.5f, 16.5f);
                             }
                             using (var solidBrush = new SolidBrush(UiTheme.AccentOrange))
                             {
-                                graphics.FillEllipse(solidBrush, 38, num4 + 6, 6, 6);
+                                graphics.FillEllipse(solidBrush, 38, top + 6, 6, 6);
                             }
                             // DrawSpacedText's return value is used as the width of the spaced
                             // eyebrow, to place the orange text 6 pixels after it.
-                            var num5 = UiTheme.DrawSpacedText(graphics, Eyebrow.ToUpperInvariant(), font, UiTheme.TextSecondary, 60, num4 + 2, 2.2f);
-                            TextRenderer.DrawText(graphics, Localization.Strings.aL(), font, new Point(60 + num5 + 6, num4 + 1), UiTheme.AccentOrange, TextFormatFlags.NoPadding);
-                            num4 += 30;
+                            var eyebrowWidth = UiTheme.DrawSpacedText(graphics, Eyebrow.ToUpperInvariant(), font, UiTheme.TextSecondary, 60, top + 2, 2.2f);
+                            TextRenderer.DrawText(graphics, Localization.Strings.aL(), font, new Point(60 + eyebrowWidth + 6, top + 1), UiTheme.AccentOrange, TextFormatFlags.NoPadding);
+                            top += 30;
                         }
                         // The headline size is the height left after 52 pixels are reserved,
                         // divided by 1.9, then clamped to the range 30 to 46. For example, Height
                         // 260 with the top at 56 gives 80, which becomes 46. Height 150 with the
                         // top at 18 gives about 42.
-                        var num6 = Math.Max(30f, Math.Min(46f, (Height - num4 - 52) / 1.9f));
-                        using (var font3 = UiTheme.CreateSymbolFont(num6))
+                        var headlineSize = Math.Max(30f, Math.Min(46f, (Height - top - 52) / 1.9f));
+                        using (var headlineFont = UiTheme.CreateSymbolFont(headlineSize))
                         {
                             // Subtracting the left bearing lines the visible ink of each line up
                             // at x 33. The second line starts 0.95 of the font size lower, and the
                             // block takes 1.9 of the font size plus 12.
-                            TextRenderer.DrawText(graphics, Headline, font3, new Point(33 - UiTheme.MeasureLeftBearing(Headline, font3, true), num4), UiTheme.TextPrimary, TextFormatFlags.NoPadding);
-                            TextRenderer.DrawText(graphics, Subheadline, font3, new Point(33 - UiTheme.MeasureLeftBearing(Subheadline, font3, true), num4 + (int)(num6 * 0.95f)), UiTheme.AccentCyan, TextFormatFlags.NoPadding);
-                            num4 += (int)(num6 * 1.9f) + 12;
+                            TextRenderer.DrawText(graphics, Headline, headlineFont, new Point(33 - UiTheme.MeasureLeftBearing(Headline, headlineFont, true), top), UiTheme.TextPrimary, TextFormatFlags.NoPadding);
+                            TextRenderer.DrawText(graphics, Subheadline, headlineFont, new Point(33 - UiTheme.MeasureLeftBearing(Subheadline, headlineFont, true), top + (int)(headlineSize * 0.95f)), UiTheme.AccentCyan, TextFormatFlags.NoPadding);
+                            top += (int)(headlineSize * 1.9f) + 12;
                         }
-                        var x = 33 - UiTheme.MeasureLeftBearing(Description, font2, true);
+                        var x = 33 - UiTheme.MeasureLeftBearing(Description, descriptionFont, true);
                         // The description wraps within 55% of the banner width and runs down to 10
                         // pixels above the bottom.
-                        TextRenderer.DrawText(graphics, Description, font2, new Rectangle(x, num4, (int)(Width * 0.55f), Height - num4 - 10), UiTheme.TextSecondary, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                        TextRenderer.DrawText(graphics, Description, descriptionFont, new Rectangle(x, top, (int)(Width * 0.55f), Height - top - 10), UiTheme.TextSecondary, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
                     }
                 }
                 if (ClickAction != null)
                 {
-                    var num7 = TextRenderer.MeasureText(graphics, Localization.Strings.fM(), Fonts.Note, Size.Empty, TextFormatFlags.NoPadding).Width;
+                    var labelWidth = TextRenderer.MeasureText(graphics, Localization.Strings.fM(), Fonts.Note, Size.Empty, TextFormatFlags.NoPadding).Width;
                     // The pill is the text width plus 56, 36 pixels tall, and 18 pixels from the
                     // top and right. The icon sits 14 pixels in and the text 40 pixels in.
-                    buttonBounds = new Rectangle(Width - 18 - (num7 + 56), 18, num7 + 56, 36);
-                    using (var graphicsPath2 = UiTheme.CreateRoundedRectPath(new RectangleF(buttonBounds.X + 0.5f, buttonBounds.Y + 0.5f, buttonBounds.Width - 1, buttonBounds.Height - 1), 18f))
+                    buttonBounds = new Rectangle(Width - 18 - (labelWidth + 56), 18, labelWidth + 56, 36);
+                    using (var pillPath = UiTheme.CreateRoundedRectPath(new RectangleF(buttonBounds.X + 0.5f, buttonBounds.Y + 0.5f, buttonBounds.Width - 1, buttonBounds.Height - 1), 18f))
                     {
-                        using (var solidBrush2 = new SolidBrush(isButtonHovered ? Color.FromArgb(235, 20, 46, 31) : Color.FromArgb(200, 6, 16, 10)))
+                        using (var pillBrush = new SolidBrush(isButtonHovered ? Color.FromArgb(235, 20, 46, 31) : Color.FromArgb(200, 6, 16, 10)))
                         {
-                            using (var pen2 = new Pen(isButtonHovered ? UiTheme.AccentCyan : Color.FromArgb(90, 162, 189, 168)))
+                            using (var pillPen = new Pen(isButtonHovered ? UiTheme.AccentCyan : Color.FromArgb(90, 162, 189, 168)))
                             {
-                                graphics.FillPath(solidBrush2, graphicsPath2);
-                                graphics.DrawPath(pen2, graphicsPath2);
+                                graphics.FillPath(pillBrush, pillPath);
+                                graphics.DrawPath(pillPen, pillPath);
                             }
                         }
                     }
@@ -177,11 +177,11 @@ namespace App
                 }
                 graphics.Restore(gstate);
             }
-            using (var pen3 = new Pen(Color.FromArgb(34, 162, 189, 168)))
+            using (var borderPen = new Pen(Color.FromArgb(34, 162, 189, 168)))
             {
-                using (var graphicsPath3 = UiTheme.CreateRoundedRectPath(rectangleF, 16f))
+                using (var borderPath = UiTheme.CreateRoundedRectPath(rectangleF, 16f))
                 {
-                    graphics.DrawPath(pen3, graphicsPath3);
+                    graphics.DrawPath(borderPen, borderPath);
                 }
             }
         }
