@@ -72,62 +72,62 @@ namespace App
             // The icon tile is 40 pixels square, 22 pixels from the left and centred vertically.
             // The icon inside it is 20 pixels, inset by 10.
             var rectangleF = new RectangleF(22f, (Height - 40) / 2f, 40f, 40f);
-            using (var solidBrush2 = new SolidBrush(UiTheme.TealShade))
+            using (var tileBrush = new SolidBrush(UiTheme.TealShade))
             {
-                using (var graphicsPath2 = UiTheme.CreateRoundedRectPath(rectangleF, 12f))
+                using (var tilePath = UiTheme.CreateRoundedRectPath(rectangleF, 12f))
                 {
-                    graphics.FillPath(solidBrush2, graphicsPath2);
+                    graphics.FillPath(tileBrush, tilePath);
                 }
             }
             UiTheme.DrawIcon(graphics, Icon, new RectangleF(rectangleF.X + 10f, rectangleF.Y + 10f, 20f, 20f), UiTheme.AccentCyan, 1.8f);
-            var flag = Width >= 300;
+            var showArrow = Width >= 300;
             // The text column starts at x 78. Its width reserves 64 pixels for the arrow on wide
             // cards and 18 otherwise. For example, Width 400 gives 258 and Width 250 gives 154.
-            var num = Width - 78 - (flag ? 64 : 18);
+            var textWidth = Width - 78 - (showArrow ? 64 : 18);
             using (var font = UiTheme.CreateSymbolFont(26f))
             {
-                using (var font2 = UiTheme.CreateFontFromFamily(13.5f, false, FontStyle.Regular))
+                using (var subtitleFont = UiTheme.CreateFontFromFamily(13.5f, false, FontStyle.Regular))
                 {
-                    var height = TextRenderer.MeasureText(graphics, Title.ToUpperInvariant(), font, new Size(num, 100), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Height;
+                    var titleHeight = TextRenderer.MeasureText(graphics, Title.ToUpperInvariant(), font, new Size(textWidth, 100), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Height;
                     // Measures the height of one line of the subtitle font. This height is used as
                     // the unit for rounding the subtitle area.
-                    var height2 = TextRenderer.MeasureText(graphics, Localization.Strings.JW(), font2, Size.Empty, TextFormatFlags.NoPadding).Height;
+                    var lineHeight = TextRenderer.MeasureText(graphics, Localization.Strings.JW(), subtitleFont, Size.Empty, TextFormatFlags.NoPadding).Height;
                     // The subtitle height is its wrapped height, capped by the room left under the
                     // title (Height - 16 - title height), and never less than one line.
-                    var num2 = Math.Max(height2, Math.Min(Height - 16 - height, TextRenderer.MeasureText(graphics, Subtitle, font2, new Size(num, 200), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height));
+                    var subtitleHeight = Math.Max(lineHeight, Math.Min(Height - 16 - titleHeight, TextRenderer.MeasureText(graphics, Subtitle, subtitleFont, new Size(textWidth, 200), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height));
                     // Rounds the height down to a whole number of lines, so no half-cut line
                     // shows. For example, with a line height of 18, a height of 50 becomes 50 -
                     // (32 % 18) = 36, which is two lines.
-                    num2 -= (num2 - height2) % height2;
+                    subtitleHeight -= (subtitleHeight - lineHeight) % lineHeight;
                     // Centres the title, the 4-pixel gap and the subtitle as one block, with the
                     // top kept at least 6 pixels down.
-                    var num3 = Math.Max(6, (Height - (height + 4 + num2)) / 2);
-                    TextRenderer.DrawText(graphics, Title.ToUpperInvariant(), font, new Rectangle(78, num3, num, height), UiTheme.TextPrimary, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText(graphics, Subtitle, font2, new Rectangle(78, num3 + height + 4, num, num2), UiTheme.TextSecondary, TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                    var textTop = Math.Max(6, (Height - (titleHeight + 4 + subtitleHeight)) / 2);
+                    TextRenderer.DrawText(graphics, Title.ToUpperInvariant(), font, new Rectangle(78, textTop, textWidth, titleHeight), UiTheme.TextPrimary, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(graphics, Subtitle, subtitleFont, new Rectangle(78, textTop + titleHeight + 4, textWidth, subtitleHeight), UiTheme.TextSecondary, TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
                 }
             }
-            if (!flag)
+            if (!showArrow)
             {
                 return;
             }
             // A 36-pixel circle, 22 pixels from the right edge and centred vertically. It is
             // filled when the card is active and outlined otherwise.
-            var rectangleF2 = new RectangleF(Width - 22 - 36, (Height - 36) / 2f, 36f, 36f);
+            var arrowBounds = new RectangleF(Width - 22 - 36, (Height - 36) / 2f, 36f, 36f);
             if (IsActive)
             {
-                using (var solidBrush3 = new SolidBrush(UiTheme.AccentCyan))
+                using (var arrowBrush = new SolidBrush(UiTheme.AccentCyan))
                 {
-                    graphics.FillEllipse(solidBrush3, rectangleF2);
+                    graphics.FillEllipse(arrowBrush, arrowBounds);
                 }
             }
             else
             {
-                using (var pen2 = new Pen(Color.FromArgb(60, 162, 189, 168)))
+                using (var arrowPen = new Pen(Color.FromArgb(60, 162, 189, 168)))
                 {
-                    graphics.DrawEllipse(pen2, rectangleF2);
+                    graphics.DrawEllipse(arrowPen, arrowBounds);
                 }
             }
-            UiTheme.DrawIcon(graphics, UiTheme.Ico.Arrow, new RectangleF(rectangleF2.X + 9f, rectangleF2.Y + 9f, 18f, 18f), IsActive ? UiTheme.CyanShade : (isHovered ? UiTheme.AccentCyan : UiTheme.TextPrimary), 2f);
+            UiTheme.DrawIcon(graphics, UiTheme.Ico.Arrow, new RectangleF(arrowBounds.X + 9f, arrowBounds.Y + 9f, 18f, 18f), IsActive ? UiTheme.CyanShade : (isHovered ? UiTheme.AccentCyan : UiTheme.TextPrimary), 2f);
         }
     }
 }

@@ -101,39 +101,39 @@ namespace App
             // The half-pixel inset places the one-pixel border on pixel centres, so the right and
             // bottom edges are not cut off.
             var rectangle = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
-            Color color, color2, color3;
+            Color fillColor, borderColor, textColor;
             // The disabled case is checked first, so overrides and IsPrimary have no effect while
             // the button is disabled.
             if (!Enabled)
             {
-                color = Color.FromArgb(14, 30, 20);
-                color2 = Color.FromArgb(40, 162, 189, 168);
-                color3 = UiTheme.TextMuted;
+                fillColor = Color.FromArgb(14, 30, 20);
+                borderColor = Color.FromArgb(40, 162, 189, 168);
+                textColor = UiTheme.TextMuted;
             }
             else if (BackColorOverride.HasValue)
             {
-                var color4 = BackColorOverride.Value;
-                color = isPressed ? ControlPaint.Dark(color4, 0.05f) : (isHovered ? ControlPaint.Light(color4, 0.25f) : color4);
-                color2 = color;
-                color3 = ForeColorOverride ?? Color.Black;
+                var overrideColor = BackColorOverride.Value;
+                fillColor = isPressed ? ControlPaint.Dark(overrideColor, 0.05f) : (isHovered ? ControlPaint.Light(overrideColor, 0.25f) : overrideColor);
+                borderColor = fillColor;
+                textColor = ForeColorOverride ?? Color.Black;
             }
             else if (IsPrimary)
             {
-                color = (isPressed ? Color.FromArgb(20, 184, 208) : (isHovered ? Color.FromArgb(79, 224, 245) : UiTheme.AccentCyan));
-                color2 = color;
-                color3 = UiTheme.CyanShade;
+                fillColor = (isPressed ? Color.FromArgb(20, 184, 208) : (isHovered ? Color.FromArgb(79, 224, 245) : UiTheme.AccentCyan));
+                borderColor = fillColor;
+                textColor = UiTheme.CyanShade;
             }
             else
             {
-                color = (isHovered ? UiTheme.Surface : Color.FromArgb(12, 27, 18));
-                color2 = (isHovered ? Color.FromArgb(130, 162, 189, 168) : Color.FromArgb(70, 162, 189, 168));
-                color3 = UiTheme.TextPrimary;
+                fillColor = (isHovered ? UiTheme.Surface : Color.FromArgb(12, 27, 18));
+                borderColor = (isHovered ? Color.FromArgb(130, 162, 189, 168) : Color.FromArgb(70, 162, 189, 168));
+                textColor = UiTheme.TextPrimary;
             }
             using (var graphicsPath = UiTheme.CreateRoundedRectPath(rectangle, Math.Min(CornerRadius, Height / 2f)))
             {
-                using (var solidBrush = new SolidBrush(color))
+                using (var solidBrush = new SolidBrush(fillColor))
                 {
-                    using (var pen = new Pen(color2))
+                    using (var pen = new Pen(borderColor))
                     {
                         graphics.FillPath(solidBrush, graphicsPath);
                         graphics.DrawPath(pen, graphicsPath);
@@ -141,27 +141,27 @@ namespace App
                 }
             }
             var size = TextRenderer.MeasureText(graphics, Text ?? Localization.Strings.J(), Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
-            var num = ShowChevron ? 18 : 0;
+            var chevronWidth = ShowChevron ? 18 : 0;
             // The text width is capped at Width - 20 - chevron, and EndEllipsis truncates anything
             // longer. For example, with Width 120, text 70 and a chevron: min(70, 82) = 70, and
             // the left edge is (120 - 70 - 18) / 2 = 16.
-            var num2 = Math.Min(size.Width, Width - 20 - num);
-            var num3 = (Width - num2 - num) / 2;
-            var num4 = (Height - size.Height) / 2;
-            TextRenderer.DrawText(graphics, Text ?? Localization.Strings.J(), Font, new Rectangle(num3, num4, num2 + 2, size.Height), color3, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+            var textWidth = Math.Min(size.Width, Width - 20 - chevronWidth);
+            var textLeft = (Width - textWidth - chevronWidth) / 2;
+            var textTop = (Height - size.Height) / 2;
+            TextRenderer.DrawText(graphics, Text ?? Localization.Strings.J(), Font, new Rectangle(textLeft, textTop, textWidth + 2, size.Height), textColor, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
             if (ShowChevron)
             {
                 // The chevron starts 9 pixels after the end of the text. It is a V shape 9 pixels
                 // wide and 4.5 pixels tall, centred on the vertical midline.
-                var fX = num3 + num2 + 9;
-                var num5 = Height / 2f;
-                using (var pen2 = new Pen(color3, 1.8f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round, LineJoin = System.Drawing.Drawing2D.LineJoin.Round })
+                var fX = textLeft + textWidth + 9;
+                var midY = Height / 2f;
+                using (var chevronPen = new Pen(textColor, 1.8f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round, LineJoin = System.Drawing.Drawing2D.LineJoin.Round })
                 {
-                    graphics.DrawLines(pen2, new PointF[]
+                    graphics.DrawLines(chevronPen, new PointF[]
                     {
-                        new PointF(fX, num5 - 2f),
-                        new PointF(fX + 4.5f, num5 + 2.5f),
-                        new PointF(fX + 9f, num5 - 2f),
+                        new PointF(fX, midY - 2f),
+                        new PointF(fX + 4.5f, midY + 2.5f),
+                        new PointF(fX + 9f, midY - 2f),
                     });
                 }
             }
