@@ -47,12 +47,12 @@ namespace App
             {
                 // Clamps first and returns without an event when the clamped value equals the
                 // current one, so repeated drags at an end raise nothing.
-                int num = Math.Max(0, Math.Min(this.MaxOffset, value));
-                if (num == this.offset)
+                int clamped = Math.Max(0, Math.Min(this.MaxOffset, value));
+                if (clamped == this.offset)
                 {
                     return;
                 }
-                this.offset = num;
+                this.offset = clamped;
                 Invalidate();
                 Scrolled?.Invoke();
             }
@@ -61,10 +61,10 @@ namespace App
         /// <summary>仅更新显示位置，不触发 Scrolled（供平滑动画逐帧刷新使用）。</summary>
         public void SetOffsetSilently(int value)
         {
-            int num = Math.Max(0, Math.Min(this.MaxOffset, value));
-            if (num != this.offset)
+            int clamped = Math.Max(0, Math.Min(this.MaxOffset, value));
+            if (clamped != this.offset)
             {
-                this.offset = num;
+                this.offset = clamped;
                 Invalidate();
             }
         }
@@ -87,9 +87,9 @@ namespace App
             // Thumb length follows the visible fraction but never drops below 32px, and its top
             // moves over the remaining track. Example: height 400, view 400, content 1600 gives
             // 100px; offset 600 of MaxOffset 1200 puts its top at 150.
-            float num = Math.Max(32f, (float)Height * (float)viewportHeight / Math.Max(1, contentHeight));
-            float num2 = MaxOffset == 0 ? 0 : (Height - num) * offset / MaxOffset;
-            return new RectangleF(0, num2, Width, num);
+            float thumbHeight = Math.Max(32f, (float)Height * viewportHeight / Math.Max(1, contentHeight));
+            float thumbTop = MaxOffset == 0 ? 0 : (Height - thumbHeight) * offset / MaxOffset;
+            return new RectangleF(0, thumbTop, Width, thumbHeight);
         }
 
         protected override void OnMouseEnter(EventArgs e)
@@ -108,10 +108,10 @@ namespace App
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            RectangleF rectangleF = GetThumbRect();
+            RectangleF thumbRect = GetThumbRect();
             // A press on the thumb starts a drag. A press on the track above or below pages by
             // nine tenths of the view, using integer division, so a 300px view moves 270px.
-            if (e.Y >= rectangleF.Y && e.Y <= rectangleF.Bottom)
+            if (e.Y >= thumbRect.Y && e.Y <= thumbRect.Bottom)
             {
                 dragging = true;
                 this.dragStartY = e.Y;
@@ -122,7 +122,7 @@ namespace App
             }
             else
             {
-                Offset = offset + ((e.Y < rectangleF.Y) ? -viewportHeight : viewportHeight) * 9 / 10;
+                Offset = offset + ((e.Y < thumbRect.Y) ? -viewportHeight : viewportHeight) * 9 / 10;
             }
             base.OnMouseDown(e);
         }
@@ -131,12 +131,12 @@ namespace App
         {
             if (dragging)
             {
-                float num = Height - GetThumbRect().Height;
-                if (num > 0)
+                float freeTrack = Height - GetThumbRect().Height;
+                if (freeTrack > 0)
                 {
                     // Maps pointer travel on the free track to content offset, measured from the
                     // drag start. Example: free track 300, MaxOffset 1200, 30px down adds 120.
-                    this.Offset = this.dragStartOffset + (int)((e.Y - this.dragStartY) * this.MaxOffset / num);
+                    this.Offset = this.dragStartOffset + (int)((e.Y - this.dragStartY) * this.MaxOffset / freeTrack);
                 }
             }
             base.OnMouseMove(e);
@@ -157,21 +157,21 @@ namespace App
             UiTheme.PaintParentBackground(this, g);
             // The track widens from 5 to 8px on hover or drag and stays 2px from the right edge;
             // thumb opacity rises from idle to hover to drag.
-            float num = hovered || dragging ? 8 : 5;
-            float x = Width - num - 2;
+            float trackWidth = hovered || dragging ? 8 : 5;
+            float x = Width - trackWidth - 2;
             using (SolidBrush solidBrush = new SolidBrush(Color.FromArgb(hovered ? 22 : 10, 162, 189, 168)))
             {
-                using (GraphicsPath graphicsPath = UiTheme.CreateRoundedRectPath(new RectangleF(x, 0, num, Height), num / 2))
+                using (GraphicsPath graphicsPath = UiTheme.CreateRoundedRectPath(new RectangleF(x, 0, trackWidth, Height), trackWidth / 2))
                 {
                     g.FillPath(solidBrush, graphicsPath);
                 }
             }
-            RectangleF rectangleF = GetThumbRect();
-            using (SolidBrush solidBrush2 = new SolidBrush(Color.FromArgb(dragging ? 200 : hovered ? 150 : 95, 162, 189, 168)))
+            RectangleF thumbRect = GetThumbRect();
+            using (SolidBrush thumbBrush = new SolidBrush(Color.FromArgb(dragging ? 200 : hovered ? 150 : 95, 162, 189, 168)))
             {
-                using (GraphicsPath graphicsPath2 = UiTheme.CreateRoundedRectPath(new RectangleF(x, rectangleF.Y, num, rectangleF.Height), num / 2))
+                using (GraphicsPath thumbPath = UiTheme.CreateRoundedRectPath(new RectangleF(x, thumbRect.Y, trackWidth, thumbRect.Height), trackWidth / 2))
                 {
-                    g.FillPath(solidBrush2, graphicsPath2);
+                    g.FillPath(thumbBrush, thumbPath);
                 }
             }
         }
