@@ -93,15 +93,15 @@ namespace App
                         break;
                     }
                 case TaskState.Running:
-                    using (var pen2 = new Pen(UiTheme.SurfaceRaised, 2.5f))
+                    using (var trackPen = new Pen(UiTheme.SurfaceRaised, 2.5f))
                     {
-                        graphics.DrawEllipse(pen2, rectangleF);
+                        graphics.DrawEllipse(trackPen, rectangleF);
                     }
-                    using (var pen3 = new Pen(UiTheme.AccentCyan, 2.5f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                    using (var arcPen = new Pen(UiTheme.AccentCyan, 2.5f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     {
                         // Draws a 100-degree arc starting at spinnerAngle. Twelve 30-degree ticks
                         // make one turn, which takes about 720 ms.
-                        graphics.DrawArc(pen3, rectangleF, spinnerAngle, 100f);
+                        graphics.DrawArc(arcPen, rectangleF, spinnerAngle, 100f);
                         break;
                     }
                 case TaskState.Done:
@@ -112,9 +112,9 @@ namespace App
                     UiTheme.DrawIcon(graphics, UiTheme.Ico.Check, new RectangleF(rectangleF.X + 5f, rectangleF.Y + 5f, 18f, 18f), Color.White, 2.6f);
                     break;
                 case TaskState.Failed:
-                    using (var solidBrush2 = new SolidBrush(UiTheme.AccentRed))
+                    using (var failedBrush = new SolidBrush(UiTheme.AccentRed))
                     {
-                        graphics.FillEllipse(solidBrush2, rectangleF);
+                        graphics.FillEllipse(failedBrush, rectangleF);
                     }
                     UiTheme.DrawIcon(graphics, UiTheme.Ico.Cross, new RectangleF(rectangleF.X + 6f, rectangleF.Y + 6f, 16f, 16f), Color.White, 2.6f);
                     break;
