@@ -410,7 +410,7 @@ namespace App
 			string[] lines = ScanView.IntroLines;
 			foreach (string line in lines)
 			{
-				duration += (double)line.Length * this.introCharDelay + 180.0;
+				duration += line.Length * this.introCharDelay + 180.0;
 			}
 			return duration;
 		}
@@ -426,7 +426,7 @@ namespace App
 			{
 				// Example: a 20-character line that is not the last, at the slow speed, adds 20×28
 				// + 520 + 200 = 1280 ms.
-				duration += (double)ScanView.TypedLines[i].Length * this.typeCharDelay + this.typeHoldDelay + (double)((i < ScanView.TypedLines.Length - 1) ? (ScanView.TypedLines[i].Length * 10) : 0);
+				duration += ScanView.TypedLines[i].Length * this.typeCharDelay + this.typeHoldDelay + ((i < ScanView.TypedLines.Length - 1) ? (ScanView.TypedLines[i].Length * 10) : 0);
 			}
 			return duration;
 		}
@@ -487,7 +487,7 @@ namespace App
 		{
 			get
 			{
-				return Math.Max(400, Math.Min(560, (int)((double)base.Width * 0.405)));
+				return Math.Max(400, Math.Min(560, (int)(base.Width * 0.405)));
 			}
 		}
 
@@ -652,12 +652,12 @@ namespace App
 				{
 					// A cover fit: the larger scale fills both dimensions. For example, a
 					// 1920×1080 image on a 1200×700 control scales by 0.648 to about 1244×700.
-					float scale = Math.Max((float)base.Width / (float)image.Width, (float)base.Height / (float)image.Height);
-					float width = (float)image.Width * scale;
-					float height = (float)image.Height * scale;
+					float scale = Math.Max((float)base.Width / image.Width, (float)base.Height / image.Height);
+					float width = image.Width * scale;
+					float height = image.Height * scale;
 					// The align values choose which part of the overflow is cropped. With 0.5 the
 					// example above shifts left by about 22 px, centring the image.
-					graphics.DrawImage(image, ((float)base.Width - width) * alignX, ((float)base.Height - height) * alignY, width, height);
+					graphics.DrawImage(image, (base.Width - width) * alignX, (base.Height - height) * alignY, width, height);
 				}
 				Rectangle rect = new Rectangle(0, 0, base.Width, base.Height);
 				// Darkest at the left, where text sits. The scan variant stays darker across the
@@ -699,7 +699,7 @@ namespace App
 				}
 				// Covers the bottom 26% and fades from transparent to dark downwards, behind the
 				// feature cards and the ticker.
-				Rectangle bottom = new Rectangle(0, (int)((float)base.Height * 0.74f), base.Width, base.Height - (int)((float)base.Height * 0.74f) + 1);
+				Rectangle bottom = new Rectangle(0, (int)(base.Height * 0.74f), base.Width, base.Height - (int)(base.Height * 0.74f) + 1);
 				using (LinearGradientBrush brush = new LinearGradientBrush(bottom, Color.FromArgb(0, 3, 7, 5), Color.FromArgb(217, 3, 7, 5), 90f))
 				{
 					graphics.FillRectangle(brush, bottom);
@@ -714,7 +714,7 @@ namespace App
 		/// </summary>
 		private static void DrawCard(Graphics g, Rectangle bounds, Color fill, int radius = 16)
 		{
-			using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF((float)bounds.X + 0.5f, (float)bounds.Y + 0.5f, bounds.Width - 1, bounds.Height - 1), radius))
+			using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF(bounds.X + 0.5f, bounds.Y + 0.5f, bounds.Width - 1, bounds.Height - 1), radius))
 			{
 				using (SolidBrush brush = new SolidBrush(fill))
 				{
@@ -743,7 +743,7 @@ namespace App
 				return width;
 			}
 			Rectangle chip = new Rectangle(right - width, top, width, 30);
-			using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF((float)chip.X + 0.5f, (float)chip.Y + 0.5f, chip.Width - 1, chip.Height - 1), 15f))
+			using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF(chip.X + 0.5f, chip.Y + 0.5f, chip.Width - 1, chip.Height - 1), 15f))
 			{
 				using (SolidBrush brush = new SolidBrush(fill ?? ScanView.CardFill))
 				{
@@ -759,7 +759,7 @@ namespace App
 			{
 				using (SolidBrush dotBrush = new SolidBrush(color))
 				{
-					g.FillEllipse(dotBrush, x, (float)top + 11.5f, 7f, 7f);
+					g.FillEllipse(dotBrush, x, top + 11.5f, 7f, 7f);
 				}
 				x += 15;
 			}
@@ -788,11 +788,11 @@ namespace App
 		{
 			using (Pen pen = new Pen(UiTheme.AccentOrange, 1.5f))
 			{
-				g.DrawEllipse(pen, (float)x + 0.75f, (float)y + 0.75f, 16.5f, 16.5f);
+				g.DrawEllipse(pen, x + 0.75f, y + 0.75f, 16.5f, 16.5f);
 			}
 			using (SolidBrush brush = new SolidBrush(UiTheme.AccentOrange))
 			{
-				g.FillEllipse(brush, (float)x + 6f, (float)y + 6f, 6f, 6f);
+				g.FillEllipse(brush, x + 6f, y + 6f, 6f, 6f);
 			}
 			int width = UiTheme.DrawSpacedText(g, text, this.sectionFont, UiTheme.TextSecondary, x + 28, y + 2, 2.2f);
 			TextRenderer.DrawText(g, Localization.Strings.aL(), this.sectionFont, new Point(x + 28 + width + 6, y + 1), UiTheme.AccentOrange, TextFormatFlags.NoPadding);
@@ -805,7 +805,7 @@ namespace App
 		private void DrawTicker(Graphics g, double ms, string label, bool alert, string[] items)
 		{
 			Rectangle bar = new Rectangle(40, base.Height - 72, base.Width - 80, 44);
-			using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF((float)bar.X + 0.5f, (float)bar.Y + 0.5f, bar.Width - 1, bar.Height - 1), 22f))
+			using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF(bar.X + 0.5f, bar.Y + 0.5f, bar.Width - 1, bar.Height - 1), 22f))
 			{
 				using (SolidBrush brush = new SolidBrush(ScanView.CardFill))
 				{
@@ -943,7 +943,7 @@ namespace App
 				}
 				// Subtracts this line's full slot, including the 180 ms pause, so the next line
 				// starts only after the pause.
-				remaining -= (double)line.Length * this.introCharDelay + 180.0;
+				remaining -= line.Length * this.introCharDelay + 180.0;
 				lineY += 85;
 			}
 			TextRenderer.DrawText(g, Localization.Strings.an(), this.blurbFont, new Rectangle(40, 437, 430, 48), UiTheme.TextSecondary, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
@@ -964,7 +964,7 @@ namespace App
 				if (typed < typeTime)
 				{
 					current = line.Substring(0, (int)(typed / this.typeCharDelay));
-					progress = ((double)i + typed / typeTime) / (double)ScanView.TypedLines.Length;
+					progress = (i + typed / typeTime) / ScanView.TypedLines.Length;
 					break;
 				}
 				// The hold keeps the full line. The last line has no erase, so it stays here
@@ -972,7 +972,7 @@ namespace App
 				if (typed < typeTime + this.typeHoldDelay || eraseTime == 0.0)
 				{
 					current = line;
-					progress = (double)(i + 1) / (double)ScanView.TypedLines.Length;
+					progress = (double)(i + 1) / ScanView.TypedLines.Length;
 					if (eraseTime == 0.0 || typed < typeTime + this.typeHoldDelay)
 					{
 						break;
@@ -983,13 +983,13 @@ namespace App
 				if (typed < typeTime + this.typeHoldDelay + eraseTime)
 				{
 					current = line.Substring(0, Math.Max(0, line.Length - (int)((typed - typeTime - this.typeHoldDelay) / 10.0)));
-					progress = (double)(i + 1) / (double)ScanView.TypedLines.Length;
+					progress = (double)(i + 1) / ScanView.TypedLines.Length;
 					break;
 				}
 				// The line has passed through all its slots, so its time is deducted and the next
 				// line is checked.
 				typed -= typeTime + this.typeHoldDelay + eraseTime;
-				progress = (double)(i + 1) / (double)ScanView.TypedLines.Length;
+				progress = (double)(i + 1) / ScanView.TypedLines.Length;
 			}
 			int typedWidth = UiTheme.DrawSpacedText(g, current, this.monoFont, UiTheme.TextPrimary, 40, 508, 2.4f);
 			// The cursor shows on even half-second intervals, giving a 1 s blink cycle.
@@ -1033,14 +1033,14 @@ namespace App
 				// of padding. Cards flow left to right with 8 px gaps.
 				int width = 47 + Math.Max(TextRenderer.MeasureText(g, title, this.featureTitleFont, Size.Empty, TextFormatFlags.NoPadding).Width, UiTheme.MeasureSpacedWidth(g, caption, this.smallFont, 1.4f)) + 14;
 				ScanView.DrawCard(g, new Rectangle(cardX, cardY, width, 46), ScanView.CardFill, 12);
-				using (GraphicsPath iconPath = UiTheme.CreateRoundedRectPath(new RectangleF((float)cardX + 8f, (float)cardY + 8f, 30f, 30f), 8f))
+				using (GraphicsPath iconPath = UiTheme.CreateRoundedRectPath(new RectangleF(cardX + 8f, cardY + 8f, 30f, 30f), 8f))
 				{
 					using (SolidBrush iconBrush = new SolidBrush(UiTheme.TealShade))
 					{
 						g.FillPath(iconBrush, iconPath);
 					}
 				}
-				UiTheme.DrawIcon(g, icon, new RectangleF((float)cardX + 15.5f, (float)cardY + 15.5f, 15f, 15f), UiTheme.AccentCyan, 1.8f);
+				UiTheme.DrawIcon(g, icon, new RectangleF(cardX + 15.5f, cardY + 15.5f, 15f, 15f), UiTheme.AccentCyan, 1.8f);
 				TextRenderer.DrawText(g, title, this.featureTitleFont, new Point(cardX + 48, cardY + 2), UiTheme.TextPrimary, TextFormatFlags.NoPadding);
 				UiTheme.DrawSpacedText(g, caption, this.smallFont, UiTheme.TextSecondary, cardX + 48, cardY + 31, 1.4f);
 				cardX += width + 8;
@@ -1119,7 +1119,7 @@ namespace App
 				// characters at 160 ms show 8; at least one character is always shown.
 				if (sinceStart < 320.0 && detail.Length > 0)
 				{
-					detail = detail.Substring(0, Math.Max(1, (int)((double)detail.Length * sinceStart / 320.0)));
+					detail = detail.Substring(0, Math.Max(1, (int)(detail.Length * sinceStart / 320.0)));
 				}
 				int detailWidth = UiTheme.MeasureSpacedWidth(g, detail, this.rowDetailFont, 0.7f);
 				UiTheme.DrawSpacedText(g, detail, this.rowDetailFont, (row.State != Mark.Pending) ? stateColor : UiTheme.TextMuted, rowsBox.Right - 26 - detailWidth, rowY + 7, 0.7f);
@@ -1159,10 +1159,10 @@ namespace App
 		/// </summary>
 		private void DrawGauge(Graphics g, Rectangle bounds, double ms)
 		{
-			float centerX = (float)bounds.X + (float)bounds.Width / 2f;
+			float centerX = bounds.X + bounds.Width / 2f;
 			// The centre sits 26 px above the card's middle, leaving room for the caption strip at
 			// the bottom.
-			float centerY = (float)bounds.Y + ((float)bounds.Height - 26f) / 2f;
+			float centerY = bounds.Y + (bounds.Height - 26f) / 2f;
 			// Radius leaves room for tick labels and is at least 60. For a 486×390 card it is
 			// min(396, 280)/2 = 140.
 			float radius = Math.Max(60f, Math.Min(bounds.Width - 90, bounds.Height - 110) / 2f);
@@ -1171,7 +1171,7 @@ namespace App
 			{
 				for (int i = 1; i <= 4; i++)
 				{
-					float ring = radius * (float)i / 4f;
+					float ring = radius * i / 4f;
 					g.DrawEllipse(gridPen, centerX - ring, centerY - ring, 2f * ring, 2f * ring);
 				}
 				g.DrawLine(gridPen, centerX - radius, centerY, centerX + radius, centerY);
@@ -1187,14 +1187,14 @@ namespace App
 				// puts 0 at the top and runs clockwise, as screen y points down.
 				for (int degrees = 0; degrees < 360; degrees += 10)
 				{
-					double angle = (double)(degrees - 90) * Math.PI / 180.0;
+					double angle = (degrees - 90) * Math.PI / 180.0;
 					float tickLength = ((degrees % 30 != 0) ? 4 : 9);
 					g.DrawLine(tickPen, centerX + (float)Math.Cos(angle) * radius, centerY + (float)Math.Sin(angle) * radius, centerX + (float)Math.Cos(angle) * (radius + tickLength), centerY + (float)Math.Sin(angle) * (radius + tickLength));
 					if (degrees % 30 == 0)
 					{
 						string tickText = degrees.ToString(Localization.Strings.Bd());
 						Size size = TextRenderer.MeasureText(tickText, this.dialFont, Size.Empty, TextFormatFlags.NoPadding);
-						TextRenderer.DrawText(g, tickText, this.dialFont, new Point((int)((double)centerX + Math.Cos(angle) * ((double)radius + 18.0) - (double)(size.Width / 2)), (int)((double)centerY + Math.Sin(angle) * ((double)radius + 18.0) - (double)(size.Height / 2))), UiTheme.TextMuted, TextFormatFlags.NoPadding);
+						TextRenderer.DrawText(g, tickText, this.dialFont, new Point((int)(centerX + Math.Cos(angle) * (radius + 18.0) - size.Width / 2), (int)(centerY + Math.Sin(angle) * (radius + 18.0) - size.Height / 2)), UiTheme.TextMuted, TextFormatFlags.NoPadding);
 					}
 				}
 			}
@@ -1204,9 +1204,9 @@ namespace App
 			// with the square of distance, so slice 0 gets 78 and slice 18 gets 19.
 			for (int k = 0; k < 36; k++)
 			{
-				using (SolidBrush trailBrush = new SolidBrush(WithAlpha(color, (int)(78.0 * (1.0 - (double)k / 36.0) * (1.0 - (double)k / 36.0)))))
+				using (SolidBrush trailBrush = new SolidBrush(WithAlpha(color, (int)(78.0 * (1.0 - k / 36.0) * (1.0 - k / 36.0)))))
 				{
-					g.FillPie(trailBrush, centerX - radius, centerY - radius, 2f * radius, 2f * radius, (float)(sweep - 90.0 - (double)(k + 1) * 1.6), 1.7f);
+					g.FillPie(trailBrush, centerX - radius, centerY - radius, 2f * radius, 2f * radius, (float)(sweep - 90.0 - (k + 1) * 1.6), 1.7f);
 				}
 			}
 			double sweepAngle = (sweep - 90.0) * Math.PI / 180.0;
@@ -1218,8 +1218,8 @@ namespace App
 			if (this.IsFlagged)
 			{
 				double markerAngle = -0.6632251157578452;
-				float markerX = centerX + (float)(Math.Cos(markerAngle) * (double)radius * 0.52);
-				float markerY = centerY + (float)(Math.Sin(markerAngle) * (double)radius * 0.52);
+				float markerX = centerX + (float)(Math.Cos(markerAngle) * radius * 0.52);
+				float markerY = centerY + (float)(Math.Sin(markerAngle) * radius * 0.52);
 				using (SolidBrush haloBrush = new SolidBrush(WithAlpha(color, 70)))
 				{
 					g.FillEllipse(haloBrush, markerX - 12f, markerY - 12f, 24f, 24f);
@@ -1241,7 +1241,7 @@ namespace App
 			string label = (string.IsNullOrEmpty(this.GaugeLabel) ? Localization.Strings.BE() : this.GaugeLabel);
 			int prefixWidth = UiTheme.MeasureSpacedWidth(g, Localization.Strings.Be(), this.smallFont, 1.6f);
 			int labelWidth = UiTheme.MeasureSpacedWidth(g, label, this.smallFont, 1.6f);
-			int labelX = (int)(centerX - (float)(prefixWidth + labelWidth) / 2f);
+			int labelX = (int)(centerX - (prefixWidth + labelWidth) / 2f);
 			int labelY = bounds.Bottom - 30;
 			UiTheme.DrawSpacedText(g, Localization.Strings.Be(), this.smallFont, UiTheme.TextMuted, labelX, labelY, 1.6f);
 			UiTheme.DrawSpacedText(g, label, this.smallFont, this.IsFailed ? UiTheme.AccentRed : (this.IsFlagged ? UiTheme.AccentGreen : UiTheme.TextMuted), labelX + prefixWidth, labelY, 1.6f);
