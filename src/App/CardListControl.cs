@@ -73,7 +73,7 @@ namespace App
             this._cursor = e.Location;
             // Tests against the rectangles from the last paint, so the cursor matches what is on
             // screen.
-            this.Cursor = this._hits.Any<(Rectangle, CardListControl.Card, int)>((Func<(Rectangle, CardListControl.Card, int), bool>) (h => h.Item1.Contains(e.Location))) ? Cursors.Hand : Cursors.Default;
+            this.Cursor = this._hits.Any(h => h.Item1.Contains(e.Location)) ? Cursors.Hand : Cursors.Default;
             // Repaints so the hover highlight follows the pointer.
             this.Invalidate();
             base.OnMouseMove(e);
@@ -107,8 +107,8 @@ namespace App
         private static void DrawInstallIcon(Graphics g, string label, Rectangle r, Color color)
         {
             // Every icon is drawn about this centre point, within roughly 5 pixels of it.
-            float cx = (float) r.X + (float) r.Width / 2f;
-            float cy = (float) r.Y + (float) r.Height / 2f;
+            float cx = r.X + r.Width / 2f;
+            float cy = r.Y + r.Height / 2f;
             using (Pen pen = new Pen(color, 1.8f)
             {
                 StartCap = LineCap.Round,
@@ -170,84 +170,84 @@ namespace App
             int y = 0;
             foreach (CardListControl.Card entry in this.Cards)
             {
-                int num1 = CardListControl.EntryHeight(entry);
+                int entryHeight = CardListControl.EntryHeight(entry);
                 // Insets of 0.5 and 2.5 keep the pen inside the bounds and leave a 5-pixel gap
                 // between neighbouring cards.
-                using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF(0.5f, (float) y + 2.5f, (float) Width - 1.5f, (float) (num1 - 5)), 10f))
+                using (GraphicsPath path = UiTheme.CreateRoundedRectPath(new RectangleF(0.5f, y + 2.5f, Width - 1.5f, entryHeight - 5), 10f))
                 {
                     using (SolidBrush brush = new SolidBrush(Color.FromArgb(14, 33, 22)))
                     {
                         using (Pen pen = new Pen(Color.FromArgb(45, 162, 189, 168)))
                         {
-                            graphics.FillPath((Brush) brush, path);
+                            graphics.FillPath(brush, path);
                             graphics.DrawPath(pen, path);
                         }
                     }
                 }
                 // Text starts at 12, or at 42 when a badge takes up x 10 to 32.
-                int left1 = 12;
+                int textLeft = 12;
                 if (entry.Badge != null)
                 {
-                    RectangleF rect = new RectangleF(10f, (float) y + 9f, 22f, 22f);
+                    RectangleF rect = new RectangleF(10f, y + 9f, 22f, 22f);
                     using (SolidBrush brush = new SolidBrush(entry.BadgeColor))
-                        graphics.FillEllipse((Brush) brush, rect);
-                    TextRenderer.DrawText((IDeviceContext) graphics, entry.Badge, Fonts.TinyBold, Rectangle.Round(rect), Palette.AmberDeep, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                    left1 = 42;
+                        graphics.FillEllipse(brush, rect);
+                    TextRenderer.DrawText(graphics, entry.Badge, Fonts.TinyBold, Rectangle.Round(rect), Palette.AmberDeep, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    textLeft = 42;
                 }
-                // Buttons are placed leftward from Width - 8 with 4-pixel gaps; afterwards num2 is
+                // Buttons are placed leftward from Width - 8 with 4-pixel gaps; afterwards right is
                 // 4 pixels left of the leftmost button, which limits the caption width.
-                int num2 = Width - 8;
+                int right = Width - 8;
                 for (int index = entry.Labels.Length - 1; index >= 0; --index)
                 {
                     string button = entry.Labels[index];
-                    bool flag = button == Localization.Strings.MoveUp() || button == Localization.Strings.MoveDown() || button == Localization.Strings.Edit() || button == Localization.Strings.Remove();
+                    bool isIcon = button == Localization.Strings.MoveUp() || button == Localization.Strings.MoveDown() || button == Localization.Strings.Edit() || button == Localization.Strings.Remove();
                     // Icon buttons are 28 pixels square; text buttons are the measured text width
                     // plus 20 pixels of padding.
-                    int num3 = flag ? 28 : TextRenderer.MeasureText(button, Fonts.Note).Width + 20;
-                    Rectangle rect = new Rectangle(num2 - num3, y + 6, num3, 28);
-                    num2 -= num3 + 4;
+                    int buttonWidth = isIcon ? 28 : TextRenderer.MeasureText(button, Fonts.Note).Width + 20;
+                    Rectangle rect = new Rectangle(right - buttonWidth, y + 6, buttonWidth, 28);
+                    right -= buttonWidth + 4;
                     // Hover is judged from the last known pointer position, not from live mouse
                     // state.
-                    bool flag2 = rect.Contains(this._cursor);
-                    using (GraphicsPath path = UiTheme.CreateRoundedRectPath((RectangleF) rect, 8f))
+                    bool hovered = rect.Contains(this._cursor);
+                    using (GraphicsPath path = UiTheme.CreateRoundedRectPath(rect, 8f))
                     {
-                        using (SolidBrush brush = new SolidBrush(flag2 ? UiTheme.Surface : Color.FromArgb(10, 24, 16)))
+                        using (SolidBrush brush = new SolidBrush(hovered ? UiTheme.Surface : Color.FromArgb(10, 24, 16)))
                         {
-                            using (Pen pen = new Pen(Color.FromArgb(flag2 ? 120 : 60, 162, 189, 168)))
+                            using (Pen pen = new Pen(Color.FromArgb(hovered ? 120 : 60, 162, 189, 168)))
                             {
-                                graphics.FillPath((Brush) brush, path);
+                                graphics.FillPath(brush, path);
                                 graphics.DrawPath(pen, path);
                             }
                         }
                     }
                     // Only the remove icon turns red on hover; the other icons keep the primary
                     // text colour.
-                    if (flag)
-                        CardListControl.DrawInstallIcon(graphics, button, rect, button == Localization.Strings.Remove() & flag2 ? UiTheme.AccentRed : UiTheme.TextPrimary);
+                    if (isIcon)
+                        CardListControl.DrawInstallIcon(graphics, button, rect, button == Localization.Strings.Remove() & hovered ? UiTheme.AccentRed : UiTheme.TextPrimary);
                     else
-                        TextRenderer.DrawText((IDeviceContext) graphics, button, Fonts.Note, rect, UiTheme.TextPrimary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                        TextRenderer.DrawText(graphics, button, Fonts.Note, rect, UiTheme.TextPrimary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     // The stored index is the position in Labels, so the reverse loop does not
                     // change what listeners receive.
                     this._hits.Add((rect, entry, index));
                 }
                 // The caption fills the space between the badge and the buttons and is cut off
                 // with an ellipsis; NoPrefix shows '&' as written.
-                TextRenderer.DrawText((IDeviceContext) graphics, entry.Caption, Fonts.BodyBold, new Rectangle(left1, y + 11, num2 - left1 - 4, 20), UiTheme.TextPrimary, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(graphics, entry.Caption, Fonts.BodyBold, new Rectangle(textLeft, y + 11, right - textLeft - 4, 20), UiTheme.TextPrimary, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 if (entry.Description != null)
                 {
                     // Description lines start 34 pixels below the card top, the same offset
                     // EntryHeight uses, so both stay in step.
-                    int num4 = y + 40 - 6;
+                    int lineY = y + 40 - 6;
                     foreach (string str in entry.Description.Split('\n'))
                     {
                         // Lines that begin with the bullet prefix are drawn in amber, while all
                         // other lines use the card's DescriptionColor.
                         bool isBullet = str.StartsWith(Localization.Strings.BulletPrefix());
-                        TextRenderer.DrawText((IDeviceContext) graphics, str, Fonts.Small, new Rectangle(left1, num4, Width - left1 - 10, 19), isBullet ? Palette.Amber : entry.DescriptionColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-                        num4 += 19;
+                        TextRenderer.DrawText(graphics, str, Fonts.Small, new Rectangle(textLeft, lineY, Width - textLeft - 10, 19), isBullet ? Palette.Amber : entry.DescriptionColor, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                        lineY += 19;
                     }
                 }
-                y += num1;
+                y += entryHeight;
             }
         }
 
