@@ -99,13 +99,13 @@ namespace App
                     // with the excess cropped. Example: a 1000x500 picture, Width 300 and a 135 px
                     // band give scale max(0.3, 0.27) = 0.3. The source is then 1000x450, cropped
                     // from y = (500 - 450) * 0.35 = 17.5.
-                    float scale = Math.Max((float)Width / (float)Background.Width, imageHeight / (float)Background.Height);
-                    float sourceWidth = (float)Width / scale;
+                    float scale = Math.Max((float)Width / Background.Width, imageHeight / Background.Height);
+                    float sourceWidth = Width / scale;
                     float sourceHeight = imageHeight / scale;
-                    RectangleF source = new RectangleF(((float)Background.Width - sourceWidth) * ImageOffsetX, ((float)Background.Height - sourceHeight) * ImageOffsetY, sourceWidth, sourceHeight);
+                    RectangleF source = new RectangleF((Background.Width - sourceWidth) * ImageOffsetX, (Background.Height - sourceHeight) * ImageOffsetY, sourceWidth, sourceHeight);
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(Background, new RectangleF(0f, 0f, (float)Width, imageHeight), source, GraphicsUnit.Pixel);
-                    using LinearGradientBrush fade = new LinearGradientBrush(new RectangleF(0f, 0f, (float)Width, imageHeight + 1f), Color.Black, Color.Black, 90f)
+                    g.DrawImage(Background, new RectangleF(0f, 0f, Width, imageHeight), source, GraphicsUnit.Pixel);
+                    using LinearGradientBrush fade = new LinearGradientBrush(new RectangleF(0f, 0f, Width, imageHeight + 1f), Color.Black, Color.Black, 90f)
                     {
                         InterpolationColors = new ColorBlend
                         {
@@ -121,7 +121,7 @@ namespace App
                     // The vertical gradient runs from transparent at the top, through alpha 60 at
                     // 45%, to the solid card colour. This blends the picture into the body, and
                     // the fill extends one pixel past the band.
-                    g.FillRectangle(fade, 0f, 0f, (float)Width, imageHeight + 1f);
+                    g.FillRectangle(fade, 0f, 0f, Width, imageHeight + 1f);
                 }
                 using (Font numeralFont = UiTheme.CreateSymbolFont(44f))
                 {

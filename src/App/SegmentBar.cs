@@ -146,11 +146,11 @@ namespace App
             GraphicsState state = g.Save();
             g.SetClip(path);
             // With Items empty, Math.Max avoids dividing by zero and the loop draws nothing.
-            float segmentWidth = bounds.Width / (float)Math.Max(1, Items.Length);
+            float segmentWidth = bounds.Width / Math.Max(1, Items.Length);
             Font font = Font;
             for (int i = 0; i < Items.Length; i++)
             {
-                RectangleF segment = new RectangleF(bounds.X + (float)i * segmentWidth, bounds.Y, segmentWidth, bounds.Height);
+                RectangleF segment = new RectangleF(bounds.X + i * segmentWidth, bounds.Y, segmentWidth, bounds.Height);
                 bool selected = i == SelectedIndex && !Inactive;
                 if (selected)
                 {
