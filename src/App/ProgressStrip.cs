@@ -52,11 +52,11 @@ namespace App
                 // The fill is never narrower than Height, so its rounded ends still form a full
                 // circle. For example, Width 201, Height 8 and 2% gives 200 × 0.02 = 4, which is
                 // widened to 8.
-                using (var graphicsPath2 = UiTheme.CreateRoundedRectPath(new RectangleF(0f, 0f, Math.Max((float)Height, (float)(rectangle.Width * progress)), rectangle.Height), Height / 2f))
+                using (var fillPath = UiTheme.CreateRoundedRectPath(new RectangleF(0f, 0f, Math.Max((float)Height, (float)(rectangle.Width * progress)), rectangle.Height), Height / 2f))
                 {
-                    using (var solidBrush2 = new SolidBrush(UiTheme.AccentCyan))
+                    using (var fillBrush = new SolidBrush(UiTheme.AccentCyan))
                     {
-                        graphics.FillPath(solidBrush2, graphicsPath2);
+                        graphics.FillPath(fillBrush, fillPath);
                     }
                 }
             }
