@@ -158,7 +158,7 @@ namespace App
         public static void FillBackground(Control control, Graphics graphics, Rectangle bounds)
         {
             Form form = control.FindForm();
-            Point point;
+            Point origin;
             if (backgroundTexture == null || form == null)
             {
                 using (SolidBrush brush = new SolidBrush(DarkBack))
@@ -178,11 +178,11 @@ namespace App
             // which works at any nesting depth. Example: a control whose origin sits at (40, 100)
             // in the form gets the brush shifted by (-40, -100), so its own pixel (0, 0) shows
             // texture pixel (40, 100).
-            point = form.PointToClient(control.PointToScreen(Point.Empty));
+            origin = form.PointToClient(control.PointToScreen(Point.Empty));
             // The brush is shared, so without the reset each call's translation would add to the
             // previous one.
             backgroundBrush.ResetTransform();
-            backgroundBrush.TranslateTransform(-point.X, -point.Y);
+            backgroundBrush.TranslateTransform(-origin.X, -origin.Y);
             graphics.FillRectangle(backgroundBrush, bounds);
         }
 
@@ -194,19 +194,19 @@ namespace App
         /// </summary>
         public static void PaintParentBackground(Control target, Graphics graphics)
         {
-            Control control = target.Parent;
-            while (control != null && control.BackColor.A < 255)
+            Control ancestor = target.Parent;
+            while (ancestor != null && ancestor.BackColor.A < 255)
             {
-                control = control.Parent;
+                ancestor = ancestor.Parent;
             }
 
-            if (control == null || control.BackColor == DarkBack)
+            if (ancestor == null || ancestor.BackColor == DarkBack)
             {
                 FillBackground(target, graphics, target.ClientRectangle);
                 return;
             }
 
-            graphics.Clear(control.BackColor);
+            graphics.Clear(ancestor.BackColor);
         }
 
         /// <summary>
@@ -275,36 +275,36 @@ namespace App
             inkBoundsCache = new Dictionary<string, (int, int)>();
             // Resource names of the embedded fonts. Each is loaded on its own, so a failure skips
             // only that font.
-            string[] array = new string[3]
+            string[] fontResources = new string[3]
             {
             Localization.Strings.JQ(),
             Localization.Strings.Jq(),
             Localization.Strings.JR()
             };
-            foreach (string text in array)
+            foreach (string resourceName in fontResources)
             {
                 try
                 {
                     // A missing resource yields a null stream, and CopyTo then throws into the
                     // outer catch, which skips that font.
-                    using (System.IO.Stream stream = typeof(UiTheme).Assembly.GetManifestResourceStream(text))
+                    using (System.IO.Stream stream = typeof(UiTheme).Assembly.GetManifestResourceStream(resourceName))
                     {
                         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
                         {
                             stream.CopyTo(memoryStream);
-                            byte[] array2 = memoryStream.ToArray();
+                            byte[] fontBytes = memoryStream.ToArray();
                             // Family count before loading, used to tell whether the memory load
                             // below added anything.
-                            int num = fontCollection.Families.Length;
+                            int familyCount = fontCollection.Families.Length;
                             try
                             {
                                 // AddMemoryFont and AddFontMemResourceEx both take a pointer, so
                                 // the bytes are copied into unmanaged memory first.
-                                IntPtr intPtr = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(array2.Length);
-                                System.Runtime.InteropServices.Marshal.Copy(array2, 0, intPtr, array2.Length);
-                                fontCollection.AddMemoryFont(intPtr, array2.Length);
+                                IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(fontBytes.Length);
+                                System.Runtime.InteropServices.Marshal.Copy(fontBytes, 0, buffer, fontBytes.Length);
+                                fontCollection.AddMemoryFont(buffer, fontBytes.Length);
                                 uint pdwFonts = 0u;
-                                AddFontMemResourceEx(intPtr, (uint)array2.Length, IntPtr.Zero, ref pdwFonts);
+                                AddFontMemResourceEx(buffer, (uint)fontBytes.Length, IntPtr.Zero, ref pdwFonts);
                             }
                             catch
                             {
@@ -312,23 +312,23 @@ namespace App
 
                             // The memory load added no family, so the bytes are written to a
                             // subfolder of the temp path and loaded from that file instead.
-                            if (fontCollection.Families.Length == num)
+                            if (fontCollection.Families.Length == familyCount)
                             {
-                                string text2 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Localization.Strings.A(), Localization.Strings.Jr());
-                                System.IO.Directory.CreateDirectory(text2);
-                                string text3 = System.IO.Path.Combine(text2, text);
+                                string fontFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Localization.Strings.A(), Localization.Strings.Jr());
+                                System.IO.Directory.CreateDirectory(fontFolder);
+                                string fontPath = System.IO.Path.Combine(fontFolder, resourceName);
                                 // The file is rewritten only when it is missing or its length
                                 // differs from the resource, so later runs reuse the existing
                                 // copy.
-                                if (!System.IO.File.Exists(text3) || new System.IO.FileInfo(text3).Length != array2.Length)
+                                if (!System.IO.File.Exists(fontPath) || new System.IO.FileInfo(fontPath).Length != fontBytes.Length)
                                 {
-                                    System.IO.File.WriteAllBytes(text3, array2);
+                                    System.IO.File.WriteAllBytes(fontPath, fontBytes);
                                 }
 
-                                fontCollection.AddFontFile(text3);
+                                fontCollection.AddFontFile(fontPath);
                                 // Flag 16 is FR_PRIVATE, which registers the file for this process
                                 // only rather than system-wide.
-                                AddFontResourceEx(text3, 16u, IntPtr.Zero);
+                                AddFontResourceEx(fontPath, 16u, IntPtr.Zero);
                             }
                         }
                     }
@@ -464,23 +464,23 @@ namespace App
         /// </summary>
         public static int DrawSpacedText(Graphics graphics, string value, Font font, Color color, int x, int y, float spacing)
         {
-            int num = x;
+            int startX = x;
             // Null is replaced by a localized default string, so the loop always has a string to
             // walk.
             string text = ((value != null) ? value : Localization.Strings.J());
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
-                string text2 = c.ToString();
-                TextRenderer.DrawText(graphics, text2, font, new Point(x, y), color, TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding);
-                x += TextRenderer.MeasureText(graphics, text2, font, Size.Empty, TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding).Width + (int)spacing;
+                string glyph = c.ToString();
+                TextRenderer.DrawText(graphics, glyph, font, new Point(x, y), color, TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding);
+                x += TextRenderer.MeasureText(graphics, glyph, font, Size.Empty, TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding).Width + (int)spacing;
                 if (c == ' ')
                 {
                     x += 2;
                 }
             }
 
-            return x - num;
+            return x - startX;
         }
 
         /// <summary>
@@ -491,40 +491,39 @@ namespace App
         /// </summary>
         public static int MeasureLeftBearing(string value, Font font, bool noPadding = false)
         {
-            string text = (string.IsNullOrWhiteSpace(value) ? Localization.Strings.Jv() : value.TrimStart().Substring(0, 1));
-            string key = text + Localization.Strings.dT() + font.Name + Localization.Strings.dT() + font.Size + Localization.Strings.dT() + font.Unit + Localization.Strings.dT() + noPadding;
-            Dictionary<string, int> obj = leftBearingCache;
-            lock (obj)
+            string glyph = (string.IsNullOrWhiteSpace(value) ? Localization.Strings.Jv() : value.TrimStart().Substring(0, 1));
+            string key = glyph + Localization.Strings.dT() + font.Name + Localization.Strings.dT() + font.Size + Localization.Strings.dT() + font.Unit + Localization.Strings.dT() + noPadding;
+            lock (leftBearingCache)
             {
-                if (leftBearingCache.TryGetValue(key, out var value2))
+                if (leftBearingCache.TryGetValue(key, out var cached))
                 {
-                    return value2;
+                    return cached;
                 }
             }
 
-            int num = 0;
+            int bearing = 0;
             try
             {
                 // The bitmap is one line height plus 8 pixels tall and twice that wide, which
                 // leaves room for a single glyph drawn at the origin.
-                int num2 = (int)Math.Ceiling(font.GetHeight()) + 8;
-                using (Bitmap bitmap = new Bitmap(num2 * 2, num2))
+                int height = (int)Math.Ceiling(font.GetHeight()) + 8;
+                using (Bitmap bitmap = new Bitmap(height * 2, height))
                 {
                     using (Graphics graphics = Graphics.FromImage(bitmap))
                     {
                         graphics.Clear(Color.Black);
                         // Draws white on black, so a pixel's green channel shows how much ink it
                         // holds.
-                        TextRenderer.DrawText(graphics, text, font, new Point(0, 0), Color.White, Color.Black, noPadding ? TextFormatFlags.NoPadding : TextFormatFlags.Default);
+                        TextRenderer.DrawText(graphics, glyph, font, new Point(0, 0), Color.White, Color.Black, noPadding ? TextFormatFlags.NoPadding : TextFormatFlags.Default);
                     }
 
-                    num = bitmap.Width;
+                    bearing = bitmap.Width;
                     // Scans columns from left to right and stops at the first column with any
                     // pixel whose green is above 110. Fainter anti-aliased edge pixels are not
                     // counted as ink.
                     for (int i = 0; i < bitmap.Width; i++)
                     {
-                        if (num != bitmap.Width)
+                        if (bearing != bitmap.Width)
                         {
                             break;
                         }
@@ -536,31 +535,30 @@ namespace App
                                 continue;
                             }
 
-                            num = i;
+                            bearing = i;
                             break;
                         }
                     }
 
                     // No inked column was found, so the bearing is 0. Exceptions also give 0, and
                     // either result is cached like any other.
-                    if (num == bitmap.Width)
+                    if (bearing == bitmap.Width)
                     {
-                        num = 0;
+                        bearing = 0;
                     }
                 }
             }
             catch
             {
-                num = 0;
+                bearing = 0;
             }
 
-            obj = leftBearingCache;
-            lock (obj)
+            lock (leftBearingCache)
             {
-                leftBearingCache[key] = num;
+                leftBearingCache[key] = bearing;
             }
 
-            return num;
+            return bearing;
         }
 
         /// <summary>
@@ -572,8 +570,7 @@ namespace App
         public static (int top, int bottom) MeasureInkBounds(string value, Font font)
         {
             string key = value + Localization.Strings.dT() + font.Name + Localization.Strings.dT() + font.Size + Localization.Strings.dT() + font.Unit;
-            Dictionary<string, (int, int)> obj = inkBoundsCache;
-            lock (obj)
+            lock (inkBoundsCache)
             {
                 if (inkBoundsCache.TryGetValue(key, out var cached))
                 {
@@ -596,39 +593,38 @@ namespace App
                         TextRenderer.DrawText(graphics, value, font, new Point(0, 0), Color.White, Color.Black, TextFormatFlags.NoPadding);
                     }
 
-                    int num = -1;
-                    int num2 = -1;
+                    int firstRow = -1;
+                    int lastRow = -1;
                     for (int i = 0; i < bitmap.Height; i++)
                     {
-                        bool flag = false;
+                        bool hasInk = false;
                         // Stops scanning a row at its first inked pixel, because only whether the
                         // row has ink matters.
-                        for (int j = 0; j < bitmap.Width && !flag; j++)
+                        for (int j = 0; j < bitmap.Width && !hasInk; j++)
                         {
-                            flag = bitmap.GetPixel(j, i).G > 110;
+                            hasInk = bitmap.GetPixel(j, i).G > 110;
                         }
 
-                        if (flag)
+                        if (hasInk)
                         {
-                            if (num < 0)
+                            if (firstRow < 0)
                             {
-                                num = i;
+                                firstRow = i;
                             }
 
-                            num2 = i;
+                            lastRow = i;
                         }
                     }
 
                     // Math.Max turns the -1 markers of a blank bitmap into 0.
-                    result = (top: Math.Max(0, num), bottom: Math.Max(0, num2));
+                    result = (top: Math.Max(0, firstRow), bottom: Math.Max(0, lastRow));
                 }
             }
             catch
             {
             }
 
-            obj = inkBoundsCache;
-            lock (obj)
+            lock (inkBoundsCache)
             {
                 inkBoundsCache[key] = result;
                 return result;
@@ -641,19 +637,19 @@ namespace App
         /// </summary>
         public static int MeasureSpacedWidth(Graphics graphics, string value, Font font, float spacing)
         {
-            int num = 0;
+            int width = 0;
             string text = ((value != null) ? value : Localization.Strings.J());
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
-                num += TextRenderer.MeasureText(graphics, c.ToString(), font, Size.Empty, TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding).Width + (int)spacing;
+                width += TextRenderer.MeasureText(graphics, c.ToString(), font, Size.Empty, TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding).Width + (int)spacing;
                 if (c == ' ')
                 {
-                    num += 2;
+                    width += 2;
                 }
             }
 
-            return num;
+            return width;
         }
 
         /// <summary>
@@ -675,17 +671,17 @@ namespace App
         public static System.Drawing.Drawing2D.GraphicsPath CreateRoundedRectPath(RectangleF bounds, float radius)
         {
             System.Drawing.Drawing2D.GraphicsPath graphicsPath = new System.Drawing.Drawing2D.GraphicsPath();
-            float num = radius * 2f;
-            if (num <= 0f)
+            float diameter = radius * 2f;
+            if (diameter <= 0f)
             {
                 graphicsPath.AddRectangle(bounds);
                 return graphicsPath;
             }
 
-            graphicsPath.AddArc(bounds.X, bounds.Y, num, num, 180f, 90f);
-            graphicsPath.AddArc(bounds.Right - num, bounds.Y, num, num, 270f, 90f);
-            graphicsPath.AddArc(bounds.Right - num, bounds.Bottom - num, num, num, 0f, 90f);
-            graphicsPath.AddArc(bounds.X, bounds.Bottom - num, num, num, 90f, 90f);
+            graphicsPath.AddArc(bounds.X, bounds.Y, diameter, diameter, 180f, 90f);
+            graphicsPath.AddArc(bounds.Right - diameter, bounds.Y, diameter, diameter, 270f, 90f);
+            graphicsPath.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0f, 90f);
+            graphicsPath.AddArc(bounds.X, bounds.Bottom - diameter, diameter, diameter, 90f, 90f);
             graphicsPath.CloseFigure();
             return graphicsPath;
         }
