@@ -96,10 +96,10 @@ namespace App
         {
             if (scanView?.CurrentMode != ScanView.Mode.Buy || watch?.UnitId == null)
                 return;
-            string code = scanView.Meter.GetCode();
-            if (code.Length < scanView.Meter.CodeLength)
+            string code = scanView.CodeBox.GetCode();
+            if (code.Length < scanView.CodeBox.CodeLength)
             {
-                ShowHint(string.Format("Enter all {0} characters of the code.", scanView.Meter.CodeLength), UiTheme.AccentYellow);
+                ShowHint(string.Format("Enter all {0} characters of the code.", scanView.CodeBox.CodeLength), UiTheme.AccentYellow);
                 return;
             }
             licenceState = BootLic.Checking;

@@ -266,8 +266,8 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
         scanView.TertiaryButton.Click += OnDiagnosticsClicked;
         scanView.FaultButton.Click += OnRecoverClickedAsync;
         scanView.PrimaryButton.Click += OnSubmitClicked;
-        scanView.Meter.Submitted += SubmitCodeAsync;
-        scanView.Meter.TextChanged += OnCodeTextChanged;
+        scanView.CodeBox.Submitted += SubmitCodeAsync;
+        scanView.CodeBox.TextChanged += OnCodeTextChanged;
         // The delegate is created once and cached in DelegateCache, so later calls reuse the same
         // instance; its result is handled on the continuation.
         Task.Run(DelegateCache.FirstScanProvider ??= DelegateCache.Holder.ScanFirst).ContinueWith(ShowPreviewResult);
@@ -646,7 +646,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
                 {
                     SetCaption(device.HasApp ? Localization.Strings.bP() : Localization.Strings.bo(), UiTheme.AccentYellow);
                     SetStatus(Localization.Strings.bp(), UiTheme.AccentYellow, ScanView.Mode.Buy);
-                    scanView.Meter.Focus();
+                    scanView.CodeBox.Focus();
                 }
                 break;
         }
@@ -817,12 +817,12 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
                 PendingLoad = new WatchSelection { Key = watch.UnitId, Source = new PathRangerInstaller.Watch.FreeResult { Source = Localization.Strings.CF() } };
         }
         UpdateBootState();
-        // One preview also types a value into the meter and focuses it, after the evaluation has
+        // One preview also types a value into the code box and focuses it, after the evaluation has
         // set the mode.
         if (mode == Localization.Strings.Cf())
         {
-            scanView.Meter.Text = Localization.Strings.CG();
-            scanView.Meter.Focus();
+            scanView.CodeBox.Text = Localization.Strings.CG();
+            scanView.CodeBox.Focus();
         }
     }
 

@@ -108,7 +108,7 @@ namespace App
 
 		private static readonly Color BuyButtonText;
 
-		public readonly CodeEntryBox Meter;
+		public readonly CodeEntryBox CodeBox;
 
 		public readonly RoundButton PrimaryButton;
 
@@ -219,7 +219,7 @@ namespace App
 		/// <summary>
 		/// True while the intro is still playing.
 		/// </summary>
-		public bool IsIdle
+		public bool IsIntroPlaying
 		{
 			get
 			{
@@ -239,7 +239,7 @@ namespace App
 			this.Note = Localization.Strings.J();
 			this.NoteColor = UiTheme.TextSecondary;
 			this.GaugeLabel = Localization.Strings.J();
-			this.Meter = new CodeEntryBox(8, 4);
+			this.CodeBox = new CodeEntryBox(8, 4);
 			RoundButton primary = new RoundButton();
 			primary.Text = Localization.Strings.aG();
 			primary.IsPrimary = true;
@@ -306,7 +306,7 @@ namespace App
 				introImage = UiTheme.LoadImageResource(Localization.Strings.ai());
 				scanImage = UiTheme.LoadImageResource(Localization.Strings.aJ());
 			}
-			this.Meter.BackColor = PanelBack;
+			this.CodeBox.BackColor = PanelBack;
 			this.HintLabel.ForeColor = UiTheme.TextMuted;
 			this.HintLabel.BackColor = PanelBack;
 			this.HintLabel.Font = UiTheme.CreateFontFromFamily(12f, false);
@@ -324,7 +324,7 @@ namespace App
 			}
 			Controls.AddRange(new Control[6]
 			{
-				this.Meter,
+				this.CodeBox,
 				this.PrimaryButton,
 				this.SecondaryButton,
 				this.TertiaryButton,
@@ -463,7 +463,7 @@ namespace App
 			// The purchase controls (secondary button, hint, code entry box and primary button)
 			// are shown only in Buy mode.
 			this.SecondaryButton.Visible = (this.HintLabel.Visible = purchase);
-			this.PrimaryButton.Visible = (this.Meter.Visible = purchase);
+			this.PrimaryButton.Visible = (this.CodeBox.Visible = purchase);
 			this.FaultButton.Visible = finished && (this.faultAllowed && this.CurrentMode == ScanView.Mode.Fault);
 			// Fills the default hint only while the label is empty, so a message the owner has set
 			// is not overwritten.
@@ -563,17 +563,17 @@ namespace App
 			int left = note.X + 26;
 			// 20 px of card padding above the note text and 16 px of gap below it.
 			int top = note.Y + 20 + NoteHeight() + 16;
-			if (this.Meter.Visible)
+			if (this.CodeBox.Visible)
 			{
 				this.SecondaryButton.SetBounds(left, top, Math.Min(250, note.Width - 52), 44);
 				top += 78;
 				// The 134 px kept in reserve holds the 12 px gap and the 120 px primary button
 				// placed to the right of the code entry box.
-				this.Meter.SetBounds(left, top, this.Meter.FitWidth(note.Width - 52 - 134), 46);
-				this.PrimaryButton.SetBounds(this.Meter.Right + 12, top, 120, 46);
+				this.CodeBox.SetBounds(left, top, this.CodeBox.FitWidth(note.Width - 52 - 134), 46);
+				this.PrimaryButton.SetBounds(this.CodeBox.Right + 12, top, 120, 46);
 				this.HintLabel.SetBounds(left, top + 46 + 8, note.Width - 52, 20);
 			}
-			// The meter and these buttons never show together: Meter needs Buy mode, while the
+			// The code box and these buttons never show together: CodeBox needs Buy mode, while the
 			// fault and tertiary buttons need other modes, so reusing the same top does not
 			// overlap.
 			int x = left;
@@ -1137,9 +1137,9 @@ namespace App
 					g.FillRectangle(accentBrush, noteBox.X + 26, noteBox.Y + 20, 3, noteHeight);
 				}
 				TextRenderer.DrawText(g, this.Note, this.noteFont, new Rectangle(noteBox.X + 26 + 14, noteBox.Y + 20, noteBox.Width - 52 - 14, noteHeight + 4), UiTheme.TextPrimary, TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-				if (this.Meter.Visible)
+				if (this.CodeBox.Visible)
 				{
-					UiTheme.DrawSpacedText(g, Localization.Strings.Ba(), this.smallFont, UiTheme.TextMuted, this.Meter.Left, this.Meter.Top - 18, 1.8f);
+					UiTheme.DrawSpacedText(g, Localization.Strings.Ba(), this.smallFont, UiTheme.TextMuted, this.CodeBox.Left, this.CodeBox.Top - 18, 1.8f);
 				}
 			}
 			// The ticker lists only rows that have started; when none have, a single fallback item

@@ -25,10 +25,10 @@ namespace App.Tests
             {
                 MainForm form = h.Show(ready: true);
                 ScanView view = BuyMode(h, form);
-                view.Meter.Text = "ABC";
+                view.CodeBox.Text = "ABC";
                 h.Call("SubmitCodeAsync");
                 Assert.Equal("Enter all 8 characters of the code.", view.HintLabel.Text);
-                view.Meter.Text = "ABCD2345";
+                view.CodeBox.Text = "ABCD2345";
                 Assert.Equal("aj", view.HintLabel.Text);
                 h.Call("OnSubmitClicked", null, EventArgs.Empty);
                 Assert.Contains("HZ=bHbzBusy", form.GetStateSummary());
@@ -52,7 +52,7 @@ namespace App.Tests
                 Assert.Contains("Hz=BLbzBusy", form.GetStateSummary());
                 ScanView view = BuyMode(h, form);
                 Assert.True(FormHarness.Pump(() => form.GetStateSummary().Contains("Hz=aqbzWarn")), form.GetStateSummary());
-                view.Meter.Text = "ABCD2345";
+                view.CodeBox.Text = "ABCD2345";
                 h.Call("SubmitCodeAsync");
                 Assert.True(FormHarness.Pump(() => view.HintLabel.Text.StartsWith("The licence server could not be reached")), view.HintLabel.Text);
                 Assert.Contains("HZ=bNbzWarn", form.GetStateSummary());
