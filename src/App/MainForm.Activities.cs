@@ -23,7 +23,7 @@ namespace App
 
         private RouteListBox.RouteItem BuildRecord(GpxTrack track, int index)
         {
-            return CreateListItem(new ActionContext { location = track }, index == 0);
+            return CreateListItem(new ActionContext { Track = track }, index == 0);
         }
 
         /// <summary>

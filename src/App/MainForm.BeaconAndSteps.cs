@@ -75,15 +75,15 @@ namespace App
             // card and a 16-pixel gap.
             var pollAt = top + 76 + 16;
             var mapH = pagePanel.Height - pollAt - 32;
-            chartView = CreateInputBox(Strings.CJ());
-            chartView.SetBounds(0, pollAt, pagePanel.Width - 300 - 16, mapH);
-            chartView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            chartView.Engine.ViewMoved += handlers.ApplyPendingUpdate;
+            beaconMap = CreateMap(Strings.CJ());
+            beaconMap.SetBounds(0, pollAt, pagePanel.Width - 300 - 16, mapH);
+            beaconMap.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            beaconMap.Engine.ViewMoved += handlers.ApplyPendingUpdate;
             // This fixed centre at zoom 13 stays in place until ApplyResponse moves the camera,
             // which it does only on the first run or while live.
-            chartView.Engine.SetCenterZoom(new LatLon2(3.235, 101.887), 13);
-            pagePanel.Controls.Add(chartView);
-            ShowProgramSteps(chartView, Strings.CJ());
+            beaconMap.Engine.SetCenterZoom(new LatLon2(3.235, 101.887), 13);
+            pagePanel.Controls.Add(beaconMap);
+            AddLayerGroups(beaconMap, Strings.CJ());
 
             // The feed card keeps a fixed 300-pixel width on the right edge and stretches
             // vertically together with the map.
@@ -108,7 +108,7 @@ namespace App
             feedCard.Controls.AddRange(new Control[] { heading, pageList });
             pageList.SelectionChanged += handlers.RefreshBeaconAsync;
 
-            statusLabel = AddFooterLabel();
+            statusLabel = AddStatusLine();
             // Demo mode fills the screen once and returns before any timer is created here.
             if (beaconArmed)
             {
@@ -223,7 +223,7 @@ namespace App
 
         private void ApplyResponse(Dictionary<string, object> data, bool recenter)
         {
-            var g = chartView.Engine;
+            var g = beaconMap.Engine;
             // A null response clears the list, markers, route and banner and resets only the
             // status tile; the other three tiles keep their previous content.
             if (data == null)
@@ -495,7 +495,7 @@ namespace App
             flow = Flow.None;
             activationPending = false;
             installPath = null;
-            installJob = null;
+            routeFile = null;
             selectedMap = null;
             hasPendingUnit = false;
             isInstallDone = false;

@@ -95,7 +95,7 @@ namespace App
             catch
             {
             }
-            if (chartView == null || chartView.IsDisposed || currentStep != Step.Beacon || !isBusy)
+            if (beaconMap == null || beaconMap.IsDisposed || currentStep != Step.Beacon || !isBusy)
                 return;
             try
             {

@@ -296,24 +296,24 @@ namespace App
         /// Adds the page's list on the left, listWidth wide, a map beside it showing the layer
         /// groups other than key, and the status line below both; the list becomes pageList.
         /// </summary>
-        private global::MapUi.MapControl AddEditorPanel(int top, string name, string key, int listWidth)
+        private global::MapUi.MapControl AddListAndMap(int top, string name, string key, int listWidth)
         {
             int height = pagePanel.Height - top - 32;
             pageList = new RouteListBox { ItemHeight = 62, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left };
             pageList.SetBounds(0, top, listWidth, height);
-            global::MapUi.MapControl map = CreateInputBox(name);
+            global::MapUi.MapControl map = CreateMap(name);
             map.SetBounds(listWidth + 16, top, pagePanel.Width - listWidth - 16, height);
             map.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             pagePanel.Controls.AddRange(new Control[] { pageList, map });
-            ShowProgramSteps(map, key);
-            statusLabel = AddFooterLabel();
+            AddLayerGroups(map, key);
+            statusLabel = AddStatusLine();
             return map;
         }
 
         /// <summary>
         /// A map whose corner toggle docks it over the whole form and back into its place.
         /// </summary>
-        private global::MapUi.MapControl CreateInputBox(string name)
+        private global::MapUi.MapControl CreateMap(string name)
         {
             var map = new global::MapUi.MapControl { Name = name };
             map.Engine.MarkerPanelToggled += () => ToggleExpanded(map);
@@ -339,7 +339,7 @@ namespace App
         /// <summary>
         /// The status line along the bottom of the content area.
         /// </summary>
-        private Label AddFooterLabel()
+        private Label AddStatusLine()
         {
             Label label = CreateLabel(Localization.Strings.J(), UiTheme.TextSecondary, 10f);
             label.SetBounds(0, pagePanel.Height - 26, pagePanel.Width, 24);

@@ -23,7 +23,7 @@ namespace App
             LinkLabel support = new LinkLabel { Text = "Support", AutoSize = true, LinkColor = UiTheme.AccentCyan, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             support.Location = new System.Drawing.Point(pagePanel.Width - 80, pagePanel.Height - 26);
             support.LinkClicked += OnReportClicked;
-            statusLabel = AddFooterLabel();
+            statusLabel = AddStatusLine();
             statusLabel.Width -= 100;
             pagePanel.Controls.Add(support);
             LayoutTiles();

@@ -133,7 +133,7 @@ namespace App {
 			// The polyline is refreshed even when no point is selected.
 			RefreshPolyline();
 			if (GetSelectedItem<Point2>() is Point2 poi) {
-				global::App.Images.MapControl map = mapHost.Engine;
+				global::App.Images.MapControl map = pointsMap.Engine;
 				// Zooms in to at least 15 but never zooms out from a closer view.
 				map.SetCenterZoom(new LatLon2(poi.Lat, poi.Lon), Math.Max(map.ZoomValue, 15d));
 			}
@@ -208,7 +208,7 @@ namespace App {
 
 		#region Connect
 
-		private ChoiceItem GetChoice(Int32 index) { return State.choices[index]; }
+		private ChoiceItem GetChoice(Int32 index) { return State.stops[index]; }
 
 		#endregion
 
@@ -379,7 +379,7 @@ namespace App {
 		#region GPS
 
 		private sealed class ActionContext {
-			public GpxTrack location;
+			public GpxTrack Track;
 			public String Text;
 		}
 
@@ -419,7 +419,7 @@ namespace App {
 			public String watchKey = Localization.Strings.J();
 			public String fileName = Localization.Strings.J();
 			public String description = Localization.Strings.J();
-			public List<ChoiceItem> choices = new List<ChoiceItem>();
+			public List<ChoiceItem> stops = new List<ChoiceItem>();
 			public Nullable<LatLon2> homePoint;
 			public Nullable<LatLon2> startPoint;
 			public Nullable<LatLon2> endPoint;
@@ -430,7 +430,7 @@ namespace App {
 			public List<String> messages = new List<String>();
 			public String notes = Localization.Strings.J();
 			public String title;
-			public List<global::App.Images.RouteSummary> watchItems;
+			public List<global::App.Images.RouteSummary> legs;
 			public List<Double> distances;
 			public PathRangerInstaller.Field.Prefer preferredField;
 			public Boolean isLocked;

@@ -67,19 +67,19 @@ namespace App
             KindGroup.AddSelectedListener(index =>
             {
                 State.preferredField = (Prefer)index;
-                State.isDirty = State.watchItems != null;
+                State.isDirty = State.legs != null;
                 UpdateEditLabel();
             });
             StopList.AddClickListener(OnStopClicked);
             SegmentList.AddClickListener(OnSegmentClicked);
-            MapHost = CreateInputBox(Localization.Strings.CH());
-            MapHost.SetBounds(336, top, pagePanel.Width - 336, pagePanel.Height - top - 32);
-            MapHost.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            pagePanel.Controls.AddRange(new Control[] { StartField, ViaField, StartModeGroup, KindGroup, StatusLine, StopList, SegmentList, MapHost });
-            statusLabel = AddFooterLabel();
-            MapHost.Engine.MapTapped += OnPlannerTap;
-            MapHost.Engine.SetCenterZoom(State.homePoint ?? new LatLon2(3.243, 101.889), 13);
-            ShowProgramSteps(MapHost, Localization.Strings.CH());
+            PlannerMap = CreateMap(Localization.Strings.CH());
+            PlannerMap.SetBounds(336, top, pagePanel.Width - 336, pagePanel.Height - top - 32);
+            PlannerMap.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            pagePanel.Controls.AddRange(new Control[] { StartField, ViaField, StartModeGroup, KindGroup, StatusLine, StopList, SegmentList, PlannerMap });
+            statusLabel = AddStatusLine();
+            PlannerMap.Engine.MapTapped += OnPlannerTap;
+            PlannerMap.Engine.SetCenterZoom(State.homePoint ?? new LatLon2(3.243, 101.889), 13);
+            AddLayerGroups(PlannerMap, Localization.Strings.CH());
             RedrawMap();
             UpdateEditLabel();
         }
@@ -118,7 +118,7 @@ namespace App
         /// </summary>
         private void OnPlannerTap(LatLon2 point)
         {
-            State.isDirty |= State.selectedIndex < 0 && State.watchItems != null;
+            State.isDirty |= State.selectedIndex < 0 && State.legs != null;
             if (State.selectedIndex >= 0)
                 State.route.Add(point);
             else if (State.status == TapModes[0])
@@ -128,7 +128,7 @@ namespace App
                 State.status = TapModes[State.endPoint.HasValue ? 1 : 2];
             }
             else if (State.status == TapModes[1])
-                State.choices.Add(new ChoiceItem { Point = point, Label = "Stop " + (State.choices.Count + 1) });
+                State.stops.Add(new ChoiceItem { Point = point, Label = "Stop " + (State.stops.Count + 1) });
             else
             {
                 State.endPoint = point;
@@ -146,7 +146,7 @@ namespace App
             var points = new List<LatLon2>();
             if (State.homePoint.HasValue)
                 points.Add(State.homePoint.Value);
-            points.AddRange(State.choices.Select(choice => choice.Point));
+            points.AddRange(State.stops.Select(choice => choice.Point));
             if (State.endPoint.HasValue)
                 points.Add(State.endPoint.Value);
             return points;
@@ -158,9 +158,9 @@ namespace App
         private Task RefreshMapAsync()
         {
             RedrawMap();
-            List<LatLon2> points = RouteGraph.FlattenRoutePoints(State.watchItems ?? new List<RouteSummary>()).Concat(BuildRoutePoints()).ToList();
-            if (State.autoFollow && points.Count > 0 && MapHost != null && !MapHost.IsDisposed)
-                MapHost.Engine.FitBounds(points);
+            List<LatLon2> points = RouteGraph.FlattenRoutePoints(State.legs ?? new List<RouteSummary>()).Concat(BuildRoutePoints()).ToList();
+            if (State.autoFollow && points.Count > 0 && PlannerMap != null && !PlannerMap.IsDisposed)
+                PlannerMap.Engine.FitBounds(points);
             return Task.CompletedTask;
         }
 
@@ -188,14 +188,14 @@ namespace App
             if (graph != null && !State.isLocked && State.homePoint.HasValue && stops > 1 && stops <= 8)
             {
                 int[] order = await Task.Run(() => graph.FindBestVisitOrder(points[0], points.Skip(1).Take(stops).ToList(), points[stops + 1]));
-                State.choices = order.Select(GetChoice).Concat(State.choices.Skip(stops)).ToList();
+                State.stops = order.Select(GetChoice).Concat(State.stops.Skip(stops)).ToList();
                 points = BuildRoutePoints();
             }
             var legs = new List<RouteSummary>();
             for (int i = 1; i < points.Count; i++)
             {
                 LatLon2 from = points[i - 1], to = points[i];
-                RouteSummary leg = State.isLocked ? State.watchItems?.FirstOrDefault(s => s.IsRoundTrip && s.Legs[0].Vertices[0].Equals(from) && s.Legs.Last().Vertices.Last().Equals(to)) : null;
+                RouteSummary leg = State.isLocked ? State.legs?.FirstOrDefault(s => s.IsRoundTrip && s.Legs[0].Vertices[0].Equals(from) && s.Legs.Last().Vertices.Last().Equals(to)) : null;
                 if (leg == null)
                 {
                     leg = graph != null ? await Task.Run(() => graph.FindRoute(from, to)) : new RouteSummary { Legs = { RouteGraph.MakeStraightSegment(from, to) } };
@@ -204,7 +204,7 @@ namespace App
                 }
                 legs.Add(leg);
             }
-            State.watchItems = legs;
+            State.legs = legs;
             State.distances = legs.Select(leg => leg.TotalLength()).ToList();
             State.targetDistance = State.distances.Sum();
             State.isDirty = false;
@@ -237,8 +237,8 @@ namespace App
             {
                 List<LatLon2> path = new[] { points[index] }.Concat(State.route).Concat(new[] { points[index + 1] }).ToList();
                 RouteLeg drawn = new RouteLeg { Vertices = path, Kind = SegKind.Manual, Length = path.Zip(path.Skip(1), CoordinateConverter.Distance).Sum() };
-                State.watchItems[index] = new RouteSummary { Legs = { drawn }, IsRoundTrip = true };
-                State.distances = State.watchItems.Select(leg => leg.TotalLength()).ToList();
+                State.legs[index] = new RouteSummary { Legs = { drawn }, IsRoundTrip = true };
+                State.distances = State.legs.Select(leg => leg.TotalLength()).ToList();
                 State.targetDistance = State.distances.Sum();
             }
             State.route.Clear();
@@ -257,7 +257,7 @@ namespace App
         /// </summary>
         private string BuildExport(string name)
         {
-            return RouteGraph.ExportGpx(name, State.watchItems ?? new List<RouteSummary>(), State.choices.Select(choice => (choice.Point, choice.Label)).ToList());
+            return RouteGraph.ExportGpx(name, State.legs ?? new List<RouteSummary>(), State.stops.Select(choice => (choice.Point, choice.Label)).ToList());
         }
 
         private void ExportPlannedRoute()
@@ -271,11 +271,11 @@ namespace App
         {
             int index = (int)card.Tag;
             ChoiceItem stop = GetChoice(index);
-            State.choices.RemoveAt(index);
+            State.stops.RemoveAt(index);
             // The buttons are up, down and remove.
             if (button < 2)
-                State.choices.Insert(Math.Max(0, Math.Min(State.choices.Count, index + (button == 0 ? -1 : 1))), stop);
-            State.isDirty = State.watchItems != null;
+                State.stops.Insert(Math.Max(0, Math.Min(State.stops.Count, index + (button == 0 ? -1 : 1))), stop);
+            State.isDirty = State.legs != null;
             UpdateEditLabel();
             RedrawMap();
         }
@@ -302,17 +302,17 @@ namespace App
             bool editing = State.selectedIndex >= 0;
             int count = BuildRoutePoints().Count;
             StatusLine.Text = editing ? string.Format("Drawing leg {0}: tap its points ({1} so far).", State.selectedIndex + 1, State.route.Count)
-                : State.watchItems == null ? string.Format("{0} points set.", count)
-                : string.Format(CultureInfo.InvariantCulture, "{0} legs · {1:0.00} km{2}{3}", State.watchItems.Count, State.targetDistance / 1000,
+                : State.legs == null ? string.Format("{0} points set.", count)
+                : string.Format(CultureInfo.InvariantCulture, "{0} legs · {1:0.00} km{2}{3}", State.legs.Count, State.targetDistance / 1000,
                     State.isDirty ? " · changed, solve again" : "", string.Concat(State.messages.Select(message => " · " + message)));
             AddCommand.Enabled = !editing && State.homePoint.HasValue && State.endPoint.HasValue;
             SolveCommand.Enabled = !editing && count > 1;
             UndoCommand.Enabled = editing && State.route.Count > 0;
             StartModeGroup.SelectedIndex = Array.IndexOf(TapModes, State.status);
             KindGroup.SelectedIndex = (int)State.preferredField;
-            StopList.Cards = State.choices.Select((choice, i) => new CardListControl.Card { Badge = (i + 1).ToString(), Caption = choice.Label, Tag = i,
+            StopList.Cards = State.stops.Select((choice, i) => new CardListControl.Card { Badge = (i + 1).ToString(), Caption = choice.Label, Tag = i,
                 Labels = editing ? new string[0] : new[] { Localization.Strings.MoveUp(), Localization.Strings.MoveDown(), Localization.Strings.Remove() } }).ToList();
-            SegmentList.Cards = (State.watchItems ?? new List<RouteSummary>()).Select((leg, i) => new CardListControl.Card { Tag = i,
+            SegmentList.Cards = (State.legs ?? new List<RouteSummary>()).Select((leg, i) => new CardListControl.Card { Tag = i,
                 Caption = string.Format(CultureInfo.InvariantCulture, "Leg {0} · {1:0.00} km", i + 1, leg.TotalLength() / 1000),
                 Description = string.Join(", ", leg.Legs.Select(part => part.Kind).Distinct()),
                 Labels = i == State.selectedIndex ? new[] { "Keep", "Cancel" } : editing || State.isDirty ? new string[0] : new[] { Localization.Strings.Edit() } }).ToList();
@@ -326,13 +326,13 @@ namespace App
         /// </summary>
         private void RedrawMap()
         {
-            if (MapHost == null || MapHost.IsDisposed)
+            if (PlannerMap == null || PlannerMap.IsDisposed)
                 return;
-            global::App.Images.MapControl map = MapHost.Engine;
+            global::App.Images.MapControl map = PlannerMap.Engine;
             map.Routes.Clear();
             map.Markers.Clear();
             IList<LatLon2> points = BuildRoutePoints();
-            List<RouteSummary> legs = State.watchItems ?? new List<RouteSummary>();
+            List<RouteSummary> legs = State.legs ?? new List<RouteSummary>();
             for (int i = 0; i < legs.Count; i++)
             {
                 bool drawing = i == State.selectedIndex && i + 1 < points.Count;
@@ -342,7 +342,7 @@ namespace App
             }
             if (State.homePoint.HasValue)
                 map.Markers.Add(new MapMarker { Location = State.homePoint.Value, Kind = MarkerKind.Start });
-            map.Markers.AddRange(State.choices.Select(choice => new MapMarker { Location = choice.Point, Kind = MarkerKind.Pin, Label = choice.Label }));
+            map.Markers.AddRange(State.stops.Select(choice => new MapMarker { Location = choice.Point, Kind = MarkerKind.Pin, Label = choice.Label }));
             if (State.endPoint.HasValue)
                 map.Markers.Add(new MapMarker { Location = State.endPoint.Value, Kind = MarkerKind.End });
             map.Markers.AddRange(State.route.Select(point => new MapMarker { Location = point, Kind = MarkerKind.DrawPt }));
@@ -365,7 +365,7 @@ namespace App
         private void ApplyRoute(global::MapUi.MapControl target, MapLayer layer)
         {
             string name = layer.Name;
-            List<PointF[]> held = name == Localization.Strings.CH() ? (State?.watchItems ?? new List<RouteSummary>()).Select(leg => ToLine(RouteGraph.FlattenRoutePoints(new[] { leg }).Select(p => (p.Latitude, p.Longitude)))).ToList()
+            List<PointF[]> held = name == Localization.Strings.CH() ? (State?.legs ?? new List<RouteSummary>()).Select(leg => ToLine(RouteGraph.FlattenRoutePoints(new[] { leg }).Select(p => (p.Latitude, p.Longitude)))).ToList()
                 : name == Localization.Strings.Cg() ? (pointsOfInterest ?? new List<Point2>()).Select(poi => new[] { new PointF((float)poi.Lon, (float)poi.Lat) }).ToList() : null;
             Task.Run(() => new Dictionary<string, List<PointF[]>> { [name] = held ?? ReadGroupFiles(name) }).ContinueWith(ShowPreviewResult);
         }

@@ -55,12 +55,12 @@ namespace App
         /// </summary>
         private void AddPoint()
         {
-            if (RequestUnitId() == null || mapHost == null)
+            if (RequestUnitId() == null || pointsMap == null)
                 return;
             string name = InputDialog.ShowPrompt(this, "New point", "Name", Localization.Strings.J(), 24)?.Trim();
             if (string.IsNullOrEmpty(name))
                 return;
-            LatLon2 centre = mapHost.Engine.Center;
+            LatLon2 centre = pointsMap.Engine.Center;
             pointsOfInterest.Add(new Point2
             {
                 Id = pointsOfInterest.Count == 0 ? 1 : pointsOfInterest.Max(p => p.Id) + 1,

@@ -27,11 +27,11 @@ namespace App
             bar.AddItem("Save copy", CloseDetails, false, true, false);
             bar.AddItem("Delete", DeleteSelected, false, true, false);
             int row = AddLabelRow(Localization.Strings.CI(), MaskLocalPath(CacheFolder), bar);
-            routeView = AddEditorPanel(row, Localization.Strings.CI(), Localization.Strings.CI(), 380);
+            routesMap = AddListAndMap(row, Localization.Strings.CI(), Localization.Strings.CI(), 380);
             pageList.EmptyText = "No routes yet: import a route file or drop one here.";
             pageList.SelectionChanged += OnRouteSelected;
             pageList.KeyDown += OnKeyDown;
-            routeView.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 11.0);
+            routesMap.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 11.0);
             ReloadRouteFiles();
         }
 
@@ -131,9 +131,9 @@ namespace App
         /// </summary>
         private void DrawRouteFromFile()
         {
-            if (routeView == null || routeView.IsDisposed)
+            if (routesMap == null || routesMap.IsDisposed)
                 return;
-            global::App.Images.MapControl map = routeView.Engine;
+            global::App.Images.MapControl map = routesMap.Engine;
             map.Routes.Clear();
             map.Markers.Clear();
             string path = GetSelectedItem<string>();

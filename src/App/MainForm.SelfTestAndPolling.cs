@@ -86,7 +86,7 @@ namespace App
 
 				// entry carries the map into each CenterOnPoint call by ref. The code pauses 300
 				// ms after the first centering.
-				entry.Value = MapHost.Engine;
+				entry.Value = PlannerMap.Engine;
 				entry.Value.SetCenterZoom(new LatLon2(3.243, 101.889), 14d);
 				await Task.Delay(300);
 
@@ -100,20 +100,20 @@ namespace App
 				State.status = Strings.EQ();
 				CenterOnPoint(new LatLon2(3.244, 101.889), ref entry);
 				CenterOnPoint(new LatLon2(3.253, 101.904), ref entry);
-				AppendLine(string.Format(Strings.nE(), State.choices.Count, string.Join(Strings.KS(), State.choices.Select(DelegateCache.Holder.StopLabel))), ref log);
+				AppendLine(string.Format(Strings.nE(), State.stops.Count, string.Join(Strings.KS(), State.stops.Select(DelegateCache.Holder.StopLabel))), ref log);
 
 				State.status = Strings.EP();
 				CenterOnPoint(new LatLon2(3.25487, 101.90538), ref entry);
 				AppendLine(string.Format(Strings.ne(), ViaBox.Text, AddCommand.Enabled, SolveCommand.Enabled), ref log);
 
 				await RefreshMapAsync();
-				AppendLine(Strings.nF() + string.Join(Strings.KS(), State.choices.Select(DelegateCache.Holder.StopPoint)) + Strings.nf(), ref log);
+				AppendLine(Strings.nF() + string.Join(Strings.KS(), State.stops.Select(DelegateCache.Holder.StopPoint)) + Strings.nf(), ref log);
 
 				await ReloadAsync();
 				// Segment lengths are summed and divided by 1000, so the log shows kilometres.
 				AppendLine(string.Format(Strings.nG(),
-					State.watchItems?.Count,
-					State.watchItems?.Sum(new Func<RouteSummary, double>(DelegateCache.Holder.SummaryLength)) / 1000,
+					State.legs?.Count,
+					State.legs?.Sum(new Func<RouteSummary, double>(DelegateCache.Holder.SummaryLength)) / 1000,
 					State.targetDistance,
 					UndoCommand.Enabled,
 					StatusLine.Text), ref log);
@@ -126,12 +126,12 @@ namespace App
 				CenterOnPoint(new LatLon2((from.Latitude + to.Latitude) / 2d + 0.002, (from.Longitude + to.Longitude) / 2d), ref entry);
 				AppendLine(string.Format(Strings.ng(), entry.Value.HoverPoint?.Latitude, entry.Value.HoverSegment), ref log);
 				FinishSegmentEdit(true);
-				AppendLine(string.Format(Strings.nH(), State.watchItems[1].IsRoundTrip, State.watchItems[1].TotalLength() / 1000d), ref log);
+				AppendLine(string.Format(Strings.nH(), State.legs[1].IsRoundTrip, State.legs[1].TotalLength() / 1000d), ref log);
 
 				// After locking, a reload shows whether segment 1 keeps its round-trip flag.
 				State.isLocked = true;
 				await ReloadAsync();
-				AppendLine(string.Format(Strings.nh(), State.watchItems[1].IsRoundTrip, State.watchItems.Count(DelegateCache.Holder.IsRoundTrip)), ref log);
+				AppendLine(string.Format(Strings.nh(), State.legs[1].IsRoundTrip, State.legs.Count(DelegateCache.Holder.IsRoundTrip)), ref log);
 
 				// Writes UTF-8 without a byte-order mark to a temp subfolder, then reads the file
 				// back so the log compares name, point count, kilometres, markers and elevation.
@@ -152,11 +152,11 @@ namespace App
 				// Docks once expanded and once collapsed. This records whether the map host is
 				// parented to the form when expanded and moved elsewhere when collapsed.
 				entry.Value.MarkerPanelCollapsed = true;
-				DockToClient(MapHost);
-				bool docked = MapHost.Parent == this;
+				DockToClient(PlannerMap);
+				bool docked = PlannerMap.Parent == this;
 				entry.Value.MarkerPanelCollapsed = false;
-				DockToClient(MapHost);
-				AppendLine(string.Format(Strings.nj(), docked, MapHost.Parent != this), ref log);
+				DockToClient(PlannerMap);
+				AppendLine(string.Format(Strings.nj(), docked, PlannerMap.Parent != this), ref log);
 
 				OnStepSelected(Step.Pois);
 				AppendLine(string.Format(Strings.nK(), currentStep, GetHeaderText()), ref log);
@@ -164,7 +164,7 @@ namespace App
 				OnStepSelected(Step.Beacon);
 				AppendLine(string.Format(Strings.nk(), currentStep, GetHeaderText(), string.Join(Strings.dT(), stepTabs.Labels)), ref log);
 				OnStepSelected(Step.Planner);
-				AppendLine(string.Format(Strings.nL(), State.choices.Count, State.watchItems?.Count, currentSection), ref log);
+				AppendLine(string.Format(Strings.nL(), State.stops.Count, State.legs?.Count, currentSection), ref log);
 
 				// Waits 4 s before drawing the whole form; the bitmap is disposed after saving.
 				await Task.Delay(4000);
@@ -384,11 +384,11 @@ namespace App
 				// The upload's return value is posted together with the code. The code is stored
 				// under Strings.CL() only after both calls succeed, and the self-test reads that
 				// same key.
-				string result = await RemoteDataService.UploadResultAsync(installJob, lastLoadError);
+				string result = await RemoteDataService.UploadResultAsync(routeFile, lastLoadError);
 				await RemoteDataService.PostRpcAsync(result, code);
 				ProtectedSettings.SetValue(Strings.CL(), code);
 				footerHeading = Strings.nP();
-				footerText = Strings.mh() + installJob.Name + Strings.NW() + code + Strings.np() + result;
+				footerText = Strings.mh() + routeFile.Name + Strings.NW() + code + Strings.np() + result;
 				PushStep(Step.Done);
 			}
 			catch (Exception ex)

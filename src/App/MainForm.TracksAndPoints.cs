@@ -182,13 +182,13 @@ namespace App
             panel.AddItem(Localization.Strings.Du(), RunSyncAsync, false, false, false);
             panel.AddItem(Localization.Strings.DV(), OpenFolder, false, true, false);
             int row = AddLabelRow(Localization.Strings.Dv(), Localization.Strings.DW(), panel);
-            mainMap = AddEditorPanel(row, Localization.Strings.Ci(), Localization.Strings.Ci(), 380);
+            activityMap = AddListAndMap(row, Localization.Strings.Ci(), Localization.Strings.Ci(), 380);
             pageList.EmptyText = Localization.Strings.Dw();
             pageList.DoubleClick += new EventHandler(OnTrackDoubleClick);
             pageList.SelectionChanged += new EventHandler(OnTrackSelected);
             // This is the starting view only, since DrawSelectedTrack refits the map to whichever
             // track gets selected.
-            mainMap.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 11.0);
+            activityMap.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 11.0);
             if (activitiesShown)
             {
                 LoadSampleData();
@@ -218,14 +218,14 @@ namespace App
         /// </summary>
         private void DrawSelectedTrack()
         {
-            if (mainMap == null || mainMap.IsDisposed)
+            if (activityMap == null || activityMap.IsDisposed)
             {
                 return;
             }
-            global::App.Images.MapControl gpsmap = mainMap.Engine;
+            global::App.Images.MapControl gpsmap = activityMap.Engine;
             gpsmap.Routes.Clear();
             gpsmap.Markers.Clear();
-            GpxTrack track = GetSelectedItem<ActionContext>()?.location;
+            GpxTrack track = GetSelectedItem<ActionContext>()?.Track;
             if (track != null && track.HasPoints())
             {
                 List<LatLon2> coordinates = track.Points.Select(ReadingPoint).ToList();
@@ -264,7 +264,7 @@ namespace App
                 GpxTrack track = tuple.Item2;
                 string fileName = Path.GetFileName(path);
                 // A file that did not parse still gets an item, titled by its file name with the
-                // red Df badge. Its tag holds only the path, so location stays null and
+                // red Df badge. Its tag holds only the path, so Track stays null and
                 // GetSelectedTrack rejects it.
                 if (track == null)
                 {
@@ -284,7 +284,7 @@ namespace App
                 }
                 ActionContext context = new ActionContext();
                 context.Text = path;
-                context.location = track;
+                context.Track = track;
                 // A track counts as archived when ProtectedSettings holds the key made from Dx
                 // plus its file name, which ArchiveSelectedTrack writes.
                 items.Add(CreateListItem(context, ProtectedSettings.GetValue(Localization.Strings.Dx() + fileName) != null));
@@ -306,11 +306,11 @@ namespace App
         {
             return new RouteListBox.RouteItem
             {
-                Title = context.location.SportName(),
-                Subtitle = DescribeStats(context.location),
+                Title = context.Track.SportName(),
+                Subtitle = DescribeStats(context.Track),
                 Tag = context,
-                Badge = (!context.location.HasPoints() ? Localization.Strings.Dz() : (archived ? Localization.Strings.DZ() : Localization.Strings.J())),
-                BadgeColor = (!context.location.HasPoints() ? UiTheme.TextMuted : UiTheme.AccentGreen)
+                Badge = (!context.Track.HasPoints() ? Localization.Strings.Dz() : (archived ? Localization.Strings.DZ() : Localization.Strings.J())),
+                BadgeColor = (!context.Track.HasPoints() ? UiTheme.TextMuted : UiTheme.AccentGreen)
             };
         }
 
@@ -343,7 +343,7 @@ namespace App
         /// <summary>
         /// Returns the selected context only if it holds a parsed track with points; otherwise it
         /// sets a status for the first failed check and returns null. The checks run in this order
-        /// because HasPoints needs a non-null location.
+        /// because HasPoints needs a non-null Track.
         /// </summary>
         private ActionContext GetSelectedTrack()
         {
@@ -353,12 +353,12 @@ namespace App
                 SetStatus(Localization.Strings.dD(), false);
                 return null;
             }
-            if (context.location == null)
+            if (context.Track == null)
             {
                 SetStatus(Localization.Strings.dd(), true);
                 return null;
             }
-            if (!context.location.HasPoints())
+            if (!context.Track.HasPoints())
             {
                 SetStatus(Localization.Strings.dE(), true);
                 return null;
@@ -380,7 +380,7 @@ namespace App
             using (SaveFileDialog saveFileDialog = new SaveFileDialog())
             {
                 saveFileDialog.Filter = Localization.Strings.DK();
-                saveFileDialog.FileName = context.location.SafeFileName() + Localization.Strings.DN();
+                saveFileDialog.FileName = context.Track.SafeFileName() + Localization.Strings.DN();
                 if (saveFileDialog.ShowDialog(this) != DialogResult.OK)
                 {
                     return;
@@ -389,8 +389,8 @@ namespace App
                 {
                     // The parsed track is serialized again rather than copying the source file,
                     // unlike SaveCopy.
-                    context.location.Save(saveFileDialog.FileName, null);
-                    SetStatus(string.Format(Localization.Strings.de(), context.location.Points.Count, saveFileDialog.FileName), false);
+                    context.Track.Save(saveFileDialog.FileName, null);
+                    SetStatus(string.Format(Localization.Strings.de(), context.Track.Points.Count, saveFileDialog.FileName), false);
                 }
                 catch (Exception ex)
                 {
@@ -413,16 +413,16 @@ namespace App
             try
             {
                 Directory.CreateDirectory(CacheFolder);
-                string target = Path.Combine(CacheFolder, context.location.SafeFileName() + Localization.Strings.DN());
+                string target = Path.Combine(CacheFolder, context.Track.SafeFileName() + Localization.Strings.DN());
                 // Name collisions add a counter through the DH format, starting at 2: if the base
                 // name exists it tries 2, then 3, until a free name turns up.
                 int copy = 2;
                 while (File.Exists(target))
                 {
-                    target = Path.Combine(CacheFolder, context.location.SafeFileName() + string.Format(Localization.Strings.DH(), copy));
+                    target = Path.Combine(CacheFolder, context.Track.SafeFileName() + string.Format(Localization.Strings.DH(), copy));
                     copy++;
                 }
-                context.location.Save(target, null);
+                context.Track.Save(target, null);
                 // The written file is read back, so the status reports the name, distance and
                 // point count as stored; the out message is discarded.
                 GpxTrack2 saved = GpxTrack2.LoadFile(target, out string _);
@@ -470,7 +470,7 @@ namespace App
             item.Subtitle = DateTime.Now.AddDays(-9.0).ToString(Localization.Strings.dA(), CultureInfo.InvariantCulture) + Localization.Strings.di();
             item.Tag = new ActionContext
             {
-                location = new GpxTrack
+                Track = new GpxTrack
                 {
                     Sport = 1
                 }
@@ -554,23 +554,23 @@ namespace App
             panel.AddItem(Localization.Strings.cx(), RefreshView, false, true, false);
             panel.AddItem(Localization.Strings.cY(), DeleteSelectedPoint, false, true, true);
             int row = AddLabelRow(Localization.Strings.dL(), Localization.Strings.dl(), panel);
-            mapHost = AddEditorPanel(row, Localization.Strings.Cg(), Localization.Strings.Cg(), 380);
+            pointsMap = AddListAndMap(row, Localization.Strings.Cg(), Localization.Strings.Cg(), 380);
             pageList.EmptyText = Localization.Strings.dM();
             pageList.DoubleClick += new EventHandler(RenameSelectedPoint);
             pageList.KeyDown += new KeyEventHandler(OnPointKeyDown);
             pageList.SelectionChanged += new EventHandler(OnPointSelected);
-            mapHost.Engine.MarkerTapped += new Action<MapMarker>(RemoveWatchRecord);
+            pointsMap.Engine.MarkerTapped += new Action<MapMarker>(RemoveWatchRecord);
             // Points have to be loaded before RefreshPointList, which reads pointsOfInterest.
             LoadPoints();
             RefreshPointList();
             List<Point2> list = GetOrderedPoints().ToList();
             if (list.Count > 0)
             {
-                mapHost.Engine.FitBounds(list.Select(PoiPoint), 0.2, 15.0);
+                pointsMap.Engine.FitBounds(list.Select(PoiPoint), 0.2, 15.0);
             }
             else
             {
-                mapHost.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 12.0);
+                pointsMap.Engine.SetCenterZoom(new LatLon2(3.24, 101.88), 12.0);
             }
             if (PendingMessage == null)
             {
@@ -618,21 +618,21 @@ namespace App
         private void RefreshPolyline()
         {
             SelectedPoiClosure closure = new SelectedPoiClosure();
-            if (mapHost == null || mapHost.IsDisposed)
+            if (pointsMap == null || pointsMap.IsDisposed)
             {
                 return;
             }
             closure.SelectedPoi = GetSelectedItem<Point2>();
-            mapHost.Engine.Markers = GetOrderedPoints().Select(closure.CreateMarker).ToList();
+            pointsMap.Engine.Markers = GetOrderedPoints().Select(closure.CreateMarker).ToList();
             // The selected point's marker is moved to the end of the marker list, and the other
             // markers keep their order.
             if (closure.SelectedPoi != null)
             {
-                MapMarker marker = mapHost.Engine.Markers.First(closure.IsSelectedMarker);
-                mapHost.Engine.Markers.Remove(marker);
-                mapHost.Engine.Markers.Add(marker);
+                MapMarker marker = pointsMap.Engine.Markers.First(closure.IsSelectedMarker);
+                pointsMap.Engine.Markers.Remove(marker);
+                pointsMap.Engine.Markers.Add(marker);
             }
-            mapHost.Engine.MapChanged.Invoke();
+            pointsMap.Engine.MapChanged.Invoke();
         }
 
         /// <summary>
@@ -697,7 +697,7 @@ namespace App
             pageList.SelectedIndex = 1;
             // The fit covers every seeded point, including any that IsKept would hide from the
             // list.
-            mapHost.Engine.FitBounds(pointsOfInterest.Select(PoiPoint), 0.25, 15.0);
+            pointsMap.Engine.FitBounds(pointsOfInterest.Select(PoiPoint), 0.25, 15.0);
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace App
 
         /// <summary>
         /// Builds the first page: a clickable drop area 170 px tall across the full content width,
-        /// and a summary label below it at y = 186. The primary button is enabled only when installJob is
+        /// and a summary label below it at y = 186. The primary button is enabled only when routeFile is
         /// already set, and the summary shows that file's description or an empty text.
         /// </summary>
         private void BuildHeader()
@@ -75,7 +75,7 @@ namespace App
             drop.Owner = this;
             SetTitles(Strings.Gi(), Strings.HF());
             // Enabled only once a file has loaded, so the user cannot go on with no file.
-            primaryButton.Enabled = installJob != null;
+            primaryButton.Enabled = routeFile != null;
             drop.Panel = new Panel
             {
                 BackColor = UiTheme.SurfaceAlt,
@@ -86,15 +86,15 @@ namespace App
             // stretched as the form resizes.
             drop.Panel.SetBounds(0, 0, pagePanel.Width, 170);
             drop.Panel.Paint += drop.OnPaint;
-            summaryLabel = CreateLabel(installJob == null ? Strings.J() : DescribeFile(installJob), UiTheme.TextMuted, 10.5f);
+            summaryLabel = CreateLabel(routeFile == null ? Strings.J() : DescribeFile(routeFile), UiTheme.TextMuted, 10.5f);
             summaryLabel.SetBounds(2, 186, pagePanel.Width, 90);
             pagePanel.Controls.AddRange(new Control[] { drop.Panel, summaryLabel });
             drop.Panel.Click += drop.OnClick;
         }
 
         /// <summary>
-        /// Loads a route file into installJob and shows its summary. GpxTrack2.LoadFile also
-        /// reports a non-fatal message through lastLoadError. Any exception clears installJob,
+        /// Loads a route file into routeFile and shows its summary. GpxTrack2.LoadFile also
+        /// reports a non-fatal message through lastLoadError. Any exception clears routeFile,
         /// turns the label red with the error message and disables the primary button, so a failed load
         /// never leaves an earlier file selected.
         /// </summary>
@@ -102,14 +102,14 @@ namespace App
         {
             try
             {
-                installJob = GpxTrack2.LoadFile(path, out lastLoadError);
+                routeFile = GpxTrack2.LoadFile(path, out lastLoadError);
                 summaryLabel.ForeColor = UiTheme.TextMuted;
-                summaryLabel.Text = DescribeFile(installJob);
+                summaryLabel.Text = DescribeFile(routeFile);
                 primaryButton.Enabled = true;
             }
             catch (Exception ex)
             {
-                installJob = null;
+                routeFile = null;
                 summaryLabel.ForeColor = UiTheme.AccentRed;
                 summaryLabel.Text = Strings.Hf() + ex.Message;
                 primaryButton.Enabled = false;
@@ -227,7 +227,7 @@ namespace App
                 ImportAsync();
                 // Same as the branch above, and also passes true to the map engine when a map host
                 // exists.
-                MapHost?.Engine.SetSettingsOpen(true);
+                PlannerMap?.Engine.SetSettingsOpen(true);
             }
             else if (name == Strings.HR())
             {

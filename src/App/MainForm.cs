@@ -5,7 +5,7 @@
  * UpdateBootState runs EvaluateBoot, which reads the shared fields watch, currentStatus,
  * hasLicence and licenceState. From them, and from how long a device has been seen, it picks each
  * row's mark and the screen's mode. SwitchMode tears the scan view down and hands over to the
- * step-based wizard. ApplyMode and ShowProgramSteps build preview states and map layer groups from
+ * step-based wizard. ApplyMode and AddLayerGroups build preview states and map layer groups from
  * the same shared fields.
  */
 using System;
@@ -98,19 +98,19 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     private global::TrackControls.RouteListBox pageList;
     private Label statusLabel;
     private global::App.MapControl storageView;
-    private global::MapUi.MapControl routeView;
+    private global::MapUi.MapControl routesMap;
     private string downloadPath;
     private bool activitiesShown;
-    private global::MapUi.MapControl mainMap;
+    private global::MapUi.MapControl activityMap;
     private List<Point2> pointsOfInterest;
-    private global::MapUi.MapControl mapHost;
+    private global::MapUi.MapControl pointsMap;
     /// <summary>
     /// Wizard step order is kept in stepHistory; SwitchMode clears it and pushes Welcome as the
     /// bottom entry before the install flow begins.
     /// </summary>
     private WizardState State;
     private const int MaxRetries = 5;
-    private global::MapUi.MapControl MapHost;
+    private global::MapUi.MapControl PlannerMap;
     private global::MapUi.ScrollPanel MapControl;
     private CueTextBox StartField;
     private CueTextBox EndField;
@@ -150,7 +150,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     private bool mapSupported;
     private bool beaconArmed;
     private string deviceId;
-    private global::MapUi.MapControl chartView;
+    private global::MapUi.MapControl beaconMap;
     private InfoCard tileStatus;
     private InfoCard tileDistance;
     private InfoCard tileElevation;
@@ -193,7 +193,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     private string lastLoadError;
     private string footerText;
     private string footerHeading;
-    private GpxTrack2 installJob;
+    private GpxTrack2 routeFile;
     private System.Threading.CancellationTokenSource cancelSource;
     private System.Windows.Forms.Timer pollTimer;
     private bool installReady;
@@ -831,7 +831,7 @@ public sealed partial class MainForm : global::System.Windows.Forms.Form
     /// skippedName, and skips two particular names unless the watch is supported. The tap handler is
     /// registered only after all groups exist.
     /// </summary>
-    private void ShowProgramSteps(global::MapUi.MapControl target, string skippedName)
+    private void AddLayerGroups(global::MapUi.MapControl target, string skippedName)
     {
         var selector = new ResultSelector();
         selector.Owner = this;

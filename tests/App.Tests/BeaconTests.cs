@@ -64,7 +64,7 @@ namespace App.Tests
                 ShowBeacon(h);
                 InfoCard status = h.Get<InfoCard>("tileStatus"), position = h.Get<InfoCard>("tileDistance");
                 Assert.True(FormHarness.Pump(() => status.Title == "ex"));
-                Images.MapControl map = h.Get<MapUi.MapControl>("chartView").Engine;
+                Images.MapControl map = h.Get<MapUi.MapControl>("beaconMap").Engine;
                 map.Markers.Add(new Images.MapMarker());
                 map.Banner = new Images.ContextMenu();
                 position.SetContent("kept", "J", Color.Empty);

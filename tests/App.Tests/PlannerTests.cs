@@ -48,7 +48,7 @@ namespace App.Tests
             using (var h = new FormHarness(connectWatch: false))
             {
                 Show(h);
-                Images.MapControl map = h.Get<MapUi.MapControl>("MapHost").Engine;
+                Images.MapControl map = h.Get<MapUi.MapControl>("PlannerMap").Engine;
                 TextBox start = h.Get<TextBox>("StartBox");
                 // Typed text the parser rejects (under the stand-in, any) is answered with its message.
                 start.Text = "3.2318, 101.8738";
@@ -68,10 +68,10 @@ namespace App.Tests
                 add.OnClick();
                 Tap(map, a);
                 Tap(map, b);
-                Assert.Equal(new[] { "Stop 1", "Stop 2" }, Field<System.Collections.IList>(state, "choices").Cast<object>().Select(c => Field<string>(c, "Label")));
+                Assert.Equal(new[] { "Stop 1", "Stop 2" }, Field<System.Collections.IList>(state, "stops").Cast<object>().Select(c => Field<string>(c, "Label")));
 
                 Await(h.Call("ReloadAsync"));
-                var legs = Field<List<RouteSummary>>(state, "watchItems");
+                var legs = Field<List<RouteSummary>>(state, "legs");
                 double km = new[] { (home, a), (a, b), (b, end) }.Sum(leg => CoordinateConverter.Distance(leg.Item1, leg.Item2)) / 1000;
                 Assert.Equal(string.Format(System.Globalization.CultureInfo.InvariantCulture, "3 legs · {0:0.00} km · TrailDataUnavailable", km), h.Get<Label>("StatusLine").Text);
                 Assert.All(legs, leg => Assert.Equal(PathRangerInstaller.Field.SegKind.Straight, Assert.Single(leg.Legs).Kind));
@@ -94,19 +94,19 @@ namespace App.Tests
                 // A locked reload keeps the drawn leg; an unlocked one solves it again.
                 state.GetType().GetField("isLocked").SetValue(state, true);
                 Await(h.Call("ReloadAsync"));
-                Assert.True(Field<List<RouteSummary>>(state, "watchItems")[1].IsRoundTrip);
+                Assert.True(Field<List<RouteSummary>>(state, "legs")[1].IsRoundTrip);
 
                 XDocument gpx = XDocument.Parse((string)h.Call("BuildExport", "Ridge"));
-                Assert.Equal(RouteGraph.FlattenRoutePoints(Field<List<RouteSummary>>(state, "watchItems")).Count, gpx.Descendants().Count(e => e.Name.LocalName == "TrackPoint"));
+                Assert.Equal(RouteGraph.FlattenRoutePoints(Field<List<RouteSummary>>(state, "legs")).Count, gpx.Descendants().Count(e => e.Name.LocalName == "TrackPoint"));
                 Assert.Equal(new[] { "Stop 1", "Stop 2" }, gpx.Descendants().Where(e => e.Name.LocalName == "Waypoint").Select(e => e.Value));
 
                 state.GetType().GetField("isLocked").SetValue(state, false);
                 Await(h.Call("ReloadAsync"));
-                Assert.False(Field<List<RouteSummary>>(state, "watchItems")[1].IsRoundTrip);
+                Assert.False(Field<List<RouteSummary>>(state, "legs")[1].IsRoundTrip);
 
                 h.Get<ButtonBar.ButtonItem>("ResetCommand").OnClick();
-                Assert.Empty(Field<System.Collections.IList>(h.Get<object>("State"), "choices"));
-                Assert.Empty(h.Get<MapUi.MapControl>("MapHost").Engine.Markers);
+                Assert.Empty(Field<System.Collections.IList>(h.Get<object>("State"), "stops"));
+                Assert.Empty(h.Get<MapUi.MapControl>("PlannerMap").Engine.Markers);
                 Assert.Equal("", h.Get<TextBox>("StartBox").Text);
             }
         }
@@ -124,7 +124,7 @@ namespace App.Tests
                 try
                 {
                     MainForm form = Show(h);
-                    MapUi.MapControl host = h.Get<MapUi.MapControl>("MapHost");
+                    MapUi.MapControl host = h.Get<MapUi.MapControl>("PlannerMap");
                     Images.MapControl map = host.Engine;
                     double zoom = map.ZoomValue;
                     Tap(map, 30, 30);

@@ -49,7 +49,7 @@ namespace App.Tests
                     Assert.Equal("[{not json", File.ReadAllText(file + ".bak"));
                     Assert.Equal(new[] { "Camp", "Spring", "Summit cairn" }, Titles(list));   // newest first
                     Assert.All(list.Items.Cast<RouteListBox.RouteItem>(), i => Assert.Equal("On watch", i.Badge));
-                    var map = h.Get<MapUi.MapControl>("mapHost").Engine;
+                    var map = h.Get<MapUi.MapControl>("pointsMap").Engine;
                     Assert.Equal(3, map.Markers.Count);
 
                     // A tap on a marker selects its point, which is drawn last and centred.

@@ -40,7 +40,7 @@ namespace App.Tests
                     int index = list.Items.FindIndex(item => ((RouteListBox.RouteItem)item).Title == "Hill loop");
                     list.SelectedIndex = -1;
                     list.SelectedIndex = index;
-                    var map = h.Get<MapUi.MapControl>("routeView").Engine;
+                    var map = h.Get<MapUi.MapControl>("routesMap").Engine;
                     Assert.Equal(3, map.Routes.Single().Points.Count);
                     Assert.Equal(2, map.Markers.Count);
 
@@ -90,7 +90,7 @@ namespace App.Tests
                 Assert.Equal("Ds", h.Get<Label>("registerStatus").Text);
                 Assert.Empty(h.Server.Sent);
 
-                string id = RemoteDataService.UploadResultAsync(h.Get<GpxTrack2>("installJob"), h.Get<string>("lastLoadError")).Result;
+                string id = RemoteDataService.UploadResultAsync(h.Get<GpxTrack2>("routeFile"), h.Get<string>("lastLoadError")).Result;
                 RemoteDataService.PostRpcAsync(id, "CL2345").Wait();
                 Assert.Equal("Hill loop", h.Server.Sent["CL2345"]);
                 var error = Assert.Throws<AggregateException>(() => RemoteDataService.PostRpcAsync(id + "9", "CL2345").Wait());

@@ -82,7 +82,7 @@ namespace App.Tests
                     OpenPage(h);
                     var list = h.Get<RouteListBox>("pageList");
                     list.SelectedIndex = list.Items.Cast<RouteListBox.RouteItem>().ToList().FindIndex(i => i.Title == "Hiking");
-                    var map = h.Get<MapUi.MapControl>("mainMap").Engine;
+                    var map = h.Get<MapUi.MapControl>("activityMap").Engine;
                     Assert.Equal(6, Assert.Single(map.Routes).Points.Count);
                     Assert.Equal("Start End", string.Join(" ", map.Markers.Select(m => m.Kind)));
 
