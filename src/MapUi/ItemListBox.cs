@@ -95,12 +95,12 @@ namespace MapUi
         {
             // Linear in count; indexes past Items.Count are ignored, so HeightBefore(Items.Count)
             // is the full content height.
-            int num = 0;
+            int total = 0;
             for (int i = 0; i < count && i < this.Items.Count; i++)
             {
-                num += this.GetItemHeight(i);
+                total += this.GetItemHeight(i);
             }
-            return num;
+            return total;
         }
 
         private int TotalHeight
@@ -113,16 +113,16 @@ namespace MapUi
         {
             // Converts the client y to content y using the rounded drawn offset, then walks the
             // rows adding up heights; a y past the last row gives -1.
-            y += (int)Math.Round((double)this.currentOffset);
-            int num = 0;
+            y += (int)Math.Round(this.currentOffset);
+            int rowTop = 0;
             for (int i = 0; i < this.Items.Count; i++)
             {
-                int num2 = this.GetItemHeight(i);
-                if (y >= num && y < num + num2)
+                int rowHeight = this.GetItemHeight(i);
+                if (y >= rowTop && y < rowTop + rowHeight)
                 {
                     return i;
                 }
-                num += num2;
+                rowTop += rowHeight;
             }
             return -1;
         }
@@ -134,16 +134,16 @@ namespace MapUi
             // extents use the full control height as the view.
             this.scrollBar.SetBounds(Width - this.scrollBar.Width, 4, this.scrollBar.Width, Math.Max(10, Height - 8));
             this.scrollBar.SetExtents(this.cachedContentHeight, Height);
-            float num = (float)this.scrollBar.MaxOffset;
+            float maxOffset = this.scrollBar.MaxOffset;
             // Clamps both offsets when content shrinks, so the list does not stay scrolled past
             // its end.
-            if (this.targetOffset > num)
+            if (this.targetOffset > maxOffset)
             {
-                this.targetOffset = num;
+                this.targetOffset = maxOffset;
             }
-            if (this.currentOffset > num)
+            if (this.currentOffset > maxOffset)
             {
-                this.currentOffset = num;
+                this.currentOffset = maxOffset;
             }
         }
 
@@ -180,20 +180,20 @@ namespace MapUi
                 // An out-of-range value becomes -1. An unselectable row falls through to the next
                 // row only if that one is selectable; otherwise nothing is selected. Example: with
                 // row 2 unselectable and row 3 selectable, setting 2 selects 3.
-                int num = (value >= 0 && value < Items.Count) ? value : -1;
-                if (num >= 0 && !IsItemSelectable(num))
+                int index = (value >= 0 && value < Items.Count) ? value : -1;
+                if (index >= 0 && !IsItemSelectable(index))
                 {
-                    num = ((num + 1 < Items.Count && IsItemSelectable(num + 1)) ? (num + 1) : -1);
+                    index = ((index + 1 < Items.Count && IsItemSelectable(index + 1)) ? (index + 1) : -1);
                 }
-                if (num == selectedIndex)
+                if (index == selectedIndex)
                 {
                     return;
                 }
-                selectedIndex = num;
-                if (num >= 0)
+                selectedIndex = index;
+                if (index >= 0)
                 {
                     // Only a real change scrolls the row into view and raises SelectionChanged.
-                    EnsureVisible(num);
+                    EnsureVisible(index);
                 }
                 Invalidate();
                 SelectionChanged?.Invoke(this, EventArgs.Empty);
@@ -251,15 +251,15 @@ namespace MapUi
             // Compares against targetOffset, not currentOffset, so repeated key presses during an
             // animation build on the destination. Example: row top 640, height 64, target 0, view
             // 300: the bottom at 704 exceeds 300, so the target becomes 404.
-            int num = this.HeightBefore(index);
-            int num2 = this.GetItemHeight(index);
-            if (num < this.targetOffset)
+            int rowTop = this.HeightBefore(index);
+            int rowHeight = this.GetItemHeight(index);
+            if (rowTop < this.targetOffset)
             {
-                this.ScrollTo((float)num, true);
+                this.ScrollTo(rowTop, true);
             }
-            else if (num + num2 > this.targetOffset + (float)Height)
+            else if (rowTop + rowHeight > this.targetOffset + Height)
             {
-                this.ScrollTo((float)(num + num2 - Height), true);
+                this.ScrollTo(rowTop + rowHeight - Height, true);
             }
         }
 
@@ -267,7 +267,7 @@ namespace MapUi
         {
             // Clamped to the bar's range, which UpdateScrollBar must already have set for the
             // current content.
-            this.targetOffset = Math.Max(0f, Math.Min((float)this.scrollBar.MaxOffset, offset));
+            this.targetOffset = Math.Max(0f, Math.Min(this.scrollBar.MaxOffset, offset));
             if (animate)
             {
                 this.scrollTimer.Start();
@@ -289,7 +289,7 @@ namespace MapUi
         {
             if (this.scrollBar.Visible)
             {
-                this.ScrollTo(this.targetOffset - (float)delta * 0.8f, true);
+                this.ScrollTo(this.targetOffset - delta * 0.8f, true);
             }
         }
 
@@ -305,10 +305,10 @@ namespace MapUi
             Focus();
             if (e.Button == MouseButtons.Left)
             {
-                int item = this.RowAt(e.Y);
-                if (item >= 0 && IsItemSelectable(item))
+                int row = this.RowAt(e.Y);
+                if (row >= 0 && IsItemSelectable(row))
                 {
-                    SelectedIndex = item;
+                    SelectedIndex = row;
                 }
             }
             base.OnMouseDown(e);
@@ -316,17 +316,17 @@ namespace MapUi
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
-            int item = this.RowAt(e.Y);
-            if (item >= 0 && !IsItemSelectable(item))
+            int row = this.RowAt(e.Y);
+            if (row >= 0 && !IsItemSelectable(row))
             {
-                item = -1;
+                row = -1;
             }
-            if (item != this.hoverIndex)
+            if (row != this.hoverIndex)
             {
-                this.hoverIndex = item;
+                this.hoverIndex = row;
                 // Hover and the hand cursor apply only to selectable rows, and a repaint happens
                 // only when the hovered row changes.
-                Cursor = ((item >= 0) ? Cursors.Hand : Cursors.Default);
+                Cursor = ((row >= 0) ? Cursors.Hand : Cursors.Default);
                 Invalidate();
             }
             base.OnMouseMove(e);
@@ -433,7 +433,7 @@ namespace MapUi
             {
                 this.UpdateScrollBar();
             }
-            int y = -(int)Math.Round((double)this.currentOffset);
+            int y = -(int)Math.Round(this.currentOffset);
             int width = ContentWidth;
             // Rows entirely above the top are skipped, and the loop stops at the first row that
             // starts below the bottom edge.
@@ -458,7 +458,7 @@ namespace MapUi
             // A bar drag moves both offsets together; a running timer then stops on its next tick
             // because the gap is zero.
             this.targetOffset = offset;
-            this.currentOffset = (float)offset;
+            this.currentOffset = offset;
             Invalidate();
         }
 
@@ -466,17 +466,17 @@ namespace MapUi
         {
             // Each 15ms tick closes 32% of the remaining gap and snaps once the gap is under
             // 0.7px. Example: a 100px gap shrinks to 68, then 46.2, then 31.4, and so on.
-            float num = this.targetOffset - this.currentOffset;
-            if (Math.Abs(num) < 0.7f)
+            float gap = this.targetOffset - this.currentOffset;
+            if (Math.Abs(gap) < 0.7f)
             {
                 this.currentOffset = this.targetOffset;
                 this.scrollTimer.Stop();
             }
             else
             {
-                this.currentOffset += num * 0.32f;
+                this.currentOffset += gap * 0.32f;
             }
-            this.scrollBar.SetOffsetSilently((int)Math.Round((double)this.currentOffset));
+            this.scrollBar.SetOffsetSilently((int)Math.Round(this.currentOffset));
             Invalidate();
         }
 

@@ -59,7 +59,7 @@ namespace MapUi
         public int ViewportWidth
         {
             // Reserves 14px on the right for the bar whether or not the bar is visible.
-            get { return Width - 14; }
+            get { return Width - ScrollBarWidth; }
         }
 
         public int ContentHeight
@@ -89,14 +89,14 @@ namespace MapUi
         /// <summary>内容区域与内容高度变化后重新定位内部容器。</summary>
         private void UpdateContentBounds()
         {
-            int top = -(int)Math.Round((double)this.currentOffset);
+            int top = -(int)Math.Round(this.currentOffset);
             // SetBounds runs only when position or size differs, so animation ticks that move
             // nothing cause no relayout.
             if (this.content.Top != top || this.content.Width != ViewportWidth || this.content.Height != Math.Max(this.contentHeight, Height))
             {
                 this.content.SetBounds(0, top, ViewportWidth, Math.Max(this.contentHeight, Height));
             }
-            this.scrollBar.SetOffsetSilently((int)Math.Round((double)this.currentOffset));
+            this.scrollBar.SetOffsetSilently((int)Math.Round(this.currentOffset));
         }
 
         public void Accept(int delta)
@@ -107,7 +107,7 @@ namespace MapUi
             }
             // Same wheel mapping as ItemListBox: a 120 notch moves the target 96px, clamped to
             // 0..MaxOffset.
-            this.targetOffset = Math.Max(0f, Math.Min((float)this.scrollBar.MaxOffset, this.targetOffset - (float)delta * 0.8f));
+            this.targetOffset = Math.Max(0f, Math.Min(this.scrollBar.MaxOffset, this.targetOffset - delta * 0.8f));
             this.scrollTimer.Start();
         }
 
@@ -129,20 +129,19 @@ namespace MapUi
 
         private void OnScrollBarScrolled()
         {
-            int num = this.scrollBar.Offset;
             // Jumps without animation; any running timer stops on its next tick because the gap is
             // zero.
-            this.targetOffset = (this.currentOffset = (float)num);
+            this.targetOffset = (this.currentOffset = this.scrollBar.Offset);
             UpdateContentBounds();
         }
 
         private void OnAnimationTick(object sender, EventArgs e)
         {
             // Closes 32% of the gap per tick and snaps once it is under 0.7px, as in ItemListBox.
-            float num = this.targetOffset - this.currentOffset;
-            if (!(Math.Abs(num) < 0.7f))
+            float gap = this.targetOffset - this.currentOffset;
+            if (!(Math.Abs(gap) < 0.7f))
             {
-                this.currentOffset += num * 0.32f;
+                this.currentOffset += gap * 0.32f;
             }
             else
             {
