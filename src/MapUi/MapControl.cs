@@ -155,14 +155,14 @@ namespace MapUi
         /// <summary>
         /// Square ARGB pixels, e.g. 65536 values for a 256 by 256 tile.
         /// </summary>
-        public void DrawTile(string name, int[] glyphs, float x, float y, float size)
+        public void DrawTile(string name, int[] pixels, float x, float y, float size)
         {
-            DrawCached(name, glyphs, x, y, size, () =>
+            DrawCached(name, pixels, x, y, size, () =>
             {
-                int side = (int)Math.Sqrt(glyphs.Length);
+                int side = (int)Math.Sqrt(pixels.Length);
                 var bitmap = new Bitmap(side, side, PixelFormat.Format32bppArgb);
                 BitmapData data = bitmap.LockBits(new Rectangle(0, 0, side, side), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                for (int row = 0; row < side; row++) Marshal.Copy(glyphs, row * side, data.Scan0 + row * data.Stride, side);
+                for (int row = 0; row < side; row++) Marshal.Copy(pixels, row * side, data.Scan0 + row * data.Stride, side);
                 bitmap.UnlockBits(data);
                 return bitmap;
             });

@@ -13,7 +13,7 @@ public interface IRenderSurface
 
 	void Clear(uint color);
 
-	void DrawTile(string name, int[] glyphs, float x, float y, float size);
+	void DrawTile(string name, int[] pixels, float x, float y, float size);
 
 	void DrawTile(string name, byte[] data, float x, float y, float scale);
 
