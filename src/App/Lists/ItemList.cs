@@ -43,18 +43,18 @@ namespace App.Lists
 
         protected override void DrawItem(Graphics graphics, int index, Rectangle bounds, bool isSelected, bool isHovered)
         {
-            var text = Items[index] as string;
-            if (text != null)
+            var header = Items[index] as string;
+            if (header != null)
             {
                 // The header text is uppercased and letter-spaced, sitting 22 pixels above the
                 // bottom, so the extra height shows as space above it.
-                global::App.UiTheme.DrawSpacedText(graphics, text.ToUpperInvariant(), global::App.Fonts.Tiny, global::App.UiTheme.AccentSand, bounds.X + 6, bounds.Bottom - 22, 1.6f);
+                global::App.UiTheme.DrawSpacedText(graphics, header.ToUpperInvariant(), global::App.Fonts.Tiny, global::App.UiTheme.AccentSand, bounds.X + 6, bounds.Bottom - 22, 1.6f);
                 return;
             }
             var manifest = (global::App.PackageManifest)Items[index];
             // Insets the card by 4 pixels top and bottom so rows are separated by a visible gap.
-            var rectangleF = new RectangleF(bounds.X + 1, bounds.Y + 4, bounds.Width - 3, bounds.Height - 8);
-            using (var graphicsPath = global::App.UiTheme.CreateRoundedRectPath(rectangleF, 12f))
+            var card = new RectangleF(bounds.X + 1, bounds.Y + 4, bounds.Width - 3, bounds.Height - 8);
+            using (var graphicsPath = global::App.UiTheme.CreateRoundedRectPath(card, 12f))
             {
                 using (var solidBrush = new SolidBrush(isSelected ? global::App.UiTheme.TealShade : (isHovered ? global::App.UiTheme.Surface : global::App.UiTheme.SurfaceAlt)))
                 {
@@ -65,37 +65,37 @@ namespace App.Lists
                     }
                 }
             }
-            global::App.UiTheme.DrawIcon(graphics, global::App.UiTheme.Ico.Map, new RectangleF(rectangleF.X + 16f, rectangleF.Y + (rectangleF.Height - 22f) / 2f, 22f, 22f), isSelected ? global::App.UiTheme.AccentCyan : global::App.UiTheme.TextSecondary, 1.6f);
+            global::App.UiTheme.DrawIcon(graphics, global::App.UiTheme.Ico.Map, new RectangleF(card.X + 16f, card.Y + (card.Height - 22f) / 2f, 22f, 22f), isSelected ? global::App.UiTheme.AccentCyan : global::App.UiTheme.TextSecondary, 1.6f);
             global::App.ManifestEntry value;
             // If currentKey is not in Exports, the summary leaves out the size.
             var entry = manifest.Exports.TryGetValue(currentKey, out value) ? value : null;
-            var flag = checkedKeys.Contains(manifest.Title);
+            var isChecked = checkedKeys.Contains(manifest.Title);
             // With dependencies, the summary is a format string filled with the size and the
             // dependency count. Otherwise it joins an optional prefix for checked rows, the size,
             // the description, the owner, and a tag count shown only when there is more than one
             // tag. The size is Length / 1048576, so for example 5242880 gives 5.0.
-            var text2 = manifest.HasDependencies() ? string.Format(Localization.Strings.OP(), entry != null ? string.Format(Localization.Strings.Ct(), entry.Length / 1048576.0) : Localization.Strings.J(), manifest.Dependencies.Length) : (flag ? Localization.Strings.ON() : Localization.Strings.J()) + (entry != null ? string.Format(Localization.Strings.Ct(), entry.Length / 1048576.0) : Localization.Strings.J()) + Localization.Strings.On() + manifest.Description + Localization.Strings.OO() + manifest.Owner + ((manifest.Tags.Length > 1) ? string.Format(Localization.Strings.Oo(), manifest.Tags.Length) : Localization.Strings.J());
+            var summary = manifest.HasDependencies() ? string.Format(Localization.Strings.OP(), entry != null ? string.Format(Localization.Strings.Ct(), entry.Length / 1048576.0) : Localization.Strings.J(), manifest.Dependencies.Length) : (isChecked ? Localization.Strings.ON() : Localization.Strings.J()) + (entry != null ? string.Format(Localization.Strings.Ct(), entry.Length / 1048576.0) : Localization.Strings.J()) + Localization.Strings.On() + manifest.Description + Localization.Strings.OO() + manifest.Owner + ((manifest.Tags.Length > 1) ? string.Format(Localization.Strings.Oo(), manifest.Tags.Length) : Localization.Strings.J());
             // The text starts 54 pixels in, after the icon, and is 100 pixels narrower than the
             // card, so it stays clear of the selection circle.
-            TextRenderer.DrawText(graphics, manifest.Label, global::App.Fonts.Subheading, new Rectangle((int)rectangleF.X + 54, (int)rectangleF.Y + 11, (int)rectangleF.Width - 100, 20), flag ? global::App.UiTheme.TextMuted : global::App.UiTheme.TextPrimary, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(graphics, manifest.Label, global::App.Fonts.Subheading, new Rectangle((int)card.X + 54, (int)card.Y + 11, (int)card.Width - 100, 20), isChecked ? global::App.UiTheme.TextMuted : global::App.UiTheme.TextPrimary, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
             // Colour precedence is red for checked rows, then cyan for rows with dependencies,
             // then secondary text.
-            TextRenderer.DrawText(graphics, text2, global::App.Fonts.Small, new Rectangle((int)rectangleF.X + 54, (int)rectangleF.Y + 33, (int)rectangleF.Width - 100, 18), flag ? global::App.UiTheme.AccentRed : (manifest.HasDependencies() ? global::App.UiTheme.AccentCyan : global::App.UiTheme.TextSecondary), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(graphics, summary, global::App.Fonts.Small, new Rectangle((int)card.X + 54, (int)card.Y + 33, (int)card.Width - 100, 18), isChecked ? global::App.UiTheme.AccentRed : (manifest.HasDependencies() ? global::App.UiTheme.AccentCyan : global::App.UiTheme.TextSecondary), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
             // A 22-pixel circle, 36 pixels from the card's right edge and centred vertically. It
             // is drawn filled with a check mark when selected and as an outline otherwise.
-            var rectangleF2 = new RectangleF(rectangleF.Right - 36f, rectangleF.Y + (rectangleF.Height - 22f) / 2f, 22f, 22f);
+            var circle = new RectangleF(card.Right - 36f, card.Y + (card.Height - 22f) / 2f, 22f, 22f);
             if (isSelected)
             {
-                using (var solidBrush2 = new SolidBrush(global::App.UiTheme.AccentCyan))
+                using (var brush = new SolidBrush(global::App.UiTheme.AccentCyan))
                 {
-                    graphics.FillEllipse(solidBrush2, rectangleF2);
+                    graphics.FillEllipse(brush, circle);
                 }
-                global::App.UiTheme.DrawIcon(graphics, global::App.UiTheme.Ico.Check, new RectangleF(rectangleF2.X + 4f, rectangleF2.Y + 4f, 14f, 14f), global::App.UiTheme.CyanShade, 2.6f);
+                global::App.UiTheme.DrawIcon(graphics, global::App.UiTheme.Ico.Check, new RectangleF(circle.X + 4f, circle.Y + 4f, 14f, 14f), global::App.UiTheme.CyanShade, 2.6f);
                 return;
             }
-            using (var pen2 = new Pen(Color.FromArgb(90, 162, 189, 168), 1.6f))
+            using (var pen = new Pen(Color.FromArgb(90, 162, 189, 168), 1.6f))
             {
-                graphics.DrawEllipse(pen2, rectangleF2);
+                graphics.DrawEllipse(pen, circle);
             }
         }
     }
