@@ -196,22 +196,22 @@ namespace App
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
       MainForm form = new MainForm { PendingMessage = message };
-      string environmentVariable = Environment.GetEnvironmentVariable(Strings.JD());
+      string windowSize = Environment.GetEnvironmentVariable(Strings.JD());
       // The value is split on 'x' and the first two parts are read as width and height, so
       // "800x600" places an 800 by 600 window at the top-left of the screen. Non-numeric parts
       // make int.Parse throw.
-      if (environmentVariable != null && environmentVariable.Contains(Strings.Jd()))
+      if (windowSize != null && windowSize.Contains(Strings.Jd()))
       {
-        string[] strArray = environmentVariable.Split('x');
+        string[] parts = windowSize.Split('x');
         form.StartPosition = FormStartPosition.Manual;
         form.Location = new Point(0, 0);
-        form.Size = new Size(int.Parse(strArray[0]), int.Parse(strArray[1]));
+        form.Size = new Size(int.Parse(parts[0]), int.Parse(parts[1]));
       }
-      bool flag = message.StartsWith(Strings.Eb()) || message.StartsWith(Strings.CJ()) || message.StartsWith(Strings.Hn()) || message.StartsWith(Strings.Cg()) || message.StartsWith(Strings.CI()) || message.StartsWith(Strings.Ci());
+      bool longDelay = message.StartsWith(Strings.Eb()) || message.StartsWith(Strings.CJ()) || message.StartsWith(Strings.Hn()) || message.StartsWith(Strings.Cg()) || message.StartsWith(Strings.CI()) || message.StartsWith(Strings.Ci());
       // The exact-match test is evaluated first, so a message equal to one of the four strings
       // gets 4000 ms even if it also starts with a listed prefix. Only a positive integer in the
       // environment variable replaces the chosen delay.
-      int delay = message == Strings.N() || message == Strings.HU() || message == Strings.Hp() || message == Strings.HR() ? 4000 : (flag ? 14000 : 1500);
+      int delay = message == Strings.N() || message == Strings.HU() || message == Strings.Hp() || message == Strings.HR() ? 4000 : (longDelay ? 14000 : 1500);
       int overrideDelay;
       if (int.TryParse(Environment.GetEnvironmentVariable(Strings.JE()), out overrideDelay) && overrideDelay > 0)
       {
@@ -253,13 +253,13 @@ namespace App
       StringBuilder stringBuilder = new StringBuilder();
       // The fonts are created only to report their resolved names and styles, and each is disposed
       // once the line is formatted.
-      using (Font font = UiTheme.CreateTitleFont(12f))
+      using (Font titleFont = UiTheme.CreateTitleFont(12f))
       {
-        using (Font font2 = UiTheme.CreateSubtitleFont(12f))
+        using (Font subtitleFont = UiTheme.CreateSubtitleFont(12f))
         {
-          using (Font font3 = UiTheme.CreateFont(12f, FontStyle.Regular))
+          using (Font bodyFont = UiTheme.CreateFont(12f, FontStyle.Regular))
           {
-            stringBuilder.AppendLine(string.Format(Strings.Je(), font.Name, font.Style, font2.Name, font2.Style, font3.Name, UiTheme.FontReport));
+            stringBuilder.AppendLine(string.Format(Strings.Je(), titleFont.Name, titleFont.Style, subtitleFont.Name, subtitleFont.Style, bodyFont.Name, UiTheme.FontReport));
           }
         }
       }
@@ -269,8 +269,8 @@ namespace App
       // the end.
       try
       {
-        List<PackageManifest> result = RemoteDataService.LoadPlacesAsync().GetAwaiter().GetResult();
-        stringBuilder.AppendLine(string.Format(Strings.Jf(), result.Count, result[0].Label, result[0].BuildKey(), result[0].Exports[Strings.Cy()].Length));
+        List<PackageManifest> places = RemoteDataService.LoadPlacesAsync().GetAwaiter().GetResult();
+        stringBuilder.AppendLine(string.Format(Strings.Jf(), places.Count, places[0].Label, places[0].BuildKey(), places[0].Exports[Strings.Cy()].Length));
         if (args.Length >= 3)
         {
           string err;
@@ -292,20 +292,19 @@ namespace App
           stringBuilder.AppendLine(string.Format(Strings.JJ(), watch.StorageFree, watch.StorageTotal, watch.AppSpace, watch.OtherAppsBytes, watch.AppBytes, watch.RoomForMap, watch.HasApp));
           string tempDir = Path.Combine(Path.GetTempPath(), Strings.A(), Strings.Jj());
           Directory.CreateDirectory(tempDir);
-          string str1 = TaskHelpers.Run<string>(() => watch.CopyLog(tempDir)).GetAwaiter().GetResult();
-          if (str1 == null)
+          string logPath = TaskHelpers.Run<string>(() => watch.CopyLog(tempDir)).GetAwaiter().GetResult();
+          if (logPath == null)
           {
             stringBuilder.AppendLine(Strings.JK());
           }
           else
           {
-            string[] array = File.ReadAllLines(str1);
-            int num = Array.FindLastIndex<string>(array, line => line.StartsWith(Strings.hi()));
-            int index = num < 0 ? -1 : Array.FindLastIndex<string>(array, num, line => line.StartsWith(Strings.le()));
-            string str2 = string.Format(Strings.Jk(), array.Length) + (index < 0 ? Strings.JL() : array[index]);
-            stringBuilder.AppendLine(str2);
-            for (int index1 = index + 1; index >= 0 && index1 < num; ++index1)
-              stringBuilder.AppendLine(Strings.Jl() + array[index1]);
+            string[] lines = File.ReadAllLines(logPath);
+            int end = Array.FindLastIndex<string>(lines, line => line.StartsWith(Strings.hi()));
+            int index = end < 0 ? -1 : Array.FindLastIndex<string>(lines, end, line => line.StartsWith(Strings.le()));
+            stringBuilder.AppendLine(string.Format(Strings.Jk(), lines.Length) + (index < 0 ? Strings.JL() : lines[index]));
+            for (int i = index + 1; index >= 0 && i < end; ++i)
+              stringBuilder.AppendLine(Strings.Jl() + lines[i]);
           }
           string programPath = Environment.GetEnvironmentVariable(Strings.JM());
           if (!string.IsNullOrEmpty(programPath) && File.Exists(programPath))
