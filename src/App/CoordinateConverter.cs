@@ -48,26 +48,26 @@ namespace App
         // ---------- 基础几何（弧长 / 方位角） ----------
 
         /// <summary>WGS-84 球面距离（米）</summary>
-        public static double Distance(LatLon2 y, LatLon2 y2)
+        public static double Distance(LatLon2 start, LatLon2 end)
         {
             // Haversine on a sphere of radius 6,371 km rather than the ellipsoid: one degree of
             // latitude comes out as 6371000 × π/180 ≈ 111,195 m.
             const double R = 6371e3;
-            double dLat = (y2.Latitude - y.Latitude) * degToRad, dLon = (y2.Longitude - y.Longitude) * degToRad;
+            double dLat = (end.Latitude - start.Latitude) * degToRad, dLon = (end.Longitude - start.Longitude) * degToRad;
             double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
-                     + Math.Cos(y.Latitude * degToRad) * Math.Cos(y2.Latitude * degToRad) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
+                     + Math.Cos(start.Latitude * degToRad) * Math.Cos(end.Latitude * degToRad) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
             // Min clamps rounding that can push sqrt(a) slightly above 1 for near-antipodal
             // points, which would otherwise make Asin return NaN.
             return R * 2 * Math.Asin(Math.Min(1, Math.Sqrt(a)));
         }
 
         /// <summary>WGS-84 初始方位角（0–360°，正北为 0）</summary>
-        public static double Bearing(LatLon2 y, LatLon2 y2)
+        public static double Bearing(LatLon2 start, LatLon2 end)
         {
             // Initial great-circle bearing: y1 and x are the east and north components of the
             // direction of travel at the start point.
-            double y1 = Math.Sin((y2.Longitude - y.Longitude) * degToRad) * Math.Cos(y2.Latitude * degToRad);
-            double x = Math.Cos(y.Latitude * degToRad) * Math.Sin(y2.Latitude * degToRad) - Math.Sin(y.Latitude * degToRad) * Math.Cos(y2.Latitude * degToRad) * Math.Cos((y2.Longitude - y.Longitude) * degToRad);
+            double y1 = Math.Sin((end.Longitude - start.Longitude) * degToRad) * Math.Cos(end.Latitude * degToRad);
+            double x = Math.Cos(start.Latitude * degToRad) * Math.Sin(end.Latitude * degToRad) - Math.Sin(start.Latitude * degToRad) * Math.Cos(end.Latitude * degToRad) * Math.Cos((end.Longitude - start.Longitude) * degToRad);
             // Atan2 returns −180..180; adding 360 and taking the remainder maps this to 0..360.
             // Due east along the equator gives atan2(1, 0) = 90°, and −90 becomes 270.
             return ((Math.Atan2(y1, x) / degToRad) + 360) % 360;
@@ -95,7 +95,7 @@ namespace App
             double sinPhi = Math.Sin(phi);
             double cosPhi = Math.Cos(phi);
             double tanPhi = Math.Tan(phi);
-            double nu = 6378137.0 / Math.Sqrt(1 - e2 * sinPhi * sinPhi);
+            double nu = SemiMajorAxis / Math.Sqrt(1 - e2 * sinPhi * sinPhi);
             double psi2 = tanPhi * tanPhi;
             double l3 = eaSq * cosPhi * cosPhi;
             // A0 is the longitude offset from the central meridian scaled by cos φ; the easting
@@ -129,7 +129,7 @@ namespace App
             double y = south ? northing - 10000000.0 : northing;
             // mu is the rectifying latitude: the unscaled northing divided by the same leading arc
             // coefficient that MeridianArc uses.
-            double mu = y / k0 / (6378137.0 * (1 - e2 / 4 - 3 * e2 * e2 / 64 - 5 * e2 * e2 * e2 / 256));
+            double mu = y / k0 / (SemiMajorAxis * (1 - e2 / 4 - 3 * e2 * e2 / 64 - 5 * e2 * e2 * e2 / 256));
             // phil is the footpoint latitude, the latitude on the central meridian whose meridian
             // arc equals y / k0.
             double phil = mu + (3 * e1 / 2 - 27 * Math.Pow(e1, 3) / 32) * Math.Sin(2 * mu)
@@ -141,8 +141,8 @@ namespace App
             double tanPhil = Math.Tan(phil);
             double eaCos2Phil = eaSq * cosPhil * cosPhil;
             double tanPhil2 = tanPhil * tanPhil;
-            double nu = 6378137.0 / Math.Sqrt(1 - e2 * sinPhil * sinPhil);
-            double rho = 6378137.0 * (1 - e2) / Math.Pow(1 - e2 * sinPhil * sinPhil, 3 / 2.0);
+            double nu = SemiMajorAxis / Math.Sqrt(1 - e2 * sinPhil * sinPhil);
+            double rho = SemiMajorAxis * (1 - e2) / Math.Pow(1 - e2 * sinPhil * sinPhil, 3 / 2.0);
             // D is the easting offset measured in units of the scaled prime-vertical radius; the
             // latitude and longitude corrections below are series in D.
             double D = x / (nu * k0);
@@ -156,7 +156,7 @@ namespace App
         }
 
         /// <summary>子午弧长 M(φ)（WGS-84，TM 投影）</summary>
-        private static double MeridianArc(double phi) => 6378137.0 * ((1 - e2 / 4 - 3 * e2 * e2 / 64 - 5 * e2 * e2 * e2 / 256) * phi
+        private static double MeridianArc(double phi) => SemiMajorAxis * ((1 - e2 / 4 - 3 * e2 * e2 / 64 - 5 * e2 * e2 * e2 / 256) * phi
            - (3 * e2 / 8 + 3 * e2 * e2 / 32 + 45 * e2 * e2 * e2 / 1024) * Math.Sin(2 * phi)
            + (15 * e2 * e2 / 256 + 45 * e2 * e2 * e2 / 1024) * Math.Sin(4 * phi)
            - (35 * e2 * e2 * e2 / 3072) * Math.Sin(6 * phi));
@@ -273,7 +273,7 @@ namespace App
             // b, a, t0, d, F, H, G, gamma0 and lambda0 depend only on the parameter array and are
             // rebuilt on every call; the point-dependent part starts at phi.
             double b = Math.Sqrt(1.0 + es * Math.Pow(cosPhi0, 4) / (1.0 - es));
-            double a = 6378137.0 * b * scale * Math.Sqrt(1.0 - es) / (1.0 - es * sinPhi0 * sinPhi0);
+            double a = Grs80SemiMajorAxis * b * scale * Math.Sqrt(1.0 - es) / (1.0 - es * sinPhi0 * sinPhi0);
             double t0 = ConformalT(phi0, e);
             // d is held at 1 or more so that d² − 1 under the square root on the next line is
             // never negative.
@@ -387,12 +387,12 @@ namespace App
             // Row letter index minus the even-zone offset, mirroring ToMgrs; it may go negative
             // and is normalized by the double modulo below.
             int row = Strings.KT().IndexOf(match.Groups[4].Value[0]) - ((zone % 2 == 0) ? 5 : 0);
-            string value = match.Groups[5].Value;
+            string digitText = match.Groups[5].Value;
             // Adding half a cell returns the centre of the named square: with 10 m cells, column 3
             // and digits 4567 give 300,000 + 45,670 + 5 = 345,675.
-            double easting = column * 100000 + double.Parse(value.Substring(0, digits), (IFormatProvider)Invariant) * precision + precision / 2.0;
+            double easting = column * 100000 + double.Parse(digitText.Substring(0, digits), Invariant) * precision + precision / 2.0;
             // This northing is known only modulo 2,000,000 m until the band lifts it below.
-            double northing = (row % 20 + 20) % 20 * 100000 + double.Parse(value.Substring(digits), (IFormatProvider)Invariant) * precision + precision / 2.0;
+            double northing = (row % 20 + 20) % 20 * 100000 + double.Parse(digitText.Substring(digits), Invariant) * precision + precision / 2.0;
             char band = match.Groups[2].Value[0];
             // Band latitude is the lower edge of the band, index × 8 − 80; for example, index 15
             // gives 40°.
@@ -400,16 +400,14 @@ namespace App
             // Letters before N are treated as southern hemisphere, which makes FromUtm remove the
             // false northing.
             bool south = band < 'N';
-            LatLon2 coordinate;
             // Projects the band's lower edge on the zone's central meridian to get the smallest
             // northing the band can hold.
             ToUtm(bandLatitude, (zone - 1) * 6 - 177, zone, out double bandEasting, out double minNorthing);
             if (south && bandLatitude < 0.0) minNorthing = ((!(minNorthing < 0.0)) ? minNorthing : (minNorthing + 1E+07));
             while (northing < minNorthing - 100000.0) northing += 2000000.0;
-            coordinate = FromUtm(easting, northing, zone, south);
             return new ParseResult
             {
-                Coordinate = coordinate,
+                Coordinate = FromUtm(easting, northing, zone, south),
                 Description = string.Format(Strings.Ky(), digits * 2, precision)
             };
         }
@@ -426,10 +424,9 @@ namespace App
                 ErrorMessage = Strings.Kz()
             };
             bool south = match.Groups[2].Value[0] < 'N';
-            LatLon2 coordinate = FromUtm(double.Parse(match.Groups[3].Value, (IFormatProvider)Invariant), double.Parse(match.Groups[4].Value, (IFormatProvider)Invariant), zone, south);
             return new ParseResult
             {
-                Coordinate = coordinate,
+                Coordinate = FromUtm(double.Parse(match.Groups[3].Value, Invariant), double.Parse(match.Groups[4].Value, Invariant), zone, south),
                 Description = Strings.kA() + zone + match.Groups[2].Value
             };
         }
@@ -439,8 +436,8 @@ namespace App
             // Group 1 is a prefix that may be empty; groups 2 and 3 are easting and northing.
             Match match = Regex.Match(text, Strings.ka());
             if (!match.Success) return null;
-            double easting = double.Parse(match.Groups[2].Value, (IFormatProvider)Invariant);
-            double northing = double.Parse(match.Groups[3].Value, (IFormatProvider)Invariant);
+            double easting = double.Parse(match.Groups[2].Value, Invariant);
+            double northing = double.Parse(match.Groups[3].Value, Invariant);
             string prefix;
             LatLon2? coordinate;
             // Unless the prefix is the eastern grid's label, the western grid is tried first,
@@ -478,8 +475,8 @@ namespace App
             // latitude or longitude when they equal the strings compared below.
             Match match = Regex.Match(text, Strings.kc());
             if (!match.Success) return null;
-            double latitude = double.Parse(match.Groups[1].Value, (IFormatProvider)Invariant) * ((match.Groups[2].Value == Strings.kD()) ? (-1) : 1);
-            double longitude = double.Parse(match.Groups[3].Value, (IFormatProvider)Invariant) * ((match.Groups[4].Value == Strings.kd()) ? (-1) : 1);
+            double latitude = double.Parse(match.Groups[1].Value, Invariant) * ((match.Groups[2].Value == Strings.kD()) ? (-1) : 1);
+            double longitude = double.Parse(match.Groups[3].Value, Invariant) * ((match.Groups[4].Value == Strings.kd()) ? (-1) : 1);
             // For example, 95 as a latitude gives an error result; since this is the last parser,
             // that result is returned directly.
             if (Math.Abs(latitude) > 90 || Math.Abs(longitude) > 180) return new ParseResult
@@ -515,6 +512,6 @@ namespace App
         /// Degrees + minutes/60 + seconds/3600, negated when the first character of group 4 occurs
         /// in Strings.kh(); for example, 3, 30 and 36 give 3 + 0.5 + 0.01 = 3.51.
         /// </summary>
-        internal static double ParseDms(Match match) => (double.Parse(match.Groups[1].Value, (IFormatProvider)Invariant) + double.Parse(match.Groups[2].Value, (IFormatProvider)Invariant) / 60 + double.Parse(match.Groups[3].Value, (IFormatProvider)Invariant) / 3600) * ((Strings.kh().IndexOf(match.Groups[4].Value[0]) >= 0) ? (-1) : 1);
+        internal static double ParseDms(Match match) => (double.Parse(match.Groups[1].Value, Invariant) + double.Parse(match.Groups[2].Value, Invariant) / 60 + double.Parse(match.Groups[3].Value, Invariant) / 3600) * ((Strings.kh().IndexOf(match.Groups[4].Value[0]) >= 0) ? (-1) : 1);
     }
 }
