@@ -21,6 +21,6 @@ namespace App
         /// <summary>
         /// Invariant culture keeps the decimal separator the same on every machine.
         /// </summary>
-        public override string ToString() => this.Latitude.ToString(Strings.Kr(), (IFormatProvider)CultureInfo.InvariantCulture) + Strings.KS() + this.Longitude.ToString(Strings.Kr(), (IFormatProvider)CultureInfo.InvariantCulture);
+        public override string ToString() => this.Latitude.ToString(Strings.Kr(), CultureInfo.InvariantCulture) + Strings.KS() + this.Longitude.ToString(Strings.Kr(), CultureInfo.InvariantCulture);
     }
 }

@@ -32,8 +32,8 @@ namespace App
         {
             if (places != null)
                 return places;
-            string text = await Http.GetStringAsync(FileCache.SourceUrl + "places").ConfigureAwait(false);
-            return places = Json.Deserialize<List<PackageManifest>>(text) ?? new List<PackageManifest>();
+            string json = await Http.GetStringAsync(FileCache.SourceUrl + "places").ConfigureAwait(false);
+            return places = Json.Deserialize<List<PackageManifest>>(json) ?? new List<PackageManifest>();
         }
 
         /// <summary>
@@ -68,19 +68,19 @@ namespace App
         /// <summary>
         /// Asks the host to send the uploaded route to the watch with this code.
         /// </summary>
-        public static async Task PostRpcAsync(string result, string code)
+        public static async Task PostRpcAsync(string routeId, string code)
         {
-            await PostAsync("send", new Dictionary<string, object> { ["route"] = result, ["code"] = code }).ConfigureAwait(false);
+            await PostAsync("send", new Dictionary<string, object> { ["route"] = routeId, ["code"] = code }).ConfigureAwait(false);
         }
 
         private static async Task<string> PostAsync(string path, Dictionary<string, object> body)
         {
             using (HttpResponseMessage response = await Http.PostAsync(FileCache.SourceUrl + path, new StringContent(Json.Serialize(body), Encoding.UTF8, "application/json")).ConfigureAwait(false))
             {
-                string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                string reply = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
-                    throw new HttpRequestException(text.Length > 0 ? text : response.ReasonPhrase);
-                return (Json.DeserializeObject(text) as Dictionary<string, object>)?.TryGetValue("id", out object id) == true ? Convert.ToString(id) : text;
+                    throw new HttpRequestException(reply.Length > 0 ? reply : response.ReasonPhrase);
+                return (Json.DeserializeObject(reply) as Dictionary<string, object>)?.TryGetValue("id", out object id) == true ? Convert.ToString(id) : reply;
             }
         }
     }
