@@ -5,5 +5,5 @@ namespace App;
 
 internal interface IRowSink
 {
-	void Accept(int row);
+	void Accept(int delta);
 }
