@@ -105,7 +105,7 @@ namespace App
             // ── Step 3: cumulative distance, ascent and descent ──────────────
             double totalDist  = 0.0;
             double elevGainM  = 0.0;
-            double profitM    = 0.0;
+            double elevLossM  = 0.0;
             // lastElev is the reference height and only moves when a change is counted, so slow
             // climbs still add up: 100, 101, 102, 103.5 adds nothing until 103.5, which adds 3.5
             // and becomes the new reference.
@@ -141,7 +141,7 @@ namespace App
                         }
                         else if (delta <= -kElevMinChangeM)
                         {
-                            profitM    += (lastElev.Value - pt.Elevation.Value);
+                            elevLossM  += (lastElev.Value - pt.Elevation.Value);
                             lastElev    = pt.Elevation;
                         }
                         // else: change smaller than kElevMinChangeM — discard as noise.
@@ -152,14 +152,14 @@ namespace App
                 // serialises them as cumulative distance, ascent and descent.
                 pt.Speed  = totalDist;
                 pt.Course = elevGainM;
-                pt.Pace   = profitM;
+                pt.Pace   = elevLossM;
                 prev = pt;
             }
 
             result.Points        = trimmed;
             result.TotalDistance = totalDist;
             result.TotalAscent   = elevGainM;
-            result.TotalDescent  = profitM;
+            result.TotalDescent  = elevLossM;
 
             // ── Step 4: waypoints → markers ──────────────────────────────────
             ParsedPoint[] allWaypoints = doc.Descendants()
@@ -231,8 +231,7 @@ namespace App
         public string EncodePoints()
         {
             // Example: 1500 points take 27000 bytes, which base64 turns into 36000 characters.
-            int totalBytes = Points.Count * kBytesPerPoint;
-            byte[] buf = new byte[totalBytes];
+            byte[] buf = new byte[Points.Count * kBytesPerPoint];
 
             for (int i = 0; i < Points.Count; i++)
             {
