@@ -493,7 +493,7 @@ namespace App
         {
             var grid = new ContourGrid();
             // The same cap as MaxZoom.
-            int sourceZoom = Math.Min(zoom, 13);
+            int sourceZoom = Math.Min(zoom, MaxZoom);
             double scale = Math.Pow(2, sourceZoom - zoom);
             // Grid spacing in output pixels, clamped to 1..4. For example, zoom 13 gives step 1
             // and size 257, zoom 14 gives 2 and 129, and zoom 15 or deeper gives 4 and 65.
