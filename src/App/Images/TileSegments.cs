@@ -57,8 +57,7 @@ public static class TileSegments
         if (bytes == null) return null;
         HashSet<string> set = new HashSet<string>();
         // Each regex match adds its first capture group as a known cell key.
-        var matches = Regex.Matches(System.Text.Encoding.UTF8.GetString(bytes), Strings.OH()); 
-        foreach (Match mm in matches) set.Add(mm.Groups[1].Value);
+        foreach (Match match in Regex.Matches(System.Text.Encoding.UTF8.GetString(bytes), Strings.OH())) set.Add(match.Groups[1].Value);
         _availableCells = set;
         return set;
     }
