@@ -49,8 +49,7 @@ public sealed class RouteGraph {
 
         // Tile availability is checked on the unpadded box, while the query below uses the padded
         // one.
-        bool ready = await TileSegments.HasSegmentsAsync(minLat, minLon, maxLat, maxLon).ConfigureAwait(false);
-        if (!ready)
+        if (!await TileSegments.HasSegmentsAsync(minLat, minLon, maxLat, maxLon).ConfigureAwait(false))
             throw new InvalidOperationException(Strings.TrailDataUnavailable());
 
         List<ImageInfo> ways = await TileSegments.QuerySegmentsAsync(minLat - latMargin, minLon - lonMargin, maxLat + latMargin, maxLon + lonMargin).ConfigureAwait(false);
@@ -469,12 +468,12 @@ public sealed class RouteGraph {
                 new XAttribute(Strings.LatAttribute(), w.where.Latitude.ToString(Strings.CoordinateFormat(), culture)), new XAttribute(Strings.LonAttribute(), w.where.Longitude.ToString(Strings.CoordinateFormat(), culture)),
                 new XElement(gpx + Strings.NameElement(), w.label))),
             new XElement(gpx + Strings.Track(), new XElement(gpx + Strings.NameElement(), name), segment));
-        StringBuilder text = new();
+        StringBuilder xml = new();
         // XDocument.Save writes the writer's encoding into the XML declaration, so this writer
         // makes it report UTF-8 even though the text goes to a string.
-        using (Utf8StringWriter writer = new(text))
+        using (Utf8StringWriter writer = new(xml))
             new XDocument(new XDeclaration(Strings.XmlVersion(), Strings.XmlEncoding(), null), root).Save(writer);
-        return text.ToString();
+        return xml.ToString();
     }
     /// <summary>A culture-invariant string writer that reports UTF-8 without a byte order mark.</summary>
     private sealed class Utf8StringWriter : StringWriter {
