@@ -405,8 +405,8 @@ namespace App.Images
             lock (_mvtPending) { if (!_mvtPending.Add(key)) { return null; } }
             Task.Run(async delegate
             {
-                List<ElevationService.VectorLine> ls = null; try { ls = await ElevationService.GetContoursAsync(z, x, y).ConfigureAwait(false); } catch { }
-                lock (_mvtCache) { _mvtCache[key] = ls ?? _noMvt; _mvtOrder.Enqueue(key); while (_mvtOrder.Count > 160) { _mvtCache.Remove(_mvtOrder.Dequeue()); } }
+                List<ElevationService.VectorLine> lines = null; try { lines = await ElevationService.GetContoursAsync(z, x, y).ConfigureAwait(false); } catch { }
+                lock (_mvtCache) { _mvtCache[key] = lines ?? _noMvt; _mvtOrder.Enqueue(key); while (_mvtOrder.Count > 160) { _mvtCache.Remove(_mvtOrder.Dequeue()); } }
                 lock (_mvtPending) { _mvtPending.Remove(key); }
                 RedrawOnTile();
             });
@@ -733,12 +733,12 @@ namespace App.Images
                     break;
                 case GridKind.Rso:
                     // If the center has no RSO projection, no RSO grid is drawn at all.
-                    if (CoordinateConverter.ToRso(center, out bool rsoFlag) == null) { return; }
+                    if (CoordinateConverter.ToRso(center, out bool rsoEast) == null) { return; }
                     // Each line is sampled at 7 points (6 segments) instead of 2, so it follows
                     // the unprojection between its ends.
                     DrawGridLines(g,
                         p => CoordinateConverter.ToRso(p, out _),
-                        (easting, northing) => CoordinateConverter.FromRso(easting, northing, rsoFlag, center),
+                        (easting, northing) => CoordinateConverter.FromRso(easting, northing, rsoEast, center),
                         _zoom >= 13 ? 1000 : 10000,
                         v => ((int)Math.Floor(v / 1000)).ToString(),
                         6);
@@ -1020,7 +1020,7 @@ namespace App.Images
         /// Registers a hotspot with exactly the drawn rectangle, so the clickable area always
         /// matches what is painted.
         /// </summary>
-        private void DrawButton(IRenderSurface g, float x, float y, float w, float h, string text, Action onClick, bool active = false, float fontSize = 10f)
+        private void DrawButton(IRenderSurface g, float x, float y, float w, float h, string text, Action onClick, bool active = false, float fontSize = ButtonFont)
         {
             bool hover = IsHover(x, y, w, h);
             g.DrawRect(x, y, w, h, active ? AccentColor : hover ? PanelFillHover : PanelFill, active ? AccentColor : BorderColor, 1, 8);
