@@ -20,7 +20,7 @@ namespace PathRangerInstaller
         /// </summary>
         public static Watch Find()
         {
-            dynamic fso = Activator.CreateInstance(Environment.OSVersion.Platform != PlatformID.Win32NT ? typeof(Shell32.Shell) :
+            dynamic shell = Activator.CreateInstance(Environment.OSVersion.Platform != PlatformID.Win32NT ? typeof(Shell32.Shell) :
                 Type.GetTypeFromProgID(Strings.jL()));
 
             foreach (DriveInfo d in
@@ -44,15 +44,15 @@ namespace PathRangerInstaller
                         continue;
 
                     string fsRoot = d.RootDirectory.FullName;
-                    dynamic xd = fso.Namespace(fsRoot);
-                    if (xd == null) continue;
+                    dynamic folder = shell.Namespace(fsRoot);
+                    if (folder == null) continue;
 
                     // An empty volume label falls back to the drive name, such as "E:\".
-                    var w = new Watch(fso,
+                    var w = new Watch(shell,
                         string.IsNullOrEmpty(d.VolumeLabel)
                             ? d.Name
                             : d.VolumeLabel,
-                        xd);
+                        folder);
                     // Only drive matches get _fsRoot set; shell matches leave it unassigned.
                     w._fsRoot = fsRoot;
                     w.ReadDeviceXml();
@@ -63,7 +63,7 @@ namespace PathRangerInstaller
             }
 
             dynamic wpdMgr =
-                fso.Namespace(17); // Computer
+                shell.Namespace(17); // Computer
             var unregistered = new List<string>();
             var wpdItems = new List<object>();
             int wpdCount = 0;
@@ -73,9 +73,9 @@ namespace PathRangerInstaller
                 bool match = false;
                 try
                 {
-                    string n = di.Name;
-                    match = n != null
-                        && n.IndexOf(
+                    string name = di.Name;
+                    match = name != null
+                        && name.IndexOf(
                                Strings.jN(),
                                StringComparison.OrdinalIgnoreCase)
                            >= 0;
@@ -98,7 +98,7 @@ namespace PathRangerInstaller
                     // down in each child folder.
                     if (jb(inner, Strings.Bl()) != null)
                     {
-                        var w = new Watch(fso, name, inner);
+                        var w = new Watch(shell, name, inner);
                         w.ReadDeviceXml();
                         LastProblem = null;
                         return w;
@@ -112,7 +112,7 @@ namespace PathRangerInstaller
                             if (sub != null
                              && jb(sub, Strings.Bl()) != null)
                             {
-                                var w = new Watch(fso, name, sub);
+                                var w = new Watch(shell, name, sub);
                                 w.ReadDeviceXml();
                                 LastProblem = null;
                                 return w;

@@ -30,13 +30,13 @@ namespace PathRangerInstaller
             // The checks run in a fixed order and the first that applies wins: no scan or nothing
             // found gives null, then a nonzero status code, then other processes, then the enabled
             // flag.
-            var s = global::App.SecurityProbe.ScanSecurityProducts();
-            if (!s.Scanned || !s.Found) return null;
-            if (s.StatusCode != 0) return global::App.SecurityProbe.DescribeStatus(s.StatusCode);
+            var scan = global::App.SecurityProbe.ScanSecurityProducts();
+            if (!scan.Scanned || !scan.Found) return null;
+            if (scan.StatusCode != 0) return global::App.SecurityProbe.DescribeStatus(scan.StatusCode);
             if (global::App.SecurityProbe.GetOtherProcesses().Length > 0) return global::Localization.Strings.jP();
             // For example, StatusCode 0 with no other processes and IsEnabled true returns the jQ
             // message.
-            return s.IsEnabled ? global::Localization.Strings.jQ() : global::Localization.Strings.jp();
+            return scan.IsEnabled ? global::Localization.Strings.jQ() : global::Localization.Strings.jp();
         }
 
         // An MTP entry may show with or without the extension (a .prg appears
@@ -45,11 +45,11 @@ namespace PathRangerInstaller
         {
             // Each source is tried in turn: a null or empty result, or any exception, falls
             // through to the next one.
-            try { string n = Invoke(it, global::Localization.Strings.jd(), global::Localization.Strings.jq()) as string;
-                if (n != null && n.Length > 0) return n; } catch {}
+            try { string name = Invoke(it, global::Localization.Strings.jd(), global::Localization.Strings.jq()) as string;
+                if (name != null && name.Length > 0) return name; } catch {}
             // The value is used only if it holds a backslash and names an existing file, and then
             // only its file-name part.
-            try { string p = (string)Get(it, global::Localization.Strings.jm()); if (!string.IsNullOrEmpty(p) && p.IndexOf('\\') >= 0 && File.Exists(p)) return Path.GetFileName(p); } catch {}
+            try { string path = (string)Get(it, global::Localization.Strings.jm()); if (!string.IsNullOrEmpty(path) && path.IndexOf('\\') >= 0 && File.Exists(path)) return Path.GetFileName(path); } catch {}
             // This last source has no catch, so its exceptions reach the caller.
             return (string)Get(it, global::Localization.Strings.Z());
         }
@@ -63,7 +63,7 @@ namespace PathRangerInstaller
             // stem stays null when name has no extension, which turns off the fallback match;
             // "33516.prg" gives stem "33516".
             string stem = Path.HasExtension(name) ? Path.GetFileNameWithoutExtension(name) : null;
-            object img = null;
+            object stemMatch = null;
             // A single pass: an exact match returns at once, even when an earlier stem match was
             // already remembered.
             foreach (object it in (IEnumerable)Invoke(folder, global::Localization.Strings.jF()))
@@ -74,33 +74,33 @@ namespace PathRangerInstaller
                 if (string.Equals(file, name, StringComparison.OrdinalIgnoreCase))
                     return it;
                 // Only the first stem match is kept.
-                if (img == null && stem != null && string.Equals(file, stem, StringComparison.OrdinalIgnoreCase))
+                if (stemMatch == null && stem != null && string.Equals(file, stem, StringComparison.OrdinalIgnoreCase))
                 {
                     // Defaults to true, so an item whose flag can't be read counts as a folder and
                     // is skipped.
                     bool isFolder = true;
                     try { isFolder = (bool)Get(it, global::Localization.Strings.jf()); } catch {}
-                    if (!isFolder) img = it;
+                    if (!isFolder) stemMatch = it;
                 }
             }
             // Null when neither an exact match nor a stem match was found.
-            return img;
+            return stemMatch;
         }
 
         private object jr(object folder, string name, bool create)
         {
-            object f = CallOwn(this, global::Localization.Strings.jb(), folder, name);
-            if (f == null && create)
+            object item = CallOwn(this, global::Localization.Strings.jb(), folder, name);
+            if (item == null && create)
             {
                 // Pump gives the new folder time to appear before the single second lookup; if it
                 // is still missing, the method returns null.
                 Invoke(folder, global::Localization.Strings.jR(), name);  // returns before it appears
                 Pump(800);
-                f = CallOwn(this, global::Localization.Strings.jb(), folder, name);
+                item = CallOwn(this, global::Localization.Strings.jb(), folder, name);
             }
-            if (f == null) return null;
+            if (item == null) return null;
             // Returns a property of the found item rather than the item itself.
-            return Get(f, global::Localization.Strings.jo());
+            return Get(item, global::Localization.Strings.jo());
         }
 
         private object Garmin

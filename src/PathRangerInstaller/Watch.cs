@@ -29,12 +29,12 @@ namespace PathRangerInstaller
         {
             try
             {
-                dynamic buildings = Apps(false);
+                dynamic apps = Apps(false);
                 // True only if Apps(false) is non-null and the method found by name returns
                 // non-null. Any exception, including a failed lookup, leaves HasApp false.
-                HasApp = buildings != null
+                HasApp = apps != null
                          && GetType().GetMethod(Strings.jb(), BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-                                     .Invoke(this, new object[] { buildings, Strings.jC() }) != null;
+                                     .Invoke(this, new object[] { apps, Strings.jC() }) != null;
             }
             catch
             {
