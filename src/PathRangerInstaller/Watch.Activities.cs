@@ -19,7 +19,7 @@ public sealed partial class Watch {
         Rebind();
         var names = new List<string>();
         dynamic item = jr(Garmin, folder, false);
-        if (item != null) foreach (dynamic s in item.Sub()) names.Add(jG(s));
+        if (item != null) foreach (dynamic child in item.Sub()) names.Add(jG(child));
         return names;
     }
     // Shell copy of a single activity file into localDir.
@@ -30,14 +30,14 @@ public sealed partial class Watch {
         dynamic item = jr(Garmin, folder, false);
         if (item == null) return false;
         dynamic dest = null;
-        foreach (dynamic s in item.Sub())
-            if (string.Equals(jG(s), file, StringComparison.OrdinalIgnoreCase)) { dest = s; break; }
+        foreach (dynamic child in item.Sub())
+            if (string.Equals(jG(child), file, StringComparison.OrdinalIgnoreCase)) { dest = child; break; }
         if (dest == null) return false;
 
         long expected = -1;
         // If no Size is reported or it fails to convert, expected stays -1, so completion falls
         // back to two equal readings in a row.
-        try { object sz = dest.Get("Size"); if (sz != null) expected = Convert.ToInt64(sz); } catch { }
+        try { object size = dest.Get("Size"); if (size != null) expected = Convert.ToInt64(size); } catch { }
 
         string dst = Path.Combine(localDir, file);
         // Removing an earlier copy means any file found later comes from this copy.
@@ -75,11 +75,11 @@ public sealed partial class Watch {
 
     // Ensure the log file exists in its folder on the watch; it is Shell-copied there when missing.
     public void EnsureLogFile() {
-Rebind(); dynamic p=jr(Apps(true),Localization.Strings.KB(),true);
+Rebind(); dynamic appFolder=jr(Apps(true),Localization.Strings.KB(),true);
     // Nothing is copied when the app folder is missing or already holds the file.
-    if (p==null||jb(p,Localization.Strings.Kb())!=null) return;
+    if (appFolder==null||jb(appFolder,Localization.Strings.Kb())!=null) return;
     // 1040 is 16 (no confirmation) plus 1024 (no error UI).
-    string tmp=Path.Combine(Path.GetTempPath(),Localization.Strings.A(),Localization.Strings.Kh());Directory.CreateDirectory(tmp);string file=Path.Combine(tmp,Localization.Strings.Kb());File.WriteAllText(file,Localization.Strings.J());p.CopyHere(file,1040);Pump(1500);
+    string tmp=Path.Combine(Path.GetTempPath(),Localization.Strings.A(),Localization.Strings.Kh());Directory.CreateDirectory(tmp);string file=Path.Combine(tmp,Localization.Strings.Kb());File.WriteAllText(file,Localization.Strings.J());appFolder.CopyHere(file,1040);Pump(1500);
 }
 }
 }

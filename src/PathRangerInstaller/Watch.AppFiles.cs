@@ -40,7 +40,7 @@ namespace PathRangerInstaller
 
             if (progress != null)
                 progress.Report(string.Format("Copying {0:0.0} MB to the watch…",
-                    (object)(expectedLength / 1048576.0)));
+                    expectedLength / 1048576.0));
             app.CopyHere(prgPath, 1044);
 
             // Done once the watch reports the copied file at its full size.

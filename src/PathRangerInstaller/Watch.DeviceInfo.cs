@@ -79,8 +79,8 @@ namespace PathRangerInstaller
             try { if (File.Exists(want)) File.Delete(want); } catch { }
             try { if (stripped != want && File.Exists(stripped)) File.Delete(stripped); } catch { }
             _shell.NameSpace(localDir).CopyHere(item, 16 | 512 | 4 | 1024);
-            var dl = DateTime.UtcNow;
-            while ((DateTime.UtcNow - dl).TotalSeconds < seconds)
+            var start = DateTime.UtcNow;
+            while ((DateTime.UtcNow - start).TotalSeconds < seconds)
             {
                 Pump(300);
                 if (File.Exists(want)) { Pump(300); return true; }

@@ -36,24 +36,24 @@ namespace PathRangerInstaller
                 state = new ActivityState { Timestamp = DateTime.UtcNow, FirstSize = -1, CurrentSize = -1, StableSize = -1, PreviousSize = -1 };
                 try {
                     if (_fsRoot != null) {
-                        var d = new DriveInfo(_fsRoot);
-                        state.FirstSize = d.AvailableFreeSpace; state.CurrentSize = d.TotalSize;
+                        var drive = new DriveInfo(_fsRoot);
+                        state.FirstSize = drive.AvailableFreeSpace; state.CurrentSize = drive.TotalSize;
                     } else {
-                        var s = ((dynamic)_root).storage;
-                        state.FirstSize = ToLong(s.get(Strings.jE()));
-                        state.CurrentSize = ToLong(s.get(Strings.je()));
+                        var storage = ((dynamic)_root).storage;
+                        state.FirstSize = ToLong(storage.get(Strings.jE()));
+                        state.CurrentSize = ToLong(storage.get(Strings.je()));
                     }
                 } catch { }
                 try {
-                    var list = Apps(false);
-                    if (list != null) {
+                    var apps = Apps(false);
+                    if (apps != null) {
                         long other = 0, me = 0;
-                        foreach (var app in list.toArray()) {
-                            bool sys = true;
+                        foreach (var app in apps.toArray()) {
+                            bool isSystem = true;
                             // An app whose flag cannot be read counts as a system app and is
                             // skipped.
-                            try { sys = (bool)app.isSystem; } catch { }
-                            if (!sys) {
+                            try { isSystem = (bool)app.isSystem; } catch { }
+                            if (!isSystem) {
                                 string pkg = jG(app);
                                 long size = -1;
                                 try { size = ToLong(app.get(Strings.jg())); } catch { }
@@ -113,8 +113,8 @@ namespace PathRangerInstaller
         /// </summary>
         static void Pump(int ms)
         {
-            var sw = DateTime.UtcNow;
-            do { Application.DoEvents(); Thread.Sleep(30); } while ((DateTime.UtcNow - sw).TotalMilliseconds < ms);
+            var start = DateTime.UtcNow;
+            do { Application.DoEvents(); Thread.Sleep(30); } while ((DateTime.UtcNow - start).TotalMilliseconds < ms);
         }
 
         void Rebind()
@@ -130,12 +130,12 @@ namespace PathRangerInstaller
 
         internal static Watch Demo()
         {
-            long sp;
+            long appSpace;
             // AppSpace comes from an environment variable parsed as a long, else 16 MiB. The
             // sample storage is 2800 MiB free of 3900 MiB.
             return new Watch(null, Strings.CD(), null) {
                 Model = "AYN P0L", SizeMm = "14", PartNumber = "84df4896496346efb8391f36e0ba86b4",
-                UnitId = "AYNHSN20HJ3F2U00129", AppSpace = long.TryParse(Environment.GetEnvironmentVariable(Strings.jk()), out sp) ? sp : 16 * 1024 * 1024,
+                UnitId = "AYNHSN20HJ3F2U00129", AppSpace = long.TryParse(Environment.GetEnvironmentVariable(Strings.jk()), out appSpace) ? appSpace : 16 * 1024 * 1024,
                 StorageFree = 2800L * 1024 * 1024, StorageTotal = 3900L * 1024 * 1024,
                 OtherAppsBytes = 6 * 1024 * 1024, AppBytes = 3 * 1024 * 1024
             };
