@@ -372,8 +372,6 @@ namespace App {
 		/// </summary>
 		private void OnInputChanged(Object sender, EventArgs e) { primaryButton.Enabled = nameBox.Text.Trim().Length > 0; }
 
-		private void OnReportClicked(Object sender, LinkLabelLinkClickedEventArgs e) { OpenUrl(GetReportHeader()); }
-
 		#endregion
 
 		#region GPS
